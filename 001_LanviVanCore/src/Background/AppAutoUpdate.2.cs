@@ -72,6 +72,9 @@ public static partial class AppAutoUpdateRules
         return windows ? AppExclusion.WindowsHandles : null;
     }
 
+    /// <summary>Whether the catalogue keeps this software out of every run, for whatever reason.</summary>
+    private static bool IsExcluded(string id) => ExclusionFor(id) is not null;
+
     /// <summary>The words the panel shows beside software that may not be moved to a new version.</summary>
     public static string ReasonText(AppExclusion reason) => reason switch
     {

@@ -138,7 +138,7 @@ public sealed class AppAutoUpdater : IAppAutoUpdater
                 "No apps were updated because Windows could not make a restore point first. They run next week.";
 
             _log.Warning(refused, LogId, result.Problem);
-            _history?.Invoke(AppAutoUpdateWording.History([], refused, finished, runHappened: false));
+            _history?.Invoke(AppAutoUpdateWording.History([], refused, finished, restorePointMade: false));
 
             // The refusal text is passed as the notification too, because the user would otherwise
             // not learn that nothing was updated.
@@ -158,7 +158,7 @@ public sealed class AppAutoUpdater : IAppAutoUpdater
 
         string summary = AppAutoUpdateWording.Summary(result.Apps);
 
-        _history?.Invoke(AppAutoUpdateWording.History(result.Apps, summary, finished, runHappened: true));
+        _history?.Invoke(AppAutoUpdateWording.History(result.Apps, summary, finished, restorePointMade: true));
 
         return new AppAutoUpdateResult(
             true,

@@ -14,12 +14,18 @@ namespace LanviVan.Core.Background;
 /// <param name="Detail">One or two sentences after it.</param>
 /// <param name="ModuleId">The module this alert is about, when there is one.</param>
 /// <param name="AcknowledgeKey">What stops this alert repeating on the next run.</param>
+/// <param name="OwnedDedupeKey">
+/// The check's own ledger key for an alert that repeats until someone acknowledges it (a Watchdog
+/// warning), so the run can list it and the person can stop the reminders; null for an alert that
+/// is only said once.
+/// </param>
 public sealed record BackgroundAlert(
     string Kind,
     string Title,
     string Detail,
     string? ModuleId = null,
-    string? AcknowledgeKey = null);
+    string? AcknowledgeKey = null,
+    string? OwnedDedupeKey = null);
 
 /// <summary>
 /// Everything the core hands a background check: nothing else is ever passed in, so a check

@@ -52,7 +52,7 @@ public static class BackgroundHost
             Logger = logger,
             Session = session(),
             StateFolder = stateFolder,
-            EnabledAlertKinds = BackgroundAlertKinds.All.Select(k => k.Id)
+            EnabledAlertKinds = BackgroundAlertKinds.All.Select(k => k.Id).Append(PlusSettings.StartupSlowerAlert)
                 .Where(settings.IsAlertOn).ToHashSet(StringComparer.OrdinalIgnoreCase),
             Now = DateTimeOffset.Now
         };

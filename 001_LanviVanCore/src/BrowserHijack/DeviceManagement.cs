@@ -30,7 +30,7 @@ public static class DeviceManagement
         // can tell "not joined" from "couldn't tell".
         return new ManagementState(
             domain is true, EntraJoined(),
-            MdmProviders(ReadEnrollments()), DomainStateKnown: domain is not null);
+            MdmProviders(ReadEnrollments()), DomainKnown: domain is not null);
     }
 
     /// <summary>

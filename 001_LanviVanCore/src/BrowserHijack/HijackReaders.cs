@@ -648,7 +648,7 @@ internal static class HijackReaders
         try
         {
             foreach (StartupEntry entry in StartupManagerModule.ReadEntries(
-                         context, user, warnings, ct, includeRunOnce: false))
+                         context, user, warnings, ct))
             {
                 // For a shortcut entry, the arguments come from the shortcut itself, since its
                 // command line does not hold them.

@@ -18,24 +18,6 @@ using Microsoft.Win32;
 namespace LanviVan.Core.DriveOptimize;
 
 /// <summary>
-/// What <see cref="WindowsDriveOptimizeSystem"/> learned from the storage WMI classes.
-/// </summary>
-internal sealed record StorageReading(
-    IReadOnlyList<RawVolume> Volumes,
-    IReadOnlyList<RawPartition> Partitions,
-    IReadOnlyList<RawDisk> Disks,
-    IReadOnlyDictionary<string, int?> MediaTypeByDeviceId);
-
-/// <summary>One MSFT_Volume row, reduced to the columns this feature uses.</summary>
-internal sealed record RawVolume(char Letter, string FileSystem, int? DriveType, string Label, long? SizeBytes);
-
-/// <summary>One MSFT_Partition row: which disk the letter is on.</summary>
-internal sealed record RawPartition(int DiskNumber, char Letter);
-
-/// <summary>One MSFT_Disk row: how the disk is attached.</summary>
-internal sealed record RawDisk(int Number, int? BusType);
-
-/// <summary>
 /// Windows: MSFT_Volume Optimize and Win32_Volume DefragAnalysis over WMI, the scheduler
 /// over Task Scheduler 2.0 COM, DisableDeleteNotification through Microsoft.Win32.Registry.
 /// </summary>

@@ -105,7 +105,7 @@ public static class MemorySpeed
         // doubled.
         if (generation == MemoryGeneration.Unknown)
         {
-            return new(ActualMts: configuredMts, StandardMts: mts, AssumedDoubling: false);
+            return new(ActualMts: configuredMts, MaxMts: mts, FirmwareReportedMhz: false);
         }
 
         // Speed below the lowest standard speed is a clock, so both figures are
@@ -119,8 +119,8 @@ public static class MemorySpeed
             var inferred = configuredMts switch { int c => c * 2, _ => (int?)null };
             return new(
                 ActualMts: inferred,
-                StandardMts: mts switch { int m => m * 2, _ => null },
-                AssumedDoubling: true);
+                MaxMts: mts switch { int m => m * 2, _ => null },
+                FirmwareReportedMhz: true);
         }
 
         // A configured clock below what the generation ever runs at is a clock,
@@ -138,14 +138,14 @@ public static class MemorySpeed
             // clock is always doubled.
             if (rated is null || doubled <= rated)
             {
-                return new(ActualMts: configured * 2, StandardMts: mts, AssumedDoubling: true);
+                return new(ActualMts: configured * 2, MaxMts: mts, FirmwareReportedMhz: true);
             }
         }
 
         // An overclock genuinely runs past the rated speed, so a configured clock
         // above Speed needs nothing done to it. Only a doubled clock within 10% of
         // the rated speed is taken as a transfer rate that arrived as a clock.
-        return new(ActualMts: configuredMts, StandardMts: mts, AssumedDoubling: false);
+        return new(ActualMts: configuredMts, MaxMts: mts, FirmwareReportedMhz: false);
     }
 
     /// <summary>

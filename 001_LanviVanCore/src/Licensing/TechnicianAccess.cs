@@ -132,7 +132,7 @@ public sealed class LicenseService
                 _foundersRegistry?.Read(),
                 now,
                 EarliestEvidence(),
-                allowNew: true);
+                canRecord: true);
             // If there is no record to claim from, nothing is written.
             if (resolution.Record is not { } stated) return Evaluate();
 
@@ -257,7 +257,7 @@ public sealed class LicenseService
             _foundersRegistry?.Read(),
             now,
             EarliestEvidence(),
-            allowNew: true);
+            canRecord: true);
         if (persist && resolution.Record is { } record && (resolution.WriteFile || resolution.WriteRegistry))
             WriteFounders(FoundersCodec.Encode(record), resolution.WriteFile, resolution.WriteRegistry);
         return resolution.State;

@@ -82,8 +82,10 @@ public sealed class ActionLogger : IDisposable
     /// Records a change the user approved: the exact command that ran and what changed. This is the
     /// record of what the program did, in plain words.
     /// </summary>
+    /// <param name="path">A file the action wrote, kept with the result so the log says where.</param>
+    /// <param name="detail">Words about what the action means from now on, kept with the result.</param>
     public void Action(string message, string moduleId, string? command = null,
-        string? result = null, int? exitCode = null) =>
+        string? result = null, int? exitCode = null, string? path = null, string? detail = null) =>
         Write(new LogEntry
         {
             TimestampLocal = DateTimeOffset.Now,
@@ -91,9 +93,16 @@ public sealed class ActionLogger : IDisposable
             Message = message,
             ModuleId = moduleId,
             Command = command,
-            Result = result,
+            // A log entry has one result line; the file and the detail join it rather than being lost.
+            Result = JoinResult(result, detail, path is null ? null : "file: " + path),
             ExitCode = exitCode
         });
+
+    private static string? JoinResult(params string?[] parts)
+    {
+        var kept = parts.Where(p => !string.IsNullOrWhiteSpace(p)).ToArray();
+        return kept.Length == 0 ? null : string.Join("; ", kept);
+    }
 
     private static LogEntry Make(LogLevel level, string message, string? moduleId, string? result = null) =>
         new()

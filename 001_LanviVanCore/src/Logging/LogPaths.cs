@@ -67,6 +67,32 @@ public static class LogPaths
         get { lock (Gate) return _guard; }
     }
 
+    /// <summary>
+    /// Makes the data folders. The first call also runs the data folder guard on the root, before
+    /// anything is written into it, so the folders made after it inherit its locked-down rules.
+    /// Later calls only re-make folders that went missing. Never throws: a folder that cannot be
+    /// made shows up when its file is opened, and the guard is tried again next time.
+    /// </summary>
+    public static void EnsureCreated()
+    {
+        lock (Gate)
+        {
+            var info = Current;
+            try
+            {
+                _guard ??= DataFolderGuard.Apply(info);
+                foreach (var folder in FoldersToCreate(info))
+                {
+                    Directory.CreateDirectory(folder);
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
+            {
+                // Left for the file opens to report; they fall back to memory or say what failed.
+            }
+        }
+    }
+
     internal static IReadOnlyList<string> FoldersToCreate(DataRootInfo info)
     {
         var folders = new List<string> { info.Root };

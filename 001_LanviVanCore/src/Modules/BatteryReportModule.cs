@@ -37,7 +37,7 @@ public sealed class BatteryReportModule : IToolModule, IReadOnlyTool
         var win32Batteries =
             caps is null
                 ? LanviVan.Core.Platform.CimQuery.Query(
-                    "SELECT Name FROM Win32_Battery").Count
+                    "SELECT Name FROM Win32_Battery", null, Id).Count
                 : 0;
 
         unavailableReason = UnavailableReason(caps, win32Batteries);

@@ -152,7 +152,7 @@ public sealed class DeepStartupModule : IToolModule, IReadOnlyTool
         context.Report(Id, "Putting the list together", 92);
         var report = DeepStartupReport.Build(
             items, folders, showMicrosoft, counts, browser.Result,
-            companyOf: CompanyOf, signedInAccount: user.IsProcessUser ? null : user.AccountName);
+            companyOf: CompanyOf, checkedFor: user.IsProcessUser ? null : user.AccountName);
 
         context.Logger.Info(
             $"Everything That Starts: {report.Total} entries, {report.OutsideMicrosoft} outside "

@@ -101,7 +101,7 @@ public sealed class DefenderScanModule : IToolModule, IHasRiskNote
 
         context.Report(Id, "Reading Microsoft Defender's status", 35);
         var statusRows = await Task.Run(
-                () => CimQuery.TryQuery("SELECT * FROM MSFT_MpComputerStatus", context.Logger, Id, namespacePath: DefenderNamespace),
+                () => CimQuery.TryQuery("SELECT * FROM MSFT_MpComputerStatus", context.Logger, Id, ns: DefenderNamespace),
                 cancellationToken)
             .ConfigureAwait(false);
 
@@ -184,7 +184,7 @@ public sealed class DefenderScanModule : IToolModule, IHasRiskNote
             "SELECT * FROM MSFT_MpThreatDetection",
             logger,
             Id,
-            namespacePath: DefenderNamespace);
+            ns: DefenderNamespace);
 
         if (detections == null)
         {
@@ -197,7 +197,7 @@ public sealed class DefenderScanModule : IToolModule, IHasRiskNote
             "SELECT * FROM MSFT_MpThreat",
             logger,
             Id,
-            namespacePath: DefenderNamespace) ?? [];
+            ns: DefenderNamespace) ?? [];
 
         // TryAdd keeps the first threat row for an ID and ignores duplicates, so a repeated
         // ThreatID cannot throw.

@@ -250,7 +250,7 @@ public sealed class MakerDriverToolModule : IToolModule, IRequiresRestorePoint, 
 
             var arguments = action.Action == MakerToolAction.Scan
                 ? MakerToolCommands.DellScan(folder)
-                : MakerToolCommands.DellApply(folder, includeBios: bios);
+                : MakerToolCommands.DellApply(folder, includeBiosAndFirmware: bios);
 
             // An install gets 120 minutes against 30 for a scan, since downloading and installing
             // can take far longer than a report.

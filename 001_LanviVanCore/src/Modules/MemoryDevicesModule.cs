@@ -465,7 +465,7 @@ public sealed class MemoryDevicesModule : IToolModule, IHasRiskNote
                 return (false, false);
             }
 
-            using var outcome = device.InvokeMethod(method, null);
+            using var outcome = device.InvokeMethod(method, null, null);
             // A missing outcome or ReturnValue becomes -1, so only an explicit 0 counts as
             // success.
             var value = Convert.ToInt32(outcome?["ReturnValue"] ?? -1, System.Globalization.CultureInfo.InvariantCulture);

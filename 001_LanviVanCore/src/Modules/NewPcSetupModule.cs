@@ -83,7 +83,7 @@ public sealed class NewPcSetupModule : IToolModule, IHasApplyNotice, IHasRiskNot
         "Moderate: there is no undo here. A program it installs can be removed from Installed apps, and an app it removes "
         + "can be installed again from the Microsoft Store. Removing an app asks you again first.";
 
-    public string ApplyNotice => SetupPlanBuilder.Notice(installs: true, removes: true);
+    public string ApplyNotice => SetupPlanBuilder.Notice(removing: true, installing: true);
 
     public string ApplyNoticeFor(IReadOnlyCollection<PlannedChange> ticked) => SetupPlanBuilder.NoticeFor(ticked);
 

@@ -242,7 +242,7 @@ public sealed class PowerSettingsModule : IToolModule, IHasRiskNote
             Id,
             $"powercfg /export \"{path ?? "(backup folder)"}\" {scheme:D}",
             result.Succeeded ? "backup saved to " + path
-                : string.IsNullOrWhiteSpace(result.Output) ? "failed" : result.Output,
+                : string.IsNullOrWhiteSpace(result.CombinedOutput) ? "failed" : result.CombinedOutput,
             result.ExitCode);
 
         // A backup that succeeded but returned no path is not added to the list of files to keep.
@@ -505,7 +505,7 @@ public sealed class PowerSettingsModule : IToolModule, IHasRiskNote
         context.Logger.Action(
             result.Succeeded ? "Made the hibernation file smaller" : "Could not make the hibernation file smaller",
             Id, "powercfg /hibernate /type reduced",
-            string.IsNullOrWhiteSpace(result.Output) ? result.Succeeded ? "done" : "failed" : result.Output,
+            string.IsNullOrWhiteSpace(result.CombinedOutput) ? result.Succeeded ? "done" : "failed" : result.CombinedOutput,
             result.ExitCode);
 
         if (result.Succeeded)
@@ -669,7 +669,7 @@ public sealed class PowerSettingsModule : IToolModule, IHasRiskNote
                         var restore = await _platform.SetHiberFileTypeAsync(context, Id, false, cancellationToken).ConfigureAwait(false);
                         context.Logger.Action(
                             "Put the full size hibernation file back", Id, "powercfg /hibernate /type full",
-                            string.IsNullOrWhiteSpace(restore.Output) ? restore.Succeeded ? "done" : "failed" : restore.Output,
+                            string.IsNullOrWhiteSpace(restore.CombinedOutput) ? restore.Succeeded ? "done" : "failed" : restore.CombinedOutput,
                             restore.ExitCode);
 
                         if (restore.Succeeded)

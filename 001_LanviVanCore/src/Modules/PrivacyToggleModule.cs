@@ -56,7 +56,7 @@ public sealed class PrivacyToggleModule : IToolModule
     {
         try
         {
-            using var key = UserContext.OpenSubKey(user, subKey);
+            using var key = UserContext.OpenSubKey(user, subKey, RegistryView.Default);
             // A value of any type other than a DWORD, or a missing key, comes back as null. Null
             // never equals PrivateValue, so that toggle is treated as still on.
             return key?.GetValue(name) as int?;
@@ -224,7 +224,7 @@ public sealed class PrivacyToggleModule : IToolModule
 
             try
             {
-                using var key = UserContext.CreateSubKey(user, toggle.SubKey);
+                using var key = UserContext.CreateSubKey(user, toggle.SubKey, RegistryView.Default);
 
                 // A key that cannot be created is counted as skipped, not applied. ChangesSkipped
                 // is selected.Count minus changed.
@@ -257,7 +257,7 @@ public sealed class PrivacyToggleModule : IToolModule
                     $"Turned off {toggle.Label}", Id,
                     $"{user.RegistryPrefix}\\{toggle.SubKey} " +
                     $"[{string.Join(", ", toggle.ValueNames)}] = {toggle.PrivateValue}",
-                    outcome: "written");
+                    result: "written");
             }
             catch (Exception ex)
             {
@@ -349,7 +349,7 @@ public sealed class PrivacyToggleModule : IToolModule
             {
                 // CreateSubKey rather than OpenSubKey, so that a key deleted since the change is
                 // recreated. Values that existed before can then still be written back.
-                using var key = UserContext.CreateSubKey(user, p.SubKey);
+                using var key = UserContext.CreateSubKey(user, p.SubKey, RegistryView.Default);
 
                 if (key is null)
                 {
@@ -395,8 +395,8 @@ public sealed class PrivacyToggleModule : IToolModule
 
         context.Logger.Action(
             "Put privacy settings back", Id,
-            $"restore {Words.Count(previous.Count, "value")} under {user.RegistryPrefix}",
-            outcome: $"{restored} restored, {removed} removed");
+            $"restore {Words.Count(previous.Count, "value", "values")} under {user.RegistryPrefix}",
+            result: $"{restored} restored, {removed} removed");
 
         return new ExecutionResult
         {
@@ -426,7 +426,7 @@ public sealed class PrivacyToggleModule : IToolModule
         if (labels.Count > 0)
             parts.Add($"Put {Words.List(Quoted(labels), 3)} back the way {(labels.Count == 1 ? "it was" : "they were")}.");
         if (unnamed > 0)
-            parts.Add($"Put back {Words.Count(unnamed, "other setting")}.");
+            parts.Add($"Put back {Words.Count(unnamed, "other setting", "other settings")}.");
 
         return parts.Count == 0 ? "Nothing was put back." : string.Join(" ", parts);
     }

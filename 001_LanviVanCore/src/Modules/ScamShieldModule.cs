@@ -285,7 +285,7 @@ public sealed class ScamShieldModule : IToolModule, IReadOnlyTool
             .Select(g => new RemoteAccessTool(
                 g.Key,
                 $"{g.Key} browser extension in {Words.List(g.Select(e => e.Browser).Distinct(StringComparer.OrdinalIgnoreCase).ToList(), 3)}",
-                InstalledOn: null, Running: false, StartsWithWindows: false, IsExtension: true));
+                InstalledOn: null, Running: false, StartsWithWindows: false, UsuallyManagedIt: false));
 
     private static void AddExtensions(List<Finding> findings, List<BrowserExtension> extensions, int browsersRead,
         Func<string, bool> nameProfile)

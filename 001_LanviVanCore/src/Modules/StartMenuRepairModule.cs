@@ -922,8 +922,8 @@ public sealed class StartMenuRepairModule : IToolModule
                 "repair-start-menu", timeout, ct),
             EndProcesses = EndShellProcesses,
             IsRunning = name => CountShellProcesses(name) > 0,
-            StopService = (name, context) => ServiceControl.StopAsync(name, TimeSpan.FromSeconds(60), context.Logger, "repair-start-menu"),
-            StartService = (name, context) => ServiceControl.StartAsync(name, TimeSpan.FromSeconds(60), context.Logger, "repair-start-menu"),
+            StopService = (name, context) => ServiceControl.StopAsync(name, TimeSpan.FromSeconds(60), context.Logger, "repair-start-menu", CancellationToken.None),
+            StartService = (name, context) => ServiceControl.StartAsync(name, TimeSpan.FromSeconds(60), context.Logger, "repair-start-menu", CancellationToken.None),
             Delay = t => Task.Delay(t)
         };
     }

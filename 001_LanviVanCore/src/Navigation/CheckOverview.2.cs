@@ -3,13 +3,6 @@ namespace LanviVan.Core.Navigation;
 using LanviVan.Core.Abstractions;
 using LanviVan.Core.Platform;
 
-/// <summary>The four headline cards, plus what the one-click run would do.</summary>
-public sealed record CheckOverview(
-    IReadOnlyList<OverviewCard> Cards,
-    int QuickFixCount,
-    long QuickFixBytes,
-    IReadOnlyList<string> QuickFixModuleIds);
-
 /// <summary>Builds the Check overview from finished module states.</summary>
 /// <remarks>
 /// This is the only place that decides what the four cards say, so a

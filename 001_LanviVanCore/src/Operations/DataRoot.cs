@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace LanviVan.Core.Operations;
+namespace LanviVan.Core.Logging;
 
 /// <summary>
 /// What kind of drive a folder is on, and its file system. Plain values only, so the tests can

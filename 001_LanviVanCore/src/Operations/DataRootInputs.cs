@@ -1,4 +1,4 @@
-namespace LanviVan.Core.Operations;
+namespace LanviVan.Core.Logging;
 
 /// <summary>
 /// Everything <see cref="DataRootResolver.Decide"/> needs, read once into plain values.

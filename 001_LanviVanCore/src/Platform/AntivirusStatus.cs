@@ -51,7 +51,7 @@ public static class AntivirusStatus
     /// <param name="defenderScanning">
     /// Whether Microsoft Defender's own real-time protection is actually scanning. <c>null</c> when unreadable.
     /// </param>
-    internal static ProtectionOwner WhoIsProtecting(AntivirusPicture picture, bool? defenderScanning)
+    internal static ProtectionOwner WhoIsProtecting(AntivirusPicture picture, bool? defenderScanning = null)
     {
         // A working third-party product wins even when Defender also reports scanning.
         if (picture.ThirdPartyInCharge)

@@ -82,7 +82,7 @@ public static class AuthenticodeInfo
 
     private static SignatureInfo Resolve(string path)
     {
-        var embedded = AuthenticodeVerifier.Verify(path, withRevocation: false);
+        var embedded = AuthenticodeVerifier.Verify(path, checkRevocation: false);
         // Only an absent embedded signature falls through to the catalog; an invalid one is never
         // rescued by a catalog entry.
         switch (embedded.Status)
@@ -98,7 +98,7 @@ public static class AuthenticodeInfo
         }
 
         // No embedded signature at all. Fall back to the OS catalog database - how nearly every binary Windows ships is signed.
-        var catalog = AuthenticodeVerifier.VerifyCatalog(path, withRevocation: false);
+        var catalog = AuthenticodeVerifier.VerifyCatalog(path, checkRevocation: false);
         // Any other catalog status, including NotSigned, maps to the shared Unsigned instance.
         return catalog.Status switch
         {

@@ -253,7 +253,7 @@ public static class BrowserExtensions
             Name: name,
             Enabled: IsEnabled(settings),
             Source: ChromiumSource(location, updateUrl, fromWebStore),
-            AllSitesAccess: permissions.Concat(scriptMatches).Any(IsAllSites),
+            AllSites: permissions.Concat(scriptMatches).Any(IsAllSites),
             Abilities: AbilitiesFrom(permissions));
     }
 
@@ -523,7 +523,7 @@ public static class BrowserExtensions
                 Name: name ?? id,
                 Enabled: active,
                 Source: source,
-                AllSitesAccess: permissions.Any(IsAllSites),
+                AllSites: permissions.Any(IsAllSites),
                 Abilities: AbilitiesFrom(permissions)));
         }
         return found;

@@ -134,7 +134,7 @@ public static class DeliveryOptimizationCache
         if (!Directory.Exists(folder)) return 0;
 
         long bytes = 0;
-        var options = new EnumerationOptions
+        var options = new System.IO.EnumerationOptions
         {
             RecurseSubdirectories = true,
             IgnoreInaccessible = true,

@@ -124,7 +124,7 @@ public static class RemoteAccessTools
         {
             // The owner's hive rather than the current process's, since this may run as another
             // account than the person at the desk.
-            using var hkcu = UserContext.OpenSubKey(user, Uninstall, RegistryView.Default, write: false);
+            using var hkcu = UserContext.OpenSubKey(user, Uninstall, RegistryView.Default, writable: false);
             Collect(hkcu, list);
         }
         catch { /* absent on some machines */ }

@@ -18,8 +18,8 @@ namespace LanviVan.Core.Platform;
 /// only. Null on macOS.</param>
 public sealed record SignatureCheck(
     SignatureStatus Status,
-    string Subject,
-    string Thumbprint,
+    string? Subject,
+    string? Thumbprint,
     int ResultCode,
     string Explanation,
     IReadOnlyList<string>? SignerEnhancedKeyUsages = null)

@@ -26,18 +26,7 @@ public enum SignatureStatus
 
     /// <summary>Not signed at all, so there is no signature to have a publisher.</summary>
     NotSigned,
-}
 
-/// <summary>
-/// What <see cref="AuthenticodeVerifier.Verify"/> decided about a file, and
-/// what it signed in as - the raw WinVerifyTrust result too, because what an
-/// expired certificate or a revoked one means is worth keeping rather than
-/// collapsing to a boolean.
-/// </summary>
-/// <param name="EnhancedKeyUsage">
-/// What the signing certificate records it may be used for. An empty list
-/// means the question could not be answered, not that the certificate would
-/// sign anything.
-/// </param>
-public sealed record SignatureCheck(SignatureStatus Status, string? Subject, string? Thumbprint,
-    int NativeErrorCode, string Reason, IReadOnlyList<string>? EnhancedKeyUsage = null);
+    /// <summary>Windows did not answer in time, so nothing is known either way.</summary>
+    TimedOut,
+}

@@ -104,6 +104,10 @@ public static class HtmlReportWriter
         "  section, details { break-inside: avoid; }\r\n" +
         "}";
 
+    /// <summary>The same policy and page styles for the job pages (customer report, estimate, invoice).</summary>
+    internal const string ReportCsp = ContentSecurityPolicy;
+    internal const string ReportPageCss = Css;
+
     /// <summary>
     /// Writes <paramref name="report"/> into <paramref name="folder"/> (the tool's
     /// reports folder by default) and returns the path written.

@@ -164,9 +164,9 @@ public sealed class RestorePointService
                     frequencyChanged = true;
 
                     _logger.Action(
-                        description: "Temporarily allowed Windows to create a restore point sooner than usual",
+                        message: "Temporarily allowed Windows to create a restore point sooner than usual",
                         moduleId: ModuleId,
-                        commandOrApi: $"set {FullKeyPath}\\{FrequencyValueName} = 0",
+                        command: $"set {FullKeyPath}\\{FrequencyValueName} = 0",
                         result: originalFrequency is null
                             ? "original value: not set"
                             : $"original value: {originalFrequency}");
@@ -202,9 +202,9 @@ public sealed class RestorePointService
             if (after is not null && (before is null || after > before))
             {
                 _logger.Action(
-                    description: "Created a System Restore point",
+                    message: "Created a System Restore point",
                     moduleId: ModuleId,
-                    commandOrApi: "SystemRestore.CreateRestorePoint",
+                    command: "SystemRestore.CreateRestorePoint",
                     result: $"description: {description}, sequence number: {after}",
                     0);
 

@@ -134,7 +134,7 @@ public static class HealthScorer
                     applied,
                     c.Rule.Reason,
                     c.Rule.Advice,
-                    Reduced: applied < c.Points));
+                    AlreadyCounted: applied < c.Points));
             }
         }
 
@@ -203,8 +203,8 @@ public static class HealthScorer
         return new ScoreChange(
             before.Points,
             after.Points,
-            Fixed: before.Deductions.Where(d => d.Points > 0 && !afterIds.Contains(d.Key + "|" + d.Label)).ToList(),
-            Introduced: after.Deductions.Where(d => d.Points > 0 && !beforeIds.Contains(d.Key + "|" + d.Label)).ToList());
+            Resolved: before.Deductions.Where(d => d.Points > 0 && !afterIds.Contains(d.Key + "|" + d.Label)).ToList(),
+            Appeared: after.Deductions.Where(d => d.Points > 0 && !beforeIds.Contains(d.Key + "|" + d.Label)).ToList());
     }
 
     // ---------------------------------------------------------------------------------------

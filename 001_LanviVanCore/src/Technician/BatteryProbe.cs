@@ -30,8 +30,8 @@ internal static class BatteryProbe
         return caps.Length < 32
             ? null
             : new PowerCapabilities(
-                MostlyConnected: caps[30] != 0,
-                SystemDisk: caps[31] != 0,
+                BatteriesPresent: caps[30] != 0,
+                BatteriesAreShortTerm: caps[31] != 0,
                 ModernStandby: caps[20] != 0);
     }
 

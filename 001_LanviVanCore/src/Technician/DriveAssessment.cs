@@ -17,6 +17,18 @@ public enum DriveVerdict
     Failing,
 
     Critical,
+
+    /// <summary>The drive shares too little about itself for a call.</summary>
+    Unknown,
+
+    /// <summary>The checks' name for <see cref="Healthy"/>.</summary>
+    Good = Healthy,
+
+    /// <summary>The checks' name for <see cref="Caution"/>.</summary>
+    Watch = Caution,
+
+    /// <summary>The checks' name for <see cref="Failing"/>.</summary>
+    BackUpNow = Failing,
 }
 
 /// <summary>The verdict plus the reasons that produced it.</summary>

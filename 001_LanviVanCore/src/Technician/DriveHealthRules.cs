@@ -283,6 +283,75 @@ public static class DriveHealthRules
     /// </summary>
     public static int? Wear(PhysicalDriveFacts d) => d.Nvme is not null ? d.Nvme.PercentageUsed : d.Counters?.WearPercent;
 
+    /// <summary>
+    /// The call on a drive, and the reasons for it, from everything it said about itself. Signs that data is
+    /// already being lost (a failure prediction, unreadable sectors, media errors, a drive past its spare or its
+    /// rated life) mean <see cref="DriveVerdict.BackUpNow"/>; signs of wear or heat mean
+    /// <see cref="DriveVerdict.Watch"/>; a drive that shared nothing beyond Windows' own health flag is
+    /// <see cref="DriveVerdict.Unknown"/>.
+    /// </summary>
+    public static DriveAssessment Assess(PhysicalDriveFacts d)
+    {
+        ArgumentNullException.ThrowIfNull(d);
+        var failing = new List<string>();
+        var watch = new List<string>();
+
+        if (d.SmartPredictsFailure == true) failing.Add("the drive itself predicts it will fail");
+        // MSFT_PhysicalDisk HealthStatus: 0 healthy, 1 warning, 2 unhealthy, 5 unknown.
+        if (d.HealthStatus == 2) failing.Add("Windows reports it as unhealthy");
+        else if (d.HealthStatus == 1) watch.Add("Windows reports a warning for it");
+
+        if (d.Nvme is { } nvme)
+        {
+            // The temperature bit is heat, not damage, so it only asks for watching.
+            foreach (string warning in CriticalWarnings((byte)(nvme.CriticalWarning & ~0x02))) failing.Add(warning);
+            if ((nvme.CriticalWarning & 0x02) != 0) watch.Add(CriticalWarnings(0x02)[0]);
+            if ((nvme.CriticalWarning & 0x01) == 0 && nvme.AvailableSpareThreshold > 0 && nvme.AvailableSpare < nvme.AvailableSpareThreshold)
+                failing.Add("its spare space is below the safe level");
+            if (nvme.MediaErrors > 0) failing.Add($"it has had {Words.Count((long)Math.Min(nvme.MediaErrors, long.MaxValue), "error", "errors")} it could not recover data from");
+            if (nvme.CriticalTemperatureMinutes >= CriticalMinutesWorthWatching)
+                watch.Add($"it has spent {Minutes(nvme.CriticalTemperatureMinutes)} above its critical temperature");
+        }
+
+        if (d.Counters is { } c && (c.ReadErrorsUncorrected is > 0 || c.WriteErrorsUncorrected is > 0))
+            failing.Add("it has failed to read or write data");
+
+        long? pending = Raw(d.Smart, CurrentPending);
+        long? offline = Raw(d.Smart, OfflineUncorrectable);
+        long? reported = Raw(d.Smart, ReportedUncorrectable);
+        long? reallocated = Raw(d.Smart, Reallocated);
+        if (pending is > 0) failing.Add($"{Words.Count(pending.Value, "sector is", "sectors are")} waiting to be reallocated");
+        if (offline is > 0 || reported is > 0) failing.Add("it has sectors it could not read");
+        if (reallocated is > ManyReallocated) failing.Add($"{Words.Count(reallocated.Value, "sector has", "sectors have")} been replaced");
+        else if (reallocated is > 0) watch.Add($"{Words.Count(reallocated.Value, "sector has", "sectors have")} been replaced");
+        if (Raw(d.Smart, ReallocationEvents) is > 0 && reallocated is not > 0) watch.Add("it has moved data away from weak sectors");
+        if (Raw(d.Smart, SpinRetry) is > 0) watch.Add("its motor has needed more than one try to spin up");
+        if (Raw(d.Smart, UdmaCrcErrors) is > 0) watch.Add("data has been garbled on the way through its cable or connector");
+
+        // An attribute at or below the failure threshold its maker set is that maker's own "failing" call.
+        foreach (SmartAttribute a in d.Smart.Where(a => a.Threshold is > 0 && a.Current <= a.Threshold))
+            failing.Add($"{SmartName(a.Id).ToLowerInvariant()} is past the limit its maker set");
+
+        if (Wear(d) is int wear)
+        {
+            if (wear >= 100) failing.Add($"it has used {wear}% of its rated life");
+            else if (wear >= 80) watch.Add($"it has used {wear}% of its rated life");
+        }
+
+        if (CurrentTemperature(d) is int celsius && celsius >= (d.IsHardDrive ? HotHardDriveC : HotSsdC))
+            watch.Add($"it is running hot at {celsius} C");
+
+        if (failing.Count > 0) return new DriveAssessment(DriveVerdict.BackUpNow, failing.Distinct().ToList());
+        if (watch.Count > 0) return new DriveAssessment(DriveVerdict.Watch, watch.Distinct().ToList());
+
+        // Windows' own health flag alone says too little (USB adapters report it for anything), so a good call
+        // needs the drive's own readings.
+        bool said = d.Nvme is not null || d.Smart.Count > 0 || d.SmartPredictsFailure is not null
+                    || d.Counters is { } r && (r.WearPercent is not null || r.ReadErrorsUncorrected is not null
+                                               || r.WriteErrorsUncorrected is not null || r.PowerOnHours is not null);
+        return new DriveAssessment(said ? DriveVerdict.Good : DriveVerdict.Unknown, []);
+    }
+
     /// <summary>How the call stands, in a word a person can act on.</summary>
     public static string VerdictText(DriveVerdict v) => v switch
     {

@@ -12,7 +12,7 @@ namespace LanviVan.Core.Updating
     /// <param name="AvailableVersion">Version declared by the manifest, when present.</param>
     /// <param name="Manifest">Update metadata associated with the result, when reached.</param>
     /// <param name="Detail">Optional technical detail for an operation log or diagnostics.</param>
-    /// <param name="CurrentIsBlocked"><see langword="true"/> when the current version is one of the manifest's blocked versions.</param>
+    /// <param name="Withdrawn"><see langword="true"/> when the current version is one of the manifest's blocked versions.</param>
     public sealed record UpdateCheckResult(
         UpdateStatus Status,
         string Message,
@@ -20,5 +20,12 @@ namespace LanviVan.Core.Updating
         Version? AvailableVersion = null,
         UpdateManifest? Manifest = null,
         string? Detail = null,
-        bool CurrentIsBlocked = false);
+        bool Withdrawn = false)
+    {
+        /// <summary>
+        /// The name the banner, the Updates page and the background check read: the running
+        /// version was withdrawn. The service writes it as <see cref="Withdrawn"/>.
+        /// </summary>
+        public bool CurrentIsBlocked => Withdrawn;
+    }
 }

@@ -724,7 +724,7 @@ public sealed class UpdateService
         var running = Environment.ProcessPath;
         // Checked offline because only the signer's identity is wanted here. A network failure
         // must not change which publisher is accepted.
-        return string.IsNullOrWhiteSpace(running) ? null : AuthenticodeVerifier.Verify(running, online: false);
+        return string.IsNullOrWhiteSpace(running) ? null : AuthenticodeVerifier.Verify(running, checkRevocation: false);
     }
 
     /// <summary>

@@ -194,7 +194,7 @@ internal static class WatchdogRules
         next.Startup = nextStartup;
         foreach (var (fact, old) in changes)
         {
-            var module = fact.Area is DeepStartup.AutorunArea.Service or DeepStartup.AutorunArea.Task
+            var module = fact.Area is DeepStartup.AutorunArea.Service or DeepStartup.AutorunArea.ScheduledTask
                 ? "startup-manager"
                 : "deep-startup";
             var text = old is not null

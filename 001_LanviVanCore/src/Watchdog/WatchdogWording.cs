@@ -208,7 +208,7 @@ internal static class WatchdogWording
     public static (string Title, string Detail) LowSpace(SpaceFact space, FreeSpaceLevel level)
     {
         var title = level == FreeSpaceLevel.Critical ? "Your Windows drive is almost full" : "Your Windows drive is getting full";
-        var advice = DiskSpace.Explain(level, windowsDrive: true);
+        var advice = DiskSpace.Explain(level, isSystemDrive: true);
         return (title, $"Only {ByteSize.Format(space.FreeBytes)} is free on drive {space.Drive}. {advice} What's Taking Up Space shows where the room went, "
             + "and Free up space shows what is safe to clear.");
     }

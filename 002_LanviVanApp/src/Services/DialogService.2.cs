@@ -15,5 +15,8 @@ public enum NoticeTone
 {
     Info,
     Good,
-    Warning
+    Warning,
+
+    /// <summary>The same tone as <see cref="Good"/>, under the name some pages use.</summary>
+    Success = Good
 }

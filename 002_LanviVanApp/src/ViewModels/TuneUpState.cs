@@ -7,6 +7,9 @@ public enum TuneUpState
 {
     Idle,
     Planning,
+
+    /// <summary>The plan is made and the question about it is on screen; nothing has changed yet.</summary>
+    Asking,
     Running,
     Done
 }

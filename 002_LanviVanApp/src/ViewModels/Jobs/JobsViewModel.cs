@@ -595,6 +595,16 @@ public sealed class JobsViewModel : ObservableObject
         return ok;
     }
 
+    /// <summary>
+    /// Saves a job after its billing reached a milestone, such as being paid, and logs the note
+    /// that says how, for example "Paid by cash".
+    /// </summary>
+    public bool SaveBillingMilestone(JobRecord job, BillingMilestone milestone, string note)
+    {
+        // The note is the log line; a blank one still records which milestone was reached.
+        return SaveBilling(job, string.IsNullOrWhiteSpace(note) ? $"Marked {milestone.ToString().ToLowerInvariant()}" : note.Trim());
+    }
+
     /// <summary>Starts the estimate the first time something needs it; returns the existing one otherwise.</summary>
     public JobEstimate StartEstimate(JobRecord job)
     {

@@ -552,7 +552,7 @@ public sealed class ShopProfileViewModel : ObservableObject {
 
         Logo = LoadLogo(_store.LogoPath(_profile));
         _dialogs.Notify(Logo is null ? "The logo was saved but could not be shown." : "Logo saved.",
-            Logo is null ? NoticeTone.Warning : NoticeTone.Success);
+            Logo is null ? NoticeTone.Warning : NoticeTone.Good);
     }
 
     private void RemoveLogo() {

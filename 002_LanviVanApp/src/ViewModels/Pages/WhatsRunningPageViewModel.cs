@@ -516,7 +516,7 @@ public sealed class WhatsRunningPageViewModel : PageViewModel
         }
 
         var result = await Task.Run(() => ProcessTerminator.End(info.Key, info.Name, info.Path, logger));
-        _dialogs.Notify(result.Message, result.Succeeded ? NoticeTone.Success : NoticeTone.Warning);
+        _dialogs.Notify(result.Message, result.Succeeded ? NoticeTone.Good : NoticeTone.Warning);
         // The refresh runs after the result, whether or not it succeeded, so an ended process
         // drops out of the list straight away.
         await RefreshAsync();

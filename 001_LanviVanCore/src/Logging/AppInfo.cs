@@ -1,0 +1,13 @@
+namespace LanviVan.Core;
+
+/// <summary>
+/// The product's name as people see it: in crash reports, dialog titles and messages.
+/// </summary>
+public static class AppInfo
+{
+    /// <summary>The product name, the first of the names a published build may carry.</summary>
+    public const string Name = "Brightfix";
+
+    /// <summary>The name shown in window and dialog titles.</summary>
+    public const string DisplayName = Name;
+}
