@@ -105,6 +105,36 @@ public sealed class RunHistory
         }
     }
 
+    // adds one entry as one line at the end of the file; a failure is logged rather than thrown, so
+    // a run that already happened is never reported as failed because its history line was not kept
+    public void Append(HistoryEntry entry)
+    {
+        ArgumentNullException.ThrowIfNull(entry);
+
+        // Serialised before the lock and the file are touched; the line ends in a newline so the
+        // reader never takes it for a line still being written.
+        var line = JsonSerializer.Serialize(entry, Json) + "\n";
+        lock (_gate)
+        {
+            try
+            {
+                var folder = Path.GetDirectoryName(FilePath);
+                if (!string.IsNullOrEmpty(folder))
+                    Directory.CreateDirectory(folder);
+
+                // Append only: what is already in the file, and the read position cached by Load,
+                // stay valid.
+                using var stream = new FileStream(FilePath, FileMode.Append, FileAccess.Write, FileShare.Read);
+                var bytes = Encoding.UTF8.GetBytes(line);
+                stream.Write(bytes, 0, bytes.Length);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                _logger?.Warning("Could not add to the history.", "history", ex.Message);
+            }
+        }
+    }
+
     void Forget()
     {
         _read.Clear();

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using LanviVan.Core.Abstractions;
 using LanviVan.Core.Platform;
+using LanviVan.Core.Safety;
 namespace LanviVan.Core.Modules;
 /// <summary>Real <see cref="IDiskCheckSystem"/> over Windows.</summary>
 [SupportedOSPlatform("windows")]

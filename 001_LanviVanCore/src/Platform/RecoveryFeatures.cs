@@ -258,6 +258,94 @@ public static class RecoveryFeatures
         }
     }
 
+    /// <summary>
+    /// Quick Machine Recovery: not available before the build that has it, otherwise what
+    /// reagentc /getrecoverysettings says about CloudRemediation.
+    /// </summary>
+    /// <param name="build">The running build and revision; null when they could not be read.</param>
+    public static async Task<QuickMachineRecoveryStatus> ReadQuickMachineRecoveryAsync((int Build, int Ubr)? build,
+        LanviVan.Core.Logging.ActionLogger logger, string moduleId, CancellationToken cancellationToken)
+    {
+        var supported = build is { } b ? QuickMachineRecoverySupported(b.Build, b.Ubr) : null;
+        if (supported == false)
+        {
+            return new QuickMachineRecoveryStatus(FeatureState.NotAvailable,
+                "Needs Windows 11 24H2 or 25H2 build x.4700 or later.");
+        }
+        // reagentc only answers an administrator; without that nothing can be said either way.
+        if (!Safety.ElevationService.IsElevated())
+        {
+            return new QuickMachineRecoveryStatus(FeatureState.CouldNotCheck,
+                "reagentc /getrecoverysettings needs administrator rights.");
+        }
+        var result = await ProcessRunner.RunAsync(ReAgentC, "/getrecoverysettings", logger, moduleId,
+            timeout: TimeSpan.FromMinutes(2), cancellationToken: cancellationToken).ConfigureAwait(false);
+        var settings = result.Succeeded ? ReadRecoverySettings(result.StandardOutput) : null;
+        if (settings is null)
+        {
+            // A build it cannot place that also gives no settings most likely lacks the feature,
+            // but that is not proof, so it stays "could not check".
+            return new QuickMachineRecoveryStatus(FeatureState.CouldNotCheck,
+                result.Succeeded
+                    ? "reagentc /getrecoverysettings gave no CloudRemediation setting."
+                    : $"reagentc /getrecoverysettings ended with code {result.ExitCode}.");
+        }
+        return new QuickMachineRecoveryStatus(settings.CloudRemediation ? FeatureState.On : FeatureState.Off,
+            Describe(settings), settings);
+    }
+
+    /// <summary>
+    /// Point in Time Restore, judged by <see cref="ClassifyPointInTimeRestore"/> from the build, the
+    /// PITR key, its Settings switch and the restore points recorded under PITR\Snapshots.
+    /// </summary>
+    /// <param name="build">The running build and revision; null when they could not be read.</param>
+    /// <param name="domainJoined">Whether the computer is on a domain; null when unread.</param>
+    public static PointInTimeRestoreStatus ReadPointInTimeRestore((int Build, int Ubr)? build, bool? domainJoined,
+        LanviVan.Core.Logging.ActionLogger logger, string moduleId)
+    {
+        var supported = build is { } b ? PointInTimeRestoreSupported(b.Build, b.Ubr) : null;
+        var keyPresent = false;
+        int? activeUx = null;
+        DateTime? newest = null;
+        var count = 0;
+        try
+        {
+            using var pitr = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(PitrKeyPath);
+            keyPresent = pitr is not null;
+            if (pitr is not null)
+            {
+                using (var settings = pitr.OpenSubKey("Settings"))
+                {
+                    // Only a DWORD counts as the switch; anything else leaves it unused.
+                    activeUx = settings?.GetValue("Active_UX") is int ux ? ux : null;
+                }
+                using var snapshots = pitr.OpenSubKey("Snapshots");
+                foreach (var name in snapshots?.GetSubKeyNames() ?? [])
+                {
+                    count++;
+                    using var snapshot = snapshots!.OpenSubKey(name);
+                    // A snapshot's time is the latest FILETIME it records; values of any other
+                    // shape give none, and FileTimeUtc turns them away.
+                    foreach (var valueName in snapshot?.GetValueNames() ?? [])
+                    {
+                        if (FileTimeUtc(snapshot!.GetValue(valueName)) is { } when && (newest is null || when > newest))
+                        {
+                            newest = when;
+                        }
+                    }
+                }
+            }
+        }
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        {
+            logger.Debug($"Could not read the Point in Time Restore key: {ex.Message}", moduleId);
+        }
+
+        var evidence = new PointInTimeRestoreEvidence(keyPresent, activeUx, newest, count,
+            PointInTimeRestoreOffByDefault(Safety.ElevationService.GetEditionName(), domainJoined, SystemVolumeSize())!);
+        return ClassifyPointInTimeRestore(supported, evidence, DateTime.UtcNow);
+    }
+
     private static long? SystemVolumeSize()
     {
         try

@@ -30,7 +30,7 @@ public sealed class ProcedureRunner
     /// was there when the procedure was opened. Nothing is changed here.
     /// </summary>
     public async Task<ProcedurePlan> PlanAsync(Procedure procedure, IProgress<ProcedureProgress>? progress = null,
-        bool checkForReport = true, CancellationToken cancellationToken = default)
+        bool runHealthCheck = true, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(procedure);
 
@@ -65,7 +65,7 @@ public sealed class ProcedureRunner
 
         // If the procedure itself did not run the health check, fetch it only so the report page has
         // something to show. It is never changed; analysing it is read-only.
-        if (health == null && checkForReport &&
+        if (health == null && runHealthCheck &&
             FindModule("health-check") is { } healthModule && healthModule.IsAvailable(out _))
         {
             // Progress is reported as step total of total, because this check runs after every

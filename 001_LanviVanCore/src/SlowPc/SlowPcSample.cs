@@ -59,4 +59,13 @@ public sealed record SlowPcSample
     /// and a single throttling core among many never shifts the average.
     /// </remarks>
     public bool? SpeedCapped => MhzLimit is { } a && MaxMhz is { } b && b > 0 ? a < b : null;
+
+    /// <summary>
+    /// Whether Windows gave any figure at all this second, so a run of empty readings is told
+    /// apart from a PC that was measured and kept up.
+    /// </summary>
+    public bool AnyMeasured => CpuUtility is not null || CpuPerformance is not null || DiskIdle is not null
+        || DiskLatencyMs is not null || DiskQueue is not null || AvailableMb is not null
+        || PagesInputPerSec is not null || CommitPercent is not null || GpuBusiest is not null
+        || PassiveLimit is not null || MhzLimit is not null || MaxMhz is not null;
 }

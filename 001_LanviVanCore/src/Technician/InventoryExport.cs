@@ -36,3 +36,94 @@ public sealed record InventoryExportResult(
     //---------------------------------------------------------------------------
     public bool Succeeded => Errors.Count == 0 && Files.Count > 0;
 }
+
+/// <summary>
+/// Saves an inventory for a ticket: the whole report as JSON for tools, and the same findings the page shows as
+/// plain text for a person. Each save goes into a folder of its own, so nothing earlier is overwritten.
+/// </summary>
+public static class InventoryExport
+{
+    /// <summary>Where saves go when the technician names no folder: the reports kept for this PC.</summary>
+    public static string DefaultFolder => System.IO.Path.Combine(Logging.LogPaths.Reports, "Inventory");
+
+    /// <summary>Writes <paramref name="report"/> into a new dated folder under <paramref name="targetFolder"/>.</summary>
+    public static InventoryExportResult Write(InventoryReport report, InventoryExportOptions options, Logging.ActionLogger logger,
+        string? targetFolder = null)
+    {
+        System.ArgumentNullException.ThrowIfNull(report);
+        System.ArgumentNullException.ThrowIfNull(options);
+        string folder = System.IO.Path.Combine(targetFolder ?? DefaultFolder,
+            "inventory-" + report.CollectedLocal.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture));
+        InventoryReport shown = Redact(report, options);
+        var files = new List<string>();
+        var errors = new List<string>();
+
+        try
+        {
+            System.IO.Directory.CreateDirectory(folder);
+        }
+        catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
+        {
+            return new InventoryExportResult(folder, files, new[] { "The folder could not be made: " + ex.Message });
+        }
+
+        Save(System.IO.Path.Combine(folder, "inventory.json"),
+            System.Text.Json.JsonSerializer.Serialize(shown, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }), files, errors);
+        Save(System.IO.Path.Combine(folder, "inventory.txt"), Text(shown), files, errors);
+
+        logger.Action("Saved the system inventory", "system-inventory", folder,
+            $"{files.Count} file(s); {InventoryExportWording.LeftOut(options)}", errors.Count == 0 ? 0 : 1);
+        return new InventoryExportResult(folder, files, errors);
+    }
+
+    /// <summary>The report with the names the technician chose to leave out taken away.</summary>
+    internal static InventoryReport Redact(InventoryReport report, InventoryExportOptions options)
+        => report with
+        {
+            Windows = report.Windows with
+            {
+                UserName = options.RedactUserName ? null : report.Windows.UserName,
+                ComputerName = options.RedactComputerName ? null : report.Windows.ComputerName,
+            },
+        };
+
+    /// <summary>The findings the page shows, as lines a person can read in any text editor.</summary>
+    internal static string Text(InventoryReport report)
+    {
+        var text = new System.Text.StringBuilder();
+        text.AppendLine(InventoryAdvisor.Summarise(report, System.DateTime.Now));
+        string? group = null;
+        foreach (var finding in InventoryAdvisor.Build(report, System.DateTime.Now))
+        {
+            if (finding.Group != group)
+            {
+                group = finding.Group;
+                text.AppendLine().AppendLine(group ?? "General");
+            }
+
+            text.AppendLine($"  {finding.Label}: {finding.Value}");
+            if (!string.IsNullOrWhiteSpace(finding.Detail))
+            {
+                foreach (string line in finding.Detail.Split('\n'))
+                {
+                    text.AppendLine("      " + line.TrimEnd('\r'));
+                }
+            }
+        }
+
+        return text.ToString();
+    }
+
+    private static void Save(string path, string content, List<string> files, List<string> errors)
+    {
+        try
+        {
+            System.IO.File.WriteAllText(path, content, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+            files.Add(path);
+        }
+        catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
+        {
+            errors.Add(System.IO.Path.GetFileName(path) + " could not be written: " + ex.Message);
+        }
+    }
+}

@@ -316,7 +316,7 @@ public static partial class InventoryRules
                 name, version,
                 Publisher: string.IsNullOrWhiteSpace(entry.Publisher) ? null : entry.Publisher!.Trim(),
                 InstallDate: installed,
-                InstallDateRaw: installed is null && !string.IsNullOrWhiteSpace(entry.InstallDate)
+                InstallDateText: installed is null && !string.IsNullOrWhiteSpace(entry.InstallDate)
                     ? entry.InstallDate!.Trim() : null,
                 SizeBytes: entry.EstimatedSizeKb is > 0 ? entry.EstimatedSizeKb * 1024L : null,
                 Scope: entry.Scope);
@@ -339,6 +339,14 @@ public static partial class InventoryRules
             .ThenBy(p => p.Version, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
+
+    /// <summary>
+    /// How much a program row says about itself: one point for each detail present, so the copy of a program
+    /// with the most to show wins when the same one is listed twice.
+    /// </summary>
+    private static int Richness(ProgramInfo p)
+        => (p.Publisher is null ? 0 : 1) + (p.InstallDate is null ? 0 : 1) + (p.InstallDateText is null ? 0 : 1)
+           + (p.SizeBytes is null ? 0 : 1);
 
     /// <summary>
     /// True where a device driver record is a real driver rather than a stale entry.

@@ -10,6 +10,7 @@ using LanviVan.Core.Licensing;
 using LanviVan.Core.Logging;
 using LanviVan.Core.Modules;
 using LanviVan.Core.Navigation;
+using LanviVan.Core.Portable;
 using LanviVan.Core.Processes;
 using LanviVan.Core.Support;
 using LanviVan.Core.Updating;
@@ -40,6 +41,7 @@ public sealed class MainViewModel : ObservableObject
     private bool _isWindowMinimized;
     private string _searchText = string.Empty;
     private bool _portableFinished;
+    private string _homeBadge = string.Empty;
 
     public MainViewModel(ToolkitSession session, DialogService dialogs, ThemeService themes, Preferences preferences)
     {
@@ -71,6 +73,8 @@ public sealed class MainViewModel : ObservableObject
         {
             if (e.PropertyName == nameof(Workbench.ActiveModule)) OnPropertyChanged(nameof(ShowShellProgress));
         };
+        // The Home entry carries how many areas are worth a look, so it can be seen from any page.
+        Workbench.ToolChecked += (_, _) => SetHomeBadge();
         Workbench.PageLinkRequested += (_, link) =>
         {
             var (page, tool) = LaunchArguments.ParsePage(link);
@@ -419,7 +423,10 @@ public sealed class MainViewModel : ObservableObject
         foreach (var (id, icon) in sections)
         {
             if (id == AppSections.Technician && !_preferences.TechnicianMode) continue;
-            NavItems.Add(new NavItemViewModel(id, AppSections.TitleOf(id), icon));
+            NavItems.Add(new NavItemViewModel(id, AppSections.TitleOf(id), icon)
+            {
+                Badge = id == AppSections.Home ? _homeBadge : string.Empty,
+            });
         }
 
         if (CurrentPage is { } page)
@@ -427,6 +434,13 @@ public sealed class MainViewModel : ObservableObject
             _selectedNavItem = NavItems.FirstOrDefault(n => n.Id == page.NavId);
             OnPropertyChanged(nameof(SelectedNavItem));
         }
+    }
+
+    private void SetHomeBadge()
+    {
+        var count = Overview.From(Workbench.Modules).WorthALookCount;
+        _homeBadge = count > 0 ? count.ToString(System.Globalization.CultureInfo.CurrentCulture) : string.Empty;
+        if (NavItems.FirstOrDefault(n => n.Id == AppSections.Home) is { } home) home.Badge = _homeBadge;
     }
 
     private void OnPreferenceChanged(object? sender, PropertyChangedEventArgs e)

@@ -8,7 +8,7 @@ public enum TuneUpState
     Idle,
     Planning,
 
-    /// <summary>The plan is made and the question about it is on screen; nothing has changed yet.</summary>
+    /// <summary>Working out what to do and asking about it; nothing has changed yet.</summary>
     Asking,
     Running,
     Done

@@ -231,10 +231,10 @@ public sealed class UpdatesViewModel : ObservableObject
                     _pending = null;
                     BannerText = null;
                     var currentOnly = UpdateWording.NothingToInstall(UpdateService.CurrentVersion, result.AvailableVersion);
-                    SetStatus(currentOnly.title, stamp, "Good", currentOnly.status);
+                    SetStatus(currentOnly.Title, stamp, "Good", currentOnly.Message);
                     if (userAsked)
                     {
-                        _dialogs.Notify($"{currentOnly.title}.", NoticeTone.Good);
+                        _dialogs.Notify($"{currentOnly.Title}.", NoticeTone.Good);
                     }
                 }
 

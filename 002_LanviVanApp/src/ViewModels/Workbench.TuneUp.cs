@@ -27,7 +27,8 @@ public sealed partial class Workbench
     /// </returns>
     public async Task<AutopilotRunResult?> RunPlannedAsync(bool autopilot)
     {
-        if (IsBusy) return null;
+        // One planned run at a time: the question of one may be open while nothing is busy.
+        if (IsBusy || IsTuneWorking) return null;
 
         var name = autopilot ? AutopilotWording.Name : TuneUpName;
         var runner = new TuneUpRunner(_session);
@@ -35,7 +36,9 @@ public sealed partial class Workbench
         var startedAt = DateTimeOffset.Now;
         LastRunWasAutopilot = autopilot;
 
-        TuneState = TuneUpState.Planning;
+        // Working out the plan is the first half of asking: the card shows the run as under way
+        // from here until the answer.
+        TuneState = TuneUpState.Asking;
         TuneUpPlan plan;
         using (var planning = new CancellationTokenSource())
         {
@@ -71,7 +74,6 @@ public sealed partial class Workbench
             return new AutopilotRunResult(true, 0, 0, nothing, null, null);
         }
 
-        TuneState = TuneUpState.Asking;
         var doing = plan.Steps.Where(s => s.SelectedChanges > 0).ToList();
         if (!await _dialogs.ConfirmAsync(PlanQuestion(name, autopilot, plan, doing, leftOut)))
         {
@@ -81,7 +83,7 @@ public sealed partial class Workbench
 
         var preconditions = autopilot
             ? AutopilotExecutor.Preconditions
-            : new ExecutePreconditions(OfferLargerPartition: true, ProceedWithoutRestorePoint: false, RestorePointDescription: "Brightfix before Tune Up");
+            : new ExecutePreconditions(RestorePointRequired: true, ProceedWithoutRestorePoint: false, RestorePointDescription: "Brightfix before Tune Up");
         if (RestoreWarning)
         {
             if (!await ConfirmWithoutRestorePointAsync("Continue without a restore point"))

@@ -603,10 +603,10 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
         };
         SetSafetyNet(availability.Outcome switch
         {
-            RestorePointOutcome.Available => SafetyNetState.Available,
+            RestorePointOutcome.Available => SafetyNetState.Protected,
             RestorePointOutcome.SystemProtectionOff => SafetyNetState.Off,
-            RestorePointOutcome.NoSystemRestore => SafetyNetState.NoSystemRestore,
-            _ => SafetyNetState.Unknown
+            RestorePointOutcome.NoSystemRestore => SafetyNetState.NotOnThisEdition,
+            _ => SafetyNetState.Unavailable
         });
         // The latest restore point date is read only when restore points are available. Both this
         // read and the history load run without being awaited, so the first checks are not held
@@ -787,7 +787,7 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
         var options = module.Model is IHasCarefulTick && NeedsCarefulQuestion(module, selected)
             ? ModuleOptions.Confirmed
             : NoOptions;
-        var preconditions = new ExecutePreconditions(OfferLargerPartition: true, ProceedWithoutRestorePoint: false);
+        var preconditions = new ExecutePreconditions(RestorePointRequired: true, ProceedWithoutRestorePoint: false);
 
         // The one warning a missing restore point gets, asked before the permission box so a person
         // who says no is asked nothing else.
@@ -927,7 +927,7 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
             if (!await ConfirmCarefulAsync(module, module.Changes.Where(c => c.IsSelected).ToList())) return;
         }
 
-        var preconditions = new ExecutePreconditions(OfferLargerPartition: true, ProceedWithoutRestorePoint: false, RestorePointDescription: restorePointDescription);
+        var preconditions = new ExecutePreconditions(RestorePointRequired: true, ProceedWithoutRestorePoint: false, RestorePointDescription: restorePointDescription);
         if (RestoreWarning)
         {
             if (!await ConfirmWithoutRestorePointAsync("Continue without a restore point")) return;
@@ -1164,7 +1164,7 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
         // every other run asks first.
         RestorePointStatus = "Windows could not make a restore point just now. " + message + " Brightfix will ask before each change.";
         // Windows itself can refuse this too, after it said it would take it.
-        SetSafetyNet(SafetyNetState.Failed);
+        SetSafetyNet(SafetyNetState.FailedRecently);
     }
 
     #endregion
@@ -1381,7 +1381,7 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
     }
 
     public bool WillCreateRestorePoint =>
-        _session.WillCreateRestorePoint(new ExecutePreconditions(OfferLargerPartition: true, ProceedWithoutRestorePoint: false));
+        _session.WillCreateRestorePoint(new ExecutePreconditions(RestorePointRequired: true, ProceedWithoutRestorePoint: false));
 
     #endregion
 

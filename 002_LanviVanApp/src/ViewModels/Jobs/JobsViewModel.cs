@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using LanviVan.App.Services;
 using LanviVan.Core.Abstractions;
-using LanviVan.Core.Commands;
 using LanviVan.Core.Jobs;
 using LanviVan.Core.Licensing;
 using LanviVan.Core.Logging;

@@ -6,7 +6,6 @@ using LanviVan.Core.Logging;
 using LanviVan.Core.Platform;
 using LanviVan.Core.Support;
 using LanviVan.Core.Updating;
-using LanviVan.Core.Workflow;
 
 namespace LanviVan.App.ViewModels.Pages;
 

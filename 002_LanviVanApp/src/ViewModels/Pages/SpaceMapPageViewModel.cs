@@ -465,7 +465,7 @@ public sealed class SpaceMapPageViewModel : PageViewModel
 
     private void AddFolder(List<SpaceTreeRow> rows, SpaceReport report, SpaceNode node, int level, long parentBytes)
     {
-        var row = new SpaceTreeRow(SpaceRowKind.Folder, node, level, parentBytes, report.AreaFor(node), shown: 0, notShown: 0);
+        var row = new SpaceTreeRow(SpaceRowKind.Folder, node, level, parentBytes, report.AreaFor(node), moreCount: 0, moreBytes: 0);
         rows.Add(row);
         // Only folders in the expanded set have their children drawn; everything else is one row,
         // which keeps the list small for large trees.
@@ -514,7 +514,7 @@ public sealed class SpaceMapPageViewModel : PageViewModel
             // reports exactly what is not drawn. Example: 250 children with a limit of 100 gives
             // 150 hidden, with the bytes of those 150.
             var hiddenBytes = children.Skip(visible.Count).Sum(c => c.Allocated);
-            rows.Add(new SpaceTreeRow(SpaceRowKind.More, node, level, node.Allocated, null, shown: hidden, notShown: hiddenBytes));
+            rows.Add(new SpaceTreeRow(SpaceRowKind.More, node, level, node.Allocated, null, moreCount: hidden, moreBytes: hiddenBytes));
         }
     }
 

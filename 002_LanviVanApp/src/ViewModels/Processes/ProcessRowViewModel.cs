@@ -1,5 +1,6 @@
 using System.Globalization;
 using LanviVan.Core.Abstractions;
+using LanviVan.Core.Platform;
 using LanviVan.Core.Processes;
 
 namespace LanviVan.App.ViewModels.Processes;

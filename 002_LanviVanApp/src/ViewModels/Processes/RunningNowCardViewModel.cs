@@ -170,7 +170,7 @@ public sealed class RunningNowCardViewModel : ObservableObject
 
     private void Show(ProcessSnapshot snapshot)
     {
-        MemoryLines = ProcessWording.TopApps(snapshot, byCpu: false, take: Top)
+        MemoryLines = ProcessWording.TopApps(snapshot, byCpu: false, count: Top)
             .Select(a => ProcessWording.CardLine(a, byCpu: false)).ToList();
 
         // Without a CPU reading, the lines from the last good sample are kept and only the summary
@@ -190,7 +190,7 @@ public sealed class RunningNowCardViewModel : ObservableObject
                 ? "The processor is fairly busy right now."
                 : "The processor is very busy right now.";
 
-        CpuLines = ProcessWording.TopApps(snapshot, byCpu: true, take: Top)
+        CpuLines = ProcessWording.TopApps(snapshot, byCpu: true, count: Top)
             .Where(a => a.CpuPercent >= 0.1)
             .Select(a => ProcessWording.CardLine(a, byCpu: true))
             .ToList();
