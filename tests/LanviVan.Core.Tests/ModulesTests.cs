@@ -15,9 +15,6 @@ public sealed class ModulesTests : IDisposable
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "lv-modules-" + Guid.NewGuid().ToString("N"));
     private readonly ActionLogger _log;
 
-    /// <summary>The sentence ProcedureRunner recognises a step waiting for a restart by.</summary>
-    private const string WaitingForRestart = "Windows is waiting for a restart to finish updating. Restart first, then run this again.";
-
     public ModulesTests()
     {
         Directory.CreateDirectory(_folder);
@@ -58,7 +55,7 @@ public sealed class ModulesTests : IDisposable
 
         Assert.Equal(id, module.Id);
         Assert.Empty(analysis.Changes);
-        Assert.Contains(WaitingForRestart, analysis.BlockedReason);
+        Assert.True(ProcedureRunner.IsWaitingForRestart(analysis.BlockedReason));
     }
 
     // drive-optimize: check and apply through the module, with the Windows side standing in.
@@ -80,6 +77,30 @@ public sealed class ModulesTests : IDisposable
         Assert.True(result.Succeeded);
         Assert.Equal(3, result.ChangesApplied);
         Assert.NotNull(result.Undo);
+    }
+
+    // browser-cache: a profile's caches are found and measured; they are only ticked when the drive
+    // is short of room, since browsers reuse them to load pages faster.
+    [Theory]
+    [InlineData(500, false)]
+    [InlineData(2, true)]
+    public async Task BrowserCacheTicksCachesOnlyWhenTheDriveIsShortOfRoom(long freeGiB, bool ticked)
+    {
+        var profile = Path.Combine(_folder, "local", @"Google\Chrome\User Data", "Default");
+        Directory.CreateDirectory(Path.Combine(profile, "Cache"));
+        Directory.CreateDirectory(Path.Combine(profile, "GPUCache"));
+        File.WriteAllText(Path.Combine(profile, "Cache", "data_1"), new string('x', 4096));
+        File.WriteAllText(Path.Combine(profile, "GPUCache", "data_0"), new string('x', 1024));
+        File.WriteAllText(Path.Combine(profile, "Bookmarks"), "{}");
+        var space = new DriveSpace(freeGiB * DiskSpace.GiB, 1000 * DiskSpace.GiB);
+        var module = new BrowserCacheModule(Path.Combine(_folder, "local"), () => [], _ => space, 2L * 1024 * 1024 * 1024);
+
+        var analysis = await module.AnalyzeAsync(Context(), CancellationToken.None);
+
+        Assert.Equal(2, analysis.Changes.Count);
+        Assert.All(analysis.Changes, c => Assert.Equal(ticked, c.Selected));
+        Assert.DoesNotContain(analysis.Changes, c => c.Target.EndsWith("Bookmarks", StringComparison.Ordinal));
+        Assert.Equal(!ticked, analysis.Summary.Contains("Not ticked", StringComparison.Ordinal));
     }
 
     // update-doctor: a failure that a later install of the same update (or any later cumulative
@@ -187,6 +208,43 @@ public sealed class ModulesTests : IDisposable
         Assert.Equal(outcome, WingetSetup.Classify(exitCode));
         Assert.Equal(outcome <= InstallOutcome.AlreadyInstalled, WingetSetup.IsDone(outcome));
     }
+
+    // scam-shield: how worrying an extension is comes from where it came from and what it can reach.
+    [Theory]
+    [InlineData(ExtensionSource.LoadedByHand, false, true, 2, "Added by hand, not from the Chrome Web Store.")]
+    [InlineData(ExtensionSource.OtherProgram, true, true, 2, "Added by another program and able to read every site you visit.")]
+    [InlineData(ExtensionSource.Store, true, true, 1, null)]
+    [InlineData(ExtensionSource.Store, true, false, 0, null)]
+    [InlineData(ExtensionSource.Organization, false, true, 0, null)]
+    public void ScamShieldRatesExtensionsByWhereTheyCameFrom(ExtensionSource source, bool allSites, bool enabled, int concern, string? reason)
+    {
+        var ext = new BrowserExtension("Google Chrome", "Default", "abc", "Helper", enabled, source, allSites, []);
+
+        Assert.Equal(concern, ScamShieldModule.Concern(ext));
+        Assert.Equal(reason, ScamShieldModule.WarningReason(ext));
+    }
+
+    // scam-shield: a remote-control browser extension is listed as a remote-access tool with the
+    // plain warning, not as something an IT company set up.
+    [Fact]
+    public void ScamShieldListsRemoteDesktopExtensionsAsRemoteAccess()
+    {
+        var ext = new BrowserExtension("Microsoft Edge", "Default", "inomeogfingihgjfjlpeplalcfajhgai", "Chrome Remote Desktop", true, ExtensionSource.Store, false, []);
+
+        var tool = Assert.Single(ScamShieldModule.RemoteExtensionTools([ext, ext with { Browser = "Google Chrome" }]));
+
+        Assert.Equal("Chrome Remote Desktop browser extension in Microsoft Edge and Google Chrome", tool.DisplayName);
+        Assert.StartsWith("Lets someone see and control this computer", ScamShieldModule.RemoteNote(tool, risky: false));
+    }
+
+    // privacy-toggles: the undo names what it put back.
+    [Theory]
+    [InlineData(new[] { "Tips" }, 0, "Put \"Tips\" back the way it was.")]
+    [InlineData(new[] { "Tips", "Ads" }, 2, "Put \"Tips\" and \"Ads\" back the way they were. Put back 2 other settings.")]
+    [InlineData(new string[0], 1, "Put back 1 other setting.")]
+    [InlineData(new string[0], 0, "Nothing was put back.")]
+    public void PrivacyUndoSaysWhatWasPutBack(string[] labels, int unnamed, string summary) =>
+        Assert.Equal(summary, PrivacyToggleModule.UndoSummary(labels, unnamed));
 
     // health-check: quick machine recovery switched on is only good while the recovery environment can run.
     [Theory]

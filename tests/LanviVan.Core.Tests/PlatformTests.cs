@@ -1,6 +1,7 @@
 using LanviVan.Core.Abstractions;
 using LanviVan.Core.Logging;
 using LanviVan.Core.Platform;
+using LanviVan.Core.Procedures;
 using LanviVan.Core.Safety;
 
 namespace LanviVan.Core.Tests;
@@ -9,9 +10,6 @@ public sealed class PlatformTests : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "lv-platform-" + Guid.NewGuid().ToString("N"));
     private readonly ActionLogger _log;
-
-    /// <summary>The sentence ProcedureRunner recognises a step waiting for a restart by.</summary>
-    private const string WaitingForRestart = "Windows is waiting for a restart to finish updating. Restart first, then run this again.";
 
     public PlatformTests()
     {
@@ -43,9 +41,9 @@ public sealed class PlatformTests : IDisposable
         var run = ServicingState.GateExecution("repair-system-files", new RestartState(true, false));
 
         Assert.NotNull(gate);
-        Assert.Contains(WaitingForRestart, gate.BlockedReason);
+        Assert.True(ProcedureRunner.IsWaitingForRestart(gate.BlockedReason));
         Assert.False(run!.Succeeded);
-        Assert.Contains(WaitingForRestart, run.Summary);
+        Assert.True(ProcedureRunner.IsWaitingForRestart(run.Summary));
     }
 
     // update-doctor: the cumulative update behind the running revision is found, with the newest

@@ -1,9 +1,24 @@
+using LanviVan.Core.Abstractions;
 using LanviVan.Core.Logging;
 
 namespace LanviVan.Core.Tests;
 
 public sealed class SessionTests
 {
+    [Fact]
+    public void RegistryHoldsEveryToolOnceAndTheTuneUpTakesOnlyLowRiskVolunteers()
+    {
+        var all = ModuleRegistry.CreateAll();
+
+        Assert.Equal(39, all.Count);
+        Assert.Equal(all.Count, all.Select(m => m.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count());
+        Assert.Contains(all, m => m.Id == "system-cleanup");
+        Assert.Contains(all, m => m.Id == "slow-pc-check");
+        Assert.All(ModuleRegistry.TuneUpModules(), m => Assert.True(m.IncludeInTuneUp && m.RiskLevel == RiskLevel.Low));
+        Assert.Contains(ModuleRegistry.TuneUpModules(), m => m.Id == "temp-cleanup");
+        Assert.DoesNotContain(ModuleRegistry.TuneUpModules(), m => m.Id == "deep-cleanup");
+    }
+
     [Fact]
     public void ActionLogLineKeepsCommandExitCodeAndIndentsResultLines()
     {

@@ -156,7 +156,7 @@ public sealed class BrowserHijackModule : IToolModule
         var policies = HijackReaders.ReadPolicies(user, warnings);
         ct.ThrowIfCancellationRequested();
         context.Report(Id, "Reading search engines and start pages", 30);
-        var profiles = user.IsUsable ? HijackReaders.ReadProfiles(user, warnings, ct) : [];
+        var profiles = HijackReaders.ReadProfiles(user, warnings, ct);
         context.Report(Id, "Reading the proxy and DNS settings", 45);
         var proxy = HijackReaders.ReadProxy(context, user);
         var dns = HijackReaders.ReadDns();
