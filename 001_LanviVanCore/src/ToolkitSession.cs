@@ -13,7 +13,9 @@ public sealed record ExecutePreconditions(
     bool RestorePointRequired = true,
     bool OverrideRestoreFrequencyLimit = false,
     bool ProceedWithoutRestorePoint = false,
-    string? RestorePointDescription = null);
+    string? RestorePointDescription = null,
+    // The App sets it on its run pages; the restore-point rules here do not depend on it.
+    bool OfferLargerPartition = false);
 
 /// <summary>Outcome of <see cref="ToolkitSession.ExecuteAsync"/>, including safety side effects.</summary>
 public sealed record ExecuteOutcome(

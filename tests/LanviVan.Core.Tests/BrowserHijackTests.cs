@@ -5,6 +5,7 @@ using LanviVan.Core.Logging;
 using LanviVan.Core.Modules;
 using LanviVan.Core.Platform;
 using LanviVan.Core.Safety;
+using LanviVan.Core.Technician;
 using static LanviVan.Core.Modules.BrowserHijackModule;
 
 namespace LanviVan.Core.Tests;
@@ -145,7 +146,11 @@ public sealed class BrowserHijackTests : IDisposable
     [InlineData("192.168.1.20", false, "not connected")]
     public void NetworkPlanFollowsTheAdapters(string address, bool up, string summary)
     {
-        var adapters = new[] { new NetworkResetModule.Adapter("Wi-Fi", "Wireless", up, true, [address], ["192.168.1.1"]) };
+        var adapters = new[]
+        {
+            new NetAdapterInfo("{1}", "Wi-Fi", "Wireless", "Wi-Fi", true, up, null, "", "", "", "",
+                [address], [], ["192.168.1.1"], ["192.168.1.1"], true, ["192.168.1.1"]),
+        };
 
         var plan = NetworkResetModule.BuildPlan(adapters, new NetworkResetModule.UserProxy(false, null, null),
             new NetworkResetModule.WinHttpProxy("proxy.example:8080", null));

@@ -148,7 +148,7 @@ public sealed class BrowserHijackModule : IToolModule
     {
         var user = UserContext.Resolve(context.Logger);
         if (!user.IsUsable)
-            warnings.Add($"Could not reach {user.AccountName}'s own settings, so only the settings for everyone on this computer were checked.");
+            warnings.Add($"Could not reach {user.AccountName}'s own registry settings, so their own policies and proxy were not checked.");
 
         context.Report(Id, "Checking whether an organisation manages this PC", 5);
         var management = DeviceManagement.Read();

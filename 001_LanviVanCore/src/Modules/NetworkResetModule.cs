@@ -1,6 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using LanviVan.Core.Abstractions;
 using LanviVan.Core.Platform;
@@ -33,15 +30,6 @@ public sealed class NetworkResetModule : IToolModule
     /// <param name="Server">The proxy server; null when services connect directly.</param>
     /// <param name="Bypass">The addresses that skip the proxy.</param>
     public sealed record WinHttpProxy(string? Server, string? Bypass);
-
-    /// <summary>One network adapter and the addresses it carries.</summary>
-    public sealed record Adapter(
-        string Name,
-        string Description,
-        bool IsUp,
-        bool IsPhysical,
-        IReadOnlyList<string> IPv4,
-        IReadOnlyList<string> DnsServers);
 
     internal const string InternetSettingsKey = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
 
@@ -106,7 +94,7 @@ public sealed class NetworkResetModule : IToolModule
         IReadOnlyList<PlannedChange> Changes, IReadOnlyList<string> Warnings);
 
     /// <summary>Turns what was read into findings and the fixes to offer.</summary>
-    internal static NetworkPlan BuildPlan(IReadOnlyList<Adapter> adapters, UserProxy? user, WinHttpProxy? winHttp)
+    internal static NetworkPlan BuildPlan(IReadOnlyList<NetAdapterInfo> adapters, UserProxy? user, WinHttpProxy? winHttp)
     {
         var findings = new List<Finding>();
         var warnings = new List<string>();
@@ -329,18 +317,23 @@ public sealed class NetworkResetModule : IToolModule
     /// which is not the same as no proxy.
     /// </summary>
     public static UserProxy? ReadUserProxy(ModuleContext context)
+        => NetworkProbe.ReadProxy(context.Logger) is { UserProxyOn: { } on } facts
+            ? new UserProxy(on, facts.UserProxyServer, facts.UserSetupScript)
+            : null;
+
+    /// <summary>
+    /// The machine's WinHTTP proxy from the settings <c>netsh winhttp set proxy</c> writes; null when
+    /// they cannot be read. With none saved, services connect directly.
+    /// </summary>
+    public static WinHttpProxy? ReadWinHttpProxy()
     {
-        var user = UserContext.Resolve(context.Logger);
-        if (!user.IsUsable) return null;
         try
         {
-            using var key = UserContext.OpenSubKey(user, InternetSettingsKey, RegistryView.Default);
-            // Every account has this key, so one that cannot be opened is unread rather than empty.
-            if (key is null) return null;
-            return new UserProxy(
-                key.GetValue("ProxyEnable") is int enable && enable != 0,
-                Blank(key.GetValue("ProxyServer") as string),
-                Blank(key.GetValue("AutoConfigURL") as string));
+            using var key = Registry.LocalMachine.OpenSubKey(InternetSettingsKey + @"\Connections");
+            var (_, server, bypass) = key?.GetValue("WinHttpSettings") is byte[] blob
+                ? NetworkProbe.ParseWinHttpSettings(blob)
+                : (false, null, null);
+            return new WinHttpProxy(server, bypass);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
@@ -348,102 +341,20 @@ public sealed class NetworkResetModule : IToolModule
         }
     }
 
-    private static string? Blank(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
-
-    /// <summary>
-    /// The machine's WinHTTP proxy, as <c>netsh winhttp show proxy</c> reports it; null when
-    /// Windows would not say.
-    /// </summary>
-    public static WinHttpProxy? ReadWinHttpProxy()
-    {
-        var info = new WinHttpProxyInfo();
-        try
-        {
-            if (!WinHttpGetDefaultProxyConfiguration(ref info)) return null;
-            // Only a named proxy sends traffic anywhere; the other access types connect directly.
-            return info.AccessType == NamedProxy
-                ? new WinHttpProxy(Blank(Marshal.PtrToStringUni(info.Proxy)), Blank(Marshal.PtrToStringUni(info.ProxyBypass)))
-                : new WinHttpProxy(null, null);
-        }
-        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
-        {
-            return null;
-        }
-        finally
-        {
-            // The strings are allocated by WinHTTP with GlobalAlloc and are the caller's to free.
-            if (info.Proxy != IntPtr.Zero) GlobalFree(info.Proxy);
-            if (info.ProxyBypass != IntPtr.Zero) GlobalFree(info.ProxyBypass);
-        }
-    }
-
-    /// <summary>
-    /// Every network adapter except loopback and tunnels. Physical ones are those Windows itself
-    /// marks as physical; when it will not say, cable and Wi-Fi adapters count.
-    /// </summary>
-    private static IReadOnlyList<Adapter> ReadAdaptersFromWindows()
-    {
-        var physical = CimQuery.TryQuery("SELECT GUID FROM Win32_NetworkAdapter WHERE PhysicalAdapter = TRUE", null, "repair-network")
-            ?.Select(r => r.GetString("GUID")).OfType<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var adapters = new List<Adapter>();
-        NetworkInterface[] all;
-        try { all = NetworkInterface.GetAllNetworkInterfaces(); }
-        catch (NetworkInformationException) { return adapters; }
-
-        foreach (var nic in all)
-        {
-            if (nic.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel) continue;
-            IReadOnlyList<string> ipv4 = [], dns = [];
-            try
-            {
-                var properties = nic.GetIPProperties();
-                ipv4 = properties.UnicastAddresses.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
-                    .Select(a => a.Address.ToString()).ToList();
-                dns = properties.DnsAddresses.Select(a => a.ToString()).ToList();
-            }
-            catch (NetworkInformationException)
-            {
-                // An adapter that vanishes while it is read keeps no addresses.
-            }
-            var isPhysical = physical?.Contains(nic.Id)
-                             ?? nic.NetworkInterfaceType is NetworkInterfaceType.Ethernet or NetworkInterfaceType.Wireless80211
-                                 or NetworkInterfaceType.GigabitEthernet or NetworkInterfaceType.FastEthernetT;
-            adapters.Add(new Adapter(nic.Name, nic.Description, nic.OperationalStatus == OperationalStatus.Up, isPhysical, ipv4, dns));
-        }
-        return adapters;
-    }
-
-    private const uint NamedProxy = 3;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct WinHttpProxyInfo
-    {
-        public uint AccessType;
-        public IntPtr Proxy;
-        public IntPtr ProxyBypass;
-    }
-
-    [DllImport("winhttp.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool WinHttpGetDefaultProxyConfiguration(ref WinHttpProxyInfo proxyInfo);
-
-    [DllImport("kernel32.dll")]
-    private static extern IntPtr GlobalFree(IntPtr memory);
-
     /// <summary>
     /// Each operation that reads or changes the machine is a delegate, so the plan and the order of
     /// the fixes can be driven without a network.
     /// </summary>
     internal sealed class NetworkSystem
     {
-        public required Func<IReadOnlyList<Adapter>> ReadAdapters { get; init; }
+        public required Func<IReadOnlyList<NetAdapterInfo>> ReadAdapters { get; init; }
         public required Func<ModuleContext, UserProxy?> ReadUserProxy { get; init; }
         public required Func<WinHttpProxy?> ReadWinHttpProxy { get; init; }
         public required Func<string, string, TimeSpan, ModuleContext, CancellationToken, Task<ProcessResult>> Run { get; init; }
 
         public static NetworkSystem Real => new()
         {
-            ReadAdapters = ReadAdaptersFromWindows,
+            ReadAdapters = () => NetworkProbe.ReadAdapters(null, "repair-network"),
             ReadUserProxy = NetworkResetModule.ReadUserProxy,
             ReadWinHttpProxy = NetworkResetModule.ReadWinHttpProxy,
             Run = (file, arguments, timeout, context, ct) =>

@@ -73,7 +73,7 @@ public static class NetworkProbe
 
     // ---- Adapters ---------------------------------------------------------------------------
 
-    private static IReadOnlyList<NetAdapterInfo> ReadAdapters(ActionLogger logger, string moduleId)
+    internal static IReadOnlyList<NetAdapterInfo> ReadAdapters(ActionLogger? logger, string moduleId)
     {
         // Windows' own adapter view says which are hardware and who made the driver; matched on the interface GUID.
         var hardware = new Dictionary<string, System.Management.ManagementBaseObject>(StringComparer.OrdinalIgnoreCase);
@@ -233,7 +233,7 @@ public static class NetworkProbe
 
     // ---- Proxy and hosts --------------------------------------------------------------------
 
-    private static ProxyFacts ReadProxy(ActionLogger logger)
+    internal static ProxyFacts ReadProxy(ActionLogger logger)
     {
         bool? winHttpSet = null;
         string? server = null, bypass = null;

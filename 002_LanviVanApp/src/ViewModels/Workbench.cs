@@ -787,7 +787,7 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
         var options = module.Model is IHasCarefulTick && NeedsCarefulQuestion(module, selected)
             ? ModuleOptions.Confirmed
             : NoOptions;
-        var preconditions = new ExecutePreconditions(RestorePointRequired: true, ProceedWithoutRestorePoint: false);
+        var preconditions = new ExecutePreconditions(OfferLargerPartition: true, ProceedWithoutRestorePoint: false);
 
         // The one warning a missing restore point gets, asked before the permission box so a person
         // who says no is asked nothing else.
@@ -927,7 +927,7 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
             if (!await ConfirmCarefulAsync(module, module.Changes.Where(c => c.IsSelected).ToList())) return;
         }
 
-        var preconditions = new ExecutePreconditions(RestorePointRequired: true, ProceedWithoutRestorePoint: false, RestorePointDescription: restorePointDescription);
+        var preconditions = new ExecutePreconditions(OfferLargerPartition: true, ProceedWithoutRestorePoint: false, RestorePointDescription: restorePointDescription);
         if (RestoreWarning)
         {
             if (!await ConfirmWithoutRestorePointAsync("Continue without a restore point")) return;
@@ -1381,7 +1381,7 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
     }
 
     public bool WillCreateRestorePoint =>
-        _session.WillCreateRestorePoint(new ExecutePreconditions(RestorePointRequired: true, ProceedWithoutRestorePoint: false));
+        _session.WillCreateRestorePoint(new ExecutePreconditions(OfferLargerPartition: true, ProceedWithoutRestorePoint: false));
 
     #endregion
 
