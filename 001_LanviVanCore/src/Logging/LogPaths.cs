@@ -71,7 +71,7 @@ public static class LogPaths
     /// Makes the data folders. The first call also runs the data folder guard on the root, before
     /// anything is written into it, so the folders made after it inherit its locked-down rules.
     /// Later calls only re-make folders that went missing. Never throws: a folder that cannot be
-    /// made shows up when its file is opened, and the guard is tried again next time.
+    /// made shows up when its file is opened, and the guard's own result says what it could not do.
     /// </summary>
     public static void EnsureCreated()
     {
