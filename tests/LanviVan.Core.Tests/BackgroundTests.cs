@@ -5,24 +5,9 @@ using LanviVan.Core.Logging;
 namespace LanviVan.Core.Tests;
 
 /// <summary>Background runs: the launch, the runner's planning, the Plus settings and the daily notification.</summary>
-public sealed class BackgroundTests : IDisposable
+public sealed class BackgroundTests : TempFolderTest
 {
     private static readonly DateTimeOffset Now = new(2026, 3, 4, 10, 0, 0, TimeSpan.Zero);
-
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "bf-background-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
-
-    public BackgroundTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
-    {
-        _log.Dispose();
-        Directory.Delete(_folder, recursive: true);
-    }
 
     [Theory]
     [InlineData(new[] { "--background", "all" }, LaunchKind.ActionJob, BackgroundJob.All)]
@@ -50,7 +35,7 @@ public sealed class BackgroundTests : IDisposable
     [InlineData(true, false, 3)]
     public async Task ARefusedRunDoesNoWorkAndReturnsThePlannersCode(bool elevated, bool portable, int code)
     {
-        var parts = new FakeParts(_folder, _log) { IsElevated = elevated, IsPortable = portable };
+        var parts = new FakeParts(Folder, Log) { IsElevated = elevated, IsPortable = portable };
         parts.Settings.Save(new PlusSettings { AutopilotOn = true, WatchdogOn = true, StartupHistoryOn = true });
 
         var exit = await new BackgroundRunner(parts.Build(), () => Now).RunAsync(BackgroundJob.All, CancellationToken.None);
@@ -65,7 +50,7 @@ public sealed class BackgroundTests : IDisposable
     [Fact]
     public void PlusSettingsRoundTripAndABadFileGivesTheDefaults()
     {
-        var store = new PlusSettingsStore(_log, Path.Combine(_folder, "plus.json"));
+        var store = new PlusSettingsStore(Log, Path.Combine(Folder, "plus.json"));
         Assert.False(store.Load().AnyOn);
 
         var saved = new PlusSettings
@@ -135,7 +120,7 @@ public sealed class BackgroundTests : IDisposable
     [Fact]
     public void HeldNoticesAndRecentAlertsSurviveTheStateFile()
     {
-        var store = new BackgroundStateStore(_log, Path.Combine(_folder, "background-state.json"));
+        var store = new BackgroundStateStore(Log, Path.Combine(Folder, "background-state.json"));
         var alert = new BackgroundAlert("remote-access", "AnyDesk was installed", "Detail.", "scam-shield",
             OwnedDedupeKey: "remote-access:anydesk:installed");
 

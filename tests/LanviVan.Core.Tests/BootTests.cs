@@ -1,28 +1,13 @@
 using LanviVan.Core.Background;
 using LanviVan.Core.Boot;
-using LanviVan.Core.Logging;
+using LanviVan.Core.Modules;
 
 namespace LanviVan.Core.Tests;
 
 /// <summary>Startup Time History: the background check, its alert, and the slow-item kinds it keeps.</summary>
-public sealed class BootTests : IDisposable
+public sealed class BootTests : TempFolderTest
 {
     private static readonly DateTimeOffset Now = new(2026, 3, 4, 10, 0, 0, TimeSpan.Zero);
-
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "bf-boot-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
-
-    public BootTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
-    {
-        _log.Dispose();
-        Directory.Delete(_folder, recursive: true);
-    }
 
     /// <summary>Fifteen startups of 40 seconds, then five of 70 seconds that a new driver held up.</summary>
     private static IReadOnlyList<BootRecord> GettingSlower() =>
@@ -37,48 +22,48 @@ public sealed class BootTests : IDisposable
     private static BootRecord Boot(int day, long ms)
         => new() { Started = Now.AddDays(day - 30), TotalMs = ms, MainPathMs = ms / 2 };
 
-    private BackgroundCheckContext Context(params string[] enabled) => new()
+    private BackgroundCheckContext CheckContext(params string[] enabled) => new()
     {
-        Logger = _log,
-        StateFolder = _folder,
+        Logger = Log,
+        StateFolder = Folder,
         EnabledAlertKinds = enabled.ToHashSet(StringComparer.OrdinalIgnoreCase),
         Now = Now,
     };
 
-    [Fact]
-    public async Task StartupGettingSlowerIsRecordedAndSaidOnce()
+    // Startup Time History: every startup is recorded; the slowdown is said once, and only while its alert is on.
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task StartupGettingSlowerIsRecordedAndSaidOnceWhenItsAlertIsOn(bool alertOn)
     {
         var check = new StartupHistoryCheck((_, _) => new BootTimes(GettingSlower(), null, null));
+        var context = alertOn ? CheckContext(PlusSettings.StartupSlowerAlert) : CheckContext();
 
-        var alert = Assert.Single(await check.RunAsync(Context(PlusSettings.StartupSlowerAlert), CancellationToken.None));
-        Assert.Equal(("startup-slower", "boot-check"), (alert.Kind, alert.ModuleId));
-        Assert.Contains("newdriver.sys", alert.Detail);
+        var alerts = await check.RunAsync(context, CancellationToken.None);
 
-        var saved = new StartupHistoryStore(StartupHistoryStore.PathIn(_folder)).Load();
+        Assert.Equal(alertOn ? 1 : 0, alerts.Count);
+        Assert.All(alerts, a => Assert.Equal(("startup-slower", "boot-check"), (a.Kind, a.ModuleId)));
+        Assert.All(alerts, a => Assert.Contains("newdriver.sys", a.Detail));
+        var saved = new StartupHistoryStore(StartupHistoryStore.PathIn(Folder)).Load();
         Assert.Equal(20, saved.Boots.Count);
-        Assert.True(saved.Slowdown.Active);
+        Assert.Equal(alertOn, saved.Slowdown.Active);
 
         // The same slowdown read again is not said again.
-        Assert.Empty(await check.RunAsync(Context(PlusSettings.StartupSlowerAlert), CancellationToken.None));
+        Assert.Empty(await check.RunAsync(context, CancellationToken.None));
     }
 
+    // boot-check: the tool reads the startup times and names the typical time and what held it up.
     [Fact]
-    public async Task WithTheAlertSwitchedOffStartupsAreStillRecorded()
+    public async Task StartupTimeCheckNamesTheTypicalTimeAndWhatSlowedItDown()
     {
-        var check = new StartupHistoryCheck((_, _) => new BootTimes(GettingSlower(), null, null, "The log was only partly read."));
+        var module = new BootCheckModule(_ => new BootTimes(GettingSlower(), null, null), () => null);
 
-        Assert.Empty(await check.RunAsync(Context(), CancellationToken.None));
+        var analysis = await module.AnalyzeAsync(Context(), CancellationToken.None);
 
-        var saved = new StartupHistoryStore(StartupHistoryStore.PathIn(_folder)).Load();
-        Assert.Equal(20, saved.Boots.Count);
-        Assert.False(saved.Slowdown.Active);
-    }
-
-    [Fact]
-    public void TheBackgroundRunPassesTheStartupAlertOnlyWhenItsSwitchIsOn()
-    {
-        Assert.True(new PlusSettings().IsAlertOn(PlusSettings.StartupSlowerAlert));
-        Assert.False(new PlusSettings { StartupSlowerAlertOn = false }.IsAlertOn(PlusSettings.StartupSlowerAlert));
+        // The typical time is the middle of the last ten: five of 40 seconds and five of 70.
+        Assert.Equal("Startup typically takes about 55 s (10 startups measured).", analysis.Summary);
+        Assert.Equal("What slowed startup down", analysis.Findings.Single(f => f.Label == "Driver: newdriver.sys").Group);
+        Assert.Empty(analysis.Changes);
     }
 
     [Theory]
@@ -104,7 +89,7 @@ public sealed class BootTests : IDisposable
     [Fact]
     public void SlowItemKindsAreKeptByName()
     {
-        var store = new StartupHistoryStore(StartupHistoryStore.PathIn(_folder));
+        var store = new StartupHistoryStore(StartupHistoryStore.PathIn(Folder));
         var (history, _) = StartupHistory.Empty.Merge(GettingSlower(), Now);
 
         Assert.True(store.Save(history));

@@ -1,41 +1,17 @@
 using System.Text;
 using LanviVan.Core.Abstractions;
 using LanviVan.Core.BrowserHijack;
-using LanviVan.Core.Logging;
 using LanviVan.Core.Modules;
 using LanviVan.Core.Platform;
-using LanviVan.Core.Safety;
 using LanviVan.Core.Technician;
 using static LanviVan.Core.Modules.BrowserHijackModule;
 
 namespace LanviVan.Core.Tests;
 
-public sealed class BrowserHijackTests : IDisposable
+public sealed class BrowserHijackTests : TempFolderTest
 {
     private const string HostsText =
         "127.0.0.1 localhost\r\n0.0.0.0 www.malwarebytes.com\r\n10.1.1.1 www.google.com # x\r\n192.168.1.5 nas.local\r\n";
-
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "lv-hijack-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
-
-    public BrowserHijackTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
-    {
-        _log.Dispose();
-        try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
-    }
-
-    private ModuleContext Context() => new()
-    {
-        Logger = _log,
-        PathGuard = new SafePathGuard(_log),
-        RegistryBackup = new RegistryBackupService(_log, DateTimeOffset.Now, Path.Combine(_folder, "backups")),
-    };
 
     private static HijackReadings Readings(bool managed)
     {
@@ -124,10 +100,10 @@ public sealed class BrowserHijackTests : IDisposable
     [Fact]
     public void HostsLinesAreRemovedOnlyFromTheFileThatWasChecked()
     {
-        var path = Path.Combine(_folder, "hosts");
+        var path = Path.Combine(Folder, "hosts");
         byte[] original = [0xEF, 0xBB, 0xBF, .. Encoding.UTF8.GetBytes(HostsText)];
         File.WriteAllBytes(path, original);
-        var backups = Path.Combine(_folder, "copies");
+        var backups = Path.Combine(Folder, "copies");
 
         var stale = RemoveHostsLines(path, HashOf(Encoding.UTF8.GetBytes("other")), [(1, "www.malwarebytes.com")], backups);
         Assert.NotNull(stale.Error);
@@ -168,9 +144,9 @@ public sealed class BrowserHijackTests : IDisposable
     [InlineData(true)]
     public async Task WindowsCachesOffersAndClearsTheCaches(bool restartPending)
     {
-        var windows = Path.Combine(_folder, "Windows");
+        var windows = Path.Combine(Folder, "Windows");
         var download = Path.Combine(windows, "SoftwareDistribution", "Download");
-        var doFolder = Path.Combine(_folder, "DeliveryOptimization", "Cache");
+        var doFolder = Path.Combine(Folder, "DeliveryOptimization", "Cache");
         Directory.CreateDirectory(download);
         Directory.CreateDirectory(Path.Combine(windows, "SoftwareDistribution", "DataStore"));
         Directory.CreateDirectory(doFolder);

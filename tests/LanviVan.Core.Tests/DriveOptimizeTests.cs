@@ -1,8 +1,13 @@
+using LanviVan.Core.Abstractions;
 using LanviVan.Core.DriveOptimize;
+using LanviVan.Core.Logging;
+using LanviVan.Core.Modules;
+using LanviVan.Core.Platform;
+using LanviVan.Core.Safety;
 
 namespace LanviVan.Core.Tests;
 
-public sealed class DriveOptimizeTests
+public sealed class DriveOptimizeTests : TempFolderTest
 {
     [Theory]
     [InlineData(new[] { 4, 4 }, DriveKind.Ssd)]
@@ -29,32 +34,68 @@ public sealed class DriveOptimizeTests
             e => Assert.Equal(('E', DriveKind.Unknown), (e.Letter, e.Kind)));
     }
 
-    // drive-optimize: the switched-off schedule comes back first, an SSD is offered a retrim and a
+    // drive-optimize: the switched-off schedule comes back first, the SSD is offered a retrim and the
     // fragmented hard disk a defrag that asks twice; nothing is ticked until the person chooses.
     [Fact]
-    public void AdvisorOffersScheduleRetrimAndDefragInActionOrder()
+    public async Task DriveOptimizeAppliesScheduleThenRetrimThenDefrag()
     {
-        var now = new DateTimeOffset(2026, 3, 10, 12, 0, 0, TimeSpan.Zero);
-        var input = new DriveOptimizeInput(
-            [
-                new DriveVolume('C', "NTFS", null, 500, DriveKind.Ssd, false, "disk 0"),
-                new DriveVolume('D', "NTFS", "Data", 2000, DriveKind.Hdd, false, "disk 1"),
-            ],
-            new Dictionary<char, FragmentationOutcome> { ['D'] = new(true, 0, true, 30, null) },
-            new OptimizeSchedule(true, false, 1, now.AddDays(-60).DateTime, 0, null, null),
-            new TrimReading(0, null),
-            null,
-            null,
-            now);
+        var system = new FakeDriveSystem();
+        var module = new DriveOptimizeModule(system, () => new DateTimeOffset(2026, 3, 10, 12, 0, 0, TimeSpan.Zero));
 
-        var plan = DriveOptimizeAdvisor.Build(input);
+        var analysis = await module.AnalyzeAsync(Context(), CancellationToken.None);
+        Assert.All(analysis.Changes, c => Assert.False(c.Selected));
+        Assert.Contains("D:", analysis.Changes.Single(c => c.State is DriveChange { Action: DriveAction.Defrag }).SecondConfirmation);
 
-        var actions = plan.Changes.Select(c => ((DriveChange)c.State!).Action).ToList();
-        Assert.Equal(new[] { DriveAction.EnableSchedule, DriveAction.Retrim, DriveAction.Defrag }, actions.Order());
-        var defrag = plan.Changes.Single(c => c.State is DriveChange { Action: DriveAction.Defrag });
-        Assert.True(defrag.Suggested);
-        Assert.Contains("D:", defrag.SecondConfirmation);
-        Assert.All(plan.Changes, c => Assert.False(c.Selected));
-        Assert.Equal(OptimizeMode.Retrim, OptimizeMode.ParallelRetrim);
+        foreach (var change in analysis.Changes)
+        {
+            change.Selected = true;
+        }
+        var result = await module.ExecuteAsync(Context(ModuleOptions.Confirmed), analysis, CancellationToken.None);
+
+        Assert.Equal("I understand defragmenting can take hours and may remove older restore points.", module.TickTextFor(analysis.Changes));
+        Assert.Equal(new[] { "schedule on", "C Retrim", "D Defrag" }, system.Calls);
+        Assert.True(result.Succeeded);
+        Assert.Equal(3, result.ChangesApplied);
+        Assert.NotNull(result.Undo);
+    }
+
+    private sealed class FakeDriveSystem : IDriveOptimizeSystem
+    {
+        private bool _scheduleOn;
+
+        public List<string> Calls { get; } = [];
+
+        public StorageReading? ReadStorage(ActionLogger logger, string moduleId) => new(
+            [new RawVolume('C', "NTFS", 3, "", 500_000_000_000), new RawVolume('D', "NTFS", 3, "Data", 2_000_000_000_000)],
+            [new RawPartition(0, 'C'), new RawPartition(1, 'D')],
+            [new RawDisk(0, 17), new RawDisk(1, 11)],
+            new Dictionary<string, int?> { ["0"] = 4, ["1"] = 3 });
+
+        public Task<OptimizeOutcome> OptimizeAsync(char letter, OptimizeMode mode, CancellationToken cancellationToken)
+        {
+            Calls.Add($"{letter} {mode}");
+            return Task.FromResult(new OptimizeOutcome(true, 0, null, null));
+        }
+
+        public Task<FragmentationOutcome> AnalyzeFragmentationAsync(char letter, CancellationToken cancellationToken) =>
+            Task.FromResult(new FragmentationOutcome(true, 0, true, 25, null));
+
+        public OptimizeSchedule ReadSchedule() =>
+            new(true, _scheduleOn, 3, new DateTime(2026, 1, 1), 0, null, null);
+
+        public string? SetScheduleEnabled(bool enabled)
+        {
+            Calls.Add(enabled ? "schedule on" : "schedule off");
+            _scheduleOn = enabled;
+            return null;
+        }
+
+        public Task<ProcessResult> RunFsutilAsync(string arguments, ModuleContext context, string moduleId, CancellationToken cancellationToken) =>
+            Task.FromResult(new ProcessResult(0, "NTFS DisableDeleteNotify = 0  (Allows TRIM operations to be sent to the storage device)", "", false));
+
+        public int? ReadTrimRegistryValue() => 0;
+
+        public Task<RegistryBackupResult> BackupFileSystemKeyAsync(ModuleContext context, string moduleId, CancellationToken cancellationToken) =>
+            throw new InvalidOperationException("TRIM is already on, so nothing should be backed up.");
     }
 }

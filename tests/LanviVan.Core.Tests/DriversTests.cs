@@ -1,38 +1,13 @@
 using LanviVan.Core.Abstractions;
 using LanviVan.Core.Drivers;
-using LanviVan.Core.Logging;
 using LanviVan.Core.Modules;
 using LanviVan.Core.Platform;
-using LanviVan.Core.Safety;
 
 namespace LanviVan.Core.Tests;
 
 /// <summary>Driver updates, driver inventory, driver backup and the maker's driver tool, over the machine they are handed.</summary>
-public sealed class DriversTests : IDisposable
+public sealed class DriversTests : TempFolderTest
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "bf-drivers-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
-
-    public DriversTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
-    {
-        _log.Dispose();
-        Directory.Delete(_folder, recursive: true);
-    }
-
-    private ModuleContext Context(IReadOnlyDictionary<string, string>? options = null) => new()
-    {
-        Logger = _log,
-        PathGuard = new SafePathGuard(_log),
-        RegistryBackup = new RegistryBackupService(_log, DateTimeOffset.Now, Path.Combine(_folder, "backups")),
-        Options = options ?? new Dictionary<string, string>(),
-    };
-
     private static DriverUpdateInfo Update(string id, string hardwareId, string driverClass = "Net") => new()
     {
         UpdateId = id,
@@ -206,7 +181,7 @@ public sealed class DriversTests : IDisposable
     [Fact]
     public async Task DriverBackupExportsEveryThirdPartyPackageIntoTheChosenFolder()
     {
-        string target = Path.Combine(_folder, "saved");
+        string target = Path.Combine(Folder, "saved");
         string? ran = null;
         var module = new DriverBackupModule(() => 3, (file, args, _, _) =>
         {
@@ -240,7 +215,7 @@ public sealed class DriversTests : IDisposable
         Assert.Empty(tools.Runs);
 
         analysis.Changes[1].Selected = true;
-        var options = new Dictionary<string, string>(ModuleOptions.Confirmed) { ["folder"] = _folder };
+        var options = new Dictionary<string, string>(ModuleOptions.Confirmed) { ["folder"] = Folder };
         var install = await module.ExecuteAsync(Context(options), analysis, CancellationToken.None);
         Assert.True(install.Succeeded);
         Assert.Contains("-updateType=bios,firmware", Assert.Single(tools.Runs));

@@ -2,29 +2,13 @@ using System.Buffers.Binary;
 using System.Text;
 using LanviVan.Core.Abstractions;
 using LanviVan.Core.Hardware;
-using LanviVan.Core.Logging;
 using LanviVan.Core.Technician;
 
 namespace LanviVan.Core.Tests;
 
 /// <summary>Memory and devices, drive health, network details, the battery report and the system inventory: what each makes of a reading.</summary>
-public sealed class HardwareTests : IDisposable
+public sealed class HardwareTests : TempFolderTest
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "bf-hardware-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
-
-    public HardwareTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
-    {
-        _log.Dispose();
-        Directory.Delete(_folder, recursive: true);
-    }
-
     // ---- memory-devices -----------------------------------------------------------------------
 
     [Fact]
@@ -84,21 +68,23 @@ public sealed class HardwareTests : IDisposable
         Assert.Null(DriveHealthRules.ParseNvmeAnswer(answer, 100));
         var healthy = new PhysicalDriveFacts { DeviceId = "1", Name = "NVMe", BusType = 17, Nvme = nvme };
         Assert.Equal(DriveVerdict.Good, DriveHealthRules.Assess(healthy).Verdict);
+        Assert.Equal(DriveVerdict.Unknown, DriveHealthRules.Assess(Drive() with { HealthStatus = 0, BusType = 7 }).Verdict);
         var failing = healthy with { Nvme = nvme with { MediaErrors = 2, CriticalWarning = 0x04 } };
         Assert.Equal("Back up now", DriveHealthAdvisor.Build([failing])[0].Value);
     }
 
-    [Fact]
-    public void SmartCountersDecideBetweenBackUpWatchAndGood()
+    [Theory]
+    [InlineData(197, 100, 8, 0, DriveVerdict.BackUpNow, "8 sectors are waiting to be reallocated")]
+    [InlineData(5, 100, 10, 10, DriveVerdict.Watch, null)]
+    [InlineData(5, 100, 60, 10, DriveVerdict.BackUpNow, null)]
+    [InlineData(1, 5, 0, 6, DriveVerdict.BackUpNow, null)]
+    [InlineData(9, 100, 4000, 0, DriveVerdict.Good, null)]
+    public void SmartCountersDecideBetweenBackUpWatchAndGood(int id, int current, long raw, int threshold, DriveVerdict verdict, string? reason)
     {
-        Assert.Equal(
-            (DriveVerdict.BackUpNow, "8 sectors are waiting to be reallocated"),
-            DriveHealthRules.Assess(Drive(new SmartAttribute(197, 100, 100, 8, 0))) is var a ? (a.Verdict, a.Reasons[0]) : default);
-        Assert.Equal(DriveVerdict.Watch, DriveHealthRules.Assess(Drive(new SmartAttribute(5, 100, 100, 10, 10))).Verdict);
-        Assert.Equal(DriveVerdict.BackUpNow, DriveHealthRules.Assess(Drive(new SmartAttribute(5, 100, 100, 60, 10))).Verdict);
-        Assert.Equal(DriveVerdict.BackUpNow, DriveHealthRules.Assess(Drive(new SmartAttribute(1, 5, 5, 0, 6))).Verdict);
-        Assert.Equal(DriveVerdict.Good, DriveHealthRules.Assess(Drive(new SmartAttribute(9, 100, 100, 4000, 0))).Verdict);
-        Assert.Equal(DriveVerdict.Unknown, DriveHealthRules.Assess(Drive() with { HealthStatus = 0, BusType = 7 }).Verdict);
+        var assessed = DriveHealthRules.Assess(Drive(new SmartAttribute(id, current, current, raw, threshold)));
+
+        Assert.Equal(verdict, assessed.Verdict);
+        if (reason is not null) Assert.Equal(reason, assessed.Reasons[0]);
     }
 
     [Fact]
@@ -203,7 +189,7 @@ public sealed class HardwareTests : IDisposable
             Windows = new WindowsInfo("Windows 11 Pro", "Professional", "24H2", "26100", "64-bit", null, "SHOP-PC-7", "alice"),
         };
 
-        var result = InventoryExport.Write(report, new InventoryExportOptions(RedactUserName: true), _log, _folder);
+        var result = InventoryExport.Write(report, new InventoryExportOptions(RedactUserName: true), Log, Folder);
 
         Assert.True(result.Succeeded);
         Assert.Equal(["inventory.json", "inventory.txt"], result.Files.Select(Path.GetFileName));

@@ -1,27 +1,11 @@
 using LanviVan.Core.History;
-using LanviVan.Core.Logging;
 
 namespace LanviVan.Core.Tests;
 
 /// <summary>The run history file and the undo rules the History page shows.</summary>
-public sealed class HistoryTests : IDisposable
+public sealed class HistoryTests : TempFolderTest
 {
     private static readonly DateTimeOffset Now = new(2026, 3, 4, 10, 0, 0, TimeSpan.Zero);
-
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "bf-history-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
-
-    public HistoryTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
-    {
-        _log.Dispose();
-        Directory.Delete(_folder, recursive: true);
-    }
 
     private static HistoryEntry Entry(HistoryKind kind, string module, int minutes, string? undoFile = null, string? undoes = null) => new()
     {
@@ -39,8 +23,8 @@ public sealed class HistoryTests : IDisposable
     [Fact]
     public void AppendedEntriesComeBackNewestFirst()
     {
-        var path = Path.Combine(_folder, "PC", RunHistory.FileName);
-        var history = new RunHistory(_log, path);
+        var path = Path.Combine(Folder, "PC", RunHistory.FileName);
+        var history = new RunHistory(Log, path);
         var first = Entry(HistoryKind.Run, "temp-cleanup", 0, undoFile: "u1.json");
         var second = Entry(HistoryKind.Procedure, "procedure", 1);
 
@@ -50,7 +34,7 @@ public sealed class HistoryTests : IDisposable
         // A second reader, and the first one reading on from where it stopped, see the same.
         history.Append(second);
         Assert.Equal([second.Id, first.Id], history.Load(requireTrusted: false).Select(e => e.Id));
-        var again = new RunHistory(_log, path).Load(requireTrusted: false);
+        var again = new RunHistory(Log, path).Load(requireTrusted: false);
         Assert.Equal([second.Id, first.Id], again.Select(e => e.Id));
         Assert.Equal(first with { Lines = again[1].Lines }, again[1]);
         Assert.Equal(first.Lines, again[1].Lines);
@@ -63,13 +47,13 @@ public sealed class HistoryTests : IDisposable
     [Fact]
     public void DamagedLinesAreSkipped()
     {
-        var path = Path.Combine(_folder, RunHistory.FileName);
-        var history = new RunHistory(_log, path);
+        var path = Path.Combine(Folder, RunHistory.FileName);
+        var history = new RunHistory(Log, path);
         history.Append(Entry(HistoryKind.Run, "temp-cleanup", 0));
         File.AppendAllText(path, "{ half a line\n");
         history.Append(Entry(HistoryKind.Autopilot, "autopilot", 1));
 
-        Assert.Equal([HistoryKind.Autopilot, HistoryKind.Run], new RunHistory(_log, path).Load(requireTrusted: false).Select(e => e.Kind));
+        Assert.Equal([HistoryKind.Autopilot, HistoryKind.Run], new RunHistory(Log, path).Load(requireTrusted: false).Select(e => e.Kind));
     }
 
     [Fact]

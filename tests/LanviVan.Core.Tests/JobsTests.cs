@@ -4,25 +4,24 @@ using LanviVan.Core.Jobs;
 
 namespace LanviVan.Core.Tests;
 
-public sealed class JobsTests : IDisposable
+public sealed class JobsTests : TempFolderTest
 {
     private static readonly DateOnly Today = new(2026, 3, 3);
     private static readonly DateTimeOffset Now = new(2026, 3, 3, 10, 0, 0, TimeSpan.Zero);
 
-    private readonly string _folder = Directory.CreateTempSubdirectory("licjobs-jobs-").FullName;
     private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
 
     public JobsTests() => CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
 
-    public void Dispose()
+    public override void Dispose()
     {
         CultureInfo.CurrentCulture = _culture;
-        Directory.Delete(_folder, recursive: true);
+        base.Dispose();
     }
 
     private JobStore Store(IJobProtector? protector = null) =>
-        new(protector ?? new PlainProtector("test-plain"), folder: Path.Combine(_folder, "Jobs"),
-            restrictAccess: false, activeFile: Path.Combine(_folder, "active.json"));
+        new(protector ?? new PlainProtector("test-plain"), folder: Path.Combine(Folder, "Jobs"),
+            restrictAccess: false, activeFile: Path.Combine(Folder, "active.json"));
 
     private static JobRecord NewJob(string number = "20260303-01") => new()
     {
@@ -175,7 +174,7 @@ public sealed class JobsTests : IDisposable
     {
         Assert.Equal(("INV-0003", 4), InvoiceNumbers.Assign("INV-", 1, ["inv-0001", "INV-0002", ""]));
 
-        var shop = new ShopProfileStore(folder: Path.Combine(_folder, "Shop"));
+        var shop = new ShopProfileStore(folder: Path.Combine(Folder, "Shop"));
         Assert.True(shop.Save(new ShopProfile { InvoicePrefix = "B/", NextInvoiceNumber = 7 }));
 
         Assert.Equal("B/0008", shop.TakeInvoiceNumber(["B/0007"]));
@@ -280,7 +279,7 @@ public sealed class JobsTests : IDisposable
     [Fact]
     public void PriceListRefusesABadPriceAndKeepsTheLastGoodList()
     {
-        var store = new PriceListStore(folder: Path.Combine(_folder, "Shop"));
+        var store = new PriceListStore(folder: Path.Combine(Folder, "Shop"));
         Assert.True(store.Save([new PriceItem { Name = " Diagnostic ", DefaultPrice = 25m, Kind = BillingItemKind.Labor }]));
 
         Assert.False(store.Save([new PriceItem { Name = "Bad", DefaultPrice = -1m }]));
@@ -292,8 +291,8 @@ public sealed class JobsTests : IDisposable
     [Fact]
     public void ShopLogoIsImportedOnlyWhenTheBytesAreAnImage()
     {
-        var shop = new ShopProfileStore(folder: Path.Combine(_folder, "Shop"));
-        var fake = Path.Combine(_folder, "logo.png");
+        var shop = new ShopProfileStore(folder: Path.Combine(Folder, "Shop"));
+        var fake = Path.Combine(Folder, "logo.png");
         File.WriteAllText(fake, "not an image");
         Assert.False(shop.ImportLogo(fake).Succeeded);
 

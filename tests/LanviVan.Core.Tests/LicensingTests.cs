@@ -4,24 +4,21 @@ using LanviVan.Core.Licensing;
 
 namespace LanviVan.Core.Tests;
 
-public sealed class LicensingTests : IDisposable
+public sealed class LicensingTests : TempFolderTest
 {
     // Arbitrary bytes standing in for a public key. No private half exists for them, so nothing
     // here can sign a licence; they only let the verifier get past "this build has no key".
     private static readonly byte[] NotAKey = SHA256.HashData(Encoding.UTF8.GetBytes("not a real key"));
     private static readonly DateOnly Release = new(2026, 6, 1);
 
-    private readonly string _folder = Directory.CreateTempSubdirectory("licjobs-lic-").FullName;
     private readonly MemoryRegistry _registry = new();
     private DateTimeOffset _now = new(2026, 7, 1, 9, 0, 0, TimeSpan.Zero);
 
-    public void Dispose() => Directory.Delete(_folder, recursive: true);
-
     private LicensePaths Paths => new(
-        Path.Combine(_folder, "license.txt"),
-        Path.Combine(_folder, "trial.txt"),
-        Path.Combine(_folder, "Jobs"),
-        Path.Combine(_folder, "Procedures"));
+        Path.Combine(Folder, "license.txt"),
+        Path.Combine(Folder, "trial.txt"),
+        Path.Combine(Folder, "Jobs"),
+        Path.Combine(Folder, "Procedures"));
 
     private LicenseService Service(LicenseVerifier? verifier = null) =>
         new(Paths, _registry, writeRegistry: true, verifier ?? new LicenseVerifier(null), Release, clock: () => _now);

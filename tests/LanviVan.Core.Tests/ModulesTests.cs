@@ -1,4 +1,5 @@
 using LanviVan.Core.Abstractions;
+using LanviVan.Core.Hardware;
 using LanviVan.Core.DriveOptimize;
 using LanviVan.Core.Logging;
 using LanviVan.Core.Modules;
@@ -10,31 +11,8 @@ using LanviVan.Core.Technician;
 
 namespace LanviVan.Core.Tests;
 
-public sealed class ModulesTests : IDisposable
+public sealed class ModulesTests : TempFolderTest
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "lv-modules-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
-
-    public ModulesTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
-    {
-        _log.Dispose();
-        try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
-    }
-
-    private ModuleContext Context(IReadOnlyDictionary<string, string>? options = null) => new()
-    {
-        Logger = _log,
-        PathGuard = new SafePathGuard(_log),
-        RegistryBackup = new RegistryBackupService(_log, DateTimeOffset.Now, Path.Combine(_folder, "backups")),
-        Options = options ?? new Dictionary<string, string>(),
-    };
-
     // repair-disk-check, repair-system-files, repair-windows-update: nothing is checked or offered while
     // Windows waits for a restart.
     [Theory]
@@ -58,42 +36,22 @@ public sealed class ModulesTests : IDisposable
         Assert.True(ProcedureRunner.IsWaitingForRestart(analysis.BlockedReason));
     }
 
-    // drive-optimize: check and apply through the module, with the Windows side standing in.
-    [Fact]
-    public async Task DriveOptimizeAppliesScheduleThenRetrimThenDefrag()
-    {
-        var system = new FakeDriveSystem();
-        var module = new DriveOptimizeModule(system, () => new DateTimeOffset(2026, 3, 10, 12, 0, 0, TimeSpan.Zero));
-
-        var analysis = await module.AnalyzeAsync(Context(), CancellationToken.None);
-        foreach (var change in analysis.Changes)
-        {
-            change.Selected = true;
-        }
-        var result = await module.ExecuteAsync(Context(ModuleOptions.Confirmed), analysis, CancellationToken.None);
-
-        Assert.Equal("I understand defragmenting can take hours and may remove older restore points.", module.TickTextFor(analysis.Changes));
-        Assert.Equal(new[] { "schedule on", "C Retrim", "D Defrag" }, system.Calls);
-        Assert.True(result.Succeeded);
-        Assert.Equal(3, result.ChangesApplied);
-        Assert.NotNull(result.Undo);
-    }
-
     // browser-cache: a profile's caches are found and measured; they are only ticked when the drive
-    // is short of room, since browsers reuse them to load pages faster.
+    // is short of room or the profile's caches are over their cap, since browsers reuse them to load pages faster.
     [Theory]
-    [InlineData(500, false)]
-    [InlineData(2, true)]
-    public async Task BrowserCacheTicksCachesOnlyWhenTheDriveIsShortOfRoom(long freeGiB, bool ticked)
+    [InlineData(500, 2L * 1024 * 1024 * 1024, false)]
+    [InlineData(2, 2L * 1024 * 1024 * 1024, true)]
+    [InlineData(500, 5000, true)]
+    public async Task BrowserCacheTicksCachesOnlyWhenTheDriveIsShortOfRoom(long freeGiB, long capBytes, bool ticked)
     {
-        var profile = Path.Combine(_folder, "local", @"Google\Chrome\User Data", "Default");
+        var profile = Path.Combine(Folder, "local", @"Google\Chrome\User Data", "Default");
         Directory.CreateDirectory(Path.Combine(profile, "Cache"));
         Directory.CreateDirectory(Path.Combine(profile, "GPUCache"));
         File.WriteAllText(Path.Combine(profile, "Cache", "data_1"), new string('x', 4096));
         File.WriteAllText(Path.Combine(profile, "GPUCache", "data_0"), new string('x', 1024));
         File.WriteAllText(Path.Combine(profile, "Bookmarks"), "{}");
         var space = new DriveSpace(freeGiB * DiskSpace.GiB, 1000 * DiskSpace.GiB);
-        var module = new BrowserCacheModule(Path.Combine(_folder, "local"), () => [], _ => space, 2L * 1024 * 1024 * 1024);
+        var module = new BrowserCacheModule(Path.Combine(Folder, "local"), () => [], _ => space, capBytes);
 
         var analysis = await module.AnalyzeAsync(Context(), CancellationToken.None);
 
@@ -190,7 +148,7 @@ public sealed class ModulesTests : IDisposable
     public void SetupRemovalsAreCheckedAgainstTheCatalogue(string fullName, string family, string? refusal)
     {
         var offer = AppCatalog.FindRemoval(family) ?? new RemovalOffer(family, "App", "Publisher", "9NBLGGH00000");
-        var package = new PackageFullName(fullName, "x", "1", "x86", "", "p");
+        var package = new PackageFullName(fullName, "x", "p");
 
         Assert.Equal(refusal, SetupPlanBuilder.Validate(new RemovalCandidate(offer, package)));
         Assert.True(AppCatalog.IsProtected("Microsoft.WindowsStore_8wekyb3d8bbwe"));
@@ -260,44 +218,81 @@ public sealed class ModulesTests : IDisposable
         Assert.Equal(link, finding.Link is not null);
     }
 
-    private sealed class FakeDriveSystem : IDriveOptimizeSystem
+    // app-updates: winget's table is cut by display width, so a wide name does not shift the columns,
+    // and programs that need an explicit target are kept apart.
+    [Fact]
+    public void AppUpdatesReadWingetsTablesByDisplayWidth()
     {
-        private bool _scheduleOn;
+        const string output = """
+            Name               Id                     Version   Available  Source
+            ---------------------------------------------------------------------
+            Notepad++          Notepad++.Notepad++    8.6.0     8.7.1      winget
+            微信               Tencent.WeChat         3.9       4.0        winget
+            2 upgrades available.
 
-        public List<string> Calls { get; } = [];
+            The following packages have an upgrade available, but require explicit targeting for upgrade:
+            Name  Id         Version  Available  Source
+            -------------------------------------------
+            Zoom  Zoom.Zoom  5.0      6.0        winget
+            """;
 
-        public StorageReading? ReadStorage(ActionLogger logger, string moduleId) => new(
-            [new RawVolume('C', "NTFS", 3, "", 500_000_000_000), new RawVolume('D', "NTFS", 3, "Data", 2_000_000_000_000)],
-            [new RawPartition(0, 'C'), new RawPartition(1, 'D')],
-            [new RawDisk(0, 17), new RawDisk(1, 11)],
-            new Dictionary<string, int?> { ["0"] = 4, ["1"] = 3 });
+        var table = AppUpdateModule.ParseUpgradeOutput(output);
 
-        public Task<OptimizeOutcome> OptimizeAsync(char letter, OptimizeMode mode, CancellationToken cancellationToken)
-        {
-            Calls.Add($"{letter} {mode}");
-            return Task.FromResult(new OptimizeOutcome(true, 0, null, null));
-        }
+        Assert.Equal([("微信", "Tencent.WeChat", "4.0"), ("Notepad++", "Notepad++.Notepad++", "8.7.1")],
+            table.Upgradable.Select(r => (r.Name, r.PackageId, r.AvailableVersion)).Reverse());
+        Assert.Equal("Zoom.Zoom", Assert.Single(table.NeedsExplicitTarget).PackageId);
+        Assert.Empty(table.Warnings);
+    }
 
-        public Task<FragmentationOutcome> AnalyzeFragmentationAsync(char letter, CancellationToken cancellationToken) =>
-            Task.FromResult(new FragmentationOutcome(true, 0, true, 25, null));
+    // repair-common: clearing the print queue says what was removed, what Windows still held, and the restart.
+    [Theory]
+    [InlineData(0, 0, 0, true, "The print queue was already empty. The print service was restarted.")]
+    [InlineData(1, 1, 0, false, "Removed 1 stuck document from the print queue.")]
+    [InlineData(2, 0, 2, true, "Could not remove 2 stuck documents because Windows was still using them. The print service was restarted.")]
+    [InlineData(3, 2, 1, false, "Removed 2 stuck documents. Could not remove 1 more because Windows was still using it.")]
+    public void PrintQueueClearingSaysWhatBecameOfEachDocument(int before, int removed, int left, bool restarted, string expected) =>
+        Assert.Equal(expected, CommonRepairsModule.DescribePrintQueue(before, removed, left, restarted));
 
-        public OptimizeSchedule ReadSchedule() =>
-            new(true, _scheduleOn, 3, new DateTime(2026, 1, 1), 0, null, null);
+    // repair-start-menu: a Start package Windows reports broken is offered for registering again,
+    // suggested but not ticked, beside the restart that also starts a stopped search service.
+    [Fact]
+    public void StartMenuRepairOffersToRegisterABrokenPackageAgain()
+    {
+        const string startFolder = @"C:\Windows\SystemApps\Microsoft.Windows.StartMenuExperienceHost_cw5n1h2txyewy";
+        var snapshot = new StartMenuRepairModule.StartMenuSnapshot(
+            22631,
+            new InteractiveUser("sam", null, IsProcessUser: true, HiveLoaded: true, null),
+            new StartMenuRepairModule.PackageQuery(
+            [
+                new(StartMenuRepairModule.StartPackage, "10.0.1", "Modified", startFolder),
+                new(StartMenuRepairModule.SearchPackageWindows11, "10.0.1", "Ok", @"C:\Windows\SystemApps\Search"),
+            ], null),
+            new HashSet<string> { Path.Combine(startFolder, "AppxManifest.xml") },
+            new Dictionary<string, int> { [StartMenuRepairModule.StartProcess] = 1 },
+            new ServiceSnapshot("WSearch", "Windows Search", ServiceState.Stopped, "Automatic"),
+            RestartState.None);
 
-        public string? SetScheduleEnabled(bool enabled)
-        {
-            Calls.Add(enabled ? "schedule on" : "schedule off");
-            _scheduleOn = enabled;
-            return null;
-        }
+        var plan = StartMenuRepairModule.BuildPlan(snapshot);
 
-        public Task<ProcessResult> RunFsutilAsync(string arguments, ModuleContext context, string moduleId, CancellationToken cancellationToken) =>
-            Task.FromResult(new ProcessResult(0, "NTFS DisableDeleteNotify = 0  (Allows TRIM operations to be sent to the storage device)", "", false));
+        Assert.Equal("Windows reports a problem with the Start menu or search. Registering them again is the fix.", plan.Summary);
+        Assert.Equal([(true, false), (false, true)], plan.Changes.Select(c => (c.Selected, c.Suggested)));
+        Assert.EndsWith("; start service WSearch", plan.Changes[0].Target);
+        Assert.Contains("AppxManifest.xml", plan.Changes[1].Target);
+    }
 
-        public int? ReadTrimRegistryValue() => 0;
+    // system-snapshot: memory runs at its slowest stick's speed, and each stick is listed with its size.
+    [Fact]
+    public void SystemSnapshotSaysMemoryRunsAtItsSlowestStick()
+    {
+        var (value, detail) = SystemSnapshotModule.DescribeSticks(
+        [
+            new DimmInfo("BANK 0", "DIMM A", 8L << 30, 3200, 3200, 26, null, "Maker"),
+            new DimmInfo("BANK 1", "DIMM B", 8L << 30, 3200, 2666, 26, null, "Maker"),
+        ]);
 
-        public Task<RegistryBackupResult> BackupFileSystemKeyAsync(ModuleContext context, string moduleId, CancellationToken cancellationToken) =>
-            throw new InvalidOperationException("TRIM is already on, so nothing should be backed up.");
+        Assert.Equal("2 installed, running at 2666 MT/s", value);
+        Assert.Equal(["BANK 0 DIMM A: 8 GB at 3200 MT/s", "BANK 1 DIMM B: 8 GB at 2666 MT/s (standard 3200 MT/s)"],
+            detail!.Split(Environment.NewLine));
     }
 
     private sealed class FakeSetupHost : INewPcSetupHost
@@ -352,44 +347,29 @@ public sealed class TempFolderCollection
 }
 
 [Collection(nameof(TempFolderCollection))]
-public sealed class TempCleanupTests : IDisposable
+public sealed class TempCleanupTests : TempFolderTest
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "lv-temp-" + Guid.NewGuid().ToString("N"));
     private readonly string? _tmpdir = Environment.GetEnvironmentVariable("TMPDIR");
-    private readonly ActionLogger _log;
 
-    public TempCleanupTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
+    public override void Dispose()
     {
         Environment.SetEnvironmentVariable("TMPDIR", _tmpdir);
-        _log.Dispose();
-        try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
+        base.Dispose();
     }
 
     // temp-cleanup: leftovers in the temp folder go; a link out of it is never followed.
     [Fact]
     public async Task TempCleanupClearsLeftoversButNeverFollowsALink()
     {
-        var temp = Directory.CreateDirectory(Path.Combine(_folder, "tmp")).FullName;
-        var outside = Directory.CreateDirectory(Path.Combine(_folder, "outside")).FullName;
+        var temp = Directory.CreateDirectory(Path.Combine(Folder, "tmp")).FullName;
+        var outside = Directory.CreateDirectory(Path.Combine(Folder, "outside")).FullName;
         File.WriteAllText(Path.Combine(outside, "precious.txt"), "keep me");
         File.WriteAllText(Path.Combine(temp, "setup.log"), "12345");
         Directory.CreateDirectory(Path.Combine(temp, "old-installer"));
         File.WriteAllText(Path.Combine(temp, "old-installer", "a.bin"), "1234567890");
         Directory.CreateSymbolicLink(Path.Combine(temp, "link"), outside);
         Environment.SetEnvironmentVariable("TMPDIR", temp + Path.DirectorySeparatorChar);
-        var context = new ModuleContext
-        {
-            Logger = _log,
-            PathGuard = new SafePathGuard(_log),
-            RegistryBackup = new RegistryBackupService(_log, DateTimeOffset.Now, Path.Combine(_folder, "backups")),
-            Options = new Dictionary<string, string> { [TempCleanupModule.OptionMinimumAgeHours] = "0" },
-        };
+        var context = Context(new Dictionary<string, string> { [TempCleanupModule.OptionMinimumAgeHours] = "0" });
         var module = new TempCleanupModule();
 
         var analysis = await module.AnalyzeAsync(context, CancellationToken.None);

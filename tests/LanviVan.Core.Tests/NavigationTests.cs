@@ -66,10 +66,17 @@ public sealed class NavigationTests
         Assert.Contains(AppSearch.Find("invoices", AppSearch.Pages(technicianMode: true)), e => e.Id == AppSections.Technician);
     }
 
-    [Fact]
-    public void RestartTagFollowsTheSymptom()
+    // Home's safety net: a restore point made today reads as today; every other state warns and
+    // says Brightfix asks before each change.
+    [Theory]
+    [InlineData(SafetyNetState.Protected, true, "Restore point made today")]
+    [InlineData(SafetyNetState.Protected, false, "No restore point yet. One is made before the first change.")]
+    [InlineData(SafetyNetState.Off, true, "System Restore is off, so there is no restore point to go back to. Brightfix asks before each change.")]
+    public void TheSafetyNetSaysWhereTheLatestRestorePointStands(SafetyNetState state, bool pointMade, string expected)
     {
-        Assert.All(SymptomCatalog.All, s => Assert.Equal(s.Restart != RestartNeed.No, s.HasRestartTag));
-        Assert.Equal("No restart", SymptomCatalog.All.First(s => s.Id == "printer").RestartText);
+        var now = new DateTimeOffset(2026, 3, 4, 15, 0, 0, TimeSpan.Zero);
+
+        Assert.StartsWith(expected, SafetyNet.Text(state, pointMade ? now : null, now));
+        Assert.Equal(state != SafetyNetState.Protected, SafetyNet.IsWarning(state));
     }
 }

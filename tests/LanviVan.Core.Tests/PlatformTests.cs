@@ -1,35 +1,11 @@
 using LanviVan.Core.Abstractions;
-using LanviVan.Core.Logging;
 using LanviVan.Core.Platform;
 using LanviVan.Core.Procedures;
-using LanviVan.Core.Safety;
 
 namespace LanviVan.Core.Tests;
 
-public sealed class PlatformTests : IDisposable
+public sealed class PlatformTests
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "lv-platform-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
-
-    public PlatformTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
-    {
-        _log.Dispose();
-        try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
-    }
-
-    private ModuleContext Context() => new()
-    {
-        Logger = _log,
-        PathGuard = new SafePathGuard(_log),
-        RegistryBackup = new RegistryBackupService(_log, DateTimeOffset.Now, Path.Combine(_folder, "backups")),
-    };
-
     // The repair tools refuse to run while a restart is pending, and procedures recognise that
     // refusal by its exact sentence.
     [Fact]
@@ -130,58 +106,5 @@ public sealed class PlatformTests : IDisposable
             : [new AntivirusProduct("Windows Defender", defenderEnabled.Value ? 0x61100 : 0x60100) { IsDefender = true }];
 
         Assert.Equal(owner, AntivirusStatus.WhoIsProtecting(new AntivirusPicture(products, true), scanning));
-    }
-
-    // browser-cache: caches stay unticked while the drive has room, unless a profile's cache is
-    // over its cap; a nearly full drive ticks them all.
-    [Fact]
-    public void CachePolicyUnticksCachesOnlyWhenTheDriveHasRoom()
-    {
-        static List<PlannedChange> Changes() =>
-        [
-            new() { Target = "/p/a/Cache", BytesReclaimed = 600, Description = "Clear a" },
-            new() { Target = "/p/a/GPUCache", BytesReclaimed = 600, Description = "Clear a gpu" },
-            new() { Target = "/p/b/Cache", BytesReclaimed = 100, Description = "Clear b" },
-        ];
-        static string Profile(PlannedChange c) => c.Target.Split('/')[2];
-        var roomy = new DriveSpace(500L * DiskSpace.GiB, 1000L * DiskSpace.GiB);
-        var full = new DriveSpace(1L * DiskSpace.GiB, 1000L * DiskSpace.GiB);
-
-        var withRoom = Changes();
-        var dropped = CachePolicy.Apply(withRoom, Profile, 1000, _ => roomy, "Not needed now.");
-        var onFullDrive = Changes();
-
-        Assert.Equal(1, dropped);
-        Assert.Equal(new[] { true, true, false }, withRoom.Select(c => c.Selected));
-        Assert.EndsWith("Not needed now.", withRoom[2].Description);
-        Assert.Equal(0, CachePolicy.Apply(onFullDrive, Profile, 1000, _ => full, "Not needed now."));
-    }
-
-    // The shared clean-up scanner: with patterns only matching files directly in the folder go, and
-    // the folder and its subfolders stay.
-    [Fact]
-    public void CleanupScannerClearsOnlyMatchingFilesOfAMadeUpFolder()
-    {
-        var cache = Directory.CreateDirectory(Path.Combine(_folder, "cache")).FullName;
-        File.WriteAllText(Path.Combine(cache, "a.tmp"), "12345");
-        File.WriteAllText(Path.Combine(cache, "keep.db"), "123");
-        Directory.CreateDirectory(Path.Combine(cache, "sub"));
-        File.WriteAllText(Path.Combine(cache, "sub", "b.tmp"), "1234567");
-        var context = Context();
-        var warnings = new List<string>();
-        var errors = new List<string>();
-
-        var changes = CleanupScanner.Scan(
-            [new CleanupLocation("Test cache", cache) { FileNamePatterns = ["*.tmp"], DeleteRootItself = true }],
-            context, "test", warnings, CancellationToken.None);
-        var (cleared, _, freed) = CleanupScanner.Execute(changes, context, "test", warnings, errors, CancellationToken.None);
-
-        var change = Assert.Single(changes);
-        Assert.Equal(5, change.BytesReclaimed);
-        Assert.Equal((1, 5L), (cleared, freed));
-        Assert.False(File.Exists(Path.Combine(cache, "a.tmp")));
-        Assert.True(File.Exists(Path.Combine(cache, "keep.db")));
-        Assert.True(File.Exists(Path.Combine(cache, "sub", "b.tmp")));
-        Assert.Empty(errors);
     }
 }

@@ -1,39 +1,15 @@
 using LanviVan.Core.Abstractions;
-using LanviVan.Core.Logging;
 using LanviVan.Core.Modules;
 using LanviVan.Core.Platform;
 using LanviVan.Core.Power;
-using LanviVan.Core.Safety;
 
 namespace LanviVan.Core.Tests;
 
 /// <summary>Power and Performance Settings: what it offers from the facts, and making and undoing a change.</summary>
-public sealed class PowerTests : IDisposable
+public sealed class PowerTests : TempFolderTest
 {
     private static readonly DateTimeOffset Now = new(2026, 3, 20, 9, 0, 0, TimeSpan.Zero);
     private const long Gb = 1024L * 1024 * 1024;
-
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "bf-power-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
-
-    public PowerTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
-    {
-        _log.Dispose();
-        Directory.Delete(_folder, recursive: true);
-    }
-
-    private ModuleContext Context() => new()
-    {
-        Logger = _log,
-        PathGuard = new SafePathGuard(_log),
-        RegistryBackup = new RegistryBackupService(_log, DateTimeOffset.Now, Path.Combine(_folder, "backups")),
-    };
 
     /// <summary>A plugged-in desktop on Balanced with nothing to offer.</summary>
     private static PowerFacts Facts() => new()

@@ -1,30 +1,14 @@
 using LanviVan.Core.Abstractions;
-using LanviVan.Core.Logging;
 using LanviVan.Core.Procedures;
 
 namespace LanviVan.Core.Tests;
 
 /// <summary>Procedures: the store, which changes a step ticks, and how a plan runs to an outcome.</summary>
-public sealed class ProceduresTests : IDisposable
+public sealed class ProceduresTests : TempFolderTest
 {
     private const string RestartSentence = "Windows is waiting for a restart to finish updating. Restart first, then run this again.";
 
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "bf-proc-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
-
-    public ProceduresTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
-    {
-        _log.Dispose();
-        Directory.Delete(_folder, recursive: true);
-    }
-
-    private ProcedureStore Store() => new(Path.Combine(_folder, "Procedures"), _log, restrictAccess: false);
+    private ProcedureStore Store() => new(Path.Combine(Folder, "Procedures"), Log, restrictAccess: false);
 
     private static Procedure Mine(string name = "Weekly") => new()
     {
@@ -159,7 +143,7 @@ public sealed class ProceduresTests : IDisposable
                 new ProcedureStep { ModuleId = "not-in-this-version" },
             ],
         };
-        var runner = new ProcedureRunner(host, [new Tool("health-look"), new Tool("defender-scan")]);
+        var runner = new ProcedureRunner(host, [new NamedTool("health-look"), new NamedTool("defender-scan")]);
 
         var plan = await runner.PlanAsync(procedure);
         Assert.Equal([StepPlanStatus.Checked, StepPlanStatus.Checked, StepPlanStatus.Missing], plan.Steps.Select(s => s.Status));
@@ -191,7 +175,7 @@ public sealed class ProceduresTests : IDisposable
                 new ProcedureStep { ModuleId = "temp-cleanup" },
             ],
         };
-        var runner = new ProcedureRunner(host, [new Tool("repair-system-files"), new Tool("temp-cleanup")]);
+        var runner = new ProcedureRunner(host, [new NamedTool("repair-system-files"), new NamedTool("temp-cleanup")]);
 
         var plan = await runner.PlanAsync(procedure);
         Assert.Equal(StepPlanStatus.NeedsRestart, plan.Steps[0].Status);
@@ -236,32 +220,5 @@ public sealed class ProceduresTests : IDisposable
         }
 
         public void Log(string message, bool isError = false) => Logged.Add(message);
-    }
-
-    /// <summary>A tool known by id only; the scripted host answers for it.</summary>
-    private sealed class Tool(string id) : IToolModule
-    {
-        public string Id => id;
-        public string Name => id;
-        public ToolCategory Category => ToolCategory.Cleanup;
-        public string Description => id;
-        public RiskLevel RiskLevel => RiskLevel.Low;
-        public bool IncludeInTuneUp => true;
-        public bool SupportsUndo => false;
-
-        public bool IsAvailable(out string? unavailableReason)
-        {
-            unavailableReason = null;
-            return true;
-        }
-
-        public Task<AnalysisResult> AnalyzeAsync(ModuleContext context, CancellationToken cancellationToken) =>
-            throw new InvalidOperationException("The scripted host checks this tool.");
-
-        public Task<ExecutionResult> ExecuteAsync(ModuleContext context, AnalysisResult analysis, CancellationToken cancellationToken) =>
-            throw new InvalidOperationException("The scripted host runs this tool.");
-
-        public Task<ExecutionResult> UndoAsync(ModuleContext context, UndoToken token, CancellationToken cancellationToken) =>
-            throw new InvalidOperationException("Nothing to undo.");
     }
 }

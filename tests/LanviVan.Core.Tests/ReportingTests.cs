@@ -5,25 +5,10 @@ using LanviVan.Core.Reporting;
 namespace LanviVan.Core.Tests;
 
 /// <summary>The tune-up report: what it credits to the run, and the HTML file it writes.</summary>
-public sealed class ReportingTests : IDisposable
+public sealed class ReportingTests : TempFolderTest
 {
     private const long GB = 1024L * 1024 * 1024;
     private static readonly DateTimeOffset Started = new(2026, 3, 4, 10, 0, 0, TimeSpan.Zero);
-
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "bf-report-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
-
-    public ReportingTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
-    {
-        _log.Dispose();
-        Directory.Delete(_folder, recursive: true);
-    }
 
     private static Finding Found(string key, FindingSeverity severity) =>
         new() { Key = key, Label = key, Value = severity.ToString(), Severity = severity };
@@ -64,14 +49,14 @@ public sealed class ReportingTests : IDisposable
         Assert.Equal("Freed 2 GB. Health score 95 before, 100 after. The difference is the free space this run made.",
             HtmlReportWriter.Headline(report));
 
-        var first = HtmlReportWriter.Save(report, _log, _folder);
-        var second = HtmlReportWriter.Save(report, _log, _folder);
+        var first = HtmlReportWriter.Save(report, Log, Folder);
+        var second = HtmlReportWriter.Save(report, Log, Folder);
         Assert.NotEqual(first, second);
         Assert.EndsWith("-2.html", second);
         var html = File.ReadAllText(first);
         Assert.Contains("Tune Up report", html);
         Assert.Contains("Content-Security-Policy", html);
-        Assert.Contains(_log.Entries, e => e.Level == LogLevel.Action && e.Result!.Contains(first));
+        Assert.Contains(Log.Entries, e => e.Level == LogLevel.Action && e.Result!.Contains(first));
     }
 
     [Fact]
@@ -101,32 +86,5 @@ public sealed class ReportingTests : IDisposable
         Assert.Contains("Tune Up preview", html);
         Assert.DoesNotContain("<b>Temp</b>", html);
         Assert.Contains("&lt;b&gt;Temp&lt;/b&gt;", html);
-    }
-
-    /// <summary>A tool known by id and name; reports only read those.</summary>
-    private sealed class NamedTool(string id, string name) : IToolModule
-    {
-        public string Id => id;
-        public string Name => name;
-        public ToolCategory Category => ToolCategory.Cleanup;
-        public string Description => name;
-        public RiskLevel RiskLevel => RiskLevel.Low;
-        public bool IncludeInTuneUp => true;
-        public bool SupportsUndo => false;
-
-        public bool IsAvailable(out string? unavailableReason)
-        {
-            unavailableReason = null;
-            return true;
-        }
-
-        public Task<AnalysisResult> AnalyzeAsync(ModuleContext context, CancellationToken cancellationToken) =>
-            throw new InvalidOperationException("A report never checks a tool.");
-
-        public Task<ExecutionResult> ExecuteAsync(ModuleContext context, AnalysisResult analysis, CancellationToken cancellationToken) =>
-            throw new InvalidOperationException("A report never runs a tool.");
-
-        public Task<ExecutionResult> UndoAsync(ModuleContext context, UndoToken token, CancellationToken cancellationToken) =>
-            throw new InvalidOperationException("A report never undoes a tool.");
     }
 }

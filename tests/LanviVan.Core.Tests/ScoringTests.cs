@@ -19,27 +19,23 @@ public sealed class ScoringTests
         Found("disk.free", FindingSeverity.Ok),
     ];
 
-    [Fact]
-    public void AllGoodIsHealthy()
+    // Home's score and the reason it gives: the core areas decide the band; one left unread is
+    // never called healthy.
+    [Theory]
+    [InlineData(null, FindingSeverity.Ok, 100, HealthBand.Healthy, "Healthy", "Nothing important needs attention.")]
+    [InlineData("av.protection", FindingSeverity.Problem, 60, HealthBand.AtRisk, "At risk", "Main thing to look at: av.protection")]
+    [InlineData("disk.health", null, 100, HealthBand.NotFullyChecked, "Not fully checked",
+        "Nothing wrong found, but Brightfix could not check whether the drives are healthy.")]
+    public void TheCoreAreasDecideTheBandAndTheReason(string? key, FindingSeverity? severity, int points, HealthBand band, string label, string reason)
     {
-        var score = HealthScorer.Score(AllChecked());
-
-        Assert.Equal((100, HealthBand.Healthy, "Healthy"), (score.Points, score.Band, score.BandLabel));
-        Assert.True(score.IsComplete);
-    }
-
-    [Fact]
-    public void ADecisiveProblemIsAtRisk()
-    {
-        var findings = AllChecked();
-        findings[0] = Found("av.protection", FindingSeverity.Problem);
+        var findings = AllChecked().Where(f => f.Key != key).ToList();
+        if (severity is { } changed) findings.Add(Found(key!, changed));
 
         var score = HealthScorer.Score(findings);
 
-        Assert.Equal(60, score.Points);
-        Assert.Equal(HealthBand.AtRisk, score.Band);
-        Assert.Equal("At risk", score.BandLabel);
-        Assert.StartsWith("Main thing to look at: av.protection", HealthScorer.Summarise(score));
+        Assert.Equal((points, band, label), (score.Points, score.Band, score.BandLabel));
+        Assert.Equal(band != HealthBand.NotFullyChecked, score.IsComplete);
+        Assert.StartsWith(reason, HealthScorer.Summarise(score));
     }
 
     [Fact]
@@ -55,16 +51,6 @@ public sealed class ScoringTests
         Assert.Equal(100 - 15 - 2, score.Points);
         Assert.Equal(HealthBand.Fair, score.Band);
         Assert.Contains(score.Deductions, d => d.AlreadyCounted);
-    }
-
-    [Fact]
-    public void AnUncheckedCoreAreaIsNotCalledHealthy()
-    {
-        var score = HealthScorer.Score(AllChecked().Where(f => f.Key != "disk.health"));
-
-        Assert.Equal(HealthBand.NotFullyChecked, score.Band);
-        Assert.Equal("Not fully checked", score.BandLabel);
-        Assert.Equal(["whether the drives are healthy"], score.NotChecked);
     }
 
     [Fact]

@@ -1,10 +1,14 @@
+using System.Globalization;
 using LanviVan.Core.Abstractions;
 using LanviVan.Core.Logging;
+using LanviVan.Core.Portable;
 
 namespace LanviVan.Core.Tests;
 
-public sealed class SessionTests
+public sealed class SessionTests : TempFolderTest
 {
+    private static readonly DateTimeOffset At = new(2026, 3, 4, 10, 0, 0, TimeSpan.Zero);
+
     [Fact]
     public void RegistryHoldsEveryToolOnceAndTheTuneUpTakesOnlyLowRiskVolunteers()
     {
@@ -39,5 +43,45 @@ public sealed class SessionTests
         Assert.Contains("    command: reg export x y /y", text);
         Assert.Contains("    exit code: 0", text);
         Assert.Contains(Environment.NewLine + "        line two", text);
+    }
+
+    // L5: an unhandled error is saved as a crash report; a second crash in the same second keeps the
+    // first report, and a folder that cannot be made gives no report rather than a second error.
+    [Fact]
+    public void ACrashIsSavedWithoutOverwritingAnEarlierReport()
+    {
+        var first = CrashReport.Save(Folder, new InvalidOperationException("first failure"), "startup", "1.2.3", At);
+        var second = CrashReport.Save(Folder, new InvalidOperationException("second failure"), "startup", "1.2.3", At);
+
+        Assert.EndsWith("crash-20260304-100000.txt", first);
+        Assert.EndsWith("crash-20260304-100000-2.txt", second);
+        Assert.Contains("first failure", File.ReadAllText(first!));
+        Assert.Contains("Where: startup", File.ReadAllText(second!));
+        Assert.Null(CrashReport.Save(Path.Combine(Folder, "test.log"), null, "startup", "1.2.3", At));
+    }
+
+    // L5 and the portable copy: temp files go on exit, and the exit summary says what the session
+    // left on this PC: the restore point and a booked disk check.
+    [Fact]
+    public void OnExitTempFilesGoAndThePortableSummarySaysWhatWasLeft()
+    {
+        var temps = new TempFileTracker(Folder);
+        var report = temps.NewPath("report", ".html");
+        File.WriteAllText(report, "<html/>");
+        var ledger = new SessionLedger();
+        ledger.RestorePointMade(" ", At);
+        ledger.Ran("repair-disk-check", "Disk Check",
+            new ExecutionResult { ModuleId = "repair-disk-check", Succeeded = true, Summary = "Booked a check.", ChangesApplied = 1 }, At);
+        var root = new DataRootInfo { Mode = DataRootMode.Portable, Root = Folder, MachineRoot = Folder, ExeFolder = Folder };
+
+        var records = temps.CleanUp();
+        var summary = PortableExitSummaryBuilder.Build(root, ledger.RestorePoints, ledger.Runs, 0, "", records, CultureInfo.InvariantCulture);
+
+        Assert.False(File.Exists(report));
+        Assert.Equal(new TempFileRecord(report, Existed: true, Removed: true), Assert.Single(records));
+        Assert.Equal(["Restore point", "Disk Check", "Disk check", Path.GetFileName(report)], summary.Items.Select(i => i.Name));
+        Assert.StartsWith("\"Brightfix\", made at", summary.Items[0].Note);
+        Assert.Equal("Nothing else was saved on this PC. The temporary files it made are gone.", summary.Paragraphs[1]);
+        Assert.Empty(summary.LeftoverTempFiles);
     }
 }

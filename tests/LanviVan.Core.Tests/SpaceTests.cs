@@ -1,22 +1,17 @@
 using LanviVan.Core.Abstractions;
-using LanviVan.Core.Logging;
 using LanviVan.Core.Modules;
-using LanviVan.Core.Safety;
 using LanviVan.Core.Space;
 
 namespace LanviVan.Core.Tests;
 
-public sealed class SpaceTests : IDisposable
+public sealed class SpaceTests : TempFolderTest
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "lv-space-" + Guid.NewGuid().ToString("N"));
     private readonly string _root;
-    private readonly ActionLogger _log;
 
     public SpaceTests()
     {
-        _root = Path.Combine(_folder, "scan");
+        _root = Path.Combine(Folder, "scan");
         Directory.CreateDirectory(_root);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
         // root: a/big.mp4 3000, a/sub/doc.pdf 500, b/photo.JPG 1000, b/noext 10, c/ empty, top.txt 20, link -> a
         Write("a/big.mp4", 3000);
         Write("a/sub/doc.pdf", 500);
@@ -27,25 +22,12 @@ public sealed class SpaceTests : IDisposable
         Directory.CreateSymbolicLink(Path.Combine(_root, "link"), Path.Combine(_root, "a"));
     }
 
-    public void Dispose()
-    {
-        _log.Dispose();
-        try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
-    }
-
     private void Write(string relative, int bytes)
     {
         var path = Path.Combine(_root, relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, new byte[bytes]);
     }
-
-    private ModuleContext Context() => new()
-    {
-        Logger = _log,
-        PathGuard = new SafePathGuard(_log),
-        RegistryBackup = new RegistryBackupService(_log, DateTimeOffset.Now, Path.Combine(_folder, "backups")),
-    };
 
     // space-map: the tool scans its Target through the real folder reader and keeps the report the page shows.
     [Fact]
@@ -104,7 +86,7 @@ public sealed class SpaceTests : IDisposable
         Assert.Equal(3, temp.Nodes.Count);
         Assert.Same(temp, report.AreaFor(temp.Nodes[0]));
         Assert.Null(report.AreaFor(scan.Root));
-        Assert.Empty(scan.FindAll(Path.Combine(_folder, "elsewhere")));
+        Assert.Empty(scan.FindAll(Path.Combine(Folder, "elsewhere")));
     }
 
     [Theory]

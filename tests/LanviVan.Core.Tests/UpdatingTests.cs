@@ -10,31 +10,26 @@ namespace LanviVan.Core.Tests;
 /// The update check, package choice and signer rules, against an update source that is a folder on
 /// this machine. Nothing here reaches a network.
 /// </summary>
-public sealed class UpdatingTests : IDisposable
+public sealed class UpdatingTests : TempFolderTest
 {
     private const string Source = "https://updates.test/update-manifest.json";
     private static readonly Version Running = new(1, 5, 0);
 
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "bf-update-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
     private readonly HttpClient _http;
 
     public UpdatingTests()
     {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-        _http = new HttpClient(new FolderSource(_folder));
+        _http = new HttpClient(new FolderSource(Folder));
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         _http.Dispose();
-        _log.Dispose();
-        Directory.Delete(_folder, recursive: true);
+        base.Dispose();
     }
 
     private void Publish(string version, params string[] blocked) =>
-        File.WriteAllText(Path.Combine(_folder, "update-manifest.json"), JsonSerializer.Serialize(new UpdateManifest
+        File.WriteAllText(Path.Combine(Folder, "update-manifest.json"), JsonSerializer.Serialize(new UpdateManifest
         {
             Version = version,
             DownloadUrl = "https://updates.test/LanviVan.exe",
@@ -43,7 +38,7 @@ public sealed class UpdatingTests : IDisposable
         }));
 
     private Task<UpdateCheckResult> CheckAsync(params string[] candidates) =>
-        UpdateService.CheckCandidatesAsync(_http, _log, candidates, Running, CancellationToken.None);
+        UpdateService.CheckCandidatesAsync(_http, Log, candidates, Running, CancellationToken.None);
 
     [Theory]
     [InlineData("2.0.0", "", UpdateStatus.UpdateAvailable, false)]
@@ -74,7 +69,7 @@ public sealed class UpdatingTests : IDisposable
         Assert.Equal(UpdateStatus.CheckFailed, (await CheckAsync("http://updates.test/update-manifest.json")).Status);
         Assert.Equal(UpdateStatus.CheckFailed, (await CheckAsync("https://updates.test/missing.json")).Status);
 
-        File.WriteAllText(Path.Combine(_folder, "broken.json"), "{ not json");
+        File.WriteAllText(Path.Combine(Folder, "broken.json"), "{ not json");
         var result = await CheckAsync("https://updates.test/broken.json", Source);
         Assert.Equal(UpdateStatus.UpdateAvailable, result.Status);
     }
@@ -149,7 +144,7 @@ public sealed class UpdatingTests : IDisposable
     [Fact]
     public void SettingsAreNotSavedOnAPortableFallback()
     {
-        DataRootInfo Root(DataRootMode mode) => new() { Mode = mode, Root = _folder, MachineRoot = _folder, ExeFolder = _folder };
+        DataRootInfo Root(DataRootMode mode) => new() { Mode = mode, Root = Folder, MachineRoot = Folder, ExeFolder = Folder };
 
         Assert.True(UpdateService.CanSaveSettings(Root(DataRootMode.Installed)));
         Assert.False(UpdateService.CanSaveSettings(Root(DataRootMode.PortableFallback)));

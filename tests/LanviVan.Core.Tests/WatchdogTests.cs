@@ -1,50 +1,38 @@
-using LanviVan.Core.Logging;
 using LanviVan.Core.Platform;
 using LanviVan.Core.Watchdog;
 
 namespace LanviVan.Core.Tests;
 
 /// <summary>The Watchdog run: a fake session read against a baseline on disk, the dedupe, and acknowledging.</summary>
-public sealed class WatchdogTests : IDisposable
+public sealed class WatchdogTests : TempFolderTest
 {
     private const long GiB = 1L << 30;
     private static readonly DateTime Start = new(2026, 3, 2, 9, 0, 0, DateTimeKind.Utc);
 
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "bf-watchdog-" + Guid.NewGuid().ToString("N"));
-    private readonly ActionLogger _log;
-
-    public WatchdogTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _log = new ActionLogger(Path.Combine(_folder, "test.log"));
-    }
-
-    public void Dispose()
-    {
-        _log.Dispose();
-        Directory.Delete(_folder, recursive: true);
-    }
-
     private WatchdogOptions Options(params string[] disabled)
-        => new() { BaselinePath = Path.Combine(_folder, "watchdog.json"), DisabledAlerts = disabled };
+        => new() { BaselinePath = Path.Combine(Folder, "watchdog.json"), DisabledAlerts = disabled };
 
     private Task<WatchdogResult> Run(FakeSession session, DateTime nowUtc, WatchdogOptions? options = null)
-        => WatchdogScanner.RunAsync(options ?? Options(), _log, () => session, nowUtc, CancellationToken.None);
+        => WatchdogScanner.RunAsync(options ?? Options(), Log, () => session, nowUtc, CancellationToken.None);
 
     private static RemoteAccessTool AnyDesk(bool running = false)
         => new("AnyDesk", "AnyDesk", null, running, StartsWithWindows: false, UsuallyManagedIt: false);
 
-    [Fact]
-    public async Task FirstRunStartsWatchingSilentlyAndSavesTheBaseline()
+    // With no records, or records that cannot be read, Watchdog starts watching again without an alert.
+    [Theory]
+    [InlineData(null, WatchdogWording.FirstRun)]
+    [InlineData("not json", WatchdogWording.RestartedWatching)]
+    public async Task FirstRunStartsWatchingSilentlyAndSavesTheBaseline(string? baseline, string summary)
     {
         var session = new FakeSession { Remote = [AnyDesk()] };
+        if (baseline is not null) File.WriteAllText(Options().BaselinePath!, baseline);
 
         var result = await Run(session, Start);
 
         Assert.True(result.IsFirstRun);
         Assert.True(result.BaselineSaved);
         Assert.Empty(result.Alerts);
-        Assert.StartsWith(WatchdogWording.FirstRun, result.Summary);
+        Assert.StartsWith(summary, result.Summary);
         Assert.Equal(WatchdogCheckState.StartedWatching, result.Checks.Single(c => c.Kind == "remote-access").State);
         Assert.True(session.Disposed);
         Assert.True(File.Exists(Options().BaselinePath));
@@ -73,7 +61,7 @@ public sealed class WatchdogTests : IDisposable
         Assert.True(reminder.IsReminder);
 
         // Once seen, it stays quiet.
-        Assert.Equal(1, WatchdogScanner.Acknowledge(Options(), _log, [alert.DedupeKey]));
+        Assert.Equal(1, WatchdogScanner.Acknowledge(Options(), Log, [alert.DedupeKey]));
         Assert.Empty((await Run(session, Start.AddDays(16))).Alerts);
     }
 
@@ -119,17 +107,6 @@ public sealed class WatchdogTests : IDisposable
     }
 
     [Fact]
-    public async Task ADamagedBaselineStartsAgain()
-    {
-        File.WriteAllText(Options().BaselinePath!, "not json");
-
-        var result = await Run(new FakeSession(), Start);
-
-        Assert.True(result.IsFirstRun);
-        Assert.StartsWith(WatchdogWording.RestartedWatching, result.Summary);
-    }
-
-    [Fact]
     public async Task AnotherRunHoldingTheRecordsMeansNothingIsRead()
     {
         var session = new FakeSession();
@@ -139,7 +116,7 @@ public sealed class WatchdogTests : IDisposable
 
         Assert.True(result.AlreadyRunning);
         Assert.False(session.DrivesRead);
-        Assert.Equal(0, WatchdogScanner.Acknowledge(Options(), _log, ["remote-access:anydesk:installed"]));
+        Assert.Equal(0, WatchdogScanner.Acknowledge(Options(), Log, ["remote-access:anydesk:installed"]));
     }
 
     [Theory]

@@ -155,7 +155,7 @@ public sealed class SpaceMapModule : IToolModule, IReadOnlyTool
     private long? ReadRestorePointBytes(string root, ActionLogger logger)
     {
         var letter = Path.TrimEndingDirectorySeparator(root);
-        var volume = CimQuery.QueryFirst($"SELECT DeviceID FROM Win32_Volume WHERE DriveLetter = '{letter.Replace("'", "")}'", logger, Id);
+        var volume = CimQuery.QueryFirst($"SELECT DeviceID FROM Win32_Volume WHERE DriveLetter = '{Hardware.DeviceProblemCodes.WqlString(letter)}'", logger, Id);
         var deviceId = volume?.GetString("DeviceID");
         if (string.IsNullOrEmpty(deviceId)) return null;
 

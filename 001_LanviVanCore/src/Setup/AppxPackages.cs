@@ -33,9 +33,6 @@ public static class AppxPackages
         }
         return new PackageFullName(fullName,
             match.Groups["name"].Value,
-            match.Groups["version"].Value,
-            match.Groups["arch"].Value,
-            match.Groups["resource"].Value,
             match.Groups["publisher"].Value);
     }
 

@@ -6,11 +6,8 @@ namespace LanviVan.Core.Setup;
 /// </summary>
 /// <param name="FullName">The whole name as Windows gave it.</param>
 /// <param name="Name">The package identity name.</param>
-/// <param name="Version">The four-part version.</param>
-/// <param name="Architecture">x86, x64, arm, arm64 or neutral.</param>
-/// <param name="ResourceId">The resource id, usually empty.</param>
 /// <param name="PublisherId">The 13-character publisher hash.</param>
-public sealed record PackageFullName(string FullName, string Name, string Version, string Architecture, string ResourceId, string PublisherId)
+public sealed record PackageFullName(string FullName, string Name, string PublisherId)
 {
     /// <summary>The package family name: the identity name and the publisher hash.</summary>
     public string FamilyName => Name + "_" + PublisherId;

@@ -93,7 +93,7 @@ public static class ShortcutResolver
     }
 
     /// <summary>The parts of a shortcut this reads, from the file's bytes.</summary>
-    internal sealed record LinkData(string? LocalPath, string? RelativePath, string? WorkingDirectory,
+    internal sealed record LinkData(string? LocalPath, string? RelativePath,
         string? Arguments, string? EnvironmentTarget, bool Darwin, string? AppUserModelId)
     {
         /// <summary>
@@ -165,7 +165,7 @@ public static class ShortcutResolver
 
             Next(HasName);
             var relative = Next(HasRelativePath);
-            var working = Next(HasWorkingDir);
+            Next(HasWorkingDir);
             var arguments = Next(HasArguments);
             Next(HasIconLocation);
 
@@ -187,7 +187,7 @@ public static class ShortcutResolver
                 at += size;
             }
 
-            return new LinkData(localPath, relative, working, arguments, environmentTarget, darwin, appId);
+            return new LinkData(localPath, relative, arguments, environmentTarget, darwin, appId);
         }
         catch (ArgumentException)
         {

@@ -39,6 +39,12 @@ public sealed class SpeedUpPageViewModel : PageViewModel
             setup.StageChanged += (_, _) => RaiseSetupChanged();
             setup.PlanChanged += (_, _) => RaiseSetupChanged();
         }
+        // The section's other tools have no card of their own here, so they are listed to be
+        // opened on their own pages, as the Speed up category page lists them without a startup tool.
+        OtherTools = workbench.Modules
+            .Where(m => MainViewModel.NavIdFor(m) == NavId && m != startup && m != memory && m != setup)
+            .ToList();
+        OpenToolCommand = new RelayCommand(p => { if (p is ModuleViewModel tool) shell?.OpenTool(tool, NavId); }, _ => shell is not null);
         // A reset only makes sense while something is pending and nothing is being applied or
         // analysed.
         ResetCommand = new RelayCommand(_ => Module?.SelectNoneCommand.Execute(null), _ => HasPending && !workbench.IsBusy);
@@ -136,6 +142,12 @@ public sealed class SpeedUpPageViewModel : PageViewModel
     public ModuleViewModel? SetupModule { get; }
     public bool HasSetupModule => SetupModule is not null;
     public RelayCommand OpenSetupCommand { get; }
+
+    /// <summary>The section's tools without a card of their own, each opened on its own page.</summary>
+    public IReadOnlyList<ModuleViewModel> OtherTools { get; }
+
+    /// <summary>Opens one of <see cref="OtherTools"/> (p: the tool).</summary>
+    public RelayCommand OpenToolCommand { get; }
     public string SetupStatusText => SetupModule is { } setup
         ? (setup.IsNotChecked ? "Not checked yet. Checking only looks." : setup.Analysis is { } analysis ? analysis.BlockedReason ?? analysis.Summary : setup.RowStatusText)
         : string.Empty;
