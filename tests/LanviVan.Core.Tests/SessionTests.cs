@@ -84,4 +84,48 @@ public sealed class SessionTests : TempFolderTest
         Assert.Equal("Nothing else was saved on this PC. The temporary files it made are gone.", summary.Paragraphs[1]);
         Assert.Empty(summary.LeftoverTempFiles);
     }
+    // L1: the session checks every run against the licence it is handed. With no licence and no
+    // trial a technician tool is refused before it runs; a run the user stops reports as stopped.
+    [Fact]
+    public async Task SessionRefusesTechnicianToolsWithoutALicenceAndReportsAStoppedRun()
+    {
+        using var session = new ToolkitSession(Log);
+        session.EditionAccess = () => Licensing.TechnicianAccess.Fresh(new DateOnly(2026, 1, 1));
+        var analysis = new AnalysisResult { ModuleId = "stops" };
+
+        var refused = await session.ExecuteAsync(new StoppedTool(ToolCategory.Diagnostics), analysis, new ExecutePreconditions());
+        var stopped = await session.ExecuteAsync(new StoppedTool(ToolCategory.Cleanup), analysis, new ExecutePreconditions());
+
+        Assert.False(refused.Result.Succeeded);
+        Assert.False(refused.Result.WasCancelled);
+        Assert.True(stopped.Result.WasCancelled);
+        Assert.Null(stopped.RestorePoint);
+    }
+
+    /// <summary>A tool the user stops while it applies its changes.</summary>
+    private sealed class StoppedTool(ToolCategory category) : IToolModule
+    {
+        public string Id => "stops";
+        public string Name => "Stops";
+        public ToolCategory Category => category;
+        public string Description => Name;
+        public RiskLevel RiskLevel => RiskLevel.Low;
+        public bool IncludeInTuneUp => false;
+        public bool SupportsUndo => false;
+
+        public bool IsAvailable(out string? unavailableReason)
+        {
+            unavailableReason = null;
+            return true;
+        }
+
+        public Task<AnalysisResult> AnalyzeAsync(ModuleContext context, CancellationToken cancellationToken) =>
+            Task.FromResult(new AnalysisResult { ModuleId = Id });
+
+        public Task<ExecutionResult> ExecuteAsync(ModuleContext context, AnalysisResult analysis, CancellationToken cancellationToken) =>
+            throw new OperationCanceledException();
+
+        public Task<ExecutionResult> UndoAsync(ModuleContext context, UndoToken token, CancellationToken cancellationToken) =>
+            throw new OperationCanceledException();
+    }
 }

@@ -261,7 +261,12 @@ public sealed class MainViewModel : ObservableObject
     }
 
     /// <summary>Opens the page or tool a launch names, after a finished background run has handed back.</summary>
-    public void OpenFromLaunch(LaunchRequest launch) => Open(launch.Page, launch.ToolId);
+    public void OpenFromLaunch(LaunchRequest launch)
+    {
+        // Access is checked at the door: the request may name a technician-only or unknown tool.
+        var target = AlertTargets.Resolve(launch, License.Access.CanUseTechnicianFeatures);
+        Open(target.Page, target.ToolId);
+    }
 
     /// <summary>Runs the first look once the window is showing.</summary>
     public async Task InitializeAsync()

@@ -1,5 +1,6 @@
 using LanviVan.Core.Navigation;
 using LanviVan.Core.Platform;
+using LanviVan.Core.Procedures;
 
 namespace LanviVan.App.ViewModels.Pages;
 
@@ -29,16 +30,9 @@ public sealed class HomePageViewModel : PageViewModel
         OpenRecommendationCommand = new RelayCommand(p => { if (p is RecommendationViewModel r) shell.OpenTool(r.Module); });
         OpenHistoryCommand = new RelayCommand(_ => shell.Navigate(AppSections.History));
         UndoSomethingCommand = new RelayCommand(_ => shell.ShowHistoryForUndo());
-        CheckAgainCommand = new AsyncRelayCommand(
-            _ => workbench.Find(Workbench.HealthCheckId) is { } health ? workbench.AnalyzeAsync(health) : Task.CompletedTask,
-            _ => !workbench.IsBusy && workbench.Find(Workbench.HealthCheckId) is not null);
+        CheckAgainCommand = new AsyncRelayCommand(_ => CheckHomeAsync(), _ => !workbench.IsBusy);
 
-        workbench.ToolChecked += (_, module) =>
-        {
-            // A finished Health Check is the full check the settings remember.
-            if (module.Id == Workbench.HealthCheckId) _preferences.LastFullCheck = DateTimeOffset.Now;
-            Refresh();
-        };
+        workbench.ToolChecked += (_, _) => Refresh();
         workbench.BusyChanged += (_, _) => CheckAgainCommand.RaiseCanExecuteChanged();
         Refresh();
     }
@@ -80,6 +74,19 @@ public sealed class HomePageViewModel : PageViewModel
     public AsyncRelayCommand CheckAgainCommand { get; }
 
     public override void OnShown() => Refresh();
+
+    /// <summary>
+    /// Home's full check: its own list of tools, in that order, less any the home check leaves out.
+    /// Only a check that ran to the end counts as the last full check.
+    /// </summary>
+    private async Task CheckHomeAsync()
+    {
+        var tools = BuiltInProcedures.HomeCheckModuleIds
+            .Select(_workbench.Find)
+            .OfType<ModuleViewModel>()
+            .Where(m => AppSections.InHomeCheck(m.Id, m.Category));
+        if (await _workbench.CheckManyAsync(tools)) _preferences.LastFullCheck = DateTimeOffset.Now;
+    }
 
     /// <summary>Rebuilds the cards from every tool's latest check.</summary>
     private void Refresh()
