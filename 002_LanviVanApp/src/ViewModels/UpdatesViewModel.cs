@@ -231,10 +231,10 @@ public sealed class UpdatesViewModel : ObservableObject
                     _pending = null;
                     BannerText = null;
                     var currentOnly = UpdateWording.NothingToInstall(UpdateService.CurrentVersion, result.AvailableVersion);
-                    SetStatus(currentOnly.Title, stamp, "Good", currentOnly.Message);
+                    SetStatus(currentOnly.Message, stamp, "Good", currentOnly.Title);
                     if (userAsked)
                     {
-                        _dialogs.Notify($"{currentOnly.Title}.", NoticeTone.Good);
+                        _dialogs.Notify($"{currentOnly.Message}.", NoticeTone.Good);
                     }
                 }
 
