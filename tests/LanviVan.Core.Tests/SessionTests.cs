@@ -84,6 +84,7 @@ public sealed class SessionTests : TempFolderTest
         Assert.Equal("Nothing else was saved on this PC. The temporary files it made are gone.", summary.Paragraphs[1]);
         Assert.Empty(summary.LeftoverTempFiles);
     }
+
     // L1: the session checks every run against the licence it is handed. With no licence and no
     // trial a technician tool is refused before it runs; a run the user stops reports as stopped.
     [Fact]
@@ -91,10 +92,10 @@ public sealed class SessionTests : TempFolderTest
     {
         using var session = new ToolkitSession(Log);
         session.EditionAccess = () => Licensing.TechnicianAccess.Fresh(new DateOnly(2026, 1, 1));
-        var analysis = new AnalysisResult { ModuleId = "stops" };
+        var analysis = new AnalysisResult { ModuleId = "tidy" };
 
-        var refused = await session.ExecuteAsync(new StoppedTool(ToolCategory.Diagnostics), analysis, new ExecutePreconditions());
-        var stopped = await session.ExecuteAsync(new StoppedTool(ToolCategory.Cleanup), analysis, new ExecutePreconditions());
+        var refused = await session.ExecuteAsync(new TidyTool(RiskLevel.Low, ToolCategory.Diagnostics, stops: true), analysis, new ExecutePreconditions());
+        var stopped = await session.ExecuteAsync(new TidyTool(RiskLevel.Low, stops: true), analysis, new ExecutePreconditions());
 
         Assert.False(refused.Result.Succeeded);
         Assert.False(refused.Result.WasCancelled);
@@ -102,15 +103,40 @@ public sealed class SessionTests : TempFolderTest
         Assert.Null(stopped.RestorePoint);
     }
 
-    /// <summary>A tool the user stops while it applies its changes.</summary>
-    private sealed class StoppedTool(ToolCategory category) : IToolModule
+    // Tune Up: a plan holding a tool that may not run alone runs nothing; an eligible plan runs each
+    // tool's ticked changes through the session.
+    [Fact]
+    public async Task TuneUpRefusesAnIneligibleToolAndRunsTheTickedChangesOfTheRest()
     {
-        public string Id => "stops";
-        public string Name => "Stops";
+        using var session = new ToolkitSession(Log);
+        var runner = new TuneUpRunner(session);
+        var analysis = new AnalysisResult
+        {
+            ModuleId = "tidy",
+            Changes = [new PlannedChange { Kind = ChangeKind.DeleteFile, Target = "a.tmp", BytesReclaimed = 10 }]
+        };
+        var noRestorePoint = new ExecutePreconditions(RestorePointRequired: false);
+
+        var refused = await runner.RunAsync(
+            new TuneUpPlan([new TuneUpStep(new TidyTool(RiskLevel.Medium), analysis)], []), noRestorePoint);
+        var ran = await runner.RunAsync(
+            new TuneUpPlan([new TuneUpStep(new TidyTool(RiskLevel.Low), analysis)], []), noRestorePoint);
+
+        Assert.True(refused.StoppedEarly);
+        Assert.Empty(refused.Outcomes);
+        Assert.False(ran.StoppedEarly);
+        Assert.Equal(10, Assert.Single(ran.Outcomes).Result.BytesReclaimed);
+    }
+
+    /// <summary>A tool that applies whatever is ticked, or that the user stops while it applies.</summary>
+    private sealed class TidyTool(RiskLevel risk, ToolCategory category = ToolCategory.Cleanup, bool stops = false) : IToolModule
+    {
+        public string Id => "tidy";
+        public string Name => "Tidy";
         public ToolCategory Category => category;
         public string Description => Name;
-        public RiskLevel RiskLevel => RiskLevel.Low;
-        public bool IncludeInTuneUp => false;
+        public RiskLevel RiskLevel => risk;
+        public bool IncludeInTuneUp => true;
         public bool SupportsUndo => false;
 
         public bool IsAvailable(out string? unavailableReason)
@@ -122,10 +148,21 @@ public sealed class SessionTests : TempFolderTest
         public Task<AnalysisResult> AnalyzeAsync(ModuleContext context, CancellationToken cancellationToken) =>
             Task.FromResult(new AnalysisResult { ModuleId = Id });
 
-        public Task<ExecutionResult> ExecuteAsync(ModuleContext context, AnalysisResult analysis, CancellationToken cancellationToken) =>
-            throw new OperationCanceledException();
+        public Task<ExecutionResult> ExecuteAsync(ModuleContext context, AnalysisResult analysis, CancellationToken cancellationToken)
+        {
+            if (stops)
+                throw new OperationCanceledException();
+            var ticked = analysis.Changes.Where(c => c.Selected).ToList();
+            return Task.FromResult(new ExecutionResult
+            {
+                ModuleId = Id,
+                Succeeded = true,
+                ChangesApplied = ticked.Count,
+                BytesReclaimed = ticked.Sum(c => c.BytesReclaimed)
+            });
+        }
 
         public Task<ExecutionResult> UndoAsync(ModuleContext context, UndoToken token, CancellationToken cancellationToken) =>
-            throw new OperationCanceledException();
+            throw new InvalidOperationException("Nothing to undo.");
     }
 }
