@@ -983,11 +983,10 @@ public sealed class HealthCheckModule : IToolModule
                     continue;
                 }
 
-                latest = when;
-                // If the value cannot be converted, the exception is caught below, so the entry is
-                // skipped. The time was already taken, though, so an older index can stand
-                // alongside a newer date.
+                // If the value cannot be converted, the exception is caught below and the entry is
+                // skipped whole, so the date shown always belongs to the index shown.
                 index = Convert.ToDouble(metric["SystemStabilityIndex"]);
+                latest = when;
             }
             catch
             {

@@ -221,8 +221,8 @@ public sealed class StartupManagerModule : IToolModule, IHasCarefulTick, IHasRis
             }
 
             // Each approved key is exported once per run. Later entries under the same key reuse
-            // that first backup. If the first export fails, the key is not added to `exported`
-            // again, so later entries under it are not retried and go straight to the write.
+            // that first backup. A failed export takes the key out of `exported` again, so the
+            // next entry under it tries the backup afresh rather than writing without one.
             if (exported.Add(state.ApprovedKeyPath))
             {
                 // A failed backup skips the entry without writing, so every written key has an
@@ -231,6 +231,7 @@ public sealed class StartupManagerModule : IToolModule, IHasCarefulTick, IHasRis
                     .ConfigureAwait(false);
                 if (!backup.Succeeded)
                 {
+                    exported.Remove(state.ApprovedKeyPath);
                     warnings.Add($"Could not back up {state.ApprovedKeyPath}, so {state.DisplayName} was left alone.");
                     skipped++;
                     continue;

@@ -1396,7 +1396,7 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
     void OnLogEntry(object? sender, LogEntry entry)
     {
         // Diagnostic lines stay in the file for problem reports but do not belong in the visible log.
-        if (entry.Level == Core.Logging.LogLevel.Info) return;
+        if (entry.Level == Core.Logging.LogLevel.Debug) return;
 
         // The logger can be written from any thread. Entries are queued under the lock and one
         // drain is posted to the UI thread for each batch.

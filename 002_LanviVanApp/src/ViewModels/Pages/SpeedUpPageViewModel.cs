@@ -22,7 +22,7 @@ public sealed class SpeedUpPageViewModel : PageViewModel
         // Opening the memory tool also starts its check, but only when the tool has not been
         // checked yet and nothing else is running. The result is not awaited, so the click returns
         // at once.
-        OpenMemoryCommand = new RelayCommand(_ => { if (memory is not null && shell is not null) { shell.OpenTool(memory, "speed"); if (memory.Stage == ToolStage.Clear && !workbench.IsBusy) _ = workbench.AnalyzeAsync(memory); } }, _ => memory is not null && shell is not null);
+        OpenMemoryCommand = new RelayCommand(_ => { if (memory is not null && shell is not null) { shell.OpenTool(memory, "speed"); if (memory.Stage == ToolStage.NotChecked && !workbench.IsBusy) _ = workbench.AnalyzeAsync(memory); } }, _ => memory is not null && shell is not null);
         if (memory is not null)
         {
             // The memory card text is worked out from the module, so it has to be raised again
@@ -32,8 +32,8 @@ public sealed class SpeedUpPageViewModel : PageViewModel
         }
         SetupModule = setup;
         // This follows the same pattern as the memory tool: open it, then start a first check only
-        // if it is clear and the workbench is idle.
-        OpenSetupCommand = new RelayCommand(_ => { if (setup is not null && shell is not null) { shell.OpenTool(setup, "speed"); if (setup.Stage == ToolStage.Clear && !workbench.IsBusy) _ = workbench.AnalyzeAsync(setup); } }, _ => setup is not null && shell is not null);
+        // if it has not been checked and the workbench is idle.
+        OpenSetupCommand = new RelayCommand(_ => { if (setup is not null && shell is not null) { shell.OpenTool(setup, "speed"); if (setup.Stage == ToolStage.NotChecked && !workbench.IsBusy) _ = workbench.AnalyzeAsync(setup); } }, _ => setup is not null && shell is not null);
         if (setup is not null)
         {
             setup.StageChanged += (_, _) => RaiseSetupChanged();
@@ -249,7 +249,7 @@ public sealed class SpeedUpPageViewModel : PageViewModel
     {
         // Showing the page starts a check only the first time, or after the tool returns to Clear.
         // It never starts one on top of running work.
-        if (Module is { Stage: ToolStage.Clear } && !Workbench.IsBusy)
+        if (Module is { Stage: ToolStage.NotChecked or ToolStage.Clear } && !Workbench.IsBusy)
         {
             _ = Workbench.AnalyzeAsync(Module);
         }

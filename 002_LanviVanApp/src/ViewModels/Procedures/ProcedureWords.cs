@@ -307,11 +307,11 @@ public sealed class PlanStepViewModel : ObservableObject
         get => _isExpanded;
         set
         {
-            // ExpandText is raised only when the value really changed. ExpandName is not raised
-            // here.
+            // ExpandText and ExpandName are raised only when the value really changed.
             if (SetProperty(ref _isExpanded, value))
             {
                 OnPropertyChanged(nameof(ExpandText));
+                OnPropertyChanged(nameof(ExpandName));
             }
         }
     }
