@@ -38,7 +38,7 @@ public sealed class BackgroundTests : TempFolderTest
         var parts = new FakeParts(Folder, Log) { IsElevated = elevated, IsPortable = portable };
         parts.Settings.Save(new PlusSettings { AutopilotOn = true, WatchdogOn = true, StartupHistoryOn = true });
 
-        var exit = await new BackgroundRunner(parts.Build(), () => Now).RunAsync(BackgroundJob.All, CancellationToken.None);
+        var exit = await new BackgroundRunner(parts.Build()).RunAsync(BackgroundJob.All, CancellationToken.None);
 
         Assert.Equal(code, exit);
         Assert.Equal(0, parts.AutopilotRuns + parts.CheckRuns);
@@ -103,7 +103,7 @@ public sealed class BackgroundTests : TempFolderTest
         var tidy = Notice("Brightfix tidied up");
 
         // Inside the day everything waits, the same message only once.
-        var held = BackgroundRunner.PlanNotice([alert], [alert with { HeldAt = Now }, tidy], Now.AddHours(-3), Now);
+        var held = BackgroundRunner.PlanNotice([alert], [alert, tidy], Now.AddHours(-3), Now);
         Assert.Null(held.Show);
         Assert.Equal(new[] { "Startup got slower", "Brightfix tidied up" }, held.Pending.Select(n => n.Message.Title));
 
@@ -136,7 +136,7 @@ public sealed class BackgroundTests : TempFolderTest
     }
 
     private static PendingNotice Notice(string title)
-        => new(new ToastMessage(title, title + ".", "Review", "brightfix:home"), Now.AddDays(-1));
+        => new(new ToastMessage(title, title + ".", "Review", "brightfix:home"));
 
     /// <summary>The runner's parts, with every outside piece replaced by one that counts its calls.</summary>
     private sealed class FakeParts(string folder, ActionLogger log)
@@ -186,7 +186,6 @@ public sealed class BackgroundTests : TempFolderTest
             OnAcPower = () => true,
             RestartPending = () => false,
             ThisVersionWithdrawn = _ => Task.FromResult(false),
-            CategoryOf = _ => null,
         };
     }
 

@@ -12,46 +12,36 @@ namespace LanviVan.Core.Background;
 public sealed class BackgroundRunner
 {
     /// <summary>The lock the program holds while it changes things; Autopilot and app updates only run while holding it.</summary>
-    public const string ChangingLock = "Global\\Alberio.Changing";
+    private const string ChangingLock = "Global\\Alberio.Changing";
 
     /// <summary>How many alerts one run may put in its notification before they are summed up.</summary>
-    public const int MaxAlertToasts = 1;
+    private const int MaxAlertToasts = 1;
 
     /// <summary>How many notifications wait for a later run at most; the oldest go first.</summary>
-    public const int MaxHeldNotices = 10;
+    private const int MaxHeldNotices = 10;
 
     /// <summary>At most one Windows notification a day for all of Brightfix.</summary>
-    public static readonly TimeSpan NotificationCooldown = TimeSpan.FromDays(1);
+    private static readonly TimeSpan NotificationCooldown = TimeSpan.FromDays(1);
 
     /// <summary>Said when this version was withdrawn, so nothing unattended changes the PC with it.</summary>
-    public const string WithdrawnReason = "This version of Brightfix has been withdrawn, so Autopilot changed nothing. "
+    private const string WithdrawnReason = "This version of Brightfix has been withdrawn, so Autopilot changed nothing. "
         + "Open Brightfix to update it.";
 
     /// <summary>Said when the program was busy changing something when Autopilot's turn came.</summary>
-    public const string BusyReason = "Brightfix was busy changing something on this PC, so Autopilot waited. "
+    private const string BusyReason = "Brightfix was busy changing something on this PC, so Autopilot waited. "
         + "It runs the next time Brightfix checks.";
 
     private const string LogId = "background";
 
     private readonly BackgroundRunnerParts _parts;
-    private readonly Func<DateTimeOffset> _clock;
 
-    public BackgroundRunner(BackgroundRunnerParts parts)
-        : this(parts, () => DateTimeOffset.Now)
-    {
-    }
-
-    internal BackgroundRunner(BackgroundRunnerParts parts, Func<DateTimeOffset> clock)
-    {
-        _parts = parts ?? throw new ArgumentNullException(nameof(parts));
-        _clock = clock ?? throw new ArgumentNullException(nameof(clock));
-    }
+    public BackgroundRunner(BackgroundRunnerParts parts) => _parts = parts ?? throw new ArgumentNullException(nameof(parts));
 
     /// <summary>Runs <paramref name="job" /> and returns the process exit code the planner chose.</summary>
     public async Task<int> RunAsync(BackgroundJob job, CancellationToken cancellationToken)
     {
         var log = _parts.Logger;
-        var now = _clock();
+        var now = DateTimeOffset.Now;
         var access = _parts.Access();
         var settings = _parts.Settings.Load();
         var state = _parts.State.Load();
@@ -91,7 +81,7 @@ public sealed class BackgroundRunner
         }
 
         var alerts = new List<BackgroundAlert>();
-        var toasts = new List<(ToastMessage Message, string? Kind)>();
+        var toasts = new List<ToastMessage>();
         try
         {
             if (decision.RunWatchdog)
@@ -102,7 +92,7 @@ public sealed class BackgroundRunner
                 {
                     LastWatchdog = new WatchdogRunRecord
                     {
-                        When = _clock(),
+                        When = DateTimeOffset.Now,
                         Alerts = found.Count,
                         Summary = WatchdogWording.RunSummary(found.Count),
                     },
@@ -130,13 +120,11 @@ public sealed class BackgroundRunner
             // What did happen is written down even when a later step failed, so the Plus page and
             // the next run's schedule see it.
             var fitted = alerts
-                .Select(a => AlertTargets.Fit(a, access.CanUseTechnicianFeatures, _parts.CategoryOf))
+                .Select(a => AlertTargets.Fit(a, access.CanUseTechnicianFeatures))
                 .ToList();
-            state = state with { RecentAlerts = RecentAlertList.Merge(state.RecentAlerts, fitted.Select(Acknowledgeable), _clock()) };
+            state = state with { RecentAlerts = RecentAlertList.Merge(state.RecentAlerts, fitted.Select(Acknowledgeable), DateTimeOffset.Now) };
 
-            var alertToasts = WatchdogWording.Notifications(fitted, MaxAlertToasts)
-                .Select(m => (m, fitted.Count == 1 ? fitted[0].Kind : null));
-            state = Notify(state, alertToasts.Concat(toasts).ToList());
+            state = Notify(state, WatchdogWording.Notifications(fitted, MaxAlertToasts).Concat(toasts).ToList());
             _parts.State.Save(state);
         }
 
@@ -172,16 +160,16 @@ public sealed class BackgroundRunner
     }
 
     /// <summary>Autopilot and then app updates, both under the shared lock and never on a withdrawn version.</summary>
-    private async Task<(BackgroundState State, List<(ToastMessage, string?)> Toasts)> RunAutopilotAsync(
+    private async Task<(BackgroundState State, List<ToastMessage> Toasts)> RunAutopilotAsync(
         BackgroundState state, PlusSettings settings, TechnicianAccess access, CancellationToken cancellationToken)
     {
         var log = _parts.Logger;
-        var toasts = new List<(ToastMessage, string?)>();
+        var toasts = new List<ToastMessage>();
 
         if (await _parts.ThisVersionWithdrawn(cancellationToken).ConfigureAwait(false))
         {
             log.Warning(WithdrawnReason, LogId);
-            return (state with { LastSkippedAt = _clock(), LastSkippedReason = WithdrawnReason }, toasts);
+            return (state with { LastSkippedAt = DateTimeOffset.Now, LastSkippedReason = WithdrawnReason }, toasts);
         }
 
         using var held = _parts.Locks.TryAcquire(ChangingLock);
@@ -189,11 +177,11 @@ public sealed class BackgroundRunner
         {
             // Left due, so the next run tries again.
             log.Info(BusyReason, LogId);
-            return (state with { LastSkippedAt = _clock(), LastSkippedReason = BusyReason }, toasts);
+            return (state with { LastSkippedAt = DateTimeOffset.Now, LastSkippedReason = BusyReason }, toasts);
         }
 
         var result = await _parts.Autopilot().RunAsync(cancellationToken).ConfigureAwait(false);
-        var when = _clock();
+        var when = DateTimeOffset.Now;
         // A completed run replaces the last run and clears a skip; one that did not complete is
         // recorded as a skip, so Autopilot stays due and the last completed run stays shown.
         state = result.Completed
@@ -217,8 +205,8 @@ public sealed class BackgroundRunner
         {
             // Updates Autopilot's clean-up leaves half-installed are only finished by a restart.
             var body = _parts.RestartPending() ? said + " " + AutopilotWording.RestartSentence : said;
-            toasts.Add((new ToastMessage(AutopilotWording.NotificationTitle, body, AutopilotWording.SeeWhatChangedButton,
-                LaunchArguments.HistoryLink), AutopilotWording.ModuleId));
+            toasts.Add(new ToastMessage(AutopilotWording.NotificationTitle, body, AutopilotWording.SeeWhatChangedButton,
+                LaunchArguments.HistoryLink));
         }
 
         var apps = await _parts.AppUpdates()
@@ -226,7 +214,7 @@ public sealed class BackgroundRunner
             .ConfigureAwait(false);
         if (apps.Listed is { } listed)
         {
-            state = state with { KnownApps = AppAutoUpdateRules.MergeKnown(state.KnownApps, listed, _clock()) };
+            state = state with { KnownApps = AppAutoUpdateRules.MergeKnown(state.KnownApps, listed, DateTimeOffset.Now) };
         }
 
         // A quiet result (off, unlicensed, nothing agreed to) leaves the last run as it was.
@@ -236,7 +224,7 @@ public sealed class BackgroundRunner
             {
                 LastAppUpdates = new AppUpdatesRunRecord
                 {
-                    When = _clock(),
+                    When = DateTimeOffset.Now,
                     Updated = apps.Count(AppUpdateOutcomeKind.Updated),
                     Skipped = apps.Count(AppUpdateOutcomeKind.SkippedOpen) + apps.Count(AppUpdateOutcomeKind.SkippedBattery)
                         + apps.Count(AppUpdateOutcomeKind.NotReached),
@@ -248,8 +236,8 @@ public sealed class BackgroundRunner
 
         if (apps.Notification is { } appsSaid)
         {
-            toasts.Add((new ToastMessage(AutopilotWording.NotificationTitle, appsSaid, AutopilotWording.SeeWhatChangedButton,
-                LaunchArguments.HistoryLink), AppAutoUpdateRules.ModuleId));
+            toasts.Add(new ToastMessage(AutopilotWording.NotificationTitle, appsSaid, AutopilotWording.SeeWhatChangedButton,
+                LaunchArguments.HistoryLink));
         }
 
         return (state, toasts);
@@ -265,10 +253,10 @@ public sealed class BackgroundRunner
             : alert;
 
     /// <summary>Shows this run's notifications, or holds them, and records which.</summary>
-    private BackgroundState Notify(BackgroundState state, IReadOnlyList<(ToastMessage Message, string? Kind)> fresh)
+    private BackgroundState Notify(BackgroundState state, IReadOnlyList<ToastMessage> fresh)
     {
-        var now = _clock();
-        var plan = PlanNotice(state.HeldNotices, fresh.Select(f => new PendingNotice(f.Message, now, f.Kind)).ToList(),
+        var now = DateTimeOffset.Now;
+        var plan = PlanNotice(state.HeldNotices, fresh.Select(m => new PendingNotice(m)).ToList(),
             state.LastNotifiedAt, now);
         if (plan.Show is null)
         {
@@ -303,7 +291,7 @@ public sealed class BackgroundRunner
     internal static NoticePlan PlanNotice(
         IReadOnlyList<PendingNotice> held, IReadOnlyList<PendingNotice> fresh, DateTimeOffset? lastNotifiedAt, DateTimeOffset now)
     {
-        // The same message raised again while it waits is held once, at its newer time.
+        // The same message raised again while it waits is held once, in its newer place.
         var pending = Cap((held ?? []).Concat(fresh)
             .Reverse()
             .DistinctBy(n => (n.Message.Title, n.Message.Body))

@@ -1,4 +1,3 @@
-using LanviVan.Core.Abstractions;
 using LanviVan.Core.Licensing;
 using LanviVan.Core.Logging;
 
@@ -58,10 +57,4 @@ public sealed class BackgroundRunnerParts
 
     /// <summary>Whether this version of Brightfix has been withdrawn, asked live.</summary>
     public required Func<CancellationToken, Task<bool>> ThisVersionWithdrawn { get; init; }
-
-    /// <summary>
-    /// The category of a module id, for dropping an alert's tool link the person cannot open.
-    /// Null asks the registered modules (<see cref="AlertTargets.CategoryOf" />).
-    /// </summary>
-    public Func<string, ToolCategory?>? CategoryOf { get; init; }
 }

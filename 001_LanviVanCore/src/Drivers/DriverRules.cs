@@ -1,5 +1,6 @@
 using System.Globalization;
 using LanviVan.Core.Abstractions;
+using LanviVan.Core.Platform;
 
 namespace LanviVan.Core.Drivers;
 
@@ -29,7 +30,7 @@ public static class DriverRules
     }
 
     /// <summary>An HRESULT the way Windows writes it, e.g. <c>0x80240022</c>.</summary>
-    public static string Hex(int hresult) => "0x" + hresult.ToString("X8", CultureInfo.InvariantCulture);
+    public static string Hex(int hresult) => UpdateErrors.Format(hresult);
 
     /// <summary>
     /// The devices an update is for: those listing its hardware id among their hardware ids first, then those

@@ -21,9 +21,6 @@ public sealed class WindowsDriverPlatform(ActionLogger logger) : IDriverPlatform
     private const string MdmKey = @"SOFTWARE\Microsoft\PolicyManager\current\device\Update";
     private const string BitLockerNamespace = @"root\CIMV2\Security\MicrosoftVolumeEncryption";
 
-    /// <summary>The name Windows Update records as the program asking.</summary>
-    private const string ClientName = "Brightfix";
-
     /// <inheritdoc />
     public DriverPolicyFacts ReadPolicy()
     {
@@ -70,7 +67,7 @@ public sealed class WindowsDriverPlatform(ActionLogger logger) : IDriverPlatform
         }
         catch (COMException ex)
         {
-            logger.Warning("The Windows Update driver search failed.", ModuleId, DriverRules.Hex(ex.HResult));
+            logger.Warning("The Windows Update driver search failed.", ModuleId, UpdateErrors.Format(ex.HResult));
             return new DriverSearchResult([], UpdateErrors.Explain(ex.HResult).Meaning, ex.HResult);
         }
     }, cancellationToken);
@@ -185,7 +182,7 @@ public sealed class WindowsDriverPlatform(ActionLogger logger) : IDriverPlatform
     {
         Type type = Type.GetTypeFromProgID("Microsoft.Update.Session", throwOnError: true)!;
         dynamic session = Activator.CreateInstance(type)!;
-        session.ClientApplicationID = ClientName;
+        session.ClientApplicationID = AppInfo.Name;
         return session;
     }
 

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
 using LanviVan.Core.Logging;
+using LanviVan.Core.Modules;
 using LanviVan.Core.Platform;
 
 namespace LanviVan.Core.Drivers;
@@ -11,17 +12,16 @@ namespace LanviVan.Core.Drivers;
 /// <c>Win32_PnPSignedDriver</c> says which devices run on each one and whether Windows holds its signature valid.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public sealed class WindowsDriverStoreReader(ActionLogger logger) : IDriverStoreReader
+public sealed partial class WindowsDriverStoreReader(ActionLogger logger) : IDriverStoreReader
 {
     private const string ModuleId = "driver-inventory";
 
     /// <inheritdoc />
     public IReadOnlyList<DriverPackage> Packages()
     {
-        string pnputil = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "pnputil.exe");
         // The interface is synchronous, and the runner does not come back to the caller's context, so waiting
         // here cannot lock up.
-        ProcessResult result = ProcessRunner.RunAsync(pnputil, "/enum-drivers", logger, ModuleId, TimeSpan.FromMinutes(2))
+        ProcessResult result = ProcessRunner.RunAsync(DriverBackupModule.PnpUtilPath, "/enum-drivers", logger, ModuleId, TimeSpan.FromMinutes(2))
             .GetAwaiter().GetResult();
         if (!result.Succeeded)
         {
@@ -129,11 +129,9 @@ public sealed class WindowsDriverStoreReader(ActionLogger logger) : IDriverStore
 
     private static string? Blank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
-    private static readonly Regex OemInfPattern = new(@"^oem\d+\.inf$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    [GeneratedRegex(@"^oem\d+\.inf$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    private static partial Regex OemInf();
 
-    private static readonly Regex VersionPattern = new(@"^(?<date>\d{1,2}/\d{1,2}/\d{4})\s+(?<version>\S+)$", RegexOptions.CultureInvariant);
-
-    private static Regex OemInf() => OemInfPattern;
-
-    private static Regex VersionLine() => VersionPattern;
+    [GeneratedRegex(@"^(?<date>\d{1,2}/\d{1,2}/\d{4})\s+(?<version>\S+)$", RegexOptions.CultureInvariant)]
+    private static partial Regex VersionLine();
 }

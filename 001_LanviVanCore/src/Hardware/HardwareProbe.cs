@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.ServiceProcess;
 using LanviVan.Core.Logging;
+using LanviVan.Core.Modules;
 using LanviVan.Core.Platform;
 using LanviVan.Core.Technician;
 
@@ -22,10 +23,10 @@ public static class HardwareProbe
     private const string WmiNamespace = @"root\wmi";
 
     /// <summary>Windows PowerShell, where the memory agent's cmdlets live.</summary>
-    public static string PowerShellPath => Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe");
+    public static string PowerShellPath => StartMenuRepairModule.PowerShell;
 
     /// <summary>The PnP utility, for turning devices on and off and looking for hardware changes.</summary>
-    public static string PnpUtilPath => Path.Combine(Environment.SystemDirectory, "pnputil.exe");
+    public static string PnpUtilPath => DriverBackupModule.PnpUtilPath;
 
     /// <summary><c>pnputil /scan-devices</c> and <c>/enable-device</c> came with Windows 10 version 2004 (build 19041).</summary>
     public static bool CanRescan => Environment.OSVersion.Version.Build >= 19041 && File.Exists(PnpUtilPath);

@@ -166,7 +166,7 @@ public static class InvoiceExport
                 // not misread.
                 using var writer = new StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
                 writer.Write(csv);
-                logger.Action($"Exported {count} invoice{(count == 1 ? "" : "s")} to a spreadsheet file", LogId, result: path);
+                logger.Action($"Exported {count} invoice{(count == 1 ? "" : "s")} to a spreadsheet file", LogId, path: path);
                 return path;
             }
             catch (IOException) when (File.Exists(path) || Directory.Exists(path))

@@ -6,7 +6,7 @@ namespace LanviVan.Core.Jobs;
 public static class InvoiceNumbers
 {
     /// <summary>The longest prefix accepted.</summary>
-    public const int MaxPrefixLength = 20;
+    private const int MaxPrefixLength = 20;
 
     /// <summary>Characters a prefix may hold besides letters and digits.</summary>
     private const string PrefixPunctuation = "-_/.#";

@@ -23,7 +23,7 @@ public static class JobBillingReport
     private const string LogId = "jobs";
 
     // Appended after the customer report's styles.
-    internal const string Css =
+    private const string Css =
 """
 table.lines td.num, table.lines th.num, table.totals td { text-align: right; white-space: nowrap; }
 table.totals { margin-left: auto; width: auto; min-width: 280px; }

@@ -6,7 +6,7 @@ namespace LanviVan.Core.Jobs;
 public static class JobNumbers
 {
     /// <summary>The longest job number accepted.</summary>
-    public const int MaxLength = 40;
+    private const int MaxLength = 40;
 
     /// <summary>
     /// The day's first free number, such as <c>20250303-01</c>: the date the job came in, then a

@@ -140,7 +140,7 @@ public sealed class ShopProfileStore
             // Unlike the invoice counter this writes the file in place, and it takes no lock, so a
             // save at the same moment as a number being taken can undo the counter step.
             File.WriteAllText(FilePath, JsonSerializer.Serialize(profile, Json));
-            _logger?.Action("Saved the shop details for customer reports", LogId, result: FilePath);
+            _logger?.Action("Saved the shop details for customer reports", LogId, path: FilePath);
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -227,7 +227,7 @@ public sealed class ShopProfileStore
                 stream.Write(bytes);
             }
 
-            _logger?.Action("Saved the shop logo for customer reports", LogId, result: target);
+            _logger?.Action("Saved the shop logo for customer reports", LogId, path: target);
             return new LogoImportResult(true, "Logo saved.", name);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
@@ -255,4 +255,3 @@ public sealed class ShopProfileStore
         }
     }
 }
-

@@ -334,7 +334,7 @@ public static class LicenseWording
     /// The link to get or renew a licence: a renewal for the edition of an ended plan, otherwise
     /// the Technician page.
     /// </summary>
-    public static (string, string) GetLicenseLink(TechnicianAccess access)
+    public static (string Label, string Url) GetLicenseLink(TechnicianAccess access)
     {
         // access.License is read below, so a null access is refused up front.
         ArgumentNullException.ThrowIfNull(access);

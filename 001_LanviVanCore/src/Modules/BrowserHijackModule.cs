@@ -101,8 +101,6 @@ public sealed class BrowserHijackModule : IToolModule
     /// </summary>
     private const ChangeKind FileEdit = ChangeKind.DeleteFile;
 
-    internal const string InternetSettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
-
     public string Id => "browser-hijack";
     public string Name => "Browser Hijack Check";
     public ToolCategory Category => ToolCategory.Security;
@@ -357,13 +355,13 @@ public sealed class BrowserHijackModule : IToolModule
             {
                 Kind = ChangeKind.RegistryWrite,
                 Description = "Switch your proxy off, so your browsing connects directly.",
-                Target = $@"{userPrefix}\{InternetSettings}: ProxyEnable=0, proxy and setup script off in DefaultConnectionSettings",
+                Target = $@"{userPrefix}\{NetworkResetModule.InternetSettingsKey}: ProxyEnable=0, proxy and setup script off in DefaultConnectionSettings",
                 Group = ProxyGroup,
                 IsReversible = true,
                 // A VPN or filtering program may need it, so it is suggested but not ticked.
                 Selected = false,
                 Suggested = true,
-                State = new ProxyFix($@"{userPrefix}\{InternetSettings}"),
+                State = new ProxyFix($@"{userPrefix}\{NetworkResetModule.InternetSettingsKey}"),
             });
         }
         else if (user is not null)

@@ -11,14 +11,8 @@ namespace LanviVan.Core.Modules;
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public sealed class SlowPcCheckModule : IToolModule, IReadOnlyTool
 {
-    /// <summary>How many seconds to watch; the option a procedure or the technician can set.</summary>
-    public const string SecondsOption = "seconds";
-
-    /// <summary>A minute, as the description promises.</summary>
-    public const int DefaultSeconds = 60;
-
-    /// <summary>The longest watch asked for; longer runs say nothing a minute or ten do not.</summary>
-    public const int MaxSeconds = 600;
+    /// <summary>How many seconds to watch: a minute, as the description promises.</summary>
+    private const int Seconds = 60;
 
     public string Id => "slow-pc-check";
     public string Name => SlowPcWording.ToolName;
@@ -36,28 +30,25 @@ public sealed class SlowPcCheckModule : IToolModule, IReadOnlyTool
     }
 
     /// <summary>
-    /// Reads the PC's standing facts, watches for the requested seconds, and judges the run.
+    /// Reads the PC's standing facts, watches for a minute, and judges the run.
     /// Cancelling during the watch stops it early; what ran is still judged, and the result says
     /// the test was stopped.
     /// </summary>
     public async Task<AnalysisResult> AnalyzeAsync(ModuleContext context, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(context);
-        // Fewer seconds than the rules need would only ever say "too soon to tell".
-        var seconds = Math.Clamp(context.GetInt(SecondsOption, DefaultSeconds), SlowPcAdvisor.MinSamples, MaxSeconds);
-
         context.Report(Id, SlowPcWording.StartingMessage, 0);
         var facts = await Task.Run(() => SlowPcSampler.ReadFacts(context.Logger), cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
 
         context.Report(Id, SlowPcWording.WatchingMessage, 2);
-        var run = await SlowPcSampler.WatchAsync(seconds, facts.SystemDrive,
-            done => context.Report(Id, SlowPcWording.WatchingMessage, 2 + 96.0 * done / seconds, $"{done} of {seconds} seconds"),
+        var run = await SlowPcSampler.WatchAsync(Seconds, facts.SystemDrive,
+            done => context.Report(Id, SlowPcWording.WatchingMessage, 2 + 96.0 * done / Seconds, $"{done} of {Seconds} seconds"),
             cancellationToken).ConfigureAwait(false);
 
         var findings = SlowPcAdvisor.Build(run, facts);
         var summary = SlowPcAdvisor.Summarise(run, facts);
-        context.Logger.Info($"{Name}: {run.Samples.Count} of {seconds} seconds sampled"
+        context.Logger.Info($"{Name}: {run.Samples.Count} of {Seconds} seconds sampled"
             + (run.Stopped ? " (stopped early)" : "") + $" on PhysicalDisk({run.DiskInstance}). {summary}", Id);
         if (run.NotAdded.Count > 0)
             context.Logger.Debug("Counters Windows would not add: " + string.Join(", ", run.NotAdded), Id);

@@ -20,12 +20,6 @@ public sealed class SpaceMapModule : IToolModule, IReadOnlyTool
     /// <summary>How many folders the Largest folders tab lists.</summary>
     internal const int LargestFolderCount = 100;
 
-    private readonly ISpaceSource _source;
-
-    public SpaceMapModule() : this(new FileSystemSpaceSource()) { }
-
-    internal SpaceMapModule(ISpaceSource source) => _source = source;
-
     public string Id => "space-map";
     public string Name => "What's Taking Up Space";
     public ToolCategory Category => ToolCategory.Cleanup;
@@ -68,7 +62,7 @@ public sealed class SpaceMapModule : IToolModule, IReadOnlyTool
         var progress = new InlineProgress<SpaceScanProgress>(p => context.Report(Id,
             $"Looked at {SpaceSummaryText.Count(p.Files, "file", "files")} in {SpaceSummaryText.Count(p.Folders, "folder", "folders")} ({ByteSize.Format(p.Bytes)})",
             currentItem: root));
-        var scan = await new SpaceScanner(_source).ScanAsync(root,
+        var scan = await new SpaceScanner(new FileSystemSpaceSource()).ScanAsync(root,
             new SpaceScanOptions { WatchFiles = KnownSpaceAreas.WatchFiles(places) }, progress, cancellationToken)
             .ConfigureAwait(false);
 

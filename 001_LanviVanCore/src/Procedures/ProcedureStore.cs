@@ -1,8 +1,8 @@
 using System.Runtime.Versioning;
 using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using LanviVan.Core.Jobs;
 using LanviVan.Core.Logging;
 using LanviVan.Core.Safety;
 
@@ -286,20 +286,7 @@ public sealed class ProcedureStore
     {
         try
         {
-            var security = new DirectorySecurity();
-            security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-            foreach (var sid in new[]
-            {
-                new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
-                new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
-            })
-            {
-                security.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl,
-                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
-                    PropagationFlags.None, AccessControlType.Allow));
-            }
-
-            new DirectoryInfo(Folder).SetAccessControl(security);
+            new DirectoryInfo(Folder).SetAccessControl(JobStore.RestrictedSecurity());
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                         or PlatformNotSupportedException or PrivilegeNotHeldException)

@@ -1,6 +1,7 @@
 using System.Runtime.Versioning;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using LanviVan.Core.Jobs;
 using LanviVan.Core.Logging;
 
 namespace LanviVan.Core.Safety;
@@ -49,14 +50,18 @@ public static class DataFolderGuard
                     movedAsideTo = $"{Path.TrimEndingDirectorySeparator(root)}.untrusted-{DateTime.Now:yyyyMMdd-HHmmss}";
                     Directory.Move(root, movedAsideTo);
                 }
-                else if (IsRestricted(security))
+                else if (JobStore.IsRestricted(security))
                 {
                     return new DataFolderGuardResult(true, null, null, null);
                 }
             }
 
             var created = Directory.CreateDirectory(root);
-            created.SetAccessControl(RestrictedSecurity());
+            // The system and administrators only, as for the jobs folder; the owner is set as well so
+            // the next run's owner check passes.
+            var restricted = JobStore.RestrictedSecurity();
+            restricted.SetOwner(Administrators);
+            created.SetAccessControl(restricted);
             return new DataFolderGuardResult(true, movedAsideTo, reason, null);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
@@ -100,46 +105,4 @@ public static class DataFolderGuard
 
     private static bool IsTrustedOwner(IdentityReference? owner) =>
         owner is SecurityIdentifier sid && (sid == LocalSystem || sid == Administrators);
-
-    /// <summary>
-    /// Protected (not inherited from a looser parent) and every Allow rule is for the system or
-    /// administrators.
-    /// </summary>
-    private static bool IsRestricted(DirectorySecurity security)
-    {
-        if (!security.AreAccessRulesProtected)
-        {
-            return false;
-        }
-
-        foreach (FileSystemAccessRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
-        {
-            if (rule.AccessControlType == AccessControlType.Allow
-                && !IsTrustedOwner(rule.IdentityReference))
-            {
-                return false;
-            }
-        }
-
-        return true;
-    }
-
-    /// <summary>Full control for the system and administrators only, inherited by everything inside.</summary>
-    private static DirectorySecurity RestrictedSecurity()
-    {
-        var security = new DirectorySecurity();
-        security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-        security.SetOwner(Administrators);
-        foreach (var sid in new[] { LocalSystem, Administrators })
-        {
-            security.AddAccessRule(new FileSystemAccessRule(
-                sid,
-                FileSystemRights.FullControl,
-                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
-                PropagationFlags.None,
-                AccessControlType.Allow));
-        }
-
-        return security;
-    }
 }

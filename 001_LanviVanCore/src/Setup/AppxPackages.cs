@@ -9,7 +9,7 @@ namespace LanviVan.Core.Setup;
 /// </summary>
 public static class AppxPackages
 {
-    /// <summary>No more data: FindPackagesByPackageFamily found nothing or was handed too small a buffer.</summary>
+    /// <summary>ERROR_INSUFFICIENT_BUFFER: the answer to the first call, which only asks how much room the names need.</summary>
     private const int ErrorInsufficientBuffer = 122;
 
     /// <summary>PACKAGE_FILTER_HEAD | PACKAGE_FILTER_DIRECT: the installed main packages, not frameworks or resources.</summary>

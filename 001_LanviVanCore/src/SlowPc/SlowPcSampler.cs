@@ -266,22 +266,12 @@ internal static class SlowPcSampler
             logger.Debug("Could not read the free space on " + drive + ": " + ex.Message, ModuleId);
         }
 
-        bool restart;
-        try
-        {
-            restart = ServicingState.Read().RestartPending;
-        }
-        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)
-        {
-            restart = false;
-        }
-
         return new SlowPcFacts
         {
             MemoryBytes = memory,
             SystemDrive = drive,
             SystemDiskIsHdd = SystemDiskIsHdd(drive, logger),
-            RestartPending = restart,
+            RestartPending = ServicingState.Read().RestartPending,
             SystemFreeBytes = free,
             SystemFreeLevel = level
         };

@@ -1,4 +1,8 @@
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
+using System.Text.Json;
+using LanviVan.Core.Logging;
 
 namespace LanviVan.Core.Technician;
 
@@ -44,32 +48,32 @@ public sealed record InventoryExportResult(
 public static class InventoryExport
 {
     /// <summary>Where saves go when the technician names no folder: the reports kept for this PC.</summary>
-    public static string DefaultFolder => System.IO.Path.Combine(Logging.LogPaths.Reports, "Inventory");
+    public static string DefaultFolder => Path.Combine(LogPaths.Reports, "Inventory");
 
     /// <summary>Writes <paramref name="report"/> into a new dated folder under <paramref name="targetFolder"/>.</summary>
-    public static InventoryExportResult Write(InventoryReport report, InventoryExportOptions options, Logging.ActionLogger logger,
+    public static InventoryExportResult Write(InventoryReport report, InventoryExportOptions options, ActionLogger logger,
         string? targetFolder = null)
     {
-        System.ArgumentNullException.ThrowIfNull(report);
-        System.ArgumentNullException.ThrowIfNull(options);
-        string folder = System.IO.Path.Combine(targetFolder ?? DefaultFolder,
-            "inventory-" + report.CollectedLocal.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture));
+        ArgumentNullException.ThrowIfNull(report);
+        ArgumentNullException.ThrowIfNull(options);
+        string folder = Path.Combine(targetFolder ?? DefaultFolder,
+            "inventory-" + report.CollectedLocal.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture));
         InventoryReport shown = Redact(report, options);
         var files = new List<string>();
         var errors = new List<string>();
 
         try
         {
-            System.IO.Directory.CreateDirectory(folder);
+            Directory.CreateDirectory(folder);
         }
-        catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             return new InventoryExportResult(folder, files, new[] { "The folder could not be made: " + ex.Message });
         }
 
-        Save(System.IO.Path.Combine(folder, "inventory.json"),
-            System.Text.Json.JsonSerializer.Serialize(shown, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }), files, errors);
-        Save(System.IO.Path.Combine(folder, "inventory.txt"), Text(shown), files, errors);
+        Save(Path.Combine(folder, "inventory.json"),
+            JsonSerializer.Serialize(shown, new JsonSerializerOptions { WriteIndented = true }), files, errors);
+        Save(Path.Combine(folder, "inventory.txt"), Text(shown), files, errors);
 
         logger.Action("Saved the system inventory", "system-inventory", folder,
             $"{files.Count} file(s); {InventoryExportWording.LeftOut(options)}", errors.Count == 0 ? 0 : 1);
@@ -90,10 +94,10 @@ public static class InventoryExport
     /// <summary>The findings the page shows, as lines a person can read in any text editor.</summary>
     internal static string Text(InventoryReport report)
     {
-        var text = new System.Text.StringBuilder();
-        text.AppendLine(InventoryAdvisor.Summarise(report, System.DateTime.Now));
+        var text = new StringBuilder();
+        text.AppendLine(InventoryAdvisor.Summarise(report, DateTime.Now));
         string? group = null;
-        foreach (var finding in InventoryAdvisor.Build(report, System.DateTime.Now))
+        foreach (var finding in InventoryAdvisor.Build(report, DateTime.Now))
         {
             if (finding.Group != group)
             {
@@ -118,12 +122,12 @@ public static class InventoryExport
     {
         try
         {
-            System.IO.File.WriteAllText(path, content, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+            File.WriteAllText(path, content, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
             files.Add(path);
         }
-        catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            errors.Add(System.IO.Path.GetFileName(path) + " could not be written: " + ex.Message);
+            errors.Add(Path.GetFileName(path) + " could not be written: " + ex.Message);
         }
     }
 }

@@ -47,7 +47,7 @@ public sealed class LicenseViewModel : ObservableObject
         RemoveLicenseCommand = new AsyncRelayCommand(_ => RemoveAsync(), _ => HasLicenseFile);
         // Reads _access at click time, so the link follows the latest access rather than the one
         // at construction.
-        GetLicenseCommand = new RelayCommand(_ => dialogs.OpenWebPage(LicenseWording.GetLicenseLink(_access).Item2));
+        GetLicenseCommand = new RelayCommand(_ => dialogs.OpenWebPage(LicenseWording.GetLicenseLink(_access).Url));
         StartTrialCommand = new RelayCommand(_ => StartTrial(), _ => CanStartTrial);
         ClaimFoundersCommand = new RelayCommand(_ => ClaimFounders(), _ => CanClaimFounders);
         // Keeps the switch in step when Technician mode is changed from another screen.
@@ -207,7 +207,7 @@ public sealed class LicenseViewModel : ObservableObject
     public string PortableNote => "Using Brightfix from a USB drive for customers is part of the Technician license. " +
                                   "Everything for fixing this PC still works. The license is kept on the drive, so it goes wherever the drive goes.";
 
-    public string GetLicenseText => LicenseWording.GetLicenseLink(_access).Item1;
+    public string GetLicenseText => LicenseWording.GetLicenseLink(_access).Label;
     public string PasteHint => "Copy the two license lines from your email: the line that starts with \"Brightfix\" and the " +
                                "long line of letters and numbers under it. Copying the whole email works too. Extra spaces or line breaks are fine.";
     public bool ShowGetLicense => _access.Kind != AccessKind.Valid;

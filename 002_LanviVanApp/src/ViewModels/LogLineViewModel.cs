@@ -12,12 +12,7 @@ public sealed class LogLineViewModel
     /// <summary>The time of day it was written.</summary>
     public string TimeText => Entry.TimestampLocal.ToString("HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture);
 
-    public string LevelText => Entry.Level.ToString();
-
     public string Message => Entry.Message;
-
-    /// <summary>The tool that wrote it, empty for the program itself.</summary>
-    public string ModuleId => Entry.ModuleId ?? string.Empty;
 
     /// <summary>The colour, as the styles name it.</summary>
     public string Tone => Entry.Level switch
@@ -28,8 +23,6 @@ public sealed class LogLineViewModel
         _ => "Quiet",
     };
 
-    /// <summary>The line exactly as the log file has it, for copying.</summary>
-    public string Text => Entry.ToLogLine();
-
-    public override string ToString() => Text;
+    /// <summary>The line exactly as the log file has it.</summary>
+    public override string ToString() => Entry.ToLogLine();
 }

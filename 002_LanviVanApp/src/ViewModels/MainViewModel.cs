@@ -47,7 +47,7 @@ public sealed class MainViewModel : ObservableObject
     {
         Session = session;
         Dialogs = dialogs;
-        Themes = themes;
+        // The theme is applied through Preferences, which App built with the same ThemeService.
         _preferences = preferences;
         var logger = session.Logger;
 
@@ -117,10 +117,6 @@ public sealed class MainViewModel : ObservableObject
 
     /// <summary>The questions and notices, which the window shows over the page.</summary>
     public DialogService Dialogs { get; }
-
-    public ThemeService Themes { get; }
-
-    public Preferences Preferences => _preferences;
 
     /// <summary>The one licence every page reads, so a change made on one is seen by all.</summary>
     public LicenseViewModel License { get; }

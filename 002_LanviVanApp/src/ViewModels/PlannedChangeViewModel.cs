@@ -48,9 +48,6 @@ public sealed class PlannedChangeViewModel : ObservableObject
     /// <summary>The space it frees, empty when it frees none.</summary>
     public string SizeText => Model.BytesReclaimed > 0 ? ByteSize.Format(Model.BytesReclaimed) : string.Empty;
 
-    /// <summary>Said plainly when the change cannot be put back.</summary>
-    public string UndoText => Model.IsReversible ? "Can be undone" : "Cannot be undone";
-
     /// <summary>The extra confirmation the change asks for, or null.</summary>
     public string? SecondConfirmation => Model.SecondConfirmation;
 

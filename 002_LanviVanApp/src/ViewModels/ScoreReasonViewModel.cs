@@ -12,8 +12,5 @@ public sealed class ScoreReasonViewModel
     /// <summary>The points it takes off, such as "-5"; empty for a question that could not be checked.</summary>
     public string PointsText { get; init; } = string.Empty;
 
-    /// <summary>True when the reason took points off.</summary>
-    public bool HasPoints => PointsText.Length > 0;
-
-    public override string ToString() => HasPoints ? $"{Title}, {PointsText}" : Title;
+    public override string ToString() => PointsText.Length > 0 ? $"{Title}, {PointsText}" : Title;
 }

@@ -240,21 +240,8 @@ public sealed partial class Workbench
 
         foreach (var ran in outcome.Outcomes.Where(o => o.Result.ChangesApplied > 0 || o.Result.Undo is not null))
         {
-            var id = RunHistory.NewId();
-            AppendHistory(new HistoryEntry
-            {
-                Id = id,
-                When = now,
-                Kind = HistoryKind.Run,
-                ModuleId = ran.ModuleId,
-                Title = ran.Name,
-                Summary = ran.Result.Summary,
-                Succeeded = ran.Result.Succeeded,
-                BytesReclaimed = ran.Result.BytesReclaimed,
-                UndoFile = ran.Result.Undo is null ? null : ran.UndoFile,
-                Reversible = ran.Result.Undo is not null
-            }, lines.GetValueOrDefault(ran.ModuleId));
-            if (Find(ran.ModuleId) is { } row) row.LastRunHistoryId = id;
+            if (Find(ran.ModuleId) is { } row)
+                row.LastRunHistoryId = RecordRun(row, ran.Result, ran.UndoFile, lines.GetValueOrDefault(ran.ModuleId) ?? []);
         }
 
         AppendHistory(new HistoryEntry

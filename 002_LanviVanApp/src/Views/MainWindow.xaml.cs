@@ -34,21 +34,6 @@ public partial class MainWindow : Window
         }));
     }
 
-    /// <summary>Enter opens the best match; Escape clears the search.</summary>
-    private void OnSearchKeyDown(object sender, KeyEventArgs e)
-    {
-        if (e.Key == Key.Enter && _main.SearchResults.FirstOrDefault() is { } first)
-        {
-            _main.OpenSearchResultCommand.Execute(first);
-            e.Handled = true;
-        }
-        else if (e.Key == Key.Escape && _main.SearchText.Length > 0)
-        {
-            _main.SearchText = string.Empty;
-            e.Handled = true;
-        }
-    }
-
     private void OnToastMouseEnter(object sender, MouseEventArgs e)
     {
         if (sender is FrameworkElement { DataContext: ToastViewModel toast }) toast.IsHovered = true;

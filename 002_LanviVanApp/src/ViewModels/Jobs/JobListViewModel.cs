@@ -33,8 +33,6 @@ public sealed class JobListViewModel : ObservableObject
 
     public ObservableCollection<JobRowViewModel> Rows { get; } = new();
 
-    public bool HasRows => Rows.Count > 0;
-
     public bool HasNoRows => Rows.Count == 0;
 
     /// <summary>Said when some job files could not be opened, so a missing job is not a mystery.</summary>
@@ -92,7 +90,6 @@ public sealed class JobListViewModel : ObservableObject
         UnreadableText = load.Unreadable > 0
             ? $"{Words.Count(load.Unreadable, "job file", "job files")} could not be opened."
             : string.Empty;
-        OnPropertyChanged(nameof(HasRows));
         OnPropertyChanged(nameof(HasNoRows));
     }
 

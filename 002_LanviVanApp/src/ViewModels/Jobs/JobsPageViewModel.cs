@@ -35,9 +35,6 @@ public sealed class JobsPageViewModel : PageViewModel
 
     public override System.Windows.Input.ICommand? BackKeyCommand => BackCommand;
 
-    /// <summary>The jobs themselves, for the banner and the commands every section shares.</summary>
-    public JobsViewModel Jobs => _jobs;
-
     /// <summary>The list of every job.</summary>
     public JobListViewModel List { get; }
 
