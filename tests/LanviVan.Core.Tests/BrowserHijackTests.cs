@@ -65,6 +65,18 @@ public sealed class BrowserHijackTests : TempFolderTest
     }
 
     [Fact]
+    public void ScriptOnlyProxyIsNamedByItsScript()
+    {
+        var readings = Readings(managed: false) with
+        {
+            Proxy = new ProxyReading(new NetworkResetModule.UserProxy(false, null, "http://wpad.example/proxy.pac"), null, null),
+        };
+
+        var proxy = Assert.Single(BuildPlan(readings).Findings, f => f.Label == "Your proxy");
+        Assert.Equal("the setup script http://wpad.example/proxy.pac", proxy.Value);
+    }
+
+    [Fact]
     public void ManagedPcKeepsItsPolicies()
     {
         var plan = BuildPlan(Readings(managed: true));

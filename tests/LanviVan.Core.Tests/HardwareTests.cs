@@ -187,15 +187,20 @@ public sealed class HardwareTests : TempFolderTest
         {
             CollectedLocal = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero),
             Windows = new WindowsInfo("Windows 11 Pro", "Professional", "24H2", "26100", "64-bit", null, "SHOP-PC-7", "alice"),
+            Programs = [new ProgramInfo("Editor, Pro", "2.1", "Maker", new DateTime(2025, 5, 6), null, 4096, "Machine")],
         };
 
         var result = InventoryExport.Write(report, new InventoryExportOptions(RedactUserName: true), Log, Folder);
 
         Assert.True(result.Succeeded);
-        Assert.Equal(["inventory.json", "inventory.txt"], result.Files.Select(Path.GetFileName));
+        Assert.Equal(["inventory.json", "inventory.txt", "inventory.html", "programs.csv", "drivers.csv"], result.Files.Select(Path.GetFileName));
         string json = File.ReadAllText(result.Files[0]);
         Assert.DoesNotContain("alice", json, StringComparison.Ordinal);
         Assert.Contains("SHOP-PC-7", json, StringComparison.Ordinal);
-        Assert.Equal($"Saved 2 files in {result.Folder}.", InventoryExportWording.Result(result));
+        Assert.Contains("\"Editor, Pro\",\"2.1\",\"Maker\",\"2025-05-06\",\"4096\",\"Machine\"\r\n", File.ReadAllText(result.Files[3]), StringComparison.Ordinal);
+        Assert.Contains("SHOP-PC-7", File.ReadAllText(result.Files[2]), StringComparison.Ordinal);
+        Assert.Equal($"Saved 5 files in {result.Folder}.", InventoryExportWording.Result(result));
+        // Named by the time of saving, so a second save of the same reading keeps the first.
+        Assert.DoesNotContain("20260102-030405", result.Folder, StringComparison.Ordinal);
     }
 }

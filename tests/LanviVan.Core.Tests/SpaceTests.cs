@@ -142,6 +142,7 @@ public sealed class SpaceTests : TempFolderTest
         Assert.True(SpaceRules.ExtensionOf("README").IsEmpty);
         var drive = Path.GetPathRoot(_root)!;
         Assert.Equal(drive + "x", SpaceRules.Join(drive, "x"));
+        Assert.Equal("Local Disk (C:)", SpaceTargets.DriveLabel(@"C:\", null, includeLetter: true));
     }
 
     [Theory]

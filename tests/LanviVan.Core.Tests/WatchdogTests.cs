@@ -76,6 +76,11 @@ public sealed class WatchdogTests : TempFolderTest
         Assert.Equal(("low-space", WatchdogSeverity.Warning), (alert.Kind, alert.Severity));
 
         Assert.Empty((await Run(session, Start.AddHours(12))).Alerts);
+
+        // Once the space is back the records drop it, and stopping its reminders still succeeds.
+        session.Space = new SpaceFact("C:", 200 * GiB, 500 * GiB);
+        await Run(session, Start.AddHours(18));
+        Assert.Equal(1, WatchdogScanner.Acknowledge(Options(), Log, [alert.DedupeKey]));
     }
 
     [Fact]

@@ -339,7 +339,7 @@ public sealed class BrowserHijackModule : IToolModule
         if (user is not null && (user.Enabled || user.SetupScript is not null || flagged))
         {
             signs++;
-            var shown = user.Enabled || (proxy.Flags & ConnectionSettings.ProxyServer) != 0
+            var shown = user.Enabled || ((proxy.Flags ?? 0) & ConnectionSettings.ProxyServer) != 0
                 ? user.Server ?? "a proxy server"
                 : "the setup script " + (user.SetupScript ?? "(not named)");
             findings.Add(new Finding
@@ -355,7 +355,7 @@ public sealed class BrowserHijackModule : IToolModule
             {
                 Kind = ChangeKind.RegistryWrite,
                 Description = "Switch your proxy off, so your browsing connects directly.",
-                Target = $@"{userPrefix}\{NetworkResetModule.InternetSettingsKey}: ProxyEnable=0, proxy and setup script off in DefaultConnectionSettings",
+                Target = $@"{userPrefix}\{NetworkResetModule.InternetSettingsKey}: ProxyEnable=0, AutoConfigURL removed, proxy and setup script off in DefaultConnectionSettings",
                 Group = ProxyGroup,
                 IsReversible = true,
                 // A VPN or filtering program may need it, so it is suggested but not ticked.
@@ -707,11 +707,13 @@ public sealed class BrowserHijackModule : IToolModule
                 return false;
             }
             settings.SetValue("ProxyEnable", 0, RegistryValueKind.DWord);
+            // The check flags a setup script on its own, so it goes too; the backup brings it back.
+            settings.DeleteValue("AutoConfigURL", throwOnMissingValue: false);
             // The connection blob is what WinINET really obeys; a blob that is not one is left alone.
             if (ConnectionSettings.WithoutProxy(connections?.GetValue("DefaultConnectionSettings") as byte[]) is { } blob)
                 connections!.SetValue("DefaultConnectionSettings", blob, RegistryValueKind.Binary);
             restore.Add(new RestoreItem(true, backup.BackupPath, null));
-            context.Logger.Action("Switched the proxy off", Id, $@"set ProxyEnable=0 and clear proxy flags under {fix.InternetSettingsKey}",
+            context.Logger.Action("Switched the proxy off", Id, $@"set ProxyEnable=0, remove AutoConfigURL and clear proxy flags under {fix.InternetSettingsKey}",
                 "done", path: backup.BackupPath, detail: "backup kept");
             return true;
         }

@@ -148,7 +148,7 @@ public sealed class SpaceMapModule : IToolModule, IReadOnlyTool
     /// </summary>
     private long? ReadRestorePointBytes(string root, ActionLogger logger)
     {
-        var letter = Path.TrimEndingDirectorySeparator(root);
+        var letter = root.TrimEnd('\\');
         var volume = CimQuery.QueryFirst($"SELECT DeviceID FROM Win32_Volume WHERE DriveLetter = '{Hardware.DeviceProblemCodes.WqlString(letter)}'", logger, Id);
         var deviceId = volume?.GetString("DeviceID");
         if (string.IsNullOrEmpty(deviceId)) return null;

@@ -75,7 +75,8 @@ public static class DataFolderGuard
     /// <summary>
     /// Whether a file was written by an administrator (or the system), judged by its owner. A standard
     /// user cannot give a file away to the Administrators group, so the owner cannot be forged. A
-    /// file that cannot be checked is not trusted.
+    /// file that cannot be checked is not trusted. On a drive that keeps no permissions (FAT32, exFAT)
+    /// there is no owner to judge by, so the records are read, as the portable notice says.
     /// </summary>
     public static bool IsTrustedFile(string path)
     {
@@ -90,6 +91,11 @@ public static class DataFolderGuard
             if (!file.Exists)
             {
                 return false;
+            }
+
+            if (!LogPaths.Current.SupportsPermissions)
+            {
+                return true;
             }
 
             var security = file.GetAccessControl(AccessControlSections.Owner);

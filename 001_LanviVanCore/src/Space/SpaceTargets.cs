@@ -51,7 +51,7 @@ public static class SpaceTargets
     public static string DriveLabel(string root, string? formatted, bool includeLetter)
     {
         var name = string.IsNullOrWhiteSpace(formatted) ? "Local Disk" : formatted.Trim();
-        var letter = Path.TrimEndingDirectorySeparator(root ?? "");
+        var letter = (root ?? "").TrimEnd('\\');
         return includeLetter && letter.Length > 0 ? $"{name} ({letter})" : name;
     }
 }
