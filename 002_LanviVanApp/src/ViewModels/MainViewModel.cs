@@ -52,10 +52,11 @@ public sealed class MainViewModel : ObservableObject
         var logger = session.Logger;
 
         Workbench = new Workbench(session, dialogs);
-        License = new LicenseViewModel(LicenseService.CreateDefault(logger), preferences, dialogs);
+        var licensing = LicenseService.CreateDefault(logger);
+        License = new LicenseViewModel(licensing, preferences, dialogs);
         // From here on every tool is checked against the licence as it stands at the moment it
         // runs, so an edition or a trial that ends while the window is open is enforced at once.
-        session.EditionAccess = () => License.Access;
+        session.EditionAccess = () => licensing.Evaluate();
 
         Clipboard = new ClipboardService();
         Updates = new UpdatesViewModel(new UpdateService(logger), dialogs, Workbench);

@@ -25,6 +25,12 @@ public partial class MainWindow : Window
         StateChanged += (_, _) => main.IsWindowMinimized = WindowState == WindowState.Minimized;
         Activated += (_, _) => main.OnWindowActivated();
         Closing += OnClosing;
+        // The window's keys (Alt+Left, Browser Back, F5) reach the page only while no question is open.
+        PreviewKeyDown += (_, e) =>
+        {
+            if (main.Dialogs.HasDialog && (e.Key is Key.F5 or Key.BrowserBack || e.SystemKey == Key.Left && Keyboard.Modifiers == ModifierKeys.Alt))
+                e.Handled = true;
+        };
 
         // Ctrl+F goes to the search box, wherever focus is.
         CommandBindings.Add(new CommandBinding(ApplicationCommands.Find, (_, _) =>
@@ -59,7 +65,8 @@ public partial class MainWindow : Window
         finally
         {
             _mayClose = true;
-            Close();
+            // Queued, as FinishAsync may finish inside this Closing event, where WPF refuses a Close.
+            Dispatcher.BeginInvoke(new Action(Close));
         }
     }
 }
