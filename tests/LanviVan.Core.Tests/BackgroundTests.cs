@@ -13,7 +13,7 @@ public sealed class BackgroundTests : TempFolderTest
     [InlineData(new[] { "--background", "all" }, LaunchKind.ActionJob, BackgroundJob.All)]
     [InlineData(new[] { "--background", "watchdog" }, LaunchKind.ActionJob, BackgroundJob.Watchdog)]
     [InlineData(new[] { "--background", "tidy" }, LaunchKind.Invalid, BackgroundJob.All)]
-    [InlineData(new[] { "--open", "brightfix:history" }, LaunchKind.OpenResult, BackgroundJob.All)]
+    [InlineData(new[] { "--open", LaunchArguments.LinkScheme + ":" + LaunchArguments.HistoryPage }, LaunchKind.OpenResult, BackgroundJob.All)]
     [InlineData(new string[0], LaunchKind.Interactive, BackgroundJob.All)]
     public void TheProgramsLaunchNamesMatchWhatTheParserProduces(string[] args, LaunchKind kind, BackgroundJob job)
     {
@@ -100,12 +100,12 @@ public sealed class BackgroundTests : TempFolderTest
     public void AtMostOneNotificationADayTheRestWait()
     {
         var alert = Notice("Startup got slower");
-        var tidy = Notice("Brightfix tidied up");
+        var tidy = Notice("Autopilot tidied up");
 
         // Inside the day everything waits, the same message only once.
         var held = BackgroundRunner.PlanNotice([alert], [alert, tidy], Now.AddHours(-3), Now);
         Assert.Null(held.Show);
-        Assert.Equal(new[] { "Startup got slower", "Brightfix tidied up" }, held.Pending.Select(n => n.Message.Title));
+        Assert.Equal(new[] { "Startup got slower", "Autopilot tidied up" }, held.Pending.Select(n => n.Message.Title));
 
         // A day on, one notification stands for all of them.
         var summed = BackgroundRunner.PlanNotice(held.Pending, [], Now.AddHours(-3), Now.AddDays(1));
@@ -136,7 +136,7 @@ public sealed class BackgroundTests : TempFolderTest
     }
 
     private static PendingNotice Notice(string title)
-        => new(new ToastMessage(title, title + ".", "Review", "brightfix:home"));
+        => new(new ToastMessage(title, title + ".", "Review", LaunchArguments.HomeLink));
 
     /// <summary>The runner's parts, with every outside piece replaced by one that counts its calls.</summary>
     private sealed class FakeParts(string folder, ActionLogger log)

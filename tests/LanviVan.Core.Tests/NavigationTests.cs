@@ -44,7 +44,7 @@ public sealed class NavigationTests
         var overview = CheckOverviewBuilder.Build([]);
 
         Assert.True(overview.NothingChecked);
-        Assert.Equal("Brightfix could not check this PC", overview.Headline);
+        Assert.Equal(AppInfo.Name + " could not check this PC", overview.Headline);
         Assert.Equal("Not checked", overview.Cards[0].StatusText);
     }
 
@@ -67,16 +67,16 @@ public sealed class NavigationTests
     }
 
     // Home's safety net: a restore point made today reads as today; every other state warns and
-    // says Brightfix asks before each change.
+    // says the program asks before each change.
     [Theory]
     [InlineData(SafetyNetState.Protected, true, "Restore point made today")]
     [InlineData(SafetyNetState.Protected, false, "No restore point yet. One is made before the first change.")]
-    [InlineData(SafetyNetState.Off, true, "System Restore is off, so there is no restore point to go back to. Brightfix asks before each change.")]
+    [InlineData(SafetyNetState.Off, true, "System Restore is off, so there is no restore point to go back to. {0} asks before each change.")]
     public void TheSafetyNetSaysWhereTheLatestRestorePointStands(SafetyNetState state, bool pointMade, string expected)
     {
         var now = new DateTimeOffset(2026, 3, 4, 15, 0, 0, TimeSpan.Zero);
 
-        Assert.StartsWith(expected, SafetyNet.Text(state, pointMade ? now : null, now));
+        Assert.StartsWith(string.Format(expected, AppInfo.Name), SafetyNet.Text(state, pointMade ? now : null, now));
         Assert.Equal(state != SafetyNetState.Protected, SafetyNet.IsWarning(state));
     }
 }

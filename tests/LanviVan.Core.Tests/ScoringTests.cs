@@ -25,7 +25,7 @@ public sealed class ScoringTests
     [InlineData(null, FindingSeverity.Ok, 100, HealthBand.Healthy, "Healthy", "Nothing important needs attention.")]
     [InlineData("av.protection", FindingSeverity.Problem, 60, HealthBand.AtRisk, "At risk", "Main thing to look at: av.protection")]
     [InlineData("disk.health", null, 100, HealthBand.NotFullyChecked, "Not fully checked",
-        "Nothing wrong found, but Brightfix could not check whether the drives are healthy.")]
+        "Nothing wrong found, but {0} could not check whether the drives are healthy.")]
     public void TheCoreAreasDecideTheBandAndTheReason(string? key, FindingSeverity? severity, int points, HealthBand band, string label, string reason)
     {
         var findings = AllChecked().Where(f => f.Key != key).ToList();
@@ -35,7 +35,7 @@ public sealed class ScoringTests
 
         Assert.Equal((points, band, label), (score.Points, score.Band, score.BandLabel));
         Assert.Equal(band != HealthBand.NotFullyChecked, score.IsComplete);
-        Assert.StartsWith(reason, HealthScorer.Summarise(score));
+        Assert.StartsWith(string.Format(reason, AppInfo.Name), HealthScorer.Summarise(score));
     }
 
     [Fact]

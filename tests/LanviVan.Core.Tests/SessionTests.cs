@@ -80,7 +80,7 @@ public sealed class SessionTests : TempFolderTest
         Assert.False(File.Exists(report));
         Assert.Equal(new TempFileRecord(report, Existed: true, Removed: true), Assert.Single(records));
         Assert.Equal(["Restore point", "Disk Check", "Disk check", Path.GetFileName(report)], summary.Items.Select(i => i.Name));
-        Assert.StartsWith("\"Brightfix\", made at", summary.Items[0].Note);
+        Assert.StartsWith($"\"{AppInfo.Name}\", made at", summary.Items[0].Note);
         Assert.Equal("Nothing else was saved on this PC. The temporary files it made are gone.", summary.Paragraphs[1]);
         Assert.Empty(summary.LeftoverTempFiles);
     }

@@ -107,12 +107,13 @@ public sealed class UpdatingTests : TempFolderTest
     }
 
     [Theory]
-    [InlineData("Brightfix", "2.0.0", "2.0.0", null)]
-    [InlineData("Something Else", "2.0.0", "2.0.0", "not Brightfix")]
-    [InlineData("Brightfix", "1.9.0", "2.0.0", "promised 2.0.0")]
-    [InlineData("Brightfix", "1.5.0", "1.5.0", "not newer")]
-    public void DownloadMustBeTheVersionPromised(string product, string inFile, string promised, string? problem)
+    [InlineData(true, "2.0.0", "2.0.0", null)]
+    [InlineData(false, "2.0.0", "2.0.0", "it says it is \"Something Else\"")]
+    [InlineData(true, "1.9.0", "2.0.0", "promised 2.0.0")]
+    [InlineData(true, "1.5.0", "1.5.0", "not newer")]
+    public void DownloadMustBeTheVersionPromised(bool ours, string inFile, string promised, string? problem)
     {
+        var product = ours ? AppInfo.Name : "Something Else";
         var found = UpdateService.DescribeIdentityProblem(product, Version.Parse(inFile), Version.Parse(promised), Running);
 
         if (problem is null) Assert.Null(found);
@@ -122,8 +123,8 @@ public sealed class UpdatingTests : TempFolderTest
     [Fact]
     public void ABadSignatureIsNeverAccepted()
     {
-        const string publisher = "CN=Brightfix Publisher, O=Brightfix";
-        var good = new SignatureCheck(SignatureStatus.Valid, "CN=Brightfix Publisher,O=Brightfix", "00", 0, "ok");
+        const string publisher = "CN=Maker Publisher, O=Maker";
+        var good = new SignatureCheck(SignatureStatus.Valid, "CN=Maker Publisher,O=Maker", "00", 0, "ok");
         var other = good with { Subject = "CN=Someone Else" };
         var broken = good with { Status = SignatureStatus.Invalid, Explanation = "the signature does not check out" };
 

@@ -20,16 +20,16 @@ public sealed class BackgroundRunner
     /// <summary>How many notifications wait for a later run at most; the oldest go first.</summary>
     private const int MaxHeldNotices = 10;
 
-    /// <summary>At most one Windows notification a day for all of Brightfix.</summary>
+    /// <summary>At most one Windows notification a day for all of the program.</summary>
     private static readonly TimeSpan NotificationCooldown = TimeSpan.FromDays(1);
 
     /// <summary>Said when this version was withdrawn, so nothing unattended changes the PC with it.</summary>
-    private const string WithdrawnReason = "This version of Brightfix has been withdrawn, so Autopilot changed nothing. "
-        + "Open Brightfix to update it.";
+    private static readonly string WithdrawnReason = $"This version of {AppInfo.Name} has been withdrawn, so Autopilot changed nothing. "
+        + $"Open {AppInfo.Name} to update it.";
 
     /// <summary>Said when the program was busy changing something when Autopilot's turn came.</summary>
-    private const string BusyReason = "Brightfix was busy changing something on this PC, so Autopilot waited. "
-        + "It runs the next time Brightfix checks.";
+    private static readonly string BusyReason = $"{AppInfo.Name} was busy changing something on this PC, so Autopilot waited. "
+        + $"It runs the next time {AppInfo.Name} checks.";
 
     private const string LogId = "background";
 
@@ -262,7 +262,7 @@ public sealed class BackgroundRunner
         {
             if (plan.Pending.Count > 0)
             {
-                _parts.Logger.Info($"{Words.Count(plan.Pending.Count, "notification waits", "notifications wait")} for a later run, as Brightfix shows at most one a day.", LogId);
+                _parts.Logger.Info($"{Words.Count(plan.Pending.Count, "notification waits", "notifications wait")} for a later run, as {AppInfo.Name} shows at most one a day.", LogId);
             }
 
             return state with { HeldNotices = plan.Pending };
@@ -284,9 +284,9 @@ public sealed class BackgroundRunner
     internal sealed record NoticePlan(ToastMessage? Show, IReadOnlyList<PendingNotice> Pending);
 
     /// <summary>
-    /// At most one notification a day for all of Brightfix: inside the cooldown everything waits;
+    /// At most one notification a day for all of the program: inside the cooldown everything waits;
     /// after it, one notification goes out. A single notice is shown as it is; several are summed
-    /// up in one that opens Brightfix.
+    /// up in one that opens the program.
     /// </summary>
     internal static NoticePlan PlanNotice(
         IReadOnlyList<PendingNotice> held, IReadOnlyList<PendingNotice> fresh, DateTimeOffset? lastNotifiedAt, DateTimeOffset now)
@@ -312,7 +312,7 @@ public sealed class BackgroundRunner
         var show = pending.Count == 1
             ? pending[0].Message
             : new ToastMessage(AutopilotWording.NotificationTitle,
-                Words.Count(pending.Count, "thing", "things") + " worth a look. Open Brightfix to see them.",
+                Words.Count(pending.Count, "thing", "things") + $" worth a look. Open {AppInfo.Name} to see them.",
                 WatchdogWording.ReviewButton, LaunchArguments.HomeLink);
         return new NoticePlan(show, pending);
     }

@@ -55,6 +55,6 @@ public sealed class BackgroundRunnerParts
     /// <summary>Whether Windows is waiting for a restart to finish installing updates.</summary>
     public required Func<bool> RestartPending { get; init; }
 
-    /// <summary>Whether this version of Brightfix has been withdrawn, asked live.</summary>
+    /// <summary>Whether this version of the program has been withdrawn, asked live.</summary>
     public required Func<CancellationToken, Task<bool>> ThisVersionWithdrawn { get; init; }
 }

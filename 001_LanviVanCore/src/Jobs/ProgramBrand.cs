@@ -4,11 +4,11 @@ namespace LanviVan.Core.Jobs;
 public static class ProgramBrand
 {
     /// <summary>The name printed on reports, estimates and invoices.</summary>
-    public const string ToolName = "Brightfix";
+    public static string ToolName => AppInfo.Name;
 
     /// <summary>
     /// The start of every page file name. <see cref="CustomerReport.IsOwnReport"/> recognises the
     /// program's own files by it, so it must not change.
     /// </summary>
-    public const string FilePrefix = "Brightfix";
+    public static string FilePrefix => AppInfo.Name;
 }

@@ -12,7 +12,7 @@ namespace LanviVan.Core.Licensing;
 internal static class MachineRegistrySlot
 {
     /// <summary>The program's own key. Always the 64-bit view, so 32- and 64-bit builds share it.</summary>
-    internal const string KeyPath = @"SOFTWARE\Brightfix";
+    internal static string KeyPath => @"SOFTWARE\" + AppInfo.Name;
 
     /// <summary>The value's text, or null when it is absent, not a string, or cannot be read.</summary>
     internal static string? Read(string valueName)

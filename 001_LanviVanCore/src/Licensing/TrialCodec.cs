@@ -16,7 +16,7 @@ namespace LanviVan.Core.Licensing;
 public static class TrialCodec
 {
     const string Prefix = "v1";
-    const string Salt = "brightfix-trial-v1";
+    const string Salt = "technician-trial-v1";
     const string DayFormat = "yyyy-MM-dd";
 
     /// <summary>Writes a record out, checksum on the end.</summary>

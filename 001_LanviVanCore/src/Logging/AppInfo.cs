@@ -6,8 +6,8 @@ namespace LanviVan.Core;
 public static class AppInfo
 {
     /// <summary>The product name, the first of the names a published build may carry.</summary>
-    public const string Name = "Brightfix";
+    public static string Name => Updating.UpdateService.AcceptedProductNames[0];
 
     /// <summary>The name shown in window and dialog titles.</summary>
-    public const string DisplayName = Name;
+    public static string DisplayName => Name;
 }

@@ -282,7 +282,7 @@ public sealed class BrowserHijackModule : IToolModule
                     Severity = FindingSeverity.Warning,
                     Note = verdict == SearchVerdict.PartnerFeed
                         ? $"Searches go to {KnownSites.SearchEngineName(p.Start.SearchUrl)} through a partner feed, the way bundled toolbars earn from your searches. To put it back, open {p.Browser}'s settings, then Search engine, and choose the one you want."
-                        : $"Brightfix does not recognise this search engine. Hijackers swap in their own to show you their adverts. To put it back, open {p.Browser}'s settings, then Search engine, and choose the one you want.",
+                        : $"{AppInfo.Name} does not recognise this search engine. Hijackers swap in their own to show you their adverts. To put it back, open {p.Browser}'s settings, then Search engine, and choose the one you want.",
                     Detail = p.Start.SearchUrl,
                 });
             }
@@ -486,7 +486,7 @@ public sealed class BrowserHijackModule : IToolModule
                 Value = string.Join(" ", review.Hijacks.Select(h => h.Raw)),
                 Severity = FindingSeverity.Warning,
                 Note = string.Join(" ", review.Hijacks.Select(h => h.Reason).Distinct())
-                       + (s.Repairable ? "" : $" Brightfix does not change shortcuts on the {s.Place}; delete this one and make a new one from the Start menu."),
+                       + (s.Repairable ? "" : $" {AppInfo.Name} does not change shortcuts on the {s.Place}; delete this one and make a new one from the Start menu."),
                 Detail = $"{s.Path}: {s.Arguments}",
             });
             if (s.Repairable)

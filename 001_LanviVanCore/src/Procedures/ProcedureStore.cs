@@ -13,7 +13,7 @@ namespace LanviVan.Core.Procedures;
 /// and the ones people saved, one JSON file each in the shared Procedures folder.
 /// </summary>
 /// <remarks>
-/// A procedure decides what Brightfix changes, elevated, on a customer's PC. So with
+/// A procedure decides what the program changes, elevated, on a customer's PC. So with
 /// <c>restrictAccess</c> the folder is limited to administrators, and a file that was not written
 /// by an administrator is ignored rather than offered. A built-in procedure can be copied, but its
 /// id can never be saved over or deleted: a file could otherwise change what "Quick check" does.
@@ -86,7 +86,7 @@ public sealed class ProcedureStore
 
     /// <summary>
     /// Every procedure to offer: the built-in ones first, in their own order, then the saved ones
-    /// by name. A file that cannot be read, is from a newer Brightfix, claims a built-in id or (with
+    /// by name. A file that cannot be read, is from a newer version of the program, claims a built-in id or (with
     /// <c>restrictAccess</c>) was not written by an administrator is skipped and logged.
     /// </summary>
     public IReadOnlyList<Procedure> LoadAll()
@@ -179,7 +179,7 @@ public sealed class ProcedureStore
         RefuseBuiltIn(id, "deleted");
         if (!IsSafeId(id))
         {
-            throw new ProcedureException("That procedure's name on disk is not one Brightfix writes, so it was not deleted.");
+            throw new ProcedureException($"That procedure's name on disk is not one {AppInfo.Name} writes, so it was not deleted.");
         }
 
         string path = PathFor(id);
@@ -221,13 +221,13 @@ public sealed class ProcedureStore
             // one, whatever it says.
             if (BuiltInProcedures.IsBuiltInId(procedure.Id) || !IsSafeId(procedure.Id))
             {
-                _logger?.Warning("Skipped a procedure file with an id Brightfix does not save.", LogId, file);
+                _logger?.Warning($"Skipped a procedure file with an id {AppInfo.Name} does not save.", LogId, file);
                 return null;
             }
 
             if (procedure.Format > Procedure.CurrentFormat)
             {
-                _logger?.Warning("Skipped a procedure saved by a newer Brightfix.", LogId, file);
+                _logger?.Warning($"Skipped a procedure saved by a newer {AppInfo.Name}.", LogId, file);
                 return null;
             }
 

@@ -7,7 +7,7 @@ using LanviVan.Core.Logging;
 namespace LanviVan.Core.Safety;
 
 /// <summary>
-/// Keeps Brightfix's data folder in administrators' hands. Brightfix runs elevated and believes
+/// Keeps the program's data folder in administrators' hands. The program runs elevated and believes
 /// what it reads back from this folder (undo records, settings, history), so a folder or file that
 /// a standard user could have written is not trusted.
 /// </summary>

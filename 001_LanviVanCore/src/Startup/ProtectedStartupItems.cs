@@ -1,7 +1,7 @@
 namespace LanviVan.Core.Safety;
 
 /// <summary>
-/// Startup items Brightfix never switches off (safety rule 6): the parts of Windows Security that
+/// Startup items the program never switches off (safety rule 6): the parts of Windows Security that
 /// start with Windows. Matched by file name in the folder Windows installs them in, so a copy of
 /// the name somewhere else is not protected.
 /// </summary>
@@ -42,6 +42,6 @@ public static class ProtectedStartupItems
         return null;
     }
 
-    /// <summary>The item is one Brightfix never switches off.</summary>
+    /// <summary>The item is one the program never switches off.</summary>
     public static bool IsProtected(string? imagePath) => Describe(imagePath) is not null;
 }

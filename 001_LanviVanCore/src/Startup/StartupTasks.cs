@@ -107,7 +107,7 @@ public static class StartupTasks
     internal static string? KeptBecause(string imagePath, SignatureInfo signature, StartupSystem system)
     {
         if (ProtectedStartupItems.Describe(imagePath) is { } protectedItem)
-            return "Kept as it is: it keeps " + protectedItem + " working, which Brightfix never switches off.";
+            return "Kept as it is: it keeps " + protectedItem + $" working, which {AppInfo.Name} never switches off.";
         if (system.IsUnderSecurityProduct(imagePath))
             return "Kept as it is: it belongs to your security software.";
         if (system.IsUnderWindows(imagePath))

@@ -172,6 +172,18 @@ public sealed class PlusViewModel : ObservableObject
     public bool CanChangeSwitches => IsLicensed && CannotScheduleReason is null;
 
     /// <summary>
+    /// Stays usable while on even when it could no longer be turned on, so it can always be
+    /// switched off, as <see cref="Change"/> allows.
+    /// </summary>
+    public bool CanUseAutopilotSwitch => AutopilotOn || CanChangeSwitches;
+
+    /// <summary>Usable while on, so it can always be switched off; see <see cref="CanUseAutopilotSwitch"/>.</summary>
+    public bool CanUseWatchdogSwitch => WatchdogOn || CanChangeSwitches;
+
+    /// <summary>Usable while on, so it can always be switched off; see <see cref="CanUseAutopilotSwitch"/>.</summary>
+    public bool CanUseStartupHistorySwitch => StartupHistoryOn || CanChangeSwitches;
+
+    /// <summary>
     /// Why turning something on cannot do anything yet, or null when it can. Kept separate from
     /// <see cref="CanChangeSwitches"/> so turning a switch off still works while it is shown.
     /// </summary>
@@ -184,6 +196,9 @@ public sealed class PlusViewModel : ObservableObject
             // and command refreshes are then skipped.
             if (!SetProperty(ref _cannotScheduleReason, value)) return;
             OnPropertyChanged(nameof(CanChangeSwitches));
+            OnPropertyChanged(nameof(CanUseAutopilotSwitch));
+            OnPropertyChanged(nameof(CanUseWatchdogSwitch));
+            OnPropertyChanged(nameof(CanUseStartupHistorySwitch));
             OnPropertyChanged(nameof(HasCannotScheduleReason));
             EarlierCommand.RaiseCanExecuteChanged();
             LaterCommand.RaiseCanExecuteChanged();
@@ -784,8 +799,10 @@ public sealed class PlusViewModel : ObservableObject
     private void Change(PlusSettings next)
     {
         // A switch cannot be turned on when there is nothing to schedule or no licence; turning one
-        // off is always allowed, so a setting can never be stuck on.
-        if (!CanChangeSwitches && (next.AutopilotOn || next.WatchdogOn || next.StartupHistoryOn))
+        // off is always allowed, so a setting can never be stuck on. Only a switch going from off to
+        // on is refused, so another switch left on does not hold this one on.
+        if (!CanChangeSwitches && ((next.AutopilotOn && !_settings.AutopilotOn) || (next.WatchdogOn && !_settings.WatchdogOn)
+                                   || (next.StartupHistoryOn && !_settings.StartupHistoryOn)))
         {
             RaiseAll();
             return;
@@ -836,7 +853,8 @@ public sealed class PlusViewModel : ObservableObject
             nameof(HasCannotScheduleReason), nameof(AutopilotOn), nameof(SelectedDay), nameof(HourText), nameof(ScheduleText),
             nameof(LastAutopilotText), nameof(WatchdogOn), nameof(WatchdogText), nameof(LastWatchdogText),
             nameof(ShowTuneUpHint), nameof(StartupHistoryOn), nameof(StartupSlowerAlertOn), nameof(StartupHistoryText),
-            nameof(StartupHistoryRecordText)
+            nameof(StartupHistoryRecordText), nameof(CanUseAutopilotSwitch), nameof(CanUseWatchdogSwitch),
+            nameof(CanUseStartupHistorySwitch)
         };
         foreach (var name in names)
         {

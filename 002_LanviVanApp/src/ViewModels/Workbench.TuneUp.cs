@@ -83,7 +83,7 @@ public sealed partial class Workbench
 
         var preconditions = autopilot
             ? AutopilotExecutor.Preconditions
-            : new ExecutePreconditions(RestorePointRequired: true, ProceedWithoutRestorePoint: false, RestorePointDescription: "Brightfix before Tune Up");
+            : new ExecutePreconditions(RestorePointRequired: true, ProceedWithoutRestorePoint: false, RestorePointDescription: $"{AppInfo.Name} before Tune Up");
         if (RestoreWarning)
         {
             if (!await ConfirmWithoutRestorePointAsync("Continue without a restore point"))

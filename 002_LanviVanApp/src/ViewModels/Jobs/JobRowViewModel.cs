@@ -23,6 +23,9 @@ public sealed class JobRowViewModel
 
     public string WhenText => Words.When(Job.CreatedAt, DateTimeOffset.Now);
 
+    /// <summary>Where the job's estimate or invoice stands; its label is empty when nothing is billed.</summary>
+    public JobBillingSummary BillingSummary => JobBillingRules.Summary(Job, JobsViewModel.Today);
+
     /// <summary>True for the job new work is attached to.</summary>
     public bool IsActive { get; }
 

@@ -49,8 +49,9 @@ public sealed class JobsViewModel : ObservableObject
                 ShowPage?.Invoke(JobsSection.Detail, job);
             }
         }, _ => HasActiveJob);
+        // A job page showing the job refreshes after the close, since the close did not come from it.
         CloseActiveJobCommand = new AsyncRelayCommand(
-            _ => Active is { } job ? CloseAsync(job) : Task.CompletedTask,
+            async _ => { if (Active is { } job && await CloseAsync(job)) JobChanged?.Invoke(this, job); },
             _ => HasActiveJob);
 
         workbench.RunRecorded += OnRunRecorded;

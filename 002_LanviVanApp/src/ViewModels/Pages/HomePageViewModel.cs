@@ -85,7 +85,11 @@ public sealed class HomePageViewModel : PageViewModel
             .Select(_workbench.Find)
             .OfType<ModuleViewModel>()
             .Where(m => AppSections.InHomeCheck(m.Id, m.Category));
-        if (await _workbench.CheckManyAsync(tools)) _preferences.LastFullCheck = DateTimeOffset.Now;
+        if (await _workbench.CheckManyAsync(tools))
+        {
+            _preferences.LastFullCheck = DateTimeOffset.Now;
+            OnPropertyChanged(nameof(LastCheckText));
+        }
     }
 
     /// <summary>Rebuilds the cards from every tool's latest check.</summary>

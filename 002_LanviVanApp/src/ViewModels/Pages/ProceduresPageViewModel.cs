@@ -130,6 +130,8 @@ public sealed class ProceduresPageViewModel : PageViewModel
 
     public RelayCommand BackCommand { get; }
 
+    public override System.Windows.Input.ICommand? BackKeyCommand => BackCommand;
+
     private void Back()
     {
         switch (Stage)
