@@ -1,9 +1,10 @@
 namespace LanviVan.Core.Abstractions;
 
 // Core and the App name several of these values differently. The second names are aliases of the
-// same value, so a check written with either spelling means the same thing. The primary name
-// comes first, so ToString() gives it.
+// same value, so a check written with either spelling means the same thing. ToString() and saved
+// JSON may give either name; both read back as the same value.
 
+/// <summary>Which group of tools a tool belongs to, and so which edition unlocks it.</summary>
 public enum ToolCategory
 {
     Cleanup,
@@ -57,6 +58,7 @@ public enum FindingSeverity
     Security = Problem,
 }
 
+/// <summary>What kind of thing a planned change does; <see cref="Info"/> is a line that changes nothing.</summary>
 public enum ChangeKind
 {
     DeleteFile,

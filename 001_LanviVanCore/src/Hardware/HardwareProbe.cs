@@ -1,9 +1,9 @@
 using System.Diagnostics;
-using System.Diagnostics.Eventing.Reader;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.ServiceProcess;
+using LanviVan.Core.Diagnostics;
 using LanviVan.Core.Logging;
 using LanviVan.Core.Modules;
 using LanviVan.Core.Platform;
@@ -291,42 +291,18 @@ public static class HardwareProbe
     /// <summary>The latest Windows Memory Diagnostic result: events 1101/1201 found nothing, 1102/1202 found errors.</summary>
     private static MemoryTestResult? LastMemoryTest(ActionLogger logger, string moduleId)
     {
-        const string query = "*[System[Provider[@Name='Microsoft-Windows-MemoryDiagnostics-Results'] and (EventID=1101 or EventID=1102 or EventID=1201 or EventID=1202)]]";
-        try
-        {
-            using var reader = new EventLogReader(new EventLogQuery("System", PathType.LogName, query) { ReverseDirection = true });
-            using var latest = reader.ReadEvent();
-            return latest?.TimeCreated is { } when ? new MemoryTestResult(when, latest.Id is 1102 or 1202) : null;
-        }
-        catch (Exception ex) when (ex is EventLogException or UnauthorizedAccessException)
-        {
-            logger.Debug("Could not read the memory test results: " + ex.Message, moduleId);
-            return null;
-        }
+        var latest = EventLogScan.Read("System",
+            "Provider[@Name='Microsoft-Windows-MemoryDiagnostics-Results'] and (EventID=1101 or EventID=1102 or EventID=1201 or EventID=1202)",
+            DateTime.MinValue, logger, moduleId, maxDetailed: 0, maxTotal: 1)?.Events.FirstOrDefault();
+        return latest is null ? null : new MemoryTestResult(latest.TimeUtc.ToLocalTime(), latest.EventId is 1102 or 1202);
     }
 
     /// <summary>How many of a provider's events the System log holds from the last <paramref name="within"/>; null when unreadable.</summary>
     private static int? CountEvents(string provider, int[] ids, TimeSpan within, ActionLogger logger, string moduleId)
     {
         string idFilter = string.Join(" or ", ids.Select(id => "EventID=" + id.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-        string query = $"*[System[Provider[@Name='{provider}'] and ({idFilter}) and TimeCreated[timediff(@SystemTime) <= {(long)within.TotalMilliseconds}]]]";
-        try
-        {
-            using var reader = new EventLogReader(new EventLogQuery("System", PathType.LogName, query));
-            int count = 0;
-            for (EventRecord? record = reader.ReadEvent(); record is not null; record = reader.ReadEvent())
-            {
-                record.Dispose();
-                count++;
-            }
-
-            return count;
-        }
-        catch (Exception ex) when (ex is EventLogException or UnauthorizedAccessException)
-        {
-            logger.Debug($"Could not count {provider} events: " + ex.Message, moduleId);
-            return null;
-        }
+        return EventLogScan.Read("System", $"Provider[@Name='{provider}'] and ({idFilter})", DateTime.UtcNow - within,
+            logger, moduleId, maxDetailed: 0)?.Events.Count;
     }
 
     // ---- Screens ------------------------------------------------------------------------------

@@ -117,10 +117,10 @@ public static class FoundersCodec
     /// Stamps are always written in UTC, so the same instant encodes the same way whatever the
     /// machine's offset. That keeps the slot comparison in Resolve stable.
     /// </summary>
-    static string Stamp(DateTimeOffset when) =>
+    internal static string Stamp(DateTimeOffset when) =>
         when.ToUniversalTime().ToString("O", System.Globalization.CultureInfo.InvariantCulture);
 
-    static bool TryStamp(string text, out DateTimeOffset when) =>
+    internal static bool TryStamp(string text, out DateTimeOffset when) =>
         DateTimeOffset.TryParseExact(
             text,
             "O",
@@ -307,6 +307,6 @@ public static class FoundersYear
     /// Both dates are shifted into now's offset before the day is taken, so every comparison uses
     /// the user's current local calendar.
     /// </summary>
-    static DateOnly LocalDay(DateTimeOffset when, DateTimeOffset now) =>
+    internal static DateOnly LocalDay(DateTimeOffset when, DateTimeOffset now) =>
         DateOnly.FromDateTime(when.ToOffset(now.Offset).DateTime);
 }

@@ -25,8 +25,8 @@ public static class TrialCodec
         ArgumentNullException.ThrowIfNull(record);
         var body = string.Join('|',
             Prefix,
-            Stamp(record.FirstUse),
-            Stamp(record.LastSeen),
+            FoundersCodec.Stamp(record.FirstUse),
+            FoundersCodec.Stamp(record.LastSeen),
             record.LastDay.ToString(DayFormat, CultureInfo.InvariantCulture),
             record.DaysSeen.ToString(CultureInfo.InvariantCulture));
         return $"{body}|{Check(body)}";
@@ -56,8 +56,8 @@ public static class TrialCodec
         }
 
         // A field that will not parse behind a good checksum is still damage, not a missing record.
-        if (!TryStamp(parts[1], out var firstUse)
-            || !TryStamp(parts[2], out var lastSeen)
+        if (!FoundersCodec.TryStamp(parts[1], out var firstUse)
+            || !FoundersCodec.TryStamp(parts[2], out var lastSeen)
             || !DateOnly.TryParseExact(parts[3], DayFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var lastDay)
             || !int.TryParse(parts[4], NumberStyles.None, CultureInfo.InvariantCulture, out var daysSeen))
         {
@@ -66,16 +66,6 @@ public static class TrialCodec
 
         return (TrialSlot.Valid, new TrialRecord(firstUse, lastSeen, lastDay, daysSeen));
     }
-
-    /// <summary>
-    /// UTC, so the same instant encodes the same way whatever the machine's offset, and the slot
-    /// comparison in <see cref="TrialLogic.Resolve"/> stays stable.
-    /// </summary>
-    static string Stamp(DateTimeOffset when) =>
-        when.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
-
-    static bool TryStamp(string text, out DateTimeOffset when) =>
-        DateTimeOffset.TryParseExact(text, "O", CultureInfo.InvariantCulture, DateTimeStyles.None, out when);
 
     static string Check(string body) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Salt + "|" + body)))[..16].ToLowerInvariant();

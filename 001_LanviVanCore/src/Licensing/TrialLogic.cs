@@ -79,7 +79,7 @@ public static class TrialLogic
     }
 
     /// <summary>A fresh record for a trial starting at <paramref name="now"/>, its first day counted.</summary>
-    public static TrialRecord Start(DateTimeOffset now) => new(now, now, LocalDay(now, now), 1);
+    public static TrialRecord Start(DateTimeOffset now) => new(now, now, FoundersYear.LocalDay(now, now), 1);
 
     /// <summary>
     /// Moves last-seen forward once the write interval has passed, and counts a new local day the
@@ -88,7 +88,7 @@ public static class TrialLogic
     static TrialRecord Observe(TrialRecord record, DateTimeOffset now)
     {
         var observed = now - record.LastSeen >= WriteInterval ? record with { LastSeen = now } : record;
-        var today = LocalDay(now, now);
+        var today = FoundersYear.LocalDay(now, now);
         return today > observed.LastDay
             ? observed with { LastDay = today, DaysSeen = observed.DaysSeen + 1 }
             : observed;
@@ -102,15 +102,11 @@ public static class TrialLogic
     {
         var latest = now > record.LastSeen ? now : record.LastSeen;
         var wrong = now < record.LastSeen - ClockSlack;
-        var today = LocalDay(latest, now);
-        var ends = LocalDay(record.FirstUse, now).AddDays(Editions.TrialDays);
+        var today = FoundersYear.LocalDay(latest, now);
+        var ends = FoundersYear.LocalDay(record.FirstUse, now).AddDays(Editions.TrialDays);
 
         return today >= ends
             ? new TrialState(TrialStatus.Ended, 0, ends, TrialEndReason.TimeUp, record.LastSeen, wrong)
             : new TrialState(TrialStatus.Active, ends.DayNumber - today.DayNumber, ends, null, record.LastSeen, wrong);
     }
-
-    /// <summary>The local calendar day of a moment, in now's offset, as <see cref="FoundersYear"/> counts days.</summary>
-    static DateOnly LocalDay(DateTimeOffset when, DateTimeOffset now) =>
-        DateOnly.FromDateTime(when.ToOffset(now.Offset).DateTime);
 }

@@ -1,6 +1,6 @@
-using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using LanviVan.Core.DriveOptimize;
 using LanviVan.Core.Logging;
 using LanviVan.Core.Platform;
 
@@ -278,26 +278,20 @@ internal static class SlowPcSampler
     }
 
     /// <summary>
-    /// MSFT_PhysicalDisk.MediaType of the disk holding the drive: 3 is a hard disk, 4 an SSD.
-    /// Anything else, or no answer, leaves the hard-disk rule off.
+    /// Whether the disks under the drive are hard disks, by the drive optimiser's own storage
+    /// reading and rules. Mixed, virtual or unreported media, or no answer, leaves the hard-disk
+    /// rule off.
     /// </summary>
     private static bool? SystemDiskIsHdd(string drive, ActionLogger logger)
     {
-        const string storage = @"root\Microsoft\Windows\Storage";
-        var letter = drive.TrimEnd(':');
-        // The drive letter comes from the environment; anything but one letter is not queried.
-        if (letter.Length != 1 || !char.IsAsciiLetter(letter[0])) return null;
-        var partition = CimQuery.QueryFirst(
-            $"SELECT DiskNumber FROM MSFT_Partition WHERE DriveLetter = '{letter}'", logger, ModuleId, storage);
-        var disk = partition?.GetInt32("DiskNumber");
-        if (disk is null) return null;
-        var physical = CimQuery.QueryFirst(
-            "SELECT MediaType FROM MSFT_PhysicalDisk WHERE DeviceId = '" + disk.Value.ToString(CultureInfo.InvariantCulture) + "'",
-            logger, ModuleId, storage);
-        return physical?.GetInt32("MediaType") switch
+        var letter = char.ToUpperInvariant(drive.FirstOrDefault());
+        var reading = new WindowsDriveOptimizeSystem().ReadStorage(logger, ModuleId);
+        var kind = reading is null ? DriveKind.Unknown
+            : DriveOptimizeRules.Map(reading).FirstOrDefault(v => v.Letter == letter)?.Kind ?? DriveKind.Unknown;
+        return kind switch
         {
-            3 => true,
-            4 => false,
+            DriveKind.Hdd => true,
+            DriveKind.Ssd => false,
             _ => null
         };
     }

@@ -86,8 +86,8 @@ public static class InventoryExport
             d => [d.Device, d.DeviceClass, d.Provider, d.Version, d.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), d.Signer,
                 d.IsSigned switch { true => "Yes", false => "No", null => null }, d.InfName]), files, errors);
 
-        logger.Action("Saved the system inventory", "system-inventory", folder,
-            $"{files.Count} file(s); {InventoryExportWording.LeftOut(options)}", errors.Count == 0 ? 0 : 1);
+        logger.Action("Saved the system inventory", "system-inventory",
+            result: $"{files.Count} file(s); {InventoryExportWording.LeftOut(options)}", exitCode: errors.Count == 0 ? 0 : 1, path: folder);
         return new InventoryExportResult(folder, files, errors);
     }
 

@@ -15,8 +15,5 @@ public enum NoticeTone
 {
     Info,
     Good,
-    Warning,
-
-    /// <summary>The same tone as <see cref="Good"/>, under the name some pages use.</summary>
-    Success = Good
+    Warning
 }

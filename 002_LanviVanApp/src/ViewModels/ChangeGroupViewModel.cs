@@ -1,3 +1,5 @@
+using LanviVan.Core.Platform;
+
 namespace LanviVan.App.ViewModels;
 
 /// <summary>One section of a tool's plan, for tools that group their changes themselves.</summary>
@@ -16,7 +18,7 @@ public sealed class ChangeGroupViewModel
     public IReadOnlyList<PlannedChangeViewModel> Changes { get; }
 
     /// <summary>How many rows the section holds, for the heading.</summary>
-    public string CountText => Changes.Count == 1 ? "1 item" : $"{Changes.Count} items";
+    public string CountText => Words.Count(Changes.Count, "item", "items");
 
     public override string ToString() => Name;
 }

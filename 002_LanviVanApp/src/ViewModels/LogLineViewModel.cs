@@ -2,7 +2,7 @@ using LanviVan.Core.Logging;
 
 namespace LanviVan.App.ViewModels;
 
-/// <summary>One line of the visible log: the warnings, errors and actions of this session.</summary>
+/// <summary>One line of the visible log: anything this session wrote except its diagnostic lines.</summary>
 public sealed class LogLineViewModel
 {
     public LogLineViewModel(LogEntry entry) => Entry = entry;
