@@ -80,7 +80,7 @@ public sealed class AppAutoUpdater : IAppAutoUpdater
         }
 
         // Checked before scanning or installing anything.
-        if (inputs.OnAcPower() == false)
+        if (inputs.OnAcPower?.Invoke() == false)
         {
             _log.Info("App updates waited because the PC was on battery. They run next week.", LogId);
             return new AppAutoUpdateResult(
@@ -173,7 +173,7 @@ public sealed class AppAutoUpdater : IAppAutoUpdater
     {
         // Power is read again before every app because the PC can be unplugged partway through a
         // run; only a definite false skips, so an unknown power state still goes ahead.
-        if (inputs.OnAcPower() == false) { return AppUpdateOutcomeKind.SkippedBattery; }
+        if (inputs.OnAcPower?.Invoke() == false) { return AppUpdateOutcomeKind.SkippedBattery; }
 
         // Null here means the check could not decide, which is different from false.
         bool? open = _machine.IsRunning(app);
