@@ -1,6 +1,8 @@
+using LanviVan.Core.Abstractions;
 using LanviVan.Core.Background;
 using LanviVan.Core.Licensing;
 using LanviVan.Core.Logging;
+using LanviVan.Core.Safety;
 
 namespace LanviVan.Core.Tests;
 
@@ -115,6 +117,16 @@ public sealed class BackgroundTests : TempFolderTest
         // A single notice is shown as it is; a clock put back does not hold it forever.
         Assert.Equal(tidy.Message, BackgroundRunner.PlanNotice([], [tidy], Now.AddDays(3), Now).Show);
         Assert.Null(BackgroundRunner.PlanNotice([], [], null, Now).Show);
+    }
+
+    [Fact]
+    public void AnAutopilotRunWithAFailedPartIsNotCalledFine()
+    {
+        var failed = new TuneUpOutcome(
+            [new TuneUpModuleOutcome("temp-cleanup", "Temporary files", new ExecutionResult { ModuleId = "temp-cleanup", Succeeded = false, Summary = "Could not clear." })],
+            new RestorePointResult(RestorePointOutcome.Created, "Made."), StoppedEarly: false, Summary: string.Empty);
+
+        Assert.NotEqual(AutopilotWording.NothingToDo, AutopilotWording.Notification(failed));
     }
 
     [Fact]

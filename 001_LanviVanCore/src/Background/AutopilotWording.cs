@@ -90,7 +90,9 @@ public static class AutopilotWording
 
             return outcome.StoppedEarly
                 ? "Autopilot stopped before it changed anything."
-                : NothingToDo;
+                : outcome.Succeeded
+                    ? NothingToDo
+                    : "Autopilot changed nothing because part of it did not finish, see History and undo.";
         }
 
         var observed = new List<string>();
