@@ -137,9 +137,10 @@ internal static class HijackReaders
         // below, so each recommended value is reported once and labelled as a recommendation.
         // Firefox has no such split, so nothing is skipped for it.
         PolicyTree ordinary = ReadTree(key, firefox ? null : "Recommended");
+        bool machine = path.StartsWith(@"HKLM\", StringComparison.OrdinalIgnoreCase);
         if (!ordinary.IsEmpty)
         {
-            list.Add(new BrowserHijackModule.PolicyReading(browser, place, path, false, firefox, ordinary));
+            list.Add(new BrowserHijackModule.PolicyReading(browser, place, path, machine, firefox, ordinary));
         }
 
         // Firefox readings stop here, because only the Chromium browsers keep a separate
@@ -159,7 +160,7 @@ internal static class HijackReaders
         if (!recommendations.IsEmpty)
         {
             list.Add(new BrowserHijackModule.PolicyReading(browser, place + " (as a recommendation)",
-                path + @"\Recommended", false, false, recommendations));
+                path + @"\Recommended", machine, false, recommendations));
         }
     }
 

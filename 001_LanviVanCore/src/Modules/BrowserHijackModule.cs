@@ -38,7 +38,7 @@ public sealed class BrowserHijackModule : IToolModule
     /// <param name="Browser">The browser they apply to.</param>
     /// <param name="Place">Who they apply to, in words: "for everyone on this computer", "for Sam".</param>
     /// <param name="Path">The registry key (<c>HKLM\…</c>, <c>HKU\…</c>, <c>HKCU\…</c>) or the policies.json file.</param>
-    /// <param name="Machine">Set for a policies.json file in the browser's program folder.</param>
+    /// <param name="Machine">Set for the machine-wide policy keys and for a policies.json file in the browser's program folder.</param>
     /// <param name="Firefox">Whether the policies follow Firefox's names rather than Chromium's.</param>
     /// <param name="Policies">Everything set there.</param>
     public sealed record PolicyReading(string Browser, string Place, string Path, bool Machine, bool Firefox, PolicyTree Policies);
