@@ -74,7 +74,7 @@ public static partial class StartPages
     /// <c>name = value</c> lines, leaving out blank and "0" values.</summary>
     public static IReadOnlyList<string> UserJsOverrides(IReadOnlyDictionary<string, string> userJs) =>
         userJs
-            .Where(kv => (kv.Key.StartsWith("browser.startup.homepage", StringComparison.Ordinal) && !KnownSites.IsFamiliarPage(kv.Value))
+            .Where(kv => (kv.Key == "browser.startup.homepage" && !KnownSites.IsFamiliarPage(kv.Value))
                       || (kv.Key == "network.proxy.type" && kv.Value is "1" or "2")
                       || kv.Key is "network.proxy.autoconfig_url" or "network.proxy.http" or "network.proxy.ssl"
                       || kv.Key.StartsWith("browser.search.", StringComparison.Ordinal)
