@@ -354,11 +354,11 @@ public static class AutorunRules
         @"\b(?:wscript|cscript)(?:\.exe)?\b",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     /// <summary>
-    /// The pattern is lazy and stops at the first script extension, so each match is one rooted
-    /// path. Spaces are allowed inside it.
+    /// The pattern is lazy and stops at the first script extension, and never runs across a
+    /// second drive or network root, so each match is one rooted path. Spaces are allowed inside it.
     /// </summary>
     private static readonly Regex ScriptFile = new(
-        @"(?:[A-Za-z]:\\|\\\\)[^""*?<>|]*?\.(?:vbs|vbe|js|jse|wsf|wsh)\b",
+        @"(?:[A-Za-z]:\\|\\\\)(?:(?![A-Za-z]:\\|\\\\)[^""*?<>|])*?\.(?:vbs|vbe|js|jse|wsf|wsh)\b",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     // Winlogon's Shell and Userinit values can hold several programs separated by commas,
