@@ -76,6 +76,22 @@ public sealed class PowerTests : TempFolderTest
     }
 
     [Fact]
+    public async Task AStopAfterTheFirstChangeStillReturnsItsUndo()
+    {
+        using var stop = new CancellationTokenSource();
+        var machine = new Machine(Facts() with { ActiveScheme = PowerPlans.PowerSaver, ProcessorMaxAc = 50 }) { StopOnWrite = stop };
+        var module = new PowerSettingsModule(machine, () => Now);
+        var analysis = await module.AnalyzeAsync(Context(), CancellationToken.None);
+        foreach (var change in analysis.Changes) change.Selected = true;
+
+        var stopped = await module.ExecuteAsync(Context(), analysis, stop.Token);
+
+        Assert.True(stopped.WasCancelled);
+        Assert.Equal(PowerPlans.PowerSaver, machine.Active);
+        Assert.NotNull(stopped.Undo);
+    }
+
+    [Fact]
     public void NothingIsOfferedOnAHealthyPlanOrUnderPolicy()
     {
         Assert.Empty(Offered(Facts()));
@@ -130,6 +146,7 @@ public sealed class PowerTests : TempFolderTest
     {
         public Guid? Active { get; set; } = facts.ActiveScheme;
         public bool Managed { get; set; }
+        public CancellationTokenSource? StopOnWrite { get; init; }
         private int _processorMax = facts.ProcessorMaxAc ?? 100;
         private int? _hiberboot = facts.FastStartupOn is { } on ? (on ? 1 : 0) : null;
 
@@ -152,6 +169,7 @@ public sealed class PowerTests : TempFolderTest
         public uint WriteProcessorMaxAc(Guid scheme, int value)
         {
             _processorMax = value;
+            StopOnWrite?.Cancel();
             return 0;
         }
 

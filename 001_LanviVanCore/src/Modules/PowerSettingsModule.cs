@@ -155,34 +155,49 @@ public sealed class PowerSettingsModule : IToolModule, IHasRiskNote
         }
 
         var run = new RunState();
+        var cancelled = false;
 
-        for (var i = 0; i < selected.Count; i++)
+        // Once a change has been made, a stop or failure ends the loop but still returns the
+        // undo record for what was already done.
+        try
         {
-            cancellationToken.ThrowIfCancellationRequested();
-
-            var change = (PowerChange)selected[i].State;
-            // The label is the description up to its first full stop, or the whole text if it has
-            // none. Progress is the share done before this step, so three changes report 0, 33.3
-            // and 66.7, and 100 only after the loop ends.
-            context.Report(Id, selected[i].Description.Split('.')[0], i * 100.0 / selected.Count);
-
-            switch (change.Kind)
+            for (var i = 0; i < selected.Count; i++)
             {
-                case PowerChangeKind.FullProcessor:
-                    await FullProcessorAsync(context, run, change, cancellationToken).ConfigureAwait(false);
-                    break;
-                case PowerChangeKind.UseBalanced:
-                    await UseBalancedAsync(context, run, change, cancellationToken).ConfigureAwait(false);
-                    break;
-                case PowerChangeKind.FastStartupOff:
-                    await FastStartupOffAsync(context, run, cancellationToken).ConfigureAwait(false);
-                    break;
-                case PowerChangeKind.SmallerHiberFile:
-                    await SmallerHiberFileAsync(context, run, cancellationToken).ConfigureAwait(false);
-                    break;
-                default:
-                    break;
+                cancellationToken.ThrowIfCancellationRequested();
+
+                var change = (PowerChange)selected[i].State;
+                // The label is the description up to its first full stop, or the whole text if it has
+                // none. Progress is the share done before this step, so three changes report 0, 33.3
+                // and 66.7, and 100 only after the loop ends.
+                context.Report(Id, selected[i].Description.Split('.')[0], i * 100.0 / selected.Count);
+
+                switch (change.Kind)
+                {
+                    case PowerChangeKind.FullProcessor:
+                        await FullProcessorAsync(context, run, change, cancellationToken).ConfigureAwait(false);
+                        break;
+                    case PowerChangeKind.UseBalanced:
+                        await UseBalancedAsync(context, run, change, cancellationToken).ConfigureAwait(false);
+                        break;
+                    case PowerChangeKind.FastStartupOff:
+                        await FastStartupOffAsync(context, run, cancellationToken).ConfigureAwait(false);
+                        break;
+                    case PowerChangeKind.SmallerHiberFile:
+                        await SmallerHiberFileAsync(context, run, cancellationToken).ConfigureAwait(false);
+                        break;
+                    default:
+                        break;
+                }
             }
+        }
+        catch (OperationCanceledException) when (run.Undo.Count > 0)
+        {
+            cancelled = true;
+        }
+        catch (Exception error) when (run.Undo.Count > 0)
+        {
+            context.Logger.Error("The run stopped before every change was made", Id, error);
+            run.Errors.Add("Something could not be changed: " + error.Message);
         }
 
         context.Report(Id, "Done", 100);
@@ -196,6 +211,7 @@ public sealed class PowerSettingsModule : IToolModule, IHasRiskNote
             ChangesSkipped = selected.Count - run.Done.Count,
             Warnings = run.Warnings,
             Errors = run.Errors,
+            WasCancelled = cancelled,
             Undo = run.Undo.Count == 0
                 ? null
                 : new UndoToken
