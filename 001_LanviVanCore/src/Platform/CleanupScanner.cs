@@ -164,7 +164,7 @@ public static class CleanupScanner
                 context.Logger.Action("Cleared a cache location", moduleId, $"clear {target.Path}",
                     $"reclaimed {ByteSize.Format(reclaimed - before)}");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 skipped++;
                 errors.Add($"{target.Path}: {ex.Message}");
