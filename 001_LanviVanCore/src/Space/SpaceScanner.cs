@@ -67,7 +67,7 @@ public sealed class SpaceScanner
     /// <returns>The drive root with a trailing <c>\</c>, or the full folder path without a trailing separator.</returns>
     public static string NormalizeRoot(string path)
     {
-        var full = Path.GetFullPath(path);
+        var full = Path.GetFullPath(path is { Length: 2 } && path[1] == ':' ? path + '\\' : path);
         var drive = Path.GetPathRoot(full);
         // A path no longer than its root is the drive itself, so it keeps one trailing backslash;
         // "C:" becomes "C:\".
