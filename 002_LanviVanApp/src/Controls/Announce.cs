@@ -76,6 +76,7 @@ public static class Announce
 
 		bool _armed;
 		bool _listening;
+		bool _pending;
 		DateTime _lastRead = DateTime.MinValue;
 
 		public Tracker(FrameworkElement element)
@@ -145,7 +146,9 @@ public static class Announce
 			var wait = _lastRead + MinimumGap - DateTime.UtcNow;
 			if (wait <= TimeSpan.Zero)
 			{
-				_element.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(Read));
+				if (_pending || _timer.IsEnabled) return;   // one is already waiting
+				_pending = true;
+				_element.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => { _pending = false; Read(); }));
 				return;
 			}
 			// Changes that land while a read is pending fold into that one read, which speaks the
