@@ -37,6 +37,11 @@ public sealed class SplitPanel : Panel
     private UIElement Side => InternalChildren.Count > 1 ? InternalChildren[1] : null;
 
     /// <summary>
+    /// True when the last measure had unbounded width, so the arrange pass keeps the stacked layout.
+    /// </summary>
+    private bool _measuredUnbounded;
+
+    /// <summary>
     /// True when the available width is below <see cref="StackBelow"/>, and the children stack
     /// vertically instead. Unbounded width stacks too, so the panel can sit inside another panel
     /// that reports infinity and lets its content say how wide it wants to be.
@@ -61,8 +66,10 @@ public sealed class SplitPanel : Panel
             InternalChildren[i]?.Measure(new Size(0, 0));
         }
 
-        // The same IsStacked test is used in MeasureOverride and ArrangeOverride. Keeping the two
-        // in step stops the measured and arranged layouts from disagreeing.
+        // The same IsStacked test is used in MeasureOverride and ArrangeOverride, and an unbounded
+        // measure keeps the arrange stacked. Keeping the two in step stops the measured and arranged
+        // layouts from disagreeing.
+        _measuredUnbounded = double.IsInfinity(availableSize.Width);
         if (IsStacked(availableSize.Width))
         {
             var width = availableSize.Width;
@@ -107,7 +114,7 @@ public sealed class SplitPanel : Panel
             InternalChildren[i]?.Arrange(new Rect());
         }
 
-        if (IsStacked(finalSize.Width))
+        if (_measuredUnbounded || IsStacked(finalSize.Width))
         {
             var mainHeight = Shows(main) ? main.DesiredSize.Height : 0;
             main?.Arrange(new Rect(0, 0, finalSize.Width, mainHeight));
