@@ -328,6 +328,13 @@ public sealed class ProceduresPageViewModel : PageViewModel
         {
             // leave plan null
         }
+        catch (Exception ex)
+        {
+            _workbench.Session.Logger.Error($"Checking the procedure \"{procedure.Name}\" could not finish", "procedure", ex);
+            _dialogs.Notify("Checking could not finish. The log has the details. Nothing was changed.", NoticeTone.Warning);
+            ShowList();
+            return;
+        }
 
         // A null plan means the check was cancelled; the catch above leaves it null, and the
         // technician returns to the list with nothing changed.
