@@ -808,6 +808,9 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
             preconditions = preconditions with { ProceedWithoutRestorePoint = true };
         }
 
+        // Something else may have started while the questions were open.
+        if (IsBusy) return;
+
         using var cts = new CancellationTokenSource();
         try
         {
@@ -961,7 +964,10 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
                 ProgressMessage = $"Running {module.Name}";
                 try
                 {
-                    var outcome = await RunAndRecordAsync(module, preconditions, cts.Token);
+                    var outcome = await RunAndRecordAsync(module, preconditions, cts.Token,
+                        options: module.Model is IHasCarefulTick && NeedsCarefulQuestion(module, module.Changes.Where(c => c.IsSelected).ToList())
+                            ? ModuleOptions.Confirmed
+                            : NoOptions);
                     // A safety block stops the batch before later tools run, because they would be
                     // blocked for the same reason.
                     if (outcome.BlockedBySafety) { blocked = true; break; }
@@ -1047,6 +1053,8 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
             Paragraphs = [$"Puts back what {module.Name} changed a moment ago."],
             ConfirmText = "Undo"
         })) return;
+        // Something else may have started while the question was open.
+        if (IsBusy) return;
 
         await UndoCoreAsync(module, module.LastUndoToken, module.LastRunHistoryId);
     }
@@ -1074,6 +1082,8 @@ public sealed partial class Workbench : ObservableObject, IModuleRunner
             Paragraphs = [$"Puts back what {module.Name} changed {Spoken(item.Entry.When)}."],
             ConfirmText = "Undo"
         })) return;
+        // Something else may have started while the question was open.
+        if (IsBusy) return;
 
         await UndoCoreAsync(module, token, item.Entry.Id);
     }
