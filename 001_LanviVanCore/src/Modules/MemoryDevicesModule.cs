@@ -157,34 +157,44 @@ public sealed class MemoryDevicesModule : IToolModule, IHasRiskNote
         }
 
         var run = new RunState();
-        for (var i = 0; i < selected.Count; i++)
+        var cancelled = false;
+        // A stop once something was changed ends the loop but still returns the undo record for
+        // what was already done.
+        try
         {
-            cancellationToken.ThrowIfCancellationRequested();
-            var change = selected[i];
-            // Progress text is the description's first sentence, and the percentage is taken
-            // before the step starts. For example, with 4 changes, step index 2 reports 50.
-            context.Report(Id, change.Description.Split('.')[0], 100.0 * i / selected.Count);
-            switch (change.State)
+            for (var i = 0; i < selected.Count; i++)
             {
-                case PageFileChange:
-                    await LetWindowsManagePageFileAsync(context, run, cancellationToken).ConfigureAwait(false);
-                    break;
-                case CompressionChange:
-                    await SetCompressionAsync(context, run, turnOn: true, cancellationToken).ConfigureAwait(false);
-                    break;
-                case TurnOnDeviceChange on:
-                    await SetDeviceAsync(context, run, on.DeviceId, on.Name, enable: true, cancellationToken).ConfigureAwait(false);
-                    break;
-                case RescanDevicesChange:
-                    await RescanAsync(context, run, cancellationToken).ConfigureAwait(false);
-                    break;
-                case PrinterOnlineChange printer:
-                    SetPrinterOffline(context, run, printer.PrinterName, offline: false);
-                    break;
-                case MemoryTestChange:
-                    await OpenMemoryDiagnosticAsync(context, run, cancellationToken).ConfigureAwait(false);
-                    break;
+                cancellationToken.ThrowIfCancellationRequested();
+                var change = selected[i];
+                // Progress text is the description's first sentence, and the percentage is taken
+                // before the step starts. For example, with 4 changes, step index 2 reports 50.
+                context.Report(Id, change.Description.Split('.')[0], 100.0 * i / selected.Count);
+                switch (change.State)
+                {
+                    case PageFileChange:
+                        await LetWindowsManagePageFileAsync(context, run, cancellationToken).ConfigureAwait(false);
+                        break;
+                    case CompressionChange:
+                        await SetCompressionAsync(context, run, turnOn: true, cancellationToken).ConfigureAwait(false);
+                        break;
+                    case TurnOnDeviceChange on:
+                        await SetDeviceAsync(context, run, on.DeviceId, on.Name, enable: true, cancellationToken).ConfigureAwait(false);
+                        break;
+                    case RescanDevicesChange:
+                        await RescanAsync(context, run, cancellationToken).ConfigureAwait(false);
+                        break;
+                    case PrinterOnlineChange printer:
+                        SetPrinterOffline(context, run, printer.PrinterName, offline: false);
+                        break;
+                    case MemoryTestChange:
+                        await OpenMemoryDiagnosticAsync(context, run, cancellationToken).ConfigureAwait(false);
+                        break;
+                }
             }
+        }
+        catch (OperationCanceledException) when (run.Undo.Count > 0)
+        {
+            cancelled = true;
         }
 
         context.Report(Id, "Done", 100);
@@ -199,6 +209,7 @@ public sealed class MemoryDevicesModule : IToolModule, IHasRiskNote
             ChangesSkipped = selected.Count - run.Done.Count,
             Warnings = run.Warnings,
             Errors = run.Errors,
+            WasCancelled = cancelled,
             Undo = run.Undo.Count == 0
                 ? null
                 : new UndoToken
