@@ -213,8 +213,11 @@ public sealed class PrivacyToggleModule : IToolModule
             if (backup.BackupPath is not null) backups.Add(backup.BackupPath);
         }
 
+        var cancelled = false;
         for (int i = 0; i < selected.Count; i++)
         {
+            // A stop once something was written ends the run here, so the undo for it is kept.
+            if (cancellationToken.IsCancellationRequested && previous.Count > 0) { cancelled = true; break; }
             cancellationToken.ThrowIfCancellationRequested();
 
             // First throws if a Key no longer matches any toggle. The backup loop above uses the
@@ -282,6 +285,7 @@ public sealed class PrivacyToggleModule : IToolModule
             ChangesSkipped = selected.Count - changed,
             Warnings = warnings,
             Errors = errors,
+            WasCancelled = cancelled,
 
             Undo = previous.Count == 0 ? null : new UndoToken
             {
