@@ -163,6 +163,7 @@ public sealed class StartupManagerModule : IToolModule, IHasCarefulTick, IHasRis
         var warnings = new List<string>();
         var errors = new List<string>();
         var steps = new List<UndoStep>();
+        var cancelled = false;
         var backupPaths = new List<string>();
         var exported = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var extras = new ExtrasRun();
@@ -170,7 +171,13 @@ public sealed class StartupManagerModule : IToolModule, IHasCarefulTick, IHasRis
         for (var i = 0; i < selected.Count; i++)
         {
             // Cancellation is checked between items only. An item already being written always
-            // finishes.
+            // finishes, and a stop once something was written ends the run here, so the undo for
+            // it is kept.
+            if (cancellationToken.IsCancellationRequested && steps.Count + extras.Tasks.Count + extras.Services.Count > 0)
+            {
+                cancelled = true;
+                break;
+            }
             cancellationToken.ThrowIfCancellationRequested();
             var change = selected[i];
 
@@ -306,6 +313,7 @@ public sealed class StartupManagerModule : IToolModule, IHasCarefulTick, IHasRis
             ChangesSkipped = skipped,
             Warnings = warnings,
             Errors = errors,
+            WasCancelled = cancelled,
             Undo = token
         };
     }
