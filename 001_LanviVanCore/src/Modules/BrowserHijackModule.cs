@@ -546,52 +546,62 @@ public sealed class BrowserHijackModule : IToolModule
         var hostsFixes = selected.Select(c => c.State).OfType<HostsFix>().ToList();
         var shortcutFixes = selected.Select(c => c.State).OfType<ShortcutFix>().ToList();
 
-        foreach (var fix in policyFixes)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            context.Report(Id, $"Removing forced {fix.Browser} settings", 20, fix.Path);
-            var ok = fix.Path.EndsWith(".json", StringComparison.OrdinalIgnoreCase)
-                ? RemoveJsonPolicies(context, fix, FileBackups(), restore, errors)
-                : await RemoveRegistryPolicies(context, fix, restore, errors, cancellationToken).ConfigureAwait(false);
-            if (ok) { applied++; done.Add($"Removed the forced settings on {fix.Browser} {fix.Place}."); }
-        }
-
-        foreach (var fix in proxyFixes)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            context.Report(Id, "Switching the proxy off", 45);
-            if (await SwitchProxyOff(context, fix, restore, errors, cancellationToken).ConfigureAwait(false))
-            { applied++; done.Add("Switched your proxy off."); }
-        }
-
-        if (hostsFixes.Count > 0)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            context.Report(Id, "Removing lines from the hosts file", 65);
-            var path = hostsFixes[0].Path;
-            var outcome = RemoveHostsLines(path, hostsFixes[0].Hash, hostsFixes.Select(f => (f.Line, f.Name)), FileBackups());
-            if (outcome.Error is not null)
-            {
-                errors.Add(outcome.Error);
-                context.Logger.Warning("Did not change the hosts file", Id, outcome.Error);
-            }
-            else
-            {
-                applied += hostsFixes.Count;
-                restore.Add(new RestoreItem(false, outcome.Backup!, path));
-                done.Add($"Removed {Words.Count(hostsFixes.Count, "entry", "entries")} from the hosts file.");
-                context.Logger.Action("Removed entries from the hosts file", Id, "edit " + path,
-                    string.Join(", ", hostsFixes.Select(f => f.Name)), path: outcome.Backup, detail: "backup kept");
-            }
-        }
-
         var repaired = 0;
-        foreach (var fix in shortcutFixes)
+        var cancelled = false;
+        // A stop once something was changed ends the run here, so the undo for it is kept.
+        try
         {
-            cancellationToken.ThrowIfCancellationRequested();
-            context.Report(Id, "Repairing browser shortcuts", 85, fix.Path);
-            if (RepairShortcut(context, fix, FileBackups(), restore, errors)) repaired++;
+            foreach (var fix in policyFixes)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                context.Report(Id, $"Removing forced {fix.Browser} settings", 20, fix.Path);
+                var ok = fix.Path.EndsWith(".json", StringComparison.OrdinalIgnoreCase)
+                    ? RemoveJsonPolicies(context, fix, FileBackups(), restore, errors)
+                    : await RemoveRegistryPolicies(context, fix, restore, errors, cancellationToken).ConfigureAwait(false);
+                if (ok) { applied++; done.Add($"Removed the forced settings on {fix.Browser} {fix.Place}."); }
+            }
+
+            foreach (var fix in proxyFixes)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                context.Report(Id, "Switching the proxy off", 45);
+                if (await SwitchProxyOff(context, fix, restore, errors, cancellationToken).ConfigureAwait(false))
+                { applied++; done.Add("Switched your proxy off."); }
+            }
+
+            if (hostsFixes.Count > 0)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                context.Report(Id, "Removing lines from the hosts file", 65);
+                var path = hostsFixes[0].Path;
+                var outcome = RemoveHostsLines(path, hostsFixes[0].Hash, hostsFixes.Select(f => (f.Line, f.Name)), FileBackups());
+                if (outcome.Error is not null)
+                {
+                    errors.Add(outcome.Error);
+                    context.Logger.Warning("Did not change the hosts file", Id, outcome.Error);
+                }
+                else
+                {
+                    applied += hostsFixes.Count;
+                    restore.Add(new RestoreItem(false, outcome.Backup!, path));
+                    done.Add($"Removed {Words.Count(hostsFixes.Count, "entry", "entries")} from the hosts file.");
+                    context.Logger.Action("Removed entries from the hosts file", Id, "edit " + path,
+                        string.Join(", ", hostsFixes.Select(f => f.Name)), path: outcome.Backup, detail: "backup kept");
+                }
+            }
+
+            foreach (var fix in shortcutFixes)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                context.Report(Id, "Repairing browser shortcuts", 85, fix.Path);
+                if (RepairShortcut(context, fix, FileBackups(), restore, errors)) repaired++;
+            }
         }
+        catch (OperationCanceledException) when (restore.Count > 0)
+        {
+            cancelled = true;
+        }
+
         applied += repaired;
         if (repaired > 0) done.Add($"Repaired {Words.Count(repaired, "browser shortcut", "browser shortcuts")}.");
 
@@ -604,6 +614,7 @@ public sealed class BrowserHijackModule : IToolModule
             ChangesApplied = applied,
             ChangesSkipped = selected.Count - applied,
             Errors = errors,
+            WasCancelled = cancelled,
             Undo = restore.Count == 0 ? null : new UndoToken
             {
                 ModuleId = Id,
