@@ -286,6 +286,12 @@ public sealed class TempCleanupModule : IToolModule
                 skipped++;
                 context.Logger.Debug($"Access denied, skipped: {target.Path}", Id);
             }
+            catch (OperationCanceledException)
+            {
+                // A stop inside a folder is a stop, not a failure to delete it.
+                cancelled = true;
+                break;
+            }
             catch (Exception ex)
             {
                 skipped++;
