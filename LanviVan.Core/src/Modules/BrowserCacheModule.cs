@@ -84,7 +84,7 @@ public sealed class BrowserCacheModule : IToolModule
     public bool SupportsUndo => false;
 
     public BrowserCacheModule()
-        : this(localAppData: null, runningBrowsers: null, driveOf: null, profileCacheCap: 2L * 1024 * 1024 * 1024)
+        : this(localAppData: null, runningBrowsers: null, driveOf: null, profileCacheCap: 2 * DiskSpace.GiB)
     {
     }
 

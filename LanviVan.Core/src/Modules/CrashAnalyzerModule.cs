@@ -115,7 +115,7 @@ public sealed class CrashAnalyzerModule : IToolModule, IReadOnlyTool
                 cancellationToken.ThrowIfCancellationRequested();
                 var scan = EventLogScan.Read(
                     "System", path, sinceUtc, context.Logger, Id,
-                    maxDetailed: 500, maxTotal: 2000, cancellationToken: cancellationToken);
+                    maxDetailed: EventLogScan.MaxDetailedEvents, maxTotal: 2000, cancellationToken: cancellationToken);
                 if (scan is null)
                 {
                     warnings.Add($"Could not read {description} from the System log.");

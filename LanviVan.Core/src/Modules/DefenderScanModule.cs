@@ -193,7 +193,7 @@ public sealed class DefenderScanModule : IToolModule, IHasRiskNote
 
         // A failed read of the threat list does not fail the history. Detections still show, under
         // their fallback "Threat N" names.
-        var namespaces = CimQuery.TryQuery(
+        var threatRows = CimQuery.TryQuery(
             "SELECT * FROM MSFT_MpThreat",
             logger,
             Id,
@@ -202,7 +202,7 @@ public sealed class DefenderScanModule : IToolModule, IHasRiskNote
         // TryAdd keeps the first threat row for an ID and ignores duplicates, so a repeated
         // ThreatID cannot throw.
         var byId = new Dictionary<long, global::System.Management.ManagementBaseObject>();
-        foreach (var n in namespaces)
+        foreach (var n in threatRows)
         {
             var id = n.GetInt64("ThreatID");
             if (id != null)
@@ -217,7 +217,7 @@ public sealed class DefenderScanModule : IToolModule, IHasRiskNote
             // A detection with no ThreatID uses 0. It matches no threat unless a threat row has ID
             // 0, and gets the fallback name "Threat 0".
             var threatId = d.GetInt64("ThreatID") ?? 0;
-            byId.TryGetValue(threatId, out var name);
+            byId.TryGetValue(threatId, out var threat);
 
             IReadOnlyList<string> resources;
             try
@@ -234,13 +234,13 @@ public sealed class DefenderScanModule : IToolModule, IHasRiskNote
             records.Add(
                 new ThreatRecord(
                     threatId,
-                    name?.GetString("ThreatName") ?? $"Threat {threatId}",
-                    name?.GetInt32("SeverityID") ?? 0,
+                    threat?.GetString("ThreatName") ?? $"Threat {threatId}",
+                    threat?.GetInt32("SeverityID") ?? 0,
                     d.GetDateTime("InitialDetectionTime")?.ToUniversalTime(),
                     d.GetInt32("ThreatStatusID") ?? 0,
                     d.GetBool("ActionSuccess"),
                     resources,
-                    name?.GetBool("IsActive")));
+                    threat?.GetBool("IsActive")));
         }
 
         // Detections with no time sort as DateTime.MinValue, so they come last.
@@ -991,17 +991,17 @@ public sealed class DefenderScanModule : IToolModule, IHasRiskNote
             var scope = new ManagementScope(DefenderNamespace);
             scope.Connect();
 
-            using var path = new ManagementClass(scope, new ManagementPath(className), null);
+            using var wmiClass = new ManagementClass(scope, new ManagementPath(className), null);
             // Parameters are only fetched when there is something to fill in. Methods without
             // input pass null to InvokeMethod.
-            using var parameters = fill == null ? null : path.GetMethodParameters(method);
+            using var parameters = fill == null ? null : wmiClass.GetMethodParameters(method);
 
             if (parameters != null)
             {
                 fill(parameters);
             }
 
-            using var result = path.InvokeMethod(method, parameters, null);
+            using var result = wmiClass.InvokeMethod(method, parameters, null);
 
             return (DefenderFacts.ReturnValueFrom(ReadReturnValue(result)), null);
         }

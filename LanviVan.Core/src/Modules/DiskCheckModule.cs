@@ -772,16 +772,16 @@ public sealed class DiskCheckModule : IToolModule
                 // The WMI call replaces the whole exclusion list, so the drives already excluded
                 // are read and sent again along with this one. Example: existing D plus target C
                 // gives ["D:", "C:"].
-                var groups = CurrentExclusions()
+                var drives = CurrentExclusions()
                     .Select(l => $"{l.ToUpperInvariant()}:")
                     .Append($"{letter.ToUpperInvariant()}:")
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
                 wmi = await Task.Run(
-                    () => _system.ExcludeFromAutoChkViaWmi(groups), cancellationToken).ConfigureAwait(false);
+                    () => _system.ExcludeFromAutoChkViaWmi(drives), cancellationToken).ConfigureAwait(false);
 
-                how = $"Win32_Volume.ExcludeFromAutoChk {string.Join(" ", groups)}";
+                how = $"Win32_Volume.ExcludeFromAutoChk {string.Join(" ", drives)}";
 
                 if (!wmi.Reached)
                     context.Logger.Warning("Win32_Volume.ExcludeFromAutoChk could not be called", Id, wmi.Error);
@@ -805,12 +805,12 @@ public sealed class DiskCheckModule : IToolModule
 
         // This counts as accepted but unconfirmed only when WMI returned 0 and BootExecute could
         // not be read at all. A readable value that still shows no exclusion counts as a failure.
-        var kept = !cancelled && wmi?.Reached == true && wmi.ReturnValue == 0 &&
+        var acceptedUnconfirmed = !cancelled && wmi?.Reached == true && wmi.ReturnValue == 0 &&
                    _system.BootExecute() is null;
 
         context.Report(Id, "Done", 100);
 
-        if (!cancelled && !kept)
+        if (!cancelled && !acceptedUnconfirmed)
         {
             context.Logger.Warning(
                 "The disk check could not be cancelled", Id,
@@ -836,21 +836,21 @@ public sealed class DiskCheckModule : IToolModule
 
         context.Logger.Action(
             "Cancelled a booked disk check", Id, how,
-            kept
+            acceptedUnconfirmed
                 ? "accepted, could not be confirmed"
                 : $"{drive} will not be checked at startup",
             (int?)wmi?.ReturnValue ?? result.ExitCode);
 
         var warnings = new List<string>();
 
-        if (kept)
+        if (acceptedUnconfirmed)
             warnings.Add("Windows accepted the cancellation, but Brightfix could not read the startup settings to confirm it.");
 
         // Undone, but the drive will never be checked at startup again until the
         // setting is put back, and that line outlives this tool, so it is stated at
         // the point where the goal has just worked rather than left for someone to
         // stall over days later.
-        if (excluded || kept)
+        if (excluded || acceptedUnconfirmed)
         {
             warnings.Add(
                 $"To do this, drive {drive} was set to be skipped at startup, and it stays that way. " +

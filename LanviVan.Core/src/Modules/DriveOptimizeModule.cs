@@ -271,9 +271,9 @@ public sealed class DriveOptimizeModule : IToolModule, IHasCarefulTick
                     // A change with no letter becomes the null character, which matches no volume,
                     // so it falls into the skip branch below. The letter is upper-cased for the
                     // lookup, so "c" still finds drive C.
-                    char drive0 = change.Letter.GetValueOrDefault();
-                    string drive = $"{drive0}:";
-                    DriveVolume? volume = volumes?.FirstOrDefault(v => v.Letter == char.ToUpperInvariant(drive0));
+                    char letter = change.Letter.GetValueOrDefault();
+                    string drive = $"{letter}:";
+                    DriveVolume? volume = volumes?.FirstOrDefault(v => v.Letter == char.ToUpperInvariant(letter));
                     DriveKind want = change.Action == DriveAction.Retrim ? DriveKind.Ssd : DriveKind.Hdd;
 
                     // Retrimming must only go to an internal NTFS SSD and defragmenting only to an

@@ -67,7 +67,7 @@ public sealed class EventTriageModule : IToolModule, IReadOnlyTool
                 Id,
                 rule.Matches,
                 rule.CountOnly ? 0 : 200,
-                maxTotal: 20000,
+                maxTotal: EventLogScan.MaxTotalEvents,
                 cancellationToken), cancellationToken).ConfigureAwait(false);
 
             // A null scan means the log could not be read. The set holds each log once, ignoring

@@ -453,16 +453,16 @@ public sealed class HealthCheckModule : IToolModule
 
         // A restart is owed if at least one reason was found. A failed name comparison alone does
         // not count as one.
-        bool pending2 = reasons.Count > 0;
+        bool restartOwed = reasons.Count > 0;
 
         findings.Add(new Finding
         {
             Group = "Restart",
             Key = "restart.pending",
             Label = "Restart needed",
-            Value = pending2 ? "Yes" : "No",
-            Severity = pending2 ? FindingSeverity.Warning : FindingSeverity.Good,
-            Detail = pending2
+            Value = restartOwed ? "Yes" : "No",
+            Severity = restartOwed ? FindingSeverity.Warning : FindingSeverity.Good,
+            Detail = restartOwed
                 ? string.Join(Environment.NewLine, reasons) + Environment.NewLine +
                   "Some repairs will not work properly until the computer restarts." +
                   (state.RestartPending ? " System File Repair, Windows Update Repair and Schedule a Disk Check wait until then." : "")
@@ -485,12 +485,12 @@ public sealed class HealthCheckModule : IToolModule
         ManagementBaseObject? service = CimQuery.QueryFirst(
             "SELECT State, StartMode FROM Win32_Service WHERE Name = 'wuauserv'", logger, Id, @"root\cimv2");
 
-        var stateText = service is null ? null : CimQuery.GetString(service, "StartMode");
+        var startMode = service is null ? null : CimQuery.GetString(service, "StartMode");
         string? state = service is null ? null : CimQuery.GetString(service, "State");
 
         // Only a Disabled startup type is a Problem. A stopped service with a Manual startup is
         // still Good, because the service starts when it is needed.
-        bool disabled = string.Equals(stateText, "Disabled", StringComparison.OrdinalIgnoreCase);
+        bool disabled = string.Equals(startMode, "Disabled", StringComparison.OrdinalIgnoreCase);
 
         findings.Add(new Finding
         {
@@ -501,7 +501,7 @@ public sealed class HealthCheckModule : IToolModule
             Severity = disabled ? FindingSeverity.Problem : FindingSeverity.Good,
             Detail = disabled
                 ? "Windows Update has been switched off on this computer, so it is not getting security fixes."
-                : "Startup type: " + (stateText ?? "unknown")
+                : "Startup type: " + (startMode ?? "unknown")
         });
 
         UpdateTimes times = WindowsUpdateInfo.GetTimes(logger, Id);

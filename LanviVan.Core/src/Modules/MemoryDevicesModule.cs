@@ -270,10 +270,9 @@ public sealed class MemoryDevicesModule : IToolModule, IHasRiskNote
     private async Task LetWindowsManagePageFileAsync(ModuleContext context, RunState run, CancellationToken cancellationToken)
     {
         var free = HardwareProbe.SystemDriveFree(context.Logger, Id);
-        // The fix is refused below 2 GB free on the system drive, where 2147483648 bytes is 2 ×
-        // 1024³. A null reading fails the pattern, so an unknown free space lets the change go
-        // ahead.
-        if (free is < 2147483648L)
+        // The fix is refused below 2 GB free on the system drive. A null reading fails the pattern,
+        // so an unknown free space lets the change go ahead.
+        if (free is < MemoryDevicesAdvisor.PageFileFreeSpaceNeeded)
         {
             run.Errors.Add("The page file was not changed, because the Windows drive has less than 2 GB free.");
             return;
@@ -551,12 +550,12 @@ public sealed class MemoryDevicesModule : IToolModule, IHasRiskNote
     {
         try
         {
-            using var queue = new ManagementObjectSearcher(@"root\cimv2",
-                                                           $"SELECT * FROM Win32_Printer WHERE Name = '{DeviceProblemCodes.WqlString(printerName)}'");
+            using var searcher = new ManagementObjectSearcher(@"root\cimv2",
+                                                              $"SELECT * FROM Win32_Printer WHERE Name = '{DeviceProblemCodes.WqlString(printerName)}'");
             var found = false;
             // Every printer matching the exact name is changed. Zero matches is reported as not
             // found, not as an error.
-            foreach (ManagementObject printer in queue.Get())
+            foreach (ManagementObject printer in searcher.Get())
             {
                 using (printer)
                 {

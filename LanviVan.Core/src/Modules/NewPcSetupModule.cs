@@ -308,7 +308,7 @@ public sealed class NewPcSetupModule : IToolModule, IHasApplyNotice, IHasRiskNot
                     // detail in sourceProblem makes every later offer "Could not check" at once,
                     // so a broken winget costs one two-minute wait rather than one for each
                     // catalogued program.
-                    if (result.TimedOut || result.StartFailed || result.ExitCode == unchecked((int)0x8A15004B))
+                    if (result.TimedOut || result.StartFailed || result.ExitCode == AppUpdateModule.SourcesUnavailable)
                     {
                         sourceProblem = detail;
                     }

@@ -325,13 +325,13 @@ public sealed class PowerSettingsModule : IToolModule, IHasRiskNote
         }
 
         // A value already at 100 or above is left alone, and no undo step is added for it.
-        if (previous >= 100)
+        if (previous >= PowerRules.FullProcessor)
         {
             run.Warnings.Add("The processor could already run at full speed when plugged in, so it was left as it is.");
             return;
         }
 
-        var write = _platform.WriteProcessorMaxAc(scheme, 100);
+        var write = _platform.WriteProcessorMaxAc(scheme, PowerRules.FullProcessor);
 
         if (write != 0)
         {
@@ -363,7 +363,7 @@ public sealed class PowerSettingsModule : IToolModule, IHasRiskNote
 
         // Success means the value reads back as exactly 100. A failed read also counts as not
         // kept.
-        var reread = _platform.ReadProcessorMaxAc(scheme, out var now) == 0 && now == 100;
+        var reread = _platform.ReadProcessorMaxAc(scheme, out var now) == 0 && now == PowerRules.FullProcessor;
 
         context.Logger.Action(
             reread ? "Let the processor run at full speed when plugged in" : "The processor setting did not read back as changed",

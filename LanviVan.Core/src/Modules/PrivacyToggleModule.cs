@@ -116,20 +116,20 @@ public sealed class PrivacyToggleModule : IToolModule
             // closing "Done" report. With 6 toggles, the third one reports 3 × 90 / 6 = 45.
             context.Report(Id, $"Checking {toggle.Label}", (i + 1) * 90.0 / Toggles.Count);
 
-            bool on = IsAlreadyPrivate(user, toggle);
-            if (on) alreadyPrivate++;
+            bool alreadyOff = IsAlreadyPrivate(user, toggle);
+            if (alreadyOff) alreadyPrivate++;
 
             findings.Add(new Finding
             {
                 Group = "Settings",
                 Label = toggle.Label,
-                Value = on ? "Already off" : "On",
-                Severity = on ? FindingSeverity.Positive : FindingSeverity.Info,
+                Value = alreadyOff ? "Already off" : "On",
+                Severity = alreadyOff ? FindingSeverity.Positive : FindingSeverity.Info,
                 Detail = $"{user.RegistryPrefix}\\{toggle.SubKey}  ({string.Join(", ", toggle.ValueNames)})",
             });
 
             // Nothing is planned for a toggle that is already off.
-            if (on) continue;
+            if (alreadyOff) continue;
 
             changes.Add(new PlannedChange
             {

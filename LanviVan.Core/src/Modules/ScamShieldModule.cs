@@ -77,7 +77,7 @@ public sealed class ScamShieldModule : IToolModule, IReadOnlyTool
         var extensions = new List<BrowserExtension>();
         var notifying = new List<(string Browser, string Profile, List<string> Sites)>();
         var profilesPerBrowser = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        var browsersRead = 0;
+        var profilesRead = 0;
         var chromiumProfiles = 0;
         var firefoxProfiles = 0;
 
@@ -111,7 +111,7 @@ public sealed class ScamShieldModule : IToolModule, IReadOnlyTool
                         // These counters go up before the read is tried, so a profile that fails
                         // to read still counts as read. AddExtensions therefore says "No browser
                         // profiles found" only when no profile folder was found at all.
-                        browsersRead++;
+                        profilesRead++;
                         chromiumProfiles++;
                         // GetValueOrDefault gives 0 the first time a browser is seen, so the first
                         // profile of a browser sets its count to 1.
@@ -136,7 +136,7 @@ public sealed class ScamShieldModule : IToolModule, IReadOnlyTool
                 foreach (var (folderPath, profile) in BrowserExtensions.FirefoxProfiles(roaming))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    browsersRead++;
+                    profilesRead++;
                     firefoxProfiles++;
                     profilesPerBrowser["Firefox"] = profilesPerBrowser.GetValueOrDefault("Firefox") + 1;
 
@@ -161,7 +161,7 @@ public sealed class ScamShieldModule : IToolModule, IReadOnlyTool
         // Installed products come first and extension-only products follow. The filter above makes
         // sure a product found both ways is listed once.
         AddRemoteTools(findings, [.. tools, .. remoteInExtensions], now);
-        AddExtensions(findings, extensions, browsersRead,
+        AddExtensions(findings, extensions, profilesRead,
             browser => profilesPerBrowser.GetValueOrDefault(browser) > 1);
         AddNotifications(findings, notifying, chromiumProfiles, firefoxProfiles,
             browser => profilesPerBrowser.GetValueOrDefault(browser) > 1);
@@ -287,10 +287,10 @@ public sealed class ScamShieldModule : IToolModule, IReadOnlyTool
                 $"{g.Key} browser extension in {Words.List(g.Select(e => e.Browser).Distinct(StringComparer.OrdinalIgnoreCase).ToList(), 3)}",
                 InstalledOn: null, Running: false, StartsWithWindows: false, UsuallyManagedIt: false));
 
-    private static void AddExtensions(List<Finding> findings, List<BrowserExtension> extensions, int browsersRead,
+    private static void AddExtensions(List<Finding> findings, List<BrowserExtension> extensions, int profilesRead,
         Func<string, bool> nameProfile)
     {
-        if (browsersRead == 0)
+        if (profilesRead == 0)
         {
             findings.Add(new Finding
             {

@@ -98,7 +98,7 @@ public sealed class StartMenuRepairModule : IToolModule
     /// The search package is a different one on Windows 11 (build 22000 and later).
     /// </summary>
     internal static string SearchPackageFor(int build) =>
-        build >= 22000 ? SearchPackageWindows11 : SearchPackageWindows10;
+        build >= WindowsLifecycle.FirstWindows11Build ? SearchPackageWindows11 : SearchPackageWindows10;
 
     /// <summary>The name a package is shown under.</summary>
     private static string LabelFor(string package) =>

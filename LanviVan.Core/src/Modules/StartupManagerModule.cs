@@ -827,7 +827,7 @@ public sealed class StartupManagerModule : IToolModule, IHasCarefulTick, IHasRis
 
         // Only services that start automatically are offered, so the undo records start type 2
         // (automatic). The delayed-start flag comes from the fresh read.
-        run.Services.Add(new ServiceUndo(toggle.ServiceName, toggle.DisplayName, 2, fresh.DelayedAutoStart, backup.BackupPath));
+        run.Services.Add(new ServiceUndo(toggle.ServiceName, toggle.DisplayName, StartupServices.AutoStart, fresh.DelayedAutoStart, backup.BackupPath));
         run.SetToManual.Add(toggle.DisplayName);
         context.Logger.Action("Set the service " + toggle.DisplayName + " to Manual", Id,
             "ChangeServiceConfigW " + toggle.ServiceName + " SERVICE_DEMAND_START (3)",
@@ -952,7 +952,7 @@ public sealed class StartupManagerModule : IToolModule, IHasCarefulTick, IHasRis
                     continue;
                 }
                 // Already automatic again, as it was before: nothing to write.
-                if (current.StartType == 2 && current.DelayedAutoStart == service.DelayedAutoStart)
+                if (current.StartType == StartupServices.AutoStart && current.DelayedAutoStart == service.DelayedAutoStart)
                 {
                     restored++;
                     backToAutomatic.Add(service.DisplayName);
@@ -1136,13 +1136,13 @@ public sealed class StartupManagerModule : IToolModule, IHasCarefulTick, IHasRis
             var name = Unique(service.DisplayName, " (service)", service.Name, taken);
             var record = service.Record;
             var publisher = DescribePublisher(service.Signature);
-            string? kept = null, slowNote = null;
+            string? delayNote = null, slowNote = null;
             if (service.SlowNote is { } note)
             {
                 var when = StartupAdvisor.ShortDate(note.WhenLocal, now);
                 // The leading space lets this be appended straight after the publisher sentence in
                 // the note.
-                kept = " Windows noted it delayed startup on " + when + ".";
+                delayNote = " Windows noted it delayed startup on " + when + ".";
                 slowNote = "Windows' startup diagnostics (Diagnostics-Performance event 103) on " + when
                            + ": " + note.SlowerBy.TotalSeconds.ToString("0.0") + " seconds slower than usual.";
             }
@@ -1166,7 +1166,7 @@ public sealed class StartupManagerModule : IToolModule, IHasCarefulTick, IHasRis
                 Group = ServiceGroup,
                 Label = name,
                 Value = "On",
-                Note = protectedNote ?? publisher + kept,
+                Note = protectedNote ?? publisher + delayNote,
                 Severity = service.Signature.Status == SignatureStatus.Invalid ? FindingSeverity.Warning : FindingSeverity.Ok,
                 Detail = detail.ToString()
             });

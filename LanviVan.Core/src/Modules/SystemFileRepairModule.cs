@@ -267,13 +267,13 @@ public sealed class SystemFileRepairModule : IToolModule
             context.Logger.Warning("ScanHealth failed", Id, $"exit {scan.ExitCode}: {scan.CombinedOutput}");
         }
 
-        var repaired = false;
+        var restoreAttempted = false;
         if (health is StoreHealth.Repairable or StoreHealth.Unrepairable)
         {
             context.Report(Id, "Repairing Windows' own files. This is the long part.", 40);
-            // Set before the repair runs, so it only means /RestoreHealth was attempted, and it
-            // only decides where sfc's progress starts.
-            repaired = true;
+            // Set before the repair runs, whatever its outcome. It only decides where sfc's
+            // progress starts.
+            restoreAttempted = true;
 
             var restore = await RunDismAsync(
                 "/Online /Cleanup-Image /RestoreHealth /English", TimeSpan.FromMinutes(90), context, cancellationToken,
@@ -337,7 +337,7 @@ public sealed class SystemFileRepairModule : IToolModule
         {
             // The sfc progress bar starts at 70 when /RestoreHealth ran in the 40 to 70 band, and
             // at 40 when it was skipped, so progress never moves backwards.
-            report = await RunSfcAsync(context, start: repaired ? 70d : 40d, cancellationToken).ConfigureAwait(false);
+            report = await RunSfcAsync(context, start: restoreAttempted ? 70d : 40d, cancellationToken).ConfigureAwait(false);
         }
 
         stages.Add(report.Summary);

@@ -199,7 +199,7 @@ public sealed class SystemSnapshotModule : IToolModule
         {
             // The threshold is 8 GiB in bytes, 8,589,934,592. A system reporting slightly less
             // than that because of memory reserved by the hardware is still flagged.
-            var severity = installed < 8L * 1024 * 1024 * 1024 ? FindingSeverity.Warning : FindingSeverity.Good;
+            var severity = installed < 8 * DiskSpace.GiB ? FindingSeverity.Warning : FindingSeverity.Good;
             findings.Add(new Finding
             {
                 Group = "Memory",
@@ -356,12 +356,12 @@ public sealed class SystemSnapshotModule : IToolModule
     {
         // The result is always a dictionary, never null. It is empty when the class key is missing
         // or the registry read throws, so callers fall back to the WMI figure.
-        var done = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+        var memoryByAdapter = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
         try
         {
             using var classes = Registry.LocalMachine.OpenSubKey(
                 @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
-            if (classes is null) return done;
+            if (classes is null) return memoryByAdapter;
 
             foreach (var sub in classes.GetSubKeyNames())
             {
@@ -386,7 +386,7 @@ public sealed class SystemSnapshotModule : IToolModule
 
                 // When two driver entries share a DriverDesc, the later subkey overwrites the
                 // earlier one.
-                if (bytes is > 0) done[name] = bytes.Value;
+                if (bytes is > 0) memoryByAdapter[name] = bytes.Value;
             }
         }
         catch (Exception ex)
@@ -394,7 +394,7 @@ public sealed class SystemSnapshotModule : IToolModule
             logger.Debug($"Could not read display driver memory: {ex.Message}", "system-snapshot");
         }
 
-        return done;
+        return memoryByAdapter;
     }
 
     private void AddStorage(List<Finding> findings, List<string> warnings, ActionLogger logger)

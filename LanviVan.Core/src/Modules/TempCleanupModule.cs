@@ -250,8 +250,7 @@ public sealed class TempCleanupModule : IToolModule
                     }
                     else
                     {
-                        var removed = DeleteDirectoryContents(directory, context, target.Root, cancellationToken, ref skipped);
-                        reclaimed += removed;
+                        reclaimed += DeleteDirectoryContents(directory, context, target.Root, cancellationToken, ref skipped);
 
                         try { directory.Delete(); } catch (IOException) { /* folder still busy */ }
                     }

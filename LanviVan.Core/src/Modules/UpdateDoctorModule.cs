@@ -179,12 +179,12 @@ public sealed class UpdateDoctorModule : IToolModule, IHasApplyNotice
         context.Report(Id, "Comparing crashes before and after the last update", 45);
         // Without an install date there is no anchor for either window, so the event logs are not
         // read at all.
-        if (installedAt is { } installed0)
+        if (installedAt is { } installedOn)
         {
             IReadOnlyDictionary<ProblemKind, IReadOnlyList<DateTime>> events = await Task.Run(() =>
-                ProblemEvents.Read(installed0.AddDays(-CompareDays), context.Logger, Id), cancellationToken)
+                ProblemEvents.Read(installedOn.AddDays(-CompareDays), context.Logger, Id), cancellationToken)
                 .ConfigureAwait(false);
-            AddComparison(findings, warnings, events, installed0, now);
+            AddComparison(findings, warnings, events, installedOn, now);
         }
         else
         {
@@ -278,7 +278,7 @@ public sealed class UpdateDoctorModule : IToolModule, IHasApplyNotice
                 Value = "Not offered",
                 Severity = FindingSeverity.Info,
                 Note = "The update that brought Windows to this build could not be matched, so nothing is offered rather than guessing.",
-                Detail = build is { } c2 ? $"No installed Package_for_RollupFix with revision {c2.Revision}." : null,
+                Detail = build is { } currentBuild ? $"No installed Package_for_RollupFix with revision {currentBuild.Revision}." : null,
             });
         }
 

@@ -7,9 +7,9 @@ namespace LanviVan.Core.Modules;
 /// Shows what is running right now, in the layout most people ask about: the programs
 /// they use, what they cost, and how much of the computer each needs.
 ///
-/// "Open what is actually running right now so a normal user can see which programs
+/// It opens what is actually running right now so a normal user can see which programs
 /// are using their computer's resources, how much CPU and memory each one needs, and
-/// which ones are safe to close." - task-119.md. This is that page.
+/// which ones are safe to close.
 ///
 /// <para>It is read-only. Nothing it does changes the computer or closes anything, so
 /// there is nothing here to run, undo, log back, or gate behind an elevation check.</para>

@@ -9,25 +9,21 @@ namespace LanviVan.Core.Modules;
 /// <summary>
 /// Repairs Windows Update by rebuilding the folders it keeps its working files in.
 ///
-/// "Rebuild the Windows Update working folders" is the named target (task-006.md) and
-/// the done criterion is "one target - rebuild Windows Update's cache folders - both
-/// the observe and execute phases work ... and future modules can follow the same
-/// structure" (task-007.md): analyze detects, plans, reports size, blocks; execute
-/// requires the plan, runs, returns a result object, and logs. This module is the whole
-/// of that loop.
+/// It has one target, rebuilding Windows Update's working folders, and both phases
+/// work for it: analyze detects, plans, reports size, blocks; execute requires the plan,
+/// runs, returns a result object, and logs. Other modules can follow the same structure.
 ///
 /// <para>Why a repair rather than a tune-up: the single biggest reason a normal user's
 /// Windows Update goes wrong is that its working folders have got into a confused state
 /// - a download half finished, the same update sitting there twice, or Windows updating
-/// fine but remembering "Failed" next to it for ever. The definition of done for the
-/// module subsystem asked for "Windows Update Repair" before "Clean Temp Files", so the
-/// riskiest job in the app is done first (tasks/task-118.md).</para>
+/// fine but remembering "Failed" next to it for ever. It is also the riskiest job in
+/// the app.</para>
 ///
 /// <para>What "safe and reversible" means for a folder rebuild. A Windows Update
 /// working folder is a download-and-index area, not a program. Deleting its contents
 /// while the Windows Update service is still holding files open either half-deletes
 /// them or leaves Windows with nothing to find updates in, so the service is stopped
-/// first - which the elevation gate in tasks/task-009.md was built for. Rebuilding the
+/// first - which the elevation gate is there for. Rebuilding the
 /// database folder discards Windows' memory of "where were we?", so Windows then scans
 /// afresh, which for a broken machine is the point. None of it touches Windows itself,
 /// and the two folders this may move aside are fixed paths under %WINDIR%, never a value
@@ -110,8 +106,8 @@ public sealed class WindowsUpdateRepairModule : IToolModule
 
     public async Task<AnalysisResult> AnalyzeAsync(ModuleContext context, CancellationToken cancellationToken)
     {
-        // "A half-installed Windows is `RestartNeeded`, and every planned change is
-        //  blocked until it is resolved." (tasks/task-010.md)
+        // A half-installed Windows is RestartNeeded, and every planned change is blocked
+        // until it is resolved.
         AnalysisResult? servicingGate = ServicingState.Gate(Id, _restartState());
         // The restart gate comes before any service query or folder walk, so a machine waiting on
         // a restart gets no plan at all.
@@ -182,8 +178,8 @@ public sealed class WindowsUpdateRepairModule : IToolModule
 
             // SoftwareDistribution can hold thousands of small files; measuring it on the
             // UI thread would make the window feel frozen, so it is measured off it.
-            // Paired with its own size in the cell itself, which is the feedback tasks/
-            // task-134.md named as the bar to match: an empty cell says nothing.
+            // Each folder is paired with its own size in the cell itself, because an empty
+            // cell says nothing.
             long size = await Task.Run(() => Measure(folder, cancellationToken), cancellationToken)
                 .ConfigureAwait(false);
             // Example: 1.5 GB in SoftwareDistribution and 20 MB in catroot2 give an onDisk total
@@ -328,8 +324,8 @@ public sealed class WindowsUpdateRepairModule : IToolModule
             };
         }
 
-        // "the execution service re-checks the state immediately before running and
-        // refuses if Windows has gone into a restart state since" (task architecture.md)
+        // The state is checked again immediately before running, and the run is refused if
+        // Windows has gone into a restart state since.
         ExecutionResult? gateResult = ServicingState.GateExecution(Id, _restartState());
         // The restart state is read again here because it may have changed since analysis; if it
         // has, no service is touched.
@@ -421,9 +417,8 @@ public sealed class WindowsUpdateRepairModule : IToolModule
 
         if (moved.Count > 0)
         {
-            // The occasion the execution contract wants front and centre: "verifies and
-            // reports reclaimed space separately" (test/scenarios.md). This frees nothing,
-            // so it must not be allowed to sound as if it did.
+            // Moving the folders aside frees no space, so this must not be allowed to sound as
+            // if it did.
             warnings.Add(
                 $"The old folders were kept, not deleted, in case this made things worse: {string.Join(" and ", moved)}. " +
                 "Delete them once updates are working.");
@@ -494,7 +489,7 @@ public sealed class WindowsUpdateRepairModule : IToolModule
     }
 
     /// <summary>
-    /// Not reversible, said plainly (rules/04-reversible-changes.md). The old folders go
+    /// Not reversible, said plainly. The old folders go
     /// back if someone renames them by hand, but that is a restore they have to do
     /// themselves, and pretending otherwise is how a tool loses someone's trust.
     /// </summary>
