@@ -21,7 +21,7 @@ public static partial class AppAutoUpdateRules
 
     /// <summary>
     /// The answer when the app holding the files must be closed before their update can be installed.
-    /// Nothing gets closed for the user (DECISIONS-V2 21): the run skips that software and tries it again next week.
+    /// Nothing gets closed for the user: the run skips that software and tries it again next week.
     /// </summary>
     public const int PackageInUse = -1978334975;
 
@@ -29,14 +29,14 @@ public static partial class AppAutoUpdateRules
     public const int FileInUse = -1978334973;
 
     /// <summary>
-    /// Software the run never updates, by its winget identifier, and why (DECISIONS-V4 8, Appendix A).
+    /// Software the run never updates, by its winget identifier, and why.
     /// Software that updates itself, and software Windows or a driver tool keeps current, are noise in an undo screen;
     /// what other software depends on would break that software. Case-insensitive. This is a safety list: it grows
     /// only on evidence of harm.
     /// </summary>
     public static IReadOnlyDictionary<string, AppExclusion> Exclusions => Excluded;
 
-    /// <summary>Browsers, which are named by identifier rather than by vendor prefix (DECISIONS-V4 8, A).</summary>
+    /// <summary>Browsers, which are named by identifier rather than by vendor prefix.</summary>
     public static IReadOnlyCollection<string> Browsers { get; } = BuildBrowsers();
 
     /// <summary>
@@ -85,7 +85,7 @@ public static partial class AppAutoUpdateRules
 
     /// <summary>
     /// The identifiers a run may update: the row is on, there is a consent time, and a software is both in the list
-    /// and in the consent list. An identifier missing from the consent list is not updated. Regulation, DECISIONS-V4 8.
+    /// and in the consent list. An identifier missing from the consent list is not updated.
     /// </summary>
     public static IReadOnlyList<string> Approved(PlusSettings settings)
     {
@@ -114,7 +114,7 @@ public static partial class AppAutoUpdateRules
 
     /// <summary>
     /// The software a run may update: in the approved list and among the software with an update available.
-    /// An identifier off a read screen is never trusted to be plausible. Regulation, DECISIONS-V4 8.
+    /// An identifier off a read screen is never trusted to be plausible.
     /// </summary>
     public static IReadOnlyList<AppUpdateCandidate> Choose(IReadOnlyCollection<string> approved,
         IEnumerable<AppUpdateCandidate> upgradable)
@@ -133,7 +133,7 @@ public static partial class AppAutoUpdateRules
 
     /// <summary>
     /// Whether winget's exit code means an application had its files open or its update could not be installed while it
-    /// ran. The run skips that software and says so (DECISIONS-V2 21). Everything else is left as winget reported it.
+    /// ran. The run skips that software and says so. Everything else is left as winget reported it.
     /// </summary>
     public static bool MeansOpen(int exitCode) => exitCode is PackageInUse or FileInUse;
 
@@ -242,7 +242,7 @@ public static partial class AppAutoUpdateRules
 /// <summary>App update wording shared by the panel, the report, and the run history.</summary>
 public static class AppAutoUpdateWording
 {
-    /// <summary>The words printed on the switch that turns App updates on (DECISIONS-V4 8).</summary>
+    /// <summary>The words printed on the switch that turns App updates on.</summary>
     public const string SwitchLabel = "Keep my apps up to date";
 
     /// <summary>Plain words about what the row means.</summary>
@@ -265,7 +265,7 @@ public static class AppAutoUpdateWording
     /// <summary>Written on the restore point the run makes first, where System Restore keeps them a short time.</summary>
     public const string RestorePointDescription = "Brightfix before app updates";
 
-    /// <summary>Appended to an app updates run of at least one update: the reversal promise, one expected in (DECISIONS-V4 8).</summary>
+    /// <summary>Appended to an app updates run of at least one update: the reversal promise.</summary>
     public const string NoUndoNote =
         "App updates cannot be undone in Brightfix. A restore point was made before they ran.";
 
@@ -280,7 +280,7 @@ public static class AppAutoUpdateWording
     public const string SkippedOnBattery =
         "App updates waited because the PC was on battery. They run next week.";
 
-    /// <summary>The one line that stands for all skipped software when the restore point could not be made (the 1b-1 shared precondition).</summary>
+    /// <summary>The one line that stands for all skipped software when the restore point could not be made.</summary>
     public const string NoRestorePoint =
         "No apps were updated because Windows could not make a restore point first. They run next week.";
 
@@ -288,8 +288,8 @@ public static class AppAutoUpdateWording
     public const string UpToDate = "The apps you ticked are up to date.";
 
     /// <summary>
-    /// The exact paragraphs shown in the consent when App updates is first switched on (DECISIONS-V4
-    /// Appendix B, 1b-3), listing the number of apps the user is agreeing to let updates install.
+    /// The exact paragraphs shown in the consent when App updates is first switched on,
+    /// listing the number of apps the user is agreeing to let updates install.
     /// </summary>
     public static IReadOnlyList<string> ConsentParagraphs(int count) =>
     [
@@ -305,7 +305,7 @@ public static class AppAutoUpdateWording
         + "again next week.",
     ];
 
-    /// <summary>Title of the one-time consent the turning-on asks (DECISIONS-V4 8).</summary>
+    /// <summary>Title of the one-time consent the turning-on asks.</summary>
     public const string ConsentTitle = "Keep these apps up to date?";
 
     /// <summary>Button that records the consent and turns App updates on.</summary>
@@ -315,7 +315,7 @@ public static class AppAutoUpdateWording
     public const string ConsentTick =
         "I understand Brightfix cannot roll an app back to its older version";
 
-    /// <summary>The diagnostic-log line recording exactly what the user agreed to, and when (DECISIONS-V4 8).</summary>
+    /// <summary>The diagnostic-log line recording exactly what the user agreed to, and when.</summary>
     public static string ConsentLogLine(IEnumerable<string> ids, DateTimeOffset when) =>
         $"{SwitchLabel} was turned on at {when:O} for exactly these winget ids: {string.Join(", ", ids)}.";
 
@@ -397,13 +397,13 @@ public static class AppAutoUpdateWording
 
         // A null exit code means winget was never run for this app. Example: -1978334975 prints as
         // 0x8A150001 followed by the decimal value in brackets.
-        string plan = outcome.ExitCode is { } code
+        string advanced = outcome.ExitCode is { } code
             ? $"winget upgrade --id {app.Id}: exit code 0x{code:X8} ({code})"
             : $"winget upgrade --id {app.Id}: not run";
-        return new HistoryLine(what, plan);
+        return new HistoryLine(what, advanced);
     }
 
-    /// <summary>The run history entry for a finished app updates run (DECISIONS-V4 8).</summary>
+    /// <summary>The run history entry for a finished app updates run.</summary>
     public static HistoryEntry History(IReadOnlyCollection<AppUpdateAppOutcome> apps, string summary,
         DateTimeOffset when, bool restorePointMade) => new()
     {

@@ -4,7 +4,7 @@ namespace LanviVan.Core.Background;
 public sealed record InstalledEntry(string? DisplayName, string? InstallLocation, string? DisplayIcon);
 
 /// <summary>
-/// Which install folder belongs to one winget row (DECISIONS-V4 12), so the installed list can still show what it
+/// Which install folder belongs to one winget row, so the installed list can still show what it
 /// could not label. No loose name match is guessed at: a folder fetched from a wrong entry would be a wrong account.
 /// An exact display name is needed or, when winget shortened its name with an ellipsis, a display name that starts
 /// with what is left (case-insensitive). Drive roots and shared folders are never usable, because they hold far more

@@ -113,11 +113,11 @@ public static class AutopilotWording
         // Modules that reclaimed bytes are left out, because the MB figure already covers them.
         // This makes the count "other changes" once something else is listed, e.g. "3 other
         // changes made" after "412 MB cleared".
-        var otherSpace = applied.Where(o => o.ModuleId != StartupModuleId && o.Result.BytesReclaimed == 0)
+        var otherChanges = applied.Where(o => o.ModuleId != StartupModuleId && o.Result.BytesReclaimed == 0)
             .Sum(o => o.Result.ChangesApplied);
-        if (otherSpace > 0)
+        if (otherChanges > 0)
         {
-            observed.Add(Words.Count(otherSpace, observed.Count > 0 ? "other change" : "change",
+            observed.Add(Words.Count(otherChanges, observed.Count > 0 ? "other change" : "change",
                 observed.Count > 0 ? "other changes" : "changes") + " made");
         }
 

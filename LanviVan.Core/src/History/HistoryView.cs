@@ -41,7 +41,7 @@ public static class HistoryView
             var isUndone = undone.Contains(entry.Id);
             // A run marked Reversible but with no undo file counts as standing, yet cannot be
             // undone here.
-            var reversible = entry.Kind == HistoryKind.Run && entry.UndoFile is not null;
+            var hasUndoFile = entry.Kind == HistoryKind.Run && entry.UndoFile is not null;
             var isNewest = newestStanding.TryGetValue(entry.ModuleId, out var id) && id == entry.Id;
 
             string? note = null;
@@ -53,7 +53,7 @@ public static class HistoryView
                     // and so undoable.
                     note = "Undo the newer run of this tool first.";
                 }
-                else if (!reversible)
+                else if (!hasUndoFile)
                 {
                     note = "The undo record for this run could not be saved, so it " +
                            "cannot be undone here. The restore point made before it can.";
@@ -62,7 +62,7 @@ public static class HistoryView
 
             // All three must hold for the Undo button: a saved undo record, not already undone,
             // and newest of its tool.
-            return new HistoryItem(entry, isUndone, reversible && !isUndone && isNewest, note);
+            return new HistoryItem(entry, isUndone, hasUndoFile && !isUndone && isNewest, note);
         }).ToList();
     }
 

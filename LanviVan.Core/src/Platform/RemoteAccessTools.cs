@@ -64,7 +64,7 @@ public static class RemoteAccessTools
             // Where several entries match, the first in registry order gives the name and install
             // day.
             var primary = inProduct.FirstOrDefault(i => !OnlyPart(i.Name));
-            var only = inProduct.FirstOrDefault(i => OnlyPart(i.Name));
+            var partOnlyEntry = inProduct.FirstOrDefault(i => OnlyPart(i.Name));
 
             // Prefix match, so "TeamViewer" also covers "TeamViewer_Service"; a short name can
             // catch unrelated processes starting the same way.
@@ -80,11 +80,11 @@ public static class RemoteAccessTools
             // A part-only uninstall entry alone never makes the product primary; it is reported
             // with OnlyPart set, so IsWarning skips it.
             bool primaryInstalled = primary.Name is not null || processRunning || service.Name is not null;
-            if (primaryInstalled || only.Name is not null)
+            if (primaryInstalled || partOnlyEntry.Name is not null)
             {
                 // Process or service alone leaves primary as default, so the finding carries a
                 // null name and a null install day, and LooksRisky is false for it.
-                var source = primaryInstalled ? primary : only;
+                var source = primaryInstalled ? primary : partOnlyEntry;
                 found.Add(new RemoteAccessTool(product.Name, source.Name, source.InstalledOn,
                     processRunning || service.Running, service.AutoStart, product.ManagedIt, product.SelfSetUp, !primaryInstalled));
             }

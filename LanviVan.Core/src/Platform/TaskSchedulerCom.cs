@@ -355,8 +355,7 @@ public static class TaskSchedulerCom
 
     private static bool IsNotFound(COMException ex)
     {
-        var code = ex.HResult;
-        return code is -2147024893 or -2147024894;   // ERROR_PATH_NOT_FOUND / ERROR_FILE_NOT_FOUND
+        return ex.HResult is -2147024893 or -2147024894;   // ERROR_PATH_NOT_FOUND / ERROR_FILE_NOT_FOUND
     }
 
     internal static bool IsNotFound(Exception ex)

@@ -132,12 +132,12 @@ namespace LanviVan.Core.Platform
 			{
 				var scope = new ManagementScope(@"root\cimv2");
 				using (var cls = new ManagementClass(scope, new ManagementPath("Win32_Volume"), null))
-				using (var input = ((ManagementObject) cls).GetMethodParameters("ExcludeFromAutoChk"))
+				using (var input = cls.GetMethodParameters("ExcludeFromAutoChk"))
 				{
 					// Every drive is passed in one array, so one call covers the whole set and
 					// yields a single return code.
 					input["Volume"] = System.Linq.Enumerable.Select(drives, d => d.ToUpperInvariant()).ToArray();
-					using (var output = ((ManagementObject) cls).InvokeMethod("ExcludeFromAutoChk", input, new InvokeMethodOptions { Timeout = CallTimeout }))
+					using (var output = cls.InvokeMethod("ExcludeFromAutoChk", input, new InvokeMethodOptions { Timeout = CallTimeout }))
 					{
 						return new CimCall(true, ToUInt(output?["ReturnValue"]), null, null);
 					}

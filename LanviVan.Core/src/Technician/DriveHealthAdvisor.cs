@@ -51,7 +51,7 @@ public static class DriveHealthAdvisor
             {
                 // The limit is 55 C for hard drives and 70 C for the rest. A reading exactly at
                 // the limit already counts as hot.
-                bool hot = c >= (d.IsHardDrive ? 55 : 70);
+                bool hot = c >= (d.IsHardDrive ? DriveHealthRules.HotHardDriveC : DriveHealthRules.HotSsdC);
                 findings.Add(new Finding
                 {
                     Key = prefix + ".temperature",
@@ -114,7 +114,7 @@ public static class DriveHealthAdvisor
                         Value = nvme.CriticalTemperatureMinutes > 0
                             ? $"{DriveHealthRules.Minutes(nvme.CriticalTemperatureMinutes)} above critical"
                             : $"{DriveHealthRules.Minutes(nvme.WarningTemperatureMinutes)} above warning level",
-                        Severity = nvme.CriticalTemperatureMinutes >= 60 ? FindingSeverity.Bad : FindingSeverity.Good,
+                        Severity = nvme.CriticalTemperatureMinutes >= DriveHealthRules.CriticalMinutesWorthWatching ? FindingSeverity.Bad : FindingSeverity.Good,
                         Note = "How long the drive has run above the temperatures its maker set as the warning and critical levels, over its whole life. Drives slow themselves down when that hot, and heat shortens their life.",
                         Detail = $"Minutes above warning temperature {nvme.WarningTemperatureMinutes}, above critical {nvme.CriticalTemperatureMinutes} (NVMe health log bytes 192 to 199).",
                     });
@@ -161,7 +161,7 @@ public static class DriveHealthAdvisor
             if (d.Smart.Count > 0)
             {
                 // The four attributes worth reading on their own.
-                foreach (int id in new[] { 5, 197, 198, 199 })
+                foreach (int id in new[] { DriveHealthRules.Reallocated, DriveHealthRules.CurrentPending, DriveHealthRules.OfflineUncorrectable, DriveHealthRules.UdmaCrcErrors })
                 {
                     // If an attribute id appears more than once, only the first one is shown.
                     SmartAttribute? attribute = d.Smart.FirstOrDefault(a => a.Id == id);
@@ -179,7 +179,7 @@ public static class DriveHealthAdvisor
                         Severity = attribute.Raw > 0 ? FindingSeverity.Bad : FindingSeverity.Neutral,
                         // Attribute 199 is cable trouble, and the fix is a cable, not the
                         // drive. Without saying so, "bad" reads as a drive fault.
-                        Note = id == 199 && attribute.Raw > 0
+                        Note = id == DriveHealthRules.UdmaCrcErrors && attribute.Raw > 0
                             ? "Errors on the cable between the drive and the computer, not in the drive itself. Reseat or replace the data cable." : null,
                     });
                 }

@@ -105,7 +105,7 @@ public static class DriveHealthRules
 
         // As in the query, the offset counts from the protocol block at byte 8. For example, an
         // offset of 40 puts the data at byte 48.
-        int dataStart = 8 + dataOffset;
+        int dataStart = ProtocolDataOffsetInQuery + dataOffset;
         // The start plus the part actually read, which is capped at 512, must fit in the returned
         // count. With a full page that needs at least 48 + 512 = 560 bytes. A length under 200 is
         // turned away because the parser reads up to byte 199.

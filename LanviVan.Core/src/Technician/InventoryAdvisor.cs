@@ -257,7 +257,7 @@ public static class InventoryAdvisor
             var (speed, summary) = r.MemorySticks.Count > 0 ? SystemSnapshotModule.DescribeSticks(r.MemorySticks) : ("", "");
             // Distinct collapses identical sticks, so four of the same module list one part
             // number. A null part number leaves just the maker.
-            var parts2 = r.MemorySticks.Select(s => ((s.Manufacturer ?? "?") + " " + s.PartNumber).Trim()).Distinct().ToList();
+            var partNumbers = r.MemorySticks.Select(s => ((s.Manufacturer ?? "?") + " " + s.PartNumber).Trim()).Distinct().ToList();
 
             f.Add(new Finding
             {
@@ -267,7 +267,7 @@ public static class InventoryAdvisor
                 Value = r.TotalMemoryBytes is { } total
                     ? (r.MemorySticks.Count > 0 ? ByteSize.Format(total) + ", " + speed : ByteSize.Format(total))
                     : speed,
-                Detail = summary + (parts2.Count > 0 ? Environment.NewLine + "Part numbers: " + string.Join("; ", parts2) : ""),
+                Detail = summary + (partNumbers.Count > 0 ? Environment.NewLine + "Part numbers: " + string.Join("; ", partNumbers) : ""),
             });
         }
     }
@@ -473,7 +473,7 @@ public static class InventoryAdvisor
             // count alone does not mean anything; ones from other makers over
             // five years old is the number worth a look.
             Value = r.Drivers.Count.ToString(CultureInfo.InvariantCulture) +
-                    (old.Count > 0 ? $", {old.Count.ToString(CultureInfo.InvariantCulture)} from other makers over {5} years old" : ""),
+                    (old.Count > 0 ? $", {old.Count.ToString(CultureInfo.InvariantCulture)} from other makers over {InventoryRules.OldDriverYears} years old" : ""),
             Note = old.Count > 0 ? "An old driver is not a problem by itself. It only matters if that device misbehaves, and then its maker's website is the place to look." : null,
             Detail = $"Win32_PnPSignedDriver rows with driver details. Not signed: {unsigned.ToString(CultureInfo.InvariantCulture)}. " +
                      "Windows' own in-box drivers are dated 2006-06-21 on purpose and are not counted as old.",

@@ -1,13 +1,13 @@
 namespace LanviVan.Core.Technician;
 
 /// <summary>
-///     The words shown to the technician around the inventory save (Story 44.27.4.6).
+///     The words shown to the technician around the inventory save.
 /// </summary>
 /// <remarks>
 ///     Saving the inventory takes about 20 seconds, so the technician must see that Brightfix is
 ///     working and must not see two answers at once. The copy lives here, in plain text placed
 ///     through <c>ReportSurface</c>, so it reaches the summary pane and the log's plain-text form
-///     with every other line (UX Review v1.2), and later the product forms change wording in one
+///     with every other line, and later the product forms change wording in one
 ///     place. Nothing here is allowed to say <c>scan</c>, <c>export</c>, <c>bundle</c>,
 ///     <c>serial</c> or <c>hardware ID</c>.
 /// </remarks>

@@ -494,10 +494,9 @@ internal static class InventoryProbe
     {
         // The driver enumeration is slow — allow it room over the default
         // rather than timing out.
-        var raw = CimQuery.Query(
+        return CimQuery.Query(
             "SELECT DeviceName, DeviceClass, DriverProviderName, DriverVersion, DriverDate, Signer, IsSigned, InfName FROM Win32_PnPSignedDriver",
-            logger, moduleId, timeout: TimeSpan.FromSeconds(90));
-        return raw
+            logger, moduleId, timeout: TimeSpan.FromSeconds(90))
             .Select(d => new DriverInfo(
                 d.GetString("DeviceName") ?? "",
                 d.GetString("DeviceClass"), d.GetString("DriverProviderName"),

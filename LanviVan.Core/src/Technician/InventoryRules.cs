@@ -324,11 +324,11 @@ public static partial class InventoryRules
             // Key on name plus version with a control character between them so that "Foo 1" + "2"
             // and "Foo" + "1 2" cannot collide; the same program found under both registry views
             // then lands on one key, while two versions of it stay as two rows.
-            var kind = name + "\u0001" + version;
+            var key = name + "\u0001" + version;
             // Ties keep the first row seen, so only a strictly richer duplicate replaces it.
-            if (!byKey.TryGetValue(kind, out var existing) || Richness(program) > Richness(existing))
+            if (!byKey.TryGetValue(key, out var existing) || Richness(program) > Richness(existing))
             {
-                byKey[kind] = program;
+                byKey[key] = program;
             }
         }
 

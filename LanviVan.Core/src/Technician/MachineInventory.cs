@@ -2,7 +2,7 @@ namespace LanviVan.Core.Technician;
 
 /// <summary>
 ///     What the machine is, so a remote technician starts from a fact rather than a description
-///     the customer gave on the phone (PRD 4.44.27, 4.44.28).
+///     the customer gave on the phone.
 /// </summary>
 /// <param name="Manufacturer">The machine manufacturer, for example <c>Dell Inc.</c>.</param>
 /// <param name="Model">The model, for example <c>Precision 5570</c>.</param>
@@ -31,13 +31,13 @@ public sealed record MachineInfo(
 /// <param name="Version">The image's own version string. It is free text and is reported verbatim.</param>
 /// <param name="ReleaseDate">
 ///     When the image was released. <c>null</c> when the firmware did not say, which is rare, and
-///     is treated as unknown rather than guessed (PRD 4.44.30).
+///     is treated as unknown rather than guessed.
 /// </param>
 public sealed record BiosInfo(string? Manufacturer, string? Version, DateTime? ReleaseDate);
 
 /// <summary>
 ///     The board the system is built on, which together with the BIOS names the exact firmware
-///     image to download (PRD 4.44.29).
+///     image to download.
 /// </summary>
 public sealed record BoardInfo(string? Manufacturer, string? Product, string? Version);
 

@@ -535,10 +535,10 @@ public static class NetworkDetails
     {
         // Adapters that are up come first, then physical before virtual, then by name under the
         // current culture. The list order can therefore differ between locales.
-        var up = f.Adapters.OrderByDescending(a => a.IsUp).ThenBy(a => a.IsPhysical ? 0 : 1)
+        var ordered = f.Adapters.OrderByDescending(a => a.IsUp).ThenBy(a => a.IsPhysical ? 0 : 1)
             .ThenBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
-        foreach (var a in up)
+        foreach (var a in ordered)
         {
             var status = a.IsUp
                 ? (a.LinkSpeedBitsPerSecond is { } speed && speed > 0 ? "Connected at " + Speed(speed) : "Connected")
