@@ -45,7 +45,7 @@ public sealed class SessionTests : TempFolderTest
         Assert.Contains(Environment.NewLine + "        line two", text);
     }
 
-    // L5: an unhandled error is saved as a crash report; a second crash in the same second keeps the
+    // An unhandled error is saved as a crash report; a second crash in the same second keeps the
     // first report, and a folder that cannot be made gives no report rather than a second error.
     [Fact]
     public void ACrashIsSavedWithoutOverwritingAnEarlierReport()
@@ -60,7 +60,7 @@ public sealed class SessionTests : TempFolderTest
         Assert.Null(CrashReport.Save(Path.Combine(Folder, "test.log"), null, "startup", "1.2.3", At));
     }
 
-    // L5 and the portable copy: temp files go on exit, and the exit summary says what the session
+    // The portable copy: temp files go on exit, and the exit summary says what the session
     // left on this PC: the restore point and a booked disk check.
     [Fact]
     public void OnExitTempFilesGoAndThePortableSummarySaysWhatWasLeft()

@@ -379,9 +379,9 @@ public static class AutorunRules
         var parts = new List<(string Value, bool Defaults)>();
 
         // Commas inside quotes are also split. The shown code does not treat quotes as a unit.
-        foreach (var raw1 in raw.Split(','))
+        foreach (var segment in raw.Split(','))
         {
-            var part = raw1.Trim();
+            var part = segment.Trim();
             if (part.Length == 0)
             {
                 continue;

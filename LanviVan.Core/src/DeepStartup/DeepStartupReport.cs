@@ -127,14 +127,14 @@ public static class DeepStartupReport
         foreach (var area in Enum.GetValues<AutorunArea>())
         {
             var inArea = judged.Where(j => j.i.Area == area).ToList();
-            // Despite the name, this holds every entry that will be listed or named in the
+            // This holds every entry that will be listed or named in the
             // details. Microsoft's unremarkable entries drop out unless showMicrosoft is set;
             // flagged entries are never hidden by Micro, so they always stay.
-            var routine = inArea.Where(j => showMicrosoft || j.Micro is false).ToList();
+            var shown = inArea.Where(j => showMicrosoft || j.Micro is false).ToList();
 
             // Unusual first, then by name: the thing an owner came for sits at the top.
-            var flagged = routine.Where(j => j.Flags.Count > 0).OrderBy(j => j.i.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
-            var ordinary = routine.Where(j => j.Flags.Count == 0).OrderBy(j => j.i.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+            var flagged = shown.Where(j => j.Flags.Count > 0).OrderBy(j => j.i.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+            var ordinary = shown.Where(j => j.Flags.Count == 0).OrderBy(j => j.i.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
 
             // Only the ordinary entries are capped. Flagged ones are listed in full, so an area
             // with 45 ordinary entries and 3 flagged ones lists 3 + 40 findings and names the last
@@ -147,7 +147,7 @@ public static class DeepStartupReport
             var micro = inArea.Count(j => j.Micro); // counted whether or not they are listed
             // The group summary finding is added before the area's entries, so in the findings
             // list each area's heading comes first.
-            findings.Add(GroupSummary(area, inArea.Count, routine.Count, flagged.Count, showMicrosoft ? 0 : micro, leftOut, counts));
+            findings.Add(GroupSummary(area, inArea.Count, shown.Count, flagged.Count, showMicrosoft ? 0 : micro, leftOut, counts));
 
             // KnownDLLs is Windows's own list and sits in the same registry key as
             // AppInit_DLLs. Say what it is, and leave it out of the autoruns arithmetic.

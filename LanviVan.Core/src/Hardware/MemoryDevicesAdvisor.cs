@@ -26,7 +26,7 @@ public static class MemoryDevicesAdvisor
     public const string AdvancedDisplayPage = "ms-settings:display-advanced";
 
     /// <summary>The page file fix is only offered with at least this much free on the Windows drive.</summary>
-    public const long PageFileFreeSpaceNeeded = 2 * 1024L * 1024 * 1024;
+    public const long PageFileFreeSpaceNeeded = 2 * DiskSpace.GiB;
 
     /// <summary>The key the page file settings live under. The WMI write lands here.</summary>
     public const string MemoryManagementKey =
@@ -170,7 +170,7 @@ public static class MemoryDevicesAdvisor
         // Highest standard speed any single stick reports, or null when none reported one. Unlike
         // the line above there is no DefaultIfEmpty, so this relies on the earlier check having
         // returned when there are no sticks.
-        int? fasterDimm = clocks.Max(c => c.MaxMts) is > 0 and var clockMts ? clockMts : null;
+        int? fastestStandardMts = clocks.Max(c => c.MaxMts) is > 0 and var clockMts ? clockMts : null;
 
         PlatformMemoryLimit? limit = MemorySpeed.LimitFor(facts.ProcessorName, generation);
 
@@ -179,7 +179,7 @@ public static class MemoryDevicesAdvisor
         // and the fastest rated kit), the stick count and the platform limit. The note texts below
         // read limit and fastestKit with "!", so they depend on Judge giving those verdicts only
         // when the value is present.
-        SpeedVerdict verdict = MemorySpeed.Judge(actual, fasterDimm, fastestKit, dimms.Count, generation, limit);
+        SpeedVerdict verdict = MemorySpeed.Judge(actual, fastestStandardMts, fastestKit, dimms.Count, generation, limit);
 
         string actualText = MemorySpeed.Mts(actual);
         (string value, FindingSeverity severity, string? note) = verdict switch
@@ -939,7 +939,7 @@ public static class MemoryDevicesAdvisor
 
             // Code 22 is the turned-off-in-Device-Manager case this change reverses. It is offered
             // only for classes DeviceProblemCodes allows, and it is never suggested.
-            if (p.Code == 22 && DeviceProblemCodes.CanOfferTurnOn(p.PnpClass))
+            if (p.Code == DeviceProblemCodes.TurnedOff && DeviceProblemCodes.CanOfferTurnOn(p.PnpClass))
             {
                 changes.Add(new PlannedChange
                 {
@@ -1083,20 +1083,20 @@ public static class MemoryDevicesAdvisor
             // text.
             long errors = (drive.ReadErrorsUncorrected ?? 0) + (drive.WriteErrorsUncorrected ?? 0);
 
-            var facts2 = new List<string>();
+            var valueParts = new List<string>();
             if (drive.WearPercent is int worn)
             {
-                facts2.Add($"{worn}% worn");
+                valueParts.Add($"{worn}% worn");
             }
             // A temperature of zero or below, or 120 or higher, is treated as not reported and
             // left out of the value. It still appears in the detail.
             if (drive.TemperatureC is int temp && temp > 0 && temp < 120)
             {
-                facts2.Add($"{drive.TemperatureC} C");
+                valueParts.Add($"{drive.TemperatureC} C");
             }
             if (errors > 0)
             {
-                facts2.Add(Words.Count(errors, "error it could not fix", "errors it could not fix"));
+                valueParts.Add(Words.Count(errors, "error it could not fix", "errors it could not fix"));
             }
 
             string? note = null;
@@ -1117,7 +1117,7 @@ public static class MemoryDevicesAdvisor
                 Key = $"devices.drive.{i + 1}",
                 Group = DevicesGroup,
                 Label = DeviceLabel(drive.Name, $"Drive {i + 1}"),
-                Value = facts2.Count == 0 ? "Wear not reported" : string.Join(", ", facts2),
+                Value = valueParts.Count == 0 ? "Wear not reported" : string.Join(", ", valueParts),
                 Severity = severity,
                 Note = note,
                 Detail = "MSFT_StorageReliabilityCounter: wear " +

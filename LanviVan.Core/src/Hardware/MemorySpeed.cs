@@ -116,9 +116,8 @@ public static class MemorySpeed
         // guessed.
         if (mts is int speedMts && lowestStandard is int lowest && speedMts < lowest)
         {
-            var inferred = configuredMts switch { int c => c * 2, _ => (int?)null };
             return new(
-                ActualMts: inferred,
+                ActualMts: configuredMts switch { int c => c * 2, _ => (int?)null },
                 MaxMts: mts switch { int m => m * 2, _ => null },
                 FirmwareReportedMhz: true);
         }

@@ -23,7 +23,7 @@ public static class JobBillingRules
         new()
         {
             CreatedOn = today,
-            TaxRatePercent = Math.Clamp(shop.TaxRatePercent, 0m, 100m),
+            TaxRatePercent = Math.Clamp(shop.TaxRatePercent, 0m, BillingMath.MaxTaxRatePercent),
             CurrencyCode = shop.Currency,
         };
 
@@ -75,9 +75,9 @@ public static class JobBillingRules
             issues.Add("Add at least one line.");
         }
 
-        if (document.Lines.Count > MaxDescriptionLength)
+        if (document.Lines.Count > BillingMath.MaxLines)
         {
-            issues.Add($"Up to {MaxDescriptionLength} lines.");
+            issues.Add($"Up to {BillingMath.MaxLines} lines.");
         }
 
         if (document.Lines.Any(l => string.IsNullOrWhiteSpace(l.Description)))
@@ -92,18 +92,18 @@ public static class JobBillingRules
 
         // The quantity must be above zero and no more than 100,000. A zero quantity is refused
         // rather than read as a free line.
-        if (document.Lines.Any(l => l.Quantity <= 0m || l.Quantity > 100_000m))
+        if (document.Lines.Any(l => l.Quantity <= 0m || l.Quantity > BillingMath.MaxQuantity))
         {
             issues.Add("Every quantity must be more than zero.");
         }
 
         // Prices may be zero but not negative, and no more than ten million per unit.
-        if (document.Lines.Any(l => l.UnitPrice < 0m || l.UnitPrice > 10_000_000m))
+        if (document.Lines.Any(l => l.UnitPrice < 0m || l.UnitPrice > BillingMath.MaxUnitPrice))
         {
             issues.Add("Prices cannot be below zero.");
         }
 
-        if (document.TaxRatePercent < 0m || document.TaxRatePercent > 100m)
+        if (document.TaxRatePercent < 0m || document.TaxRatePercent > BillingMath.MaxTaxRatePercent)
         {
             issues.Add("The tax rate must be from 0 to 100 percent.");
         }

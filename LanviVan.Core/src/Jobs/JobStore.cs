@@ -29,7 +29,7 @@ public sealed partial class JobStore
     /// <summary>
     /// Set once the first save from this program instance has created and checked the folder, whether
     /// or not it created it. A folder can already be there before any job is saved, because the log
-    /// writes into the same root (<see cref="LanviVan.Core.Logging.Diagnostics.EnsureFolder()"/>), so
+    /// writes into the same root (<see cref="LanviVan.Core.Logging.LogPaths.EnsureCreated()"/>), so
     /// the check runs on the first save rather than only when the folder is created. Later saves skip
     /// it while the folder is still there.
     /// </summary>

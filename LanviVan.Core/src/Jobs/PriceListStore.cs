@@ -125,7 +125,7 @@ public sealed class PriceListStore
         }
         // The limit of 10,000,000 applies to prices above it as well as below zero, but both share
         // the message about prices below zero.
-        if (list.Any(i => i.DefaultPrice < 0 || i.DefaultPrice > 10000000m))
+        if (list.Any(i => i.DefaultPrice < 0 || i.DefaultPrice > BillingMath.MaxUnitPrice))
         {
             problems.Add("Prices cannot be below zero.");
         }

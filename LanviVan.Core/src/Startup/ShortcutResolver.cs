@@ -108,8 +108,7 @@ public static class ShortcutResolver
             {
                 var slash = linkPath.LastIndexOfAny(['\\', '/']);
                 if (slash < 0) return null;
-                var combined = linkPath[..(slash + 1)] + RelativePath.TrimStart('.', '\\');
-                return combined;
+                return linkPath[..(slash + 1)] + RelativePath.TrimStart('.', '\\');
             }
             return null;
         }

@@ -8,7 +8,7 @@ namespace LanviVan.Core.Startup;
 
 /// <summary>
 /// Turns one row the Windows inventory already collected into a plain
-/// verdict, offline (ADR-0004).
+/// verdict, offline.
 ///
 /// The order is the contract:
 /// 1. Protected, then done. Nothing below ever overrides protection.
@@ -30,7 +30,7 @@ public static class StartupAdvisor
 {
     /// <summary>
     /// The reason a start-up point whose program is gone is suggested for
-    /// switching off (ADR-0008 §A).
+    /// switching off.
     /// </summary>
     public const string MissingReason = "The program it starts is no longer on this PC.";
 
@@ -60,7 +60,7 @@ public static class StartupAdvisor
         // program" line below rather than being suggested off.
         if (IsMissing(path, facts))
         {
-            // The program it starts is gone (ADR-0008 §A). Filed ahead of the
+            // The program it starts is gone. Filed ahead of the
             // publisher list: a missing program has nothing to keep working,
             // whoever made it.
             return new StartupAdvice(
@@ -254,8 +254,8 @@ public static class StartupAdvisor
 
     /// <summary>
     /// Adds what Windows' startup diagnostics say about this start-up point
-    /// when it slowed Windows down recently (ADR-0009 §B). The verdict is
-    /// not touched: the note is evidence, not a suggestion (§D).
+    /// when it slowed Windows down recently. The verdict is
+    /// not touched: the note is evidence, not a suggestion.
     /// </summary>
     private static StartupAdvice AddSlowStart(StartupAdvice advice, SlowStartNote? slow, DateTime now)
     {

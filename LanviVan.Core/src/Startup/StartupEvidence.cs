@@ -16,12 +16,12 @@ namespace LanviVan.Core.Startup;
 public static class StartupEvidence
 {
     /// <summary>
-    /// Where Windows writes the startup diagnostics (ADR-0009 §B), and how
+    /// Where Windows writes the startup diagnostics, and how
     /// many days back slow-start records are accepted from.
     /// </summary>
     private const string DiagnosticsLog = "Microsoft-Windows-Diagnostics-Performance/Operational";
     /// <summary>
-    /// In milliseconds for the XPath timediff filter: 60 days is 5,184,000,000, which is why days
+    /// In milliseconds for the XPath timediff filter: 60 days is 5,184,000,000, which is why lookBackMs
     /// is a long.
     /// </summary>
     private const int LookBackDays = 60;
@@ -49,7 +49,7 @@ public static class StartupEvidence
     /// Windows writes when a start-up point made startup take noticeably
     /// longer — and keeps the most recent note per program.
     ///
-    /// Read-only and resilient (ADR-0009 §R): a missing log or a blocked
+    /// Read-only and resilient: a missing log or a blocked
     /// query reads as empty rather than as a failure.
     /// </summary>
     public static IReadOnlyDictionary<string, SlowStartNote> ReadSlowStarts(
@@ -59,9 +59,9 @@ public static class StartupEvidence
         var slow = new Dictionary<string, SlowStartNote>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            var days = (long)TimeSpan.FromDays(LookBackDays).TotalMilliseconds;
+            var lookBackMs = (long)TimeSpan.FromDays(LookBackDays).TotalMilliseconds;
             var query = "*[System[EventID=101 and TimeCreated[" +
-                        $"timediff(@SystemTime) <= {days}]]]";
+                        $"timediff(@SystemTime) <= {lookBackMs}]]]";
             using var reader = new EventLogReader(new EventLogQuery(
                 DiagnosticsLog, PathType.LogName, query));
             EventRecord? record;
@@ -103,7 +103,7 @@ public static class StartupEvidence
     }
 
     /// <summary>
-    /// Windows-service slow-start notes (ADR-0010; event ID 103 of the
+    /// Windows-service slow-start notes (event ID 103 of the
     /// same log), keyed by every name the record gives the service, so
     /// the service rows can be matched too. The newest note per name is
     /// kept. Read-only and resilient exactly like <see cref="ReadSlowStarts"/>.
@@ -115,9 +115,9 @@ public static class StartupEvidence
         var slow = new Dictionary<string, SlowStartNote>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            var days = (long)TimeSpan.FromDays(LookBackDays).TotalMilliseconds;
+            var lookBackMs = (long)TimeSpan.FromDays(LookBackDays).TotalMilliseconds;
             var query = "*[System[EventID=103 and TimeCreated[" +
-                        $"timediff(@SystemTime) <= {days}]]]";
+                        $"timediff(@SystemTime) <= {lookBackMs}]]]";
             using var reader = new EventLogReader(new EventLogQuery(
                 DiagnosticsLog, PathType.LogName, query));
             EventRecord? record;
@@ -162,7 +162,7 @@ public static class StartupEvidence
     }
 
     /// <summary>
-    /// Event 103's payload (ADR-0010): the service's names in Name,
+    /// Event 103's payload: the service's names in Name,
     /// ServiceName and FriendlyName, and the extra start-up time in
     /// DegradationTime. A record naming no service, or malformed XML,
     /// is treated like an absent note.
@@ -208,7 +208,7 @@ public static class StartupEvidence
     }
 
     /// <summary>
-    /// Event 101's payload (ADR-0009): the start-up point's path in
+    /// Event 101's payload: the start-up point's path in
     /// <c>Path</c> and the extra start-up time, in milliseconds, in
     /// <c>DegradationTime</c>. A record without a path is not evidence
     /// about any row.

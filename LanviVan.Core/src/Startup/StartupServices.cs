@@ -163,15 +163,15 @@ public static class StartupServices
         ServiceRecord record, StartupSystem system, StartupFacts facts,
         ServiceStartChoice target)
     {
-        var scratch = SignatureInfo.Unsigned;
+        var unsigned = SignatureInfo.Unsigned;
         if (AlwaysKept.Contains(record.Name))
-            return (ServiceExclusion.AlwaysKept, null, scratch);
+            return (ServiceExclusion.AlwaysKept, null, unsigned);
 
         // Drivers and per-user service templates are not program services.
         if ((record.ServiceType & (OwnProcess | ShareProcess)) == 0
             || (record.ServiceType & DriverMask) != 0
             || (record.ServiceType & UserServiceFlags) != 0)
-            return (ServiceExclusion.NotAProgramService, null, scratch);
+            return (ServiceExclusion.NotAProgramService, null, unsigned);
 
         // Only a service the target would actually change is judged.
         var wanted = target == ServiceStartChoice.Manual ? AutoStart : DemandStart;
@@ -179,17 +179,17 @@ public static class StartupServices
         // delayed-start service still reads as AutoStart here, so it is judged like any other
         // automatic service.
         if (record.StartType != wanted)
-            return (ServiceExclusion.NotAutomatic, null, scratch);
+            return (ServiceExclusion.NotAutomatic, null, unsigned);
 
         var declared = record.BinaryPath is null
             ? null : AutorunCommand.NormalizePath(record.BinaryPath, system.WindowsDirectory);
         // If the path cannot be resolved to a program, the service is excluded. Nothing is offered
         // that cannot be checked against its file.
         var imagePath = system.ProgramOf(declared, null);
-        if (imagePath is null) return (ServiceExclusion.UnknownProgram, null, scratch);
+        if (imagePath is null) return (ServiceExclusion.UnknownProgram, null, unsigned);
 
         if (system.IsUnderWindows(imagePath))
-            return (ServiceExclusion.WindowsFolder, imagePath, scratch);
+            return (ServiceExclusion.WindowsFolder, imagePath, unsigned);
 
         // The signature is read only after the Windows-folder test has passed, so services under
         // Windows never need a signature lookup.
@@ -226,7 +226,7 @@ public static class StartupServices
             // The service is dressed up as an enabled machine Run entry so the startup advisor can
             // reuse its publisher and file rules. The key path and value name are simply the
             // service name, so they never match a real Run key.
-            var word = StartupAdvisor.Advise(new StartupEntry
+            var advice = StartupAdvisor.Advise(new StartupEntry
             {
                 Name = record.Name,
                 Command = record.BinaryPath ?? imagePath,
@@ -238,7 +238,7 @@ public static class StartupServices
             }, facts);
             // Only a keep-on verdict matters here. Any other advice from the advisor leaves the
             // service offered.
-            if (word.IsKeepOn)
+            if (advice.IsKeepOn)
                 return (ServiceExclusion.NeverSuggestedKind, imagePath, signature);
         }
 

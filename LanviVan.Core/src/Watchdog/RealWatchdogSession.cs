@@ -118,12 +118,12 @@ internal sealed partial class RealWatchdogSession : IWatchdogSession, IDisposabl
 
         // Signatures are checked once per distinct path, compared without case, and only for files
         // that exist; items sharing a path get the same result.
-        var paths2 = allItems
+        var imagePaths = allItems
             .Where(i => i.File == AutorunFileState.Present && i.ImagePath is not null)
             .Select(i => i.ImagePath!)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
-        var signatures = new DeepStartupModule().CheckSignatures(context, paths2, cancellationToken);
+        var signatures = new DeepStartupModule().CheckSignatures(context, imagePaths, cancellationToken);
         foreach (var item in allItems)
         {
             // The lookup uses the item's path exactly as given, so a match depends on how the
@@ -233,7 +233,7 @@ internal sealed partial class RealWatchdogSession : IWatchdogSession, IDisposabl
     public CrashRead ReadCrashes(DateTime nowUtc, CancellationToken cancellationToken)
     {
         // For example, a nowUtc of March 31 gives a window starting February 24.
-        var since = nowUtc.AddDays(-35);
+        var since = nowUtc.AddDays(-WatchdogRules.CrashLookbackDays);
         var all = new List<LoggedEvent>();
 
         // Both queries or neither. Reading one of two is how a busy boot loop looks clean.

@@ -239,7 +239,7 @@ internal static class WatchdogFacts
                 ? counters with { TemperatureC = null, WearPercent = null }
                 : drive.Counters,
             // 190 and 194 are temperatures.
-            Smart = drive.Smart.Where(a => a.Id is not (190 or 194)).ToList(),
+            Smart = drive.Smart.Where(a => a.Id is not (190 or DriveHealthRules.Temperature)).ToList(),
         };
         var assessment = DriveHealthRules.Assess(stable);
 
@@ -256,7 +256,7 @@ internal static class WatchdogFacts
         Add(drive.Counters?.ReadErrorsUncorrected);
         Add(drive.Counters?.WriteErrorsUncorrected);
         // 187 is the drive's own count of errors it reported as uncorrectable.
-        Add(drive.Smart.FirstOrDefault(a => a.Id == 187)?.Raw);
+        Add(drive.Smart.FirstOrDefault(a => a.Id == DriveHealthRules.ReportedUncorrectable)?.Raw);
 
         return new DriveFact(
             drive.DeviceId,

@@ -11,7 +11,7 @@ internal static class WatchdogRules
     public const int WearWatch = 80;
     public const int WearEnd = 100;
     public const long HeatJumpMinutes = 60;
-    public const long SpaceHysteresisBytes = 2L << 30;
+    public const long SpaceHysteresisBytes = 2 * DiskSpace.GiB;
 
     public static WatchdogEvaluation Evaluate(WatchdogBaseline baseline, WatchdogSnapshot snapshot, DateTime nowUtc)
     {
@@ -117,7 +117,7 @@ internal static class WatchdogRules
         {
             // Duplicate ids within a scope are collapsed to the first fact; ToDictionary below
             // would throw on a repeated key.
-            var facts2 = facts
+            var scopeFacts = facts
                 .Where(f => string.Equals(f.Scope, scope, StringComparison.Ordinal))
                 .GroupBy(f => f.Id, StringComparer.Ordinal)
                 .Select(g => g.First())
@@ -126,7 +126,7 @@ internal static class WatchdogRules
             // arming a new scope is silent.
             if (baseline is null || !baseline.TryGetValue(scope, out var old))
             {
-                next[scope] = facts2.ToDictionary(f => f.Id, f => f.Value, StringComparer.Ordinal);
+                next[scope] = scopeFacts.ToDictionary(f => f.Id, f => f.Value, StringComparer.Ordinal);
                 continue;
             }
             var merged = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -143,7 +143,7 @@ internal static class WatchdogRules
                     merged[id] = value;
                 }
             }
-            foreach (var fact in facts2)
+            foreach (var fact in scopeFacts)
             {
                 old.TryGetValue(fact.Id, out var before);
                 if (before is not null && string.Equals(before, fact.Value, StringComparison.Ordinal))

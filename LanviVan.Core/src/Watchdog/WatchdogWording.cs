@@ -190,7 +190,7 @@ internal static class WatchdogWording
     /// Wear of 100 or more counts as end of life. A null Wear fails the pattern and falls to the
     /// second branch, where the percentage prints as empty.
     /// </summary>
-    public static (string Title, string Detail) DriveWear(DriveFact d) => d.Wear is >= 100
+    public static (string Title, string Detail) DriveWear(DriveFact d) => d.Wear is >= WatchdogRules.WearEnd
         ? (d.Name + " has reached the end of its rated life",
             $"Your drive {d.Name} has used up its rated life and could stop working without warning. {BackUp}, and plan to replace the drive.")
         : (d.Name + " is wearing out",
@@ -234,23 +234,23 @@ internal static class WatchdogWording
         // Checks that could not run are still mentioned on the first run and when nothing changed,
         // so a gap is never hidden behind good news.
         var missed = checks.Where(c => c.State == WatchdogCheckState.CouldNotCheck).Select(c => CheckName(c.Kind)).ToList();
-        var said = missed.Count == 0 ? string.Empty : " Could not check " + Words.List(missed, 6) + " this time.";
+        var missedNote = missed.Count == 0 ? string.Empty : " Could not check " + Words.List(missed, 6) + " this time.";
         if (firstRun)
         {
-            return FirstRun + said;
+            return FirstRun + missedNote;
         }
 
         if (alerts.Count == 0)
         {
-            return NothingChanged + said;
+            return NothingChanged + missedNote;
         }
 
         // A single warning is enough to word every alert as needing a look. Otherwise they are all
         // described as changes.
-        var count = alerts.Count(a => a.Severity == WatchdogSeverity.Warning) > 0
+        var headline = alerts.Count(a => a.Severity == WatchdogSeverity.Warning) > 0
             ? Words.Count(alerts.Count, "thing needs", "things need") + " a look."
             : Words.Count(alerts.Count, "thing has", "things have") + " changed.";
-        return count + said;
+        return headline + missedNote;
     }
 
     /// <summary>Words the same thing two ways so a badge and a toast agree.</summary>
