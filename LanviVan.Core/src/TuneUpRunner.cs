@@ -217,17 +217,17 @@ public sealed class TuneUpRunner
             PercentComplete = 100
         });
 
-        var everything = outcomes.Sum(o => o.Result.ChangesApplied);
+        var changesApplied = outcomes.Sum(o => o.Result.ChangesApplied);
         var freed = outcomes.Sum(o => o.Result.BytesReclaimed);
         // Cancelled or blocked steps count as not finishing cleanly if their result is not marked
         // successful, and that note is added to any of the three messages.
         var unclean = outcomes.Count(o => !o.Result.Succeeded);
 
         var message = stoppedEarly
-            ? $"The Tune Up stopped early. {everything} {(everything == 1 ? "change was" : "changes were")} made before it did."
+            ? $"The Tune Up stopped early. {changesApplied} {(changesApplied == 1 ? "change was" : "changes were")} made before it did."
             : freed > 0
                 ? $"Tune Up finished. Freed {Platform.ByteSize.Format(freed)} across {outcomes.Count} tools."
-                : $"Tune Up finished. {everything} {(everything == 1 ? "change" : "changes")} made.";
+                : $"Tune Up finished. {changesApplied} {(changesApplied == 1 ? "change" : "changes")} made.";
 
         if (unclean > 0)
         {

@@ -162,9 +162,9 @@ public static class BootTimeAdvisor
 
     private static void AddPower(List<Finding> findings, BootTimes times)
     {
-        // Same limit as BootTimeRules.SlowFirmwareMs: 15 s or less says nothing. A missing value
+        // 15 s or less says nothing. A missing value
         // is skipped too.
-        if (times.FirmwareMs is { } fw && fw > 15000)
+        if (times.FirmwareMs is { } fw && fw > BootTimeRules.SlowFirmwareMs)
         {
             findings.Add(new Finding
             {

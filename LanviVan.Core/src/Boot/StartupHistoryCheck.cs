@@ -46,9 +46,9 @@ public sealed class StartupHistoryCheck : IBackgroundCheck
 
         var store = new StartupHistoryStore(StartupHistoryStore.PathIn(context.StateFolder), context.Logger, _requireTrusted);
         var history = store.Load();
-        // A history newer than version 1 is neither read further nor saved, so a newer version's
+        // A history newer than the current version is neither read further nor saved, so a newer version's
         // record is left as it is.
-        if (history.Version > 1)
+        if (history.Version > StartupHistory.CurrentVersion)
         {
             context.Logger.Info("The startup history was made by a newer version of Brightfix, so this version left it alone.", CheckId);
             return Task.FromResult<IReadOnlyList<BackgroundAlert>>(Array.Empty<BackgroundAlert>());

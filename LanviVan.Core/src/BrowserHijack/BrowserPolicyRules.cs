@@ -29,14 +29,14 @@ public static class BrowserPolicyRules {
         // store; one entry from elsewhere clears it.
         if (forced.Count > 0) hits.Add(new(PolicyKind.ForcedExtensions, source, forced.Select(f => f.Shown).ToList(), forced.All(f => f.FromStore)));
 
-        string? engineRules = tree.Text("DefaultSearchProviderSearchURL");
+        string? searchUrl = tree.Text("DefaultSearchProviderSearchURL");
         string? engineName = tree.Text("DefaultSearchProviderName");
-        if (engineRules != null || engineName != null) {
-            string? host = KnownSites.HostOf(engineRules);
+        if (searchUrl != null || engineName != null) {
+            string? host = KnownSites.HostOf(searchUrl);
             // With both a name and a readable host the two are joined, as "Name (host)"; otherwise
             // the name, then the host, then the raw search address is shown, one of which is set
             // here.
-            string shown = engineName != null && host != null ? engineName + " (" + host + ")" : engineName ?? host ?? engineRules!;
+            string shown = engineName != null && host != null ? engineName + " (" + host + ")" : engineName ?? host ?? searchUrl!;
             // Every top-level name starting with the prefix is listed, so related search provider
             // keys are counted as covered and kept out of the unlisted policies.
             hits.Add(new(PolicyKind.SearchEngine, tree.TopLevelNames().Where(n => n.StartsWith("DefaultSearchProvider", StringComparison.OrdinalIgnoreCase)).ToList(), [shown]));
@@ -52,13 +52,13 @@ public static class BrowserPolicyRules {
         if (newTab != null) hits.Add(new(PolicyKind.NewTabPage, ["NewTabPageLocation"], [newTab]));
 
         // A value set at the top level wins over the same field inside the combined proxy object.
-        string? handler = tree.Text("ProxyServer") ?? tree.Text("ProxySettings", "ProxyServer");
-        string? automatic = tree.Text("ProxyPacUrl") ?? tree.Text("ProxySettings", "ProxyPacUrl");
+        string? proxyServer = tree.Text("ProxyServer") ?? tree.Text("ProxySettings", "ProxyServer");
+        string? pacUrl = tree.Text("ProxyPacUrl") ?? tree.Text("ProxySettings", "ProxyPacUrl");
         string? mode = tree.Text("ProxyMode") ?? tree.Text("ProxySettings", "ProxyMode");
         // A mode alone counts only when it sends traffic through a server or a setup script; other
         // modes with no server or script are not reported.
-        if (handler != null || automatic != null || mode is "fixed_servers" or "pac_script")
-            hits.Add(new(PolicyKind.Proxy, Present(tree, ProxyNames), [handler ?? (automatic != null ? "setup script " + automatic : "mode " + mode!)]));
+        if (proxyServer != null || pacUrl != null || mode is "fixed_servers" or "pac_script")
+            hits.Add(new(PolicyKind.Proxy, Present(tree, ProxyNames), [proxyServer ?? (pacUrl != null ? "setup script " + pacUrl : "mode " + mode!)]));
 
         string? doh = tree.Text("DnsOverHttpsTemplates");
         // A missing mode is not `off`, so templates with no mode set are still reported.
@@ -99,13 +99,13 @@ public static class BrowserPolicyRules {
             hits.Add(new(PolicyKind.Homepage, ["Homepage"], pages));
         }
 
-        string? connection = tree.Text("Proxy", "Mode");
-        string? handler = tree.Text("Proxy", "HTTPProxy") ?? tree.Text("Proxy", "SOCKSProxy");
-        string? automatic = tree.Text("Proxy", "AutoConfigURL");
+        string? mode = tree.Text("Proxy", "Mode");
+        string? proxyServer = tree.Text("Proxy", "HTTPProxy") ?? tree.Text("Proxy", "SOCKSProxy");
+        string? pacUrl = tree.Text("Proxy", "AutoConfigURL");
         // An explicit mode other than manual or automatic script hides any server or script also
         // set; only with no mode does a server or script alone count.
-        if (connection is "manual" or "autoConfig" || (connection == null && (handler ?? automatic) != null))
-            hits.Add(new(PolicyKind.Proxy, ["Proxy"], [handler ?? (automatic != null ? "setup script " + automatic : "mode " + connection!)]));
+        if (mode is "manual" or "autoConfig" || (mode == null && (proxyServer ?? pacUrl) != null))
+            hits.Add(new(PolicyKind.Proxy, ["Proxy"], [proxyServer ?? (pacUrl != null ? "setup script " + pacUrl : "mode " + mode!)]));
 
         string? doh = tree.Text("DNSOverHTTPS", "ProviderURL");
         // Both the text "false" in any case and "0" turn the setting off; any other value, or

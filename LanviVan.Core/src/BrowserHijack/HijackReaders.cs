@@ -404,8 +404,8 @@ internal static class HijackReaders
 
             // The hash is taken from the raw bytes rather than the decoded text, so a change in
             // encoding alone still changes the hash.
-            var (text2, _, error) = BrowserHijackModule.DecodeHosts(bytes);
-            return new BrowserHijackModule.HostsReading(path, text2, BrowserHijackModule.HashOf(bytes),
+            var (text, _, error) = BrowserHijackModule.DecodeHosts(bytes);
+            return new BrowserHijackModule.HostsReading(path, text, BrowserHijackModule.HashOf(bytes),
                 error, redirect);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

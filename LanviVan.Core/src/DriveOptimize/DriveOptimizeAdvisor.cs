@@ -22,7 +22,7 @@ public static class DriveOptimizeAdvisor
     {
         var findings = new List<Finding>();
         var changes = new List<PlannedChange>();
-        var files = new List<string>();
+        var warnings = new List<string>();
 
         // This is worked out once, because it drives both the schedule finding and whether each
         // SSD retrim is suggested.
@@ -32,7 +32,7 @@ public static class DriveOptimizeAdvisor
         var volumes = input.Volumes ?? Array.Empty<DriveVolume>();
         // Trim.Ntfs of 1 is what the retrim wording treats as TRIM being off. A null Trim gives
         // false here, so unreadable TRIM never changes that wording.
-        var ntfs = input.Trim?.Ntfs == 1;
+        var trimOff = input.Trim?.Ntfs == 1;
 
         AddSchedule(input, overdue, findings, changes);
         AddTrim(input, volumes, findings, changes);
@@ -51,7 +51,7 @@ public static class DriveOptimizeAdvisor
 
         foreach (var volume in volumes)
         {
-            AddVolume(input, volume, overdue, ntfs, findings, changes);
+            AddVolume(input, volume, overdue, trimOff, findings, changes);
         }
 
         // Three outcomes: some changes are suggested; changes exist but none is suggested
@@ -69,7 +69,7 @@ public static class DriveOptimizeAdvisor
             summary = "Brightfix could not read the list of drives.";
         }
 
-        return new DrivePlan(summary, findings, changes, files);
+        return new DrivePlan(summary, findings, changes, warnings);
     }
 
     /// <summary>

@@ -364,14 +364,14 @@ internal sealed class WindowsDriveOptimizeSystem : IDriveOptimizeSystem
 
         try
         {
-            var progId = Type.GetTypeFromProgID("Schedule.Service");
+            var schedulerType = Type.GetTypeFromProgID("Schedule.Service");
 
-            if (progId is null)
+            if (schedulerType is null)
             {
                 return OptimizeSchedule.Unreadable("Task Scheduler is not registered.");
             }
 
-            service = Activator.CreateInstance(progId);
+            service = Activator.CreateInstance(schedulerType);
 
             if (service is null)
             {
@@ -430,14 +430,14 @@ internal sealed class WindowsDriveOptimizeSystem : IDriveOptimizeSystem
         try
         {
             // The same object GetTask returns, written in place.
-            var progId = Type.GetTypeFromProgID("Schedule.Service");
+            var schedulerType = Type.GetTypeFromProgID("Schedule.Service");
 
-            if (progId is null)
+            if (schedulerType is null)
             {
                 return "Task Scheduler is not registered.";
             }
 
-            service = Activator.CreateInstance(progId);
+            service = Activator.CreateInstance(schedulerType);
 
             if (service is null)
             {

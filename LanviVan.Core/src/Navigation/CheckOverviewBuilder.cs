@@ -308,12 +308,12 @@ public static class CheckOverviewBuilder
 
         finds = finds.OrderByDescending(i => i.Severity).ToList();
 
-        var all2 = finds.Concat(outdated).ToList();
+        var toLookAt = finds.Concat(outdated).ToList();
 
         // Pending program updates can make the card worth a look but never NeedsAttention.
         var status = finds.Any(i => i.Severity == FindingSeverity.Problem)
             ? OverviewStatus.NeedsAttention
-            : all2.Count > 0 ? OverviewStatus.WorthALookAt : OverviewStatus.Good;
+            : toLookAt.Count > 0 ? OverviewStatus.WorthALookAt : OverviewStatus.Good;
 
         var parts = new List<string>();
 
@@ -353,10 +353,10 @@ public static class CheckOverviewBuilder
             OverviewArea.Protection,
             "Protection",
             status,
-            Number(all2.Count),
+            Number(toLookAt.Count),
             "to look at",
             string.Join(" ", parts),
-            all2,
+            toLookAt,
             "protect");
     }
 

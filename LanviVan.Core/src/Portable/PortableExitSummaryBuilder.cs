@@ -11,7 +11,7 @@ public sealed record ExitSummaryItem(string Name, string Note);
 
 /// <summary>
 /// What the exit dialog shows, gathered into one place. A report and a status page
-/// (docs/ExecutionModel.md section 5.3) will want the same facts later, which is why
+/// will want the same facts later, which is why
 /// this is not textbox strings.
 /// </summary>
 public sealed record PortableExitSummary(

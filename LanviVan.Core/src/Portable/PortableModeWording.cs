@@ -6,7 +6,7 @@ namespace LanviVan.Core.Portable;
 /// <summary>
 /// The words the app uses to say where it is running. Kept in Core, beside the thing
 /// that decides (<see cref="DataRootInfo"/>), so every surface says the same thing and
-/// the wording is testable without Avalonia.
+/// the wording is testable without WPF.
 /// </summary>
 public static class PortableModeWording
 {

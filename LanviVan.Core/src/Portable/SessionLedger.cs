@@ -15,8 +15,8 @@ public sealed record LedgerRun(
 public sealed record LedgerRestorePoint(string Description, DateTimeOffset At);
 
 /// <summary>
-/// A small, in-memory record of what this session did, kept for the exit summary
-/// (docs/PortableFirstDesign.md P4). Holds only what the user can already see in this
+/// A small, in-memory record of what this session did, kept for the exit summary.
+/// Holds only what the user can already see in this
 /// window, and is gone when the window is.
 /// </summary>
 public sealed class SessionLedger

@@ -332,14 +332,14 @@ public static class ProcedureReport
         // Only steps with both a module and a research become tune-up steps; every step that was
         // not checked is listed as skipped, as its name and reason, so an absent module still
         // appears in the report.
-        var plan2 = new TuneUpPlan(
+        var tuneUpPlan = new TuneUpPlan(
             plan.Steps
                 .Where(s => s.Module is not null && s.Analysis is not null)
                 .Select(s => new TuneUpStep(s.Module!, s.Analysis!))
                 .ToList(),
             plan.Skipped.Select(s => s.Name + ": " + s.Reason).ToList());
 
-        var out2 = new TuneUpOutcome(
+        var tuneUpOutcome = new TuneUpOutcome(
             outcome.Steps.Select(s => new TuneUpModuleOutcome(
                 s.ModuleId, $"{s.Number}. {s.Name}", ActionFor(s))).ToList(),
             outcome.RestorePoint,
@@ -370,7 +370,7 @@ public static class ProcedureReport
         var snapshot = snapshotCard ?? snapshotFindings ?? Array.Empty<Finding>();
 
         return TuneUpReport.Build(
-                   plan2, out2, machineBefore, machineAfter, startedAt, finishedAt, logPath, false) with {
+                   tuneUpPlan, tuneUpOutcome, machineBefore, machineAfter, startedAt, finishedAt, logPath, false) with {
             Title = $"{plan.Procedure.Name} report",
             Machine = TuneUpReport.MachineFacts(snapshot)
         };

@@ -23,7 +23,7 @@ public sealed class ProcedureRunner
     public IToolModule? FindModule(string id) =>
         _modules.FirstOrDefault(m => m.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
 
-    // ----- Stage 1: refresh every choice -----------------------------------------------------------
+    // ----- Refresh every choice --------------------------------------------------------------------
 
     /// <summary>
     /// Checks every step again on the computer, so the preview reflects what is there now and not what
@@ -189,7 +189,7 @@ public sealed class ProcedureRunner
     internal static bool IsWaitingForRestart(string? text) =>
         text is not null && text.Contains("Windows is waiting for a restart to finish updating. Restart first, then run this again.", StringComparison.Ordinal);
 
-    // ----- Stage 4: run what is ticked, in order ----------------------------------------------------
+    // ----- Run what is ticked, in order -------------------------------------------------------------
 
     /// <summary>
     /// Runs the ticked items of every step, in order, stopping where the plan says to stop.
@@ -449,7 +449,7 @@ public sealed class ProcedureRunner
             agreedByKey.TryAdd(item.Key, item);
         }
 
-        int run = 0, gone = 0, changed = 0, arrived = 0;
+        int run = 0, changed = 0, arrived = 0;
         var matched = new HashSet<string>(StringComparer.Ordinal);
 
         foreach (PlannedChange change in fresh.Changes)

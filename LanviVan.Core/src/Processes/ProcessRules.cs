@@ -370,15 +370,15 @@ public static class ProcessRules
 
         // Independent of the path, so a process whose path is unknown still gets
         // the spelling check.
-        var vulnerable = LookAlikeOf(name);
+        var lookAlike = LookAlikeOf(name);
         // The spelling check runs whether or not a path is known.
-        if (vulnerable is not null)
+        if (lookAlike is not null)
         {
             // A Microsoft-signed file already answered "is this the real one?", so
             // calling it "spelled differently" would be a false positive.
             if (signature?.IsMicrosoft != true)
                 flags.Add(new ProcessFlag(ProcessFlagKind.LookAlikeName, FindingSeverity.Warning,
-                    "Its name looks like the Windows process " + vulnerable + " but is spelled differently."));
+                    "Its name looks like the Windows process " + lookAlike + " but is spelled differently."));
         }
 
         // The sort is stable, so flags of equal severity keep the order they were added in.

@@ -300,7 +300,7 @@ public static class HtmlReportWriter
         var sb = new StringBuilder(32_768);
 
         // The "f" format is a full date with a short time, in local time.
-        string Ev(DateTimeOffset t) => t.ToLocalTime().ToString("f", c);
+        string LocalTime(DateTimeOffset t) => t.ToLocalTime().ToString("f", c);
 
         // The policy meta goes early in the head, ahead of the embedded style block it has to
         // allow.
@@ -324,7 +324,7 @@ public static class HtmlReportWriter
         sb.Append("<p class=\"eyebrow\">Brightfix</p>\n");
         sb.Append("<h1>").Append(E(r.Title)).Append("</h1>\n");
         sb.Append("<p class=\"meta\">")
-          .Append(E($"{r.ComputerName}, {Ev(r.FinishedAt)}, run by {r.RunBy}"))
+          .Append(E($"{r.ComputerName}, {LocalTime(r.FinishedAt)}, run by {r.RunBy}"))
           .Append("</p>\n");
         sb.Append("</header>\n");
 
@@ -451,7 +451,7 @@ public static class HtmlReportWriter
 
         // The detail, behind something the customer chose to open
         sb.Append("<details>\n<summary>Advanced details</summary>\n");
-        AppendAdvanced(sb, r, Ev);
+        AppendAdvanced(sb, r, LocalTime);
         sb.Append("</details>\n");
 
         sb.Append("<footer>")

@@ -107,8 +107,6 @@ public static class TuneUpReport
         var snapshotFindings = plan.Steps.FirstOrDefault(s => s.Module.Id == SnapshotId)?.Analysis.Findings ?? [];
         // Free space from the "before" reading is compared with the "after" one to decide whether
         // the run explains the rise.
-        var spaceBefore = before.FreeBytes;
-
         return new RunReport(
             preview ? "Tune Up preview" : "Tune Up report",
             startedAt,
@@ -119,7 +117,7 @@ public static class TuneUpReport
             MachineFacts(snapshotFindings),
             before,
             after,
-            ReportAttribution.Compare(before.HealthFindings, after?.HealthFindings, ran, new SpaceMeasurement(spaceBefore, after?.FreeBytes, outcome.BytesReclaimed)),
+            ReportAttribution.Compare(before.HealthFindings, after?.HealthFindings, ran, new SpaceMeasurement(before.FreeBytes, after?.FreeBytes, outcome.BytesReclaimed)),
             actions,
             outcome.RestorePoint,
             outcome.StoppedEarly,

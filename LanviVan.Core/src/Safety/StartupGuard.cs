@@ -7,7 +7,7 @@ namespace LanviVan.Core.Safety;
 /// depends on elevation — so refusing cleanly beats failing halfway through a
 /// scan with a string of permission errors nobody can act on.
 ///
-/// Kept free of any Avalonia or CLI types so both front ends share one set of
+/// Kept free of any WPF or CLI types so both front ends share one set of
 /// wording, and so the message can be unit tested.
 /// </summary>
 public static class StartupGuard

@@ -138,7 +138,7 @@ public static class SlowPcAdvisor
                 // The note is added even when there is no majority, so the detail still shows the
                 // counts when only the commit test raised the cause.
                 if (n * 2 > straitened.Count) share = Math.Max(share, (double)n / straitened.Count);
-                notes.Add($"Available MBytes under {Num(DiskIdleBelow)}% of {Num(totalMb)} MB with Pages Input/sec at {Num(PagesInputHigh)} or more " +
+                notes.Add($"Available MBytes under {Num(AvailableBelowShare * 100)}% of {Num(totalMb)} MB with Pages Input/sec at {Num(PagesInputHigh)} or more " +
                     $"in {n} of {straitened.Count} seconds (average {Num(straitened.Average(s => s.AvailableMb!.Value))} MB available, {Num(straitened.Average(s => s.PagesInputPerSec!.Value))} pages in a second)");
             }
         }

@@ -1,3 +1,4 @@
+using LanviVan.Core.Platform;
 using LanviVan.Core.Safety;
 using Microsoft.Win32;
 using System;
@@ -11,7 +12,7 @@ namespace LanviVan.Core.Support;
 public sealed record WindowsVersion(int Build, int? Revision, string? DisplayVersion, bool IsServer = false)
 {
     /// <summary>"Windows 11" from build 22000 on, otherwise "Windows 10", unless Windows reports itself as a Server SKU.</summary>
-    public string Name => IsServer ? "Windows Server" : Build >= 22000 ? "Windows 11" : "Windows 10";
+    public string Name => IsServer ? "Windows Server" : Build >= WindowsLifecycle.FirstWindows11Build ? "Windows 11" : "Windows 10";
 
     /// <summary>Build number with its revision, the way Windows shows it: "22631.4751".</summary>
     public string BuildText => Revision is int revision
