@@ -74,7 +74,7 @@ public partial class App : Application
                 StartupGuard.NotElevatedMessage, "Administrator rights needed",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             // Exit code 5 tells a caller that the program refused to start without elevation.
-            Shutdown(5);
+            Shutdown(StartupGuard.NotElevatedExitCode);
             return;
         }
 

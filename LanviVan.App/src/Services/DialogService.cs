@@ -170,12 +170,12 @@ public sealed class DialogService : ObservableObject, IDialogService {
         var launcher = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
         // Recorded even when the hand-off is refused, so a problem report shows
         // what was asked for.
-        var signed = recordArgument ? launcher + " " + explorerArgument
-                                    : launcher + " (the folder is not recorded)";
+        var commandLine = recordArgument ? launcher + " " + explorerArgument
+                                         : launcher + " (the folder is not recorded)";
 
         // A session without a desktop shell has nothing to receive the request.
         if (GetShellWindow() == IntPtr.Zero) {
-            Logger?.Action(what + ": not opened", "app", signed,
+            Logger?.Action(what + ": not opened", "app", commandLine,
                 "the Windows desktop is not running, so nothing was started and the address was shown instead");
             return false;
         }
@@ -187,7 +187,7 @@ public sealed class DialogService : ObservableObject, IDialogService {
             Arguments = explorerArgument,
             UseShellExecute = false
         });
-        Logger?.Action(what, "app", signed, "handed to the signed-in person's desktop, so it opens without administrator rights");
+        Logger?.Action(what, "app", commandLine, "handed to the signed-in person's desktop, so it opens without administrator rights");
         return true;
     }
 

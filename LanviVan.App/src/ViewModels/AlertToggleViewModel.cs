@@ -3,7 +3,7 @@ using LanviVan.Core.Background;
 namespace LanviVan.App.ViewModels;
 
 /// <summary>
-/// One design alert's label and note, whatever register the word had there (§5.4), with its
+/// One design alert's label and note, whatever register the word had there, with its
 /// individual tick. The lavender tick itself is the shared native CheckBox.
 /// </summary>
 public sealed class AlertToggleViewModel : ObservableObject
@@ -27,7 +27,7 @@ public sealed class AlertToggleViewModel : ObservableObject
 
     public string Note => Kind.Note;
 
-    /// <summary>Its individual tick, which need not have turned the whole service on (§5.4).</summary>
+    /// <summary>Its individual tick, which need not have turned the whole service on.</summary>
     public bool IsOn
     {
         get => _isOn;

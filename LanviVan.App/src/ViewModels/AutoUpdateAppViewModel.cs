@@ -4,7 +4,7 @@ namespace LanviVan.App.ViewModels;
 
 /// <summary>
 /// One installed app in the auto-update list, its checkbox state, and the still-frame preview
-/// it shows while a run rolls (§9.3). The lavender tick itself is the shared native CheckBox.
+/// it shows while a run rolls. The lavender tick itself is the shared native CheckBox.
 /// </summary>
 public sealed partial class AutoUpdateAppViewModel : ObservableObject
 {
@@ -42,7 +42,7 @@ public sealed partial class AutoUpdateAppViewModel : ObservableObject
 
     /// <summary>Whether the checkbox can be ticked at all; the list fills it in.</summary>
     /// <remarks>
-    /// A library exclusion, whichever list it came from, always wins: the KEEP_OFF list and the
+    /// A library exclusion, whichever list it came from, always wins: the <see cref="AppAutoUpdateRules.Exclusions"/> list and the
     /// remote health check are two ways the library declines an app, and by this point it has
     /// declined it. Ticking one of those boxes would say "keep this updated when I run the lot",
     /// while RunNow would still leave it alone.

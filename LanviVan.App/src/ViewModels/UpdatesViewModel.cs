@@ -196,10 +196,9 @@ public sealed class UpdatesViewModel : ObservableObject
 
                 _pending = result.Manifest;
                 var notes = string.IsNullOrWhiteSpace(result.Manifest?.Notes) ? string.Empty : " " + result.Manifest.Notes;
-                var portable = LogPaths.IsPortable;
                 // A portable copy with a parseable version gets the "where to get it" wording;
                 // without a version it falls through to the ordinary banner.
-                if (portable && result.AvailableVersion is { } available)
+                if (IsPortable && result.AvailableVersion is { } available)
                 {
                     var portableNote = UpdateWording.PortableUpdateNote(
                         UpdateService.CurrentVersion, available, UpdateSource.LatestReleasePage);

@@ -162,19 +162,19 @@ public sealed class BillingLineViewModel : ObservableObject
     private string Which =>
         string.IsNullOrWhiteSpace(Line.Description) ? "new line" : Line.Description.Trim();
 
-    /// <summary>The snapshot name of <see cref="Description"/>.</summary>
+    /// <summary>The accessible name of <see cref="Description"/>.</summary>
     public string DescriptionName => "Description, " + Which;
 
-    /// <summary>The snapshot name of <see cref="QuantityText"/>.</summary>
+    /// <summary>The accessible name of <see cref="QuantityText"/>.</summary>
     public string QuantityName => "Quantity, " + Which;
 
-    /// <summary>The snapshot name of <see cref="UnitPriceText"/>.</summary>
+    /// <summary>The accessible name of <see cref="UnitPriceText"/>.</summary>
     public string UnitPriceName => "Unit price, " + Which;
 
-    /// <summary>The snapshot name of <see cref="Taxable"/>.</summary>
+    /// <summary>The accessible name of <see cref="Taxable"/>.</summary>
     public string TaxableName => "Taxed, " + Which;
 
-    /// <summary>The snapshot name of <see cref="RemoveCommand"/>.</summary>
+    /// <summary>The accessible name of <see cref="RemoveCommand"/>.</summary>
     public string RemoveName => "Remove " + Which;
 
     /// <summary>Raised from the page when the amount may have changed.</summary>

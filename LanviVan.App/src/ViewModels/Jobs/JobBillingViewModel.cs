@@ -137,10 +137,8 @@ public sealed class JobBillingViewModel : ObservableObject
                 : item.Kind == BillingItemKind.Labor && item.DefaultPrice == 0m
                     ? $"{BillingCurrency.Format(line.UnitPrice, shop.Currency, _culture)} an hour"
                     : BillingCurrency.Format(line.UnitPrice, shop.Currency, _culture);
-            // Copied into a local so each button's command keeps its own item.
-            var captured = item;
             PriceItems.Add(new PriceItemChoice(item.Name, detail, line.UnitPrice == 0m,
-                new RelayCommand(_ => AddFromPriceList(captured))));
+                new RelayCommand(_ => AddFromPriceList(item))));
         }
         OnPropertyChanged(nameof(HasPriceItems));
     }
@@ -314,10 +312,9 @@ public sealed class JobBillingViewModel : ObservableObject
             }
             // The invoice can be made without approval, so this line only describes the state and
             // blocks nothing.
-            var approved = IsApproved ? "Ready to turn into an invoice."
+            return IsApproved ? "Ready to turn into an invoice."
                 : "Not approved yet. You can still turn it into an invoice, "
                   + "for example when the customer pays at the counter.";
-            return approved;
         }
     }
 

@@ -84,8 +84,7 @@ public sealed class JobListViewModel : ObservableObject
         Rows.Clear();
         foreach (var job in load.Jobs)
         {
-            var shown = job;
-            Rows.Add(new JobRowViewModel(job, _jobs.IsActive(job), new RelayCommand(_ => _open(shown))));
+            Rows.Add(new JobRowViewModel(job, _jobs.IsActive(job), new RelayCommand(_ => _open(job))));
         }
         UnreadableText = load.Unreadable > 0
             ? $"{Words.Count(load.Unreadable, "job file", "job files")} could not be opened."

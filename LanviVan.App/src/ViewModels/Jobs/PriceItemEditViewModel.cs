@@ -79,8 +79,8 @@ public sealed class PriceItemEditViewModel : ObservableObject
         {
             _priceText = value ?? string.Empty;
             // A blank box counts as a price of zero rather than as a problem.
-            string trimmed = _priceText.Trim().Length == 0 ? "0" : _priceText;
-            if (!BillingInput.TryParseAmount(trimmed, _culture, out decimal amount, _currency))
+            string toParse = _priceText.Trim().Length == 0 ? "0" : _priceText;
+            if (!BillingInput.TryParseAmount(toParse, _culture, out decimal amount, _currency))
             {
                 Problem = "The price of " + Which + " must be an amount of zero or more.";
                 OnPropertyChanged(nameof(PriceText));

@@ -456,7 +456,7 @@ public sealed class ShopProfileViewModel : ObservableObject {
 
         // A blank box means 0 days, which the range allows.
         if (!BillingInput.TryParseWhole(PaymentDueDaysText.Trim().Length == 0 ? "0" : PaymentDueDaysText,
-                0, 365, out var days)) {
+                0, JobBillingRules.MaxDueDays, out var days)) {
             return "Days to pay must be a whole number from 0 to 365.";
         }
 

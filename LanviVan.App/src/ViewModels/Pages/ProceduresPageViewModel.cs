@@ -580,10 +580,10 @@ public sealed class ProceduresPageViewModel : PageViewModel
                 AnalysisResult? after = null;
                 // The closing health check runs only when something changed and the run was not
                 // stopped; if it is cancelled the report goes on without it.
-                if (outcome.ChangedSomething && !stop.IsCancellationRequested && runner.FindModule("health-check") is { } snapshot && snapshot.IsAvailable(out _))
+                if (outcome.ChangedSomething && !stop.IsCancellationRequested && runner.FindModule("health-check") is { } healthCheck && healthCheck.IsAvailable(out _))
                 {
                     RunText = "Checking the computer again for the report";
-                    try { after = await host.AnalyzeAsync(snapshot, stop); }
+                    try { after = await host.AnalyzeAsync(healthCheck, stop); }
                     catch (OperationCanceledException) { }
                 }
                 return new RunResult(outcome, after);

@@ -37,7 +37,7 @@ public sealed class SpaceFileRow
     /// divide by zero. For example, 30 MB of 600 MB gives 6.
     /// </summary>
     public double BarWidth =>
-        Total > 0 ? Math.Max(2, File.Allocated * 120.0 / Total) : 0;
+        Total > 0 ? Math.Max(2, File.Allocated * SpaceTreeRow.BarLength / Total) : 0;
     public string PercentText => SpaceSummaryText.Percent(File.Allocated, Total);
 
     public string OpenName => "Show " + Name + " in File Explorer";
@@ -77,7 +77,7 @@ public sealed class SpaceFolderRow
     /// is never below 2 while the total is positive, even for an empty folder.
     /// </summary>
     public double BarWidth =>
-        Total > 0 ? Math.Max(2, Node.Allocated * 120.0 / Total) : 0;
+        Total > 0 ? Math.Max(2, Node.Allocated * SpaceTreeRow.BarLength / Total) : 0;
 
     public bool HasArea => Area is not null;
 
@@ -115,7 +115,7 @@ public sealed class SpaceTypeRow
     /// groups holding something get the 2-unit minimum.
     /// </summary>
     public double BarWidth =>
-        Total > 0 ? Math.Max(Group.Allocated > 0 ? 2 : 0, Group.Allocated * 120.0 / Total) : 0;
+        Total > 0 ? Math.Max(Group.Allocated > 0 ? 2 : 0, Group.Allocated * SpaceTreeRow.BarLength / Total) : 0;
 
     public string ExtensionsText
     {

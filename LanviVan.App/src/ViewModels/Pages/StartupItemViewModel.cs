@@ -2,7 +2,7 @@ using System.Linq;
 
 namespace LanviVan.App.ViewModels.Pages;
 
-/// <summary>One row for something that starts with Windows, used in Start App and Review on <c>StartupPage</c>.
+/// <summary>One row for something that starts with Windows, used in Start App and Review on <c>SpeedUpPage.xaml</c>.
 /// Startup Apps use <see cref="IsService"/> <c>false</c>; Services use <c>true</c> and read as
 /// Automatic, Manual or Turns on, Turns off rather than plain On and Off.
 /// </summary>

@@ -12,9 +12,9 @@ namespace LanviVan.App.ViewModels.Pages;
 
 public sealed class ToolPageViewModel : PageViewModel
 {
-    /// <summary>The Windows and drivers tool.
+    /// <summary>The App Updates tool, whose page also carries the Windows and drivers panel.
     /// </summary>
-    public const string WindowsAndDriversToolId = "app-updates";
+    public const string AppUpdatesToolId = "app-updates";
 
     public ToolPageViewModel(ModuleViewModel module, string navId, string categoryTitle, Workbench workbench, Preferences preferences, MainViewModel shell)
     {
@@ -56,7 +56,7 @@ public sealed class ToolPageViewModel : PageViewModel
             module.StageChanged += (_, _) => OnPropertyChanged(nameof(ShowDriverList));
         }
 
-        if (module.Id == WindowsAndDriversToolId)
+        if (module.Id == AppUpdatesToolId)
         {
             WindowsAndDrivers = new WindowsAndDriversViewModel(
                 shell.Dialogs,

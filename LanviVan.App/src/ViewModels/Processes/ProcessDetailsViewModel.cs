@@ -114,10 +114,10 @@ public sealed class ProcessDetailsViewModel : ObservableObject
         // null.
         Replace(Facts, new[]
         {
-            new FactLine("Processor", info.CpuPercent is { } c ? ProcessWording.CpuText((double?)c) : "Measuring"),
+            new FactLine("Processor", info.CpuPercent is { } c ? ProcessWording.CpuText(c) : "Measuring"),
             new FactLine("Memory", ByteSize.Format(info.Raw.PrivateWorkingSet)),
             new FactLine("Disk and network", info.ReadRate is { } r
-                ? "Reading " + ProcessWording.RateText((double?)r) + ", writing " + ProcessWording.RateText((double?)info.WriteRate)
+                ? "Reading " + ProcessWording.RateText(r) + ", writing " + ProcessWording.RateText(info.WriteRate)
                 : "Measuring"),
             new FactLine("Who made it", ProcessWording.SignatureText(info)),
             new FactLine("Runs from", info.Path ?? "Windows did not say"),
