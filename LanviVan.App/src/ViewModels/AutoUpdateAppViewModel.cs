@@ -42,8 +42,9 @@ public sealed partial class AutoUpdateAppViewModel : ObservableObject
 
     /// <summary>Whether the checkbox can be ticked at all; the list fills it in.</summary>
     /// <remarks>
-    /// A library exclusion, whichever list it came from, always wins: the <see cref="AppAutoUpdateRules.Exclusions"/> list and the
-    /// remote health check are two ways the library declines an app, and by this point it has
+    /// A library exclusion, whichever list it came from, always wins: the
+    /// <see cref="AppAutoUpdateRules.Exclusions"/> list and the remote health check are two ways
+    /// the library declines an app, and by this point it has
     /// declined it. Ticking one of those boxes would say "keep this updated when I run the lot",
     /// while RunNow would still leave it alone.
     /// </remarks>

@@ -217,7 +217,11 @@ public sealed class PrivacyToggleModule : IToolModule
         for (int i = 0; i < selected.Count; i++)
         {
             // A stop once something was written ends the run here, so the undo for it is kept.
-            if (cancellationToken.IsCancellationRequested && previous.Count > 0) { cancelled = true; break; }
+            if (cancellationToken.IsCancellationRequested && previous.Count > 0)
+            {
+                cancelled = true;
+                break;
+            }
             cancellationToken.ThrowIfCancellationRequested();
 
             // First throws if a Key no longer matches any toggle. The backup loop above uses the
