@@ -220,6 +220,17 @@ public sealed class DriversTests : TempFolderTest
         Assert.True(install.Succeeded);
         Assert.Contains("-updateType=bios,firmware", Assert.Single(tools.Runs));
 
+        // BIOS ticked for one of two tools goes with that tool's install only.
+        var two = new Tools([tools.Find()[0], new FoundMakerTool(dell, @"D:\Dell\dcu-cli.exe", "CN=Dell Inc, O=Dell Inc, C=US")]);
+        var both = new MakerDriverToolModule(_ => two);
+        var pair = await both.AnalyzeAsync(Context(), CancellationToken.None);
+        pair.Changes[1].Selected = pair.Changes[2].Selected = pair.Changes[4].Selected = true;
+        Assert.True((await both.ExecuteAsync(Context(options), pair, CancellationToken.None)).Succeeded);
+        Assert.Equal([true, false], two.Runs.Select(r => r.Contains("-updateType=bios")));
+        pair.Changes[4].Selected = false;
+        pair.Changes[5].Selected = true;
+        Assert.False((await both.ExecuteAsync(Context(options), pair, CancellationToken.None)).Succeeded);
+
         var forged = new MakerDriverToolModule(_ => new Tools([new FoundMakerTool(dell, @"C:\x\dcu-cli.exe", "CN=Someone Else")]));
         var refused = await forged.AnalyzeAsync(Context(), CancellationToken.None);
         Assert.Empty(refused.Changes);

@@ -184,9 +184,10 @@ public sealed class MakerDriverToolModule : IToolModule, IRequiresRestorePoint, 
         var install = ticked.FirstOrDefault(t => t.Action == MakerToolAction.Install);
         var bios = ticked.Any(t => t.Action == MakerToolAction.IncludeBios);
 
-        // BIOS without Install is refused before anything runs, so a lone BIOS tick can never
-        // quietly fall back to a plain install or a scan.
-        if (bios && install is null)
+        // BIOS without Install for the same tool is refused before anything runs, so a lone BIOS
+        // tick can never quietly fall back to a plain install or a scan.
+        if (ticked.Any(b => b.Action == MakerToolAction.IncludeBios
+            && !ticked.Any(i => i.Action == MakerToolAction.Install && i.Path == b.Path)))
         {
             return ExecutionResult.Blocked(Id, "BIOS and firmware are only included with Install. Tick Install too, or untick BIOS.");
         }
@@ -227,9 +228,9 @@ public sealed class MakerDriverToolModule : IToolModule, IRequiresRestorePoint, 
         var errors = new List<string>();
         var done = new List<string>();
 
-        // The BIOS row never runs on its own; it only sets includeBios on the Install command
-        // below. A ticked Scan alone never passes BIOS through, since that argument applies to
-        // DellApply only.
+        // The BIOS row never runs on its own; it only sets includeBios on the Install command of
+        // its own tool below. A ticked Scan alone never passes BIOS through, since that argument
+        // applies to DellApply only.
         foreach (var action in ticked.Where(t => t.Action != MakerToolAction.IncludeBios))
         {
             // Cancelling stops before the next tool starts; a tool already running is left to the
@@ -250,7 +251,8 @@ public sealed class MakerDriverToolModule : IToolModule, IRequiresRestorePoint, 
 
             var arguments = action.Action == MakerToolAction.Scan
                 ? MakerToolCommands.DellScan(folder)
-                : MakerToolCommands.DellApply(folder, includeBiosAndFirmware: bios);
+                : MakerToolCommands.DellApply(folder,
+                    includeBiosAndFirmware: ticked.Any(t => t.Action == MakerToolAction.IncludeBios && t.Path == action.Path));
 
             // An install gets 120 minutes against 30 for a scan, since downloading and installing
             // can take far longer than a report.

@@ -521,7 +521,8 @@ public sealed class StartupManagerModule : IToolModule, IHasCarefulTick, IHasRis
     {
         var entries = new List<StartupEntry>();
         // Both registry views of HKLM Run are read, because 32-bit programs register under the
-        // redirected key. Each view pairs with its own approved key.
+        // redirected key. Each view pairs with its own approved key, which is read in the 64-bit
+        // view, as it is written.
         ReadMachineRunKey(entries, warnings, context, RegistryView.Registry64, StartupLocation.MachineRun64, ApprovedRun);
         ReadMachineRunKey(entries, warnings, context, RegistryView.Registry32, StartupLocation.MachineRun32, ApprovedRun32);
         // The user's Run key and user's Startup folder are read only when the user's settings can
@@ -555,7 +556,8 @@ public sealed class StartupManagerModule : IToolModule, IHasCarefulTick, IHasRis
             using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
             using var runKey = baseKey.OpenSubKey(RunSubKey);
             if (runKey is null) return;
-            using var approvedKey = baseKey.OpenSubKey(approvedSubKey);
+            using var approvedBase = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using var approvedKey = approvedBase.OpenSubKey(approvedSubKey);
             AddEntries(entries, runKey, approvedKey, location, @"HKLM\" + approvedSubKey);
         }
         catch (Exception ex)
